@@ -1,0 +1,161 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using App.Media;
+using WangpanClient;
+
+namespace App.Sharing
+{
+    internal sealed partial class MainForm : Form
+    {
+        private async void OnBrowseSavePathAsync(object sender, EventArgs e)
+        {
+            using (FolderBrowserDialog dialog = new FolderBrowserDialog())
+            {
+                dialog.SelectedPath = OutputTextBox.Text;
+                dialog.Description = "选择下载保存目录";
+                if (dialog.ShowDialog(this) != DialogResult.OK)
+                {
+                    return;
+                }
+                OutputTextBox.Text = dialog.SelectedPath;
+                try
+                {
+                    await SaveDownloadFolderAsync();
+                }
+                catch
+                {
+                }
+            }
+        }
+
+        private async void OnCellClickAsync(object sender, DataGridViewCellEventArgs e)
+        {
+            await HandleCellClickAsync(e.RowIndex, e.ColumnIndex);
+        }
+
+        private async void OnReloadPendingAsync(object sender, EventArgs e)
+        {
+            QueueTask = ReloadPendingAsync();
+            await QueueTask;
+        }
+
+        private async void OnRefreshClickAsync(object sender, EventArgs e)
+        {
+            QueueTask = RefreshTasksAsync();
+            await QueueTask;
+        }
+
+        private async void OnConnectAsync(object sender, EventArgs e)
+        {
+            await ConnectAsync(GetSelectedKeys());
+        }
+
+        private async void OnReloadClickAsync(object sender, EventArgs e)
+        {
+            await ReloadSelectionAsync(GetSelectedKeys());
+        }
+
+        private async void OnRunStatusAsync(object sender, EventArgs e)
+        {
+            await RunInBackgroundAsync(GetPauseMessage);
+        }
+
+        private async void OnResumeTasksAsync(object sender, EventArgs e)
+        {
+            string shareCode = ServerTextBox.Text;
+            string sharePassword = ExtraTextBox.Text;
+            await RunInBackgroundAsync(delegate
+            {
+                DownloadTask[] tasks = TaskRepository.GetAllTasks();
+                bool canResume = tasks.Any((DownloadTask task) => DownloadQueue.IsResumable(task) && string.IsNullOrEmpty(task.V2Instance) && string.IsNullOrEmpty(task.PendingPublishSha256));
+                int resumed = TaskRepository.ResumeAll(canResume ? new FallbackUrlResolver(shareCode, sharePassword) : null, ResolveMediaAsync, ResolveResumeAsync);
+                if (resumed != 0)
+                {
+                    return "已继续 " + resumed + " 个任务。";
+                }
+                return "暂无可继续任务；正在暂停的任务请稍后继续。";
+            });
+        }
+
+        private async void OnReloadTasksAsync(object sender, EventArgs e)
+        {
+            await ReloadSelectedTasksAsync(GetSelectedKeys());
+        }
+
+        private async Task QueryShareAsync()
+        {
+            if (isBusy || isCheckingUpdate || isCancelling || isClosing)
+            {
+                return;
+            }
+            using (BusyToken busy = Presenter.Show("正在查询，请稍候…", CancelTransfers))
+            {
+                try
+                {
+                    try
+                    {
+                        string shareCode = ShareLinkTextBox.Text;
+                        string sharePassword = CodeTextBox.Text;
+                        cancelSource = new CancellationTokenSource();
+                        isBusy = true;
+                        ReadFileButton.Enabled = (QueueButton.Enabled = false);
+                        ClearState();
+                        AnonymousQuery query = await System.Threading.Tasks.Task.Run(() => AnonymousQuery.Create(DataFolder, "https://api.sharing-service.example", shareCode, sharePassword, null));
+                        bool fallbackUsed = false;
+                        try
+                        {
+                            await query.FetchAsync(cancelSource.Token);
+                        }
+                        catch (ServiceException ex)
+                        {
+                            if (ex.Reason != "query_expired" && ex.Reason != "query_not_found" && ex.Reason != "query_credential_required")
+                            {
+                                throw;
+                            }
+                            fallbackUsed = true;
+                        }
+                        if (fallbackUsed)
+                        {
+                            query = await System.Threading.Tasks.Task.Run(() => AnonymousQuery.Create(DataFolder, "https://api.sharing-service.example", shareCode, sharePassword, null));
+                            await query.FetchAsync(cancelSource.Token);
+                        }
+                        CancellationToken token = cancelSource.Token;
+                        token.ThrowIfCancellationRequested();
+                        ShareInfo info = await System.Threading.Tasks.Task.Run(() => BuildQueryResult(query));
+                        selectedProvider = shareCode;
+                        selectedShareRef = sharePassword;
+                        ShowQueryResults(query, info);
+                        FinishBusyStatus(statusLabel.Text, busy);
+                    }
+                    catch (System.OperationCanceledException)
+                    {
+                        ClearState();
+                        FinishBusyStatus("查询已取消，可重新查询。", busy);
+                    }
+                    catch (Exception ex2)
+                    {
+                        ClearState();
+                        ErrorLog.Write(Path.Combine(DataFolder, "tasks.json"), "", ex2);
+                        statusLabel.Text = ((ex2 is ServiceException) ? ex2.Message : ErrorLog.Describe(ex2, ""));
+                        busy.Dispose();
+                        Dialogs.Show(this, "分享查询失败", statusLabel.Text);
+                    }
+                }
+                finally
+                {
+                    isBusy = false;
+                    ReadFileButton.Enabled = true;
+                    if (cancelSource != null)
+                    {
+                        cancelSource.Dispose();
+                        cancelSource = null;
+                    }
+                }
+            }
+        }
+    }
+}
