@@ -82,6 +82,14 @@ namespace Feedback {
 				}
 			);
 		}
+		/// <summary>
+		/// A loaded event needs a whole-number time and a stage; one without would make pruning
+		/// throw and cost the whole history.
+		/// </summary>
+		static bool IsValidEvent(Dictionary<string, object> item) =>
+			item != null &&
+			item.TryGetValue("time", out object time) && (time is int || time is long) &&
+			item.TryGetValue("stage", out object stage) && stage is string text && text.Length > 0;
 		static void PruneNow() => PruneEvents(UnixTimeNow());
 		static void PruneEvents(long now) {
 			int countBefore = events.Count;
@@ -99,7 +107,7 @@ namespace Feedback {
 			lock (SyncRoot) {
 				PruneEvents(now);
 				if (historyPath != null)
-					FileTimes.A(
+					FileTimes.TouchDirectory(
 						Path.GetDirectoryName(historyPath),
 						DateTimeOffset.FromUnixTimeSeconds(now).UtcDateTime
 					);

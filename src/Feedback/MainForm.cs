@@ -432,7 +432,7 @@ namespace Feedback {
             string outputDirectory=outputTextBox.Text;
             queryCancellation = new CancellationTokenSource();
             querying = true; enqueueButton.Enabled = readButton.Enabled = false;
-            await Task.Run(() => { Directory.CreateDirectory(outputDirectory); DiskSpaceGuard.A(outputDirectory,selectedBytes); });
+            await Task.Run(() => { Directory.CreateDirectory(outputDirectory); DiskSpaceGuard.VerifySaveDirectory(outputDirectory,selectedBytes); });
             PlatformAuthStore store = CreateAuthStore();
             string platform = JsonHelper.GetString(shareData, "url").StartsWith("https://www.bilibili.com/", StringComparison.Ordinal) ? "bilibili" : "baidu";
             PlatformAuthStore.PlatformAuthorization authorization = await Task.Run(() => store.ResolveAuthorization(platform, shareSelection));
@@ -442,7 +442,7 @@ namespace Feedback {
             using (DownloadSession session = await DownloadSessionFactory.OpenSessionAsync(selection.Endpoint,selection.Binding,queryCancellation.Token)) { await PreflightChecker.PreflightAsync(session,shareRef,selected.Select(item => JsonHelper.GetString(item, "id")),queryCancellation.Token); }
             await Task.Run(() => store.UseAuthorization(authorization, () => {
                 if (selected.All(item => JsonHelper.GetString(item, "kind") == "media")) {
-                    string[] keys = downloads.AddVideoKeys(selected, shareData, selection.Endpoint, selection.Binding.cW, outputDirectory);
+                    string[] keys = downloads.AddVideoKeys(selected, shareData, selection.Endpoint, selection.Binding.InstanceId, outputDirectory);
                     foreach (string key in keys) downloads.RegisterMediaResolver(key, new Func<WangpanClient.DownloadTask, bool, CancellationToken, Task<MediaPlan>>(ResolveMediaAsync));
                 } else downloads.QueueFiles(selected, shareData, selection, shareIdentity, outputDirectory, 16, ResolveShareFileAsync);
                 return true;

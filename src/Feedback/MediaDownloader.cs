@@ -84,7 +84,7 @@ namespace Feedback {
 			Directory.CreateDirectory(Path.GetDirectoryName(filePath));
 			// The free-space requirement adds 16 MiB of headroom to the file size. checked turns
 			// an overflowing sum into an exception instead of a negative requirement.
-			DiskSpaceGuard.EnsureFreeSpace(Path.GetDirectoryName(filePath), checked(source.Size + 16777216L));
+			DiskSpaceGuard.VerifySaveDirectory(Path.GetDirectoryName(filePath), checked(source.Size + 16777216L));
 			var identity = MediaDownloadGuard.BuildResumeKey(source, cacheKey);
 			progress.BytesDownloaded = 0L;
 			var retryAfterFailure = false;

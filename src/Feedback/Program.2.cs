@@ -73,7 +73,7 @@ namespace Feedback
             long sourceLength = new FileInfo(sourceFile).Length;
             // The space requirement is the source length plus 64 MiB (64L << 20 = 67108864);
             // checked makes an overflowing sum throw rather than wrap.
-            t.A(outputDirectory, checked(sourceLength + (64L << 20)));
+            DiskSpaceGuard.VerifySaveDirectory(outputDirectory, checked(sourceLength + (64L << 20)));
             // A random name with FileMode.CreateNew never overwrites an existing file.
             string targetFile = Path.Combine(outputDirectory, "merge-" + Guid.NewGuid().ToString("N") + ".mp4");
             bool created = false;

@@ -167,7 +167,7 @@ namespace Feedback
 						System.Collections.Generic.Dictionary<string, object> cached = JsonHelper.DeserializeJson(System.IO.File.ReadAllText(text));
 						// A cached policy is used only if it was saved for this same service
 						// address. A file for another service is ignored.
-						if (JsonHelper.GetString(cached, "service") == "https://api.cloudshare.example")
+						if (JsonHelper.GetString(cached, "service") == ServerEndpointGuard.ApiBaseUrl)
 						{
 							currentPolicy = new UpgradeInfo(JsonHelper.GetObject(cached, "policy"));
 						}
@@ -223,7 +223,7 @@ namespace Feedback
 				}
 				using (System.Threading.CancellationTokenSource linkedSource = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(token))
 				{
-					using (global::Licensing.RequestSender client = new global::Licensing.RequestSender(new global::Licensing.ServiceEndpoint("https://api.cloudshare.example", false)))
+					using (global::Licensing.RequestSender client = new global::Licensing.RequestSender(new global::Licensing.ServiceEndpoint(ServerEndpointGuard.ApiBaseUrl, false)))
 					{
 						// The 5-second timeout cancels only the linked token, so it is caught
 						// below as an ordinary failure.
@@ -322,7 +322,7 @@ namespace Feedback
 					{
 						// The service address is saved next to the fields, so Initialize can
 						// reject a cache written for another service.
-						JsonHelper.WriteAllTextAtomic(System.IO.Path.Combine(dataDirectory, "client-update.json"), JsonHelper.SerializeJson(new global::Licensing.ServicePolicyPair<string, System.Collections.Generic.Dictionary<string, object>>("https://api.cloudshare.example", info.RawFields)));
+						JsonHelper.WriteAllTextAtomic(System.IO.Path.Combine(dataDirectory, "client-update.json"), JsonHelper.SerializeJson(new global::Licensing.ServicePolicyPair<string, System.Collections.Generic.Dictionary<string, object>>(ServerEndpointGuard.ApiBaseUrl, info.RawFields)));
 					}
 				}
 				catch (System.Exception e)
@@ -389,7 +389,7 @@ namespace Feedback
 						string text = dateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 						// The key includes the latest version, so a newer release reminds again on
 						// a day already used for an older one.
-						string text2 = "https://api.cloudshare.example|" + currentPolicy.LatestVersion;
+						string text2 = ServerEndpointGuard.ApiBaseUrl + "|" + currentPolicy.LatestVersion;
 						string text3 = System.IO.Path.Combine(dataDirectory, "client-update-reminder.json");
 						try
 						{

@@ -154,7 +154,7 @@ namespace Feedback
             {
                 try
                 {
-                    allowed = currentTracker.AllowsOperation(new ServiceEndpoint("https://api.license-service.example", false).ServiceUri.AbsoluteUri.TrimEnd('/'), this.codeBox.Text);
+                    allowed = currentTracker.AllowsOperation(new ServiceEndpoint(ServerEndpointGuard.ApiBaseUrl, false).ServiceUri.AbsoluteUri.TrimEnd('/'), this.codeBox.Text);
                 }
                 catch (ArgumentException)
                 {
@@ -235,7 +235,7 @@ namespace Feedback
                         }
                     }
                     Dictionary<string, object> signedRecord;
-                    using (var sender = new RequestSender(new ServiceEndpoint("https://api.license-service.example", false)))
+                    using (var sender = new RequestSender(new ServiceEndpoint(ServerEndpointGuard.ApiBaseUrl, false)))
                     {
                         Dictionary<string, object> info = await sender.SendWithRetryAsync("GET", "/v2/info", new byte[0], null, this.cancellation.Token);
                         // Protocol and minimum client version are checked before the device key is
@@ -356,7 +356,7 @@ namespace Feedback
                 // ArgumentException, including the empty or over-1000 reason, ends in the same
                 // prompt.
                 code = ActivationProtocol.NormalizeActivationCode(this.codeBox.Text);
-                endpoint = new ServiceEndpoint("https://api.license-service.example", false).ServiceUri.AbsoluteUri.TrimEnd('/');
+                endpoint = new ServiceEndpoint(ServerEndpointGuard.ApiBaseUrl, false).ServiceUri.AbsoluteUri.TrimEnd('/');
                 if (reason.Length < 1 || reason.Length > 1000)
                 {
                     throw new ArgumentException();
@@ -669,7 +669,7 @@ namespace Feedback
             {
                 try
                 {
-                    string endpoint = new ServiceEndpoint("https://api.license-service.example", false).ServiceUri.AbsoluteUri.TrimEnd('/');
+                    string endpoint = new ServiceEndpoint(ServerEndpointGuard.ApiBaseUrl, false).ServiceUri.AbsoluteUri.TrimEnd('/');
                     // The token given to Task.Run only stops a fetch that has not started;
                     // cancellation inside relies on the token checks in FetchRequestsAsync.
                     RecoveryListResult result = await Task.Run(() => this.FetchRequestsAsync(endpoint), this.cancellation.Token);

@@ -51,7 +51,7 @@ internal sealed class LegacyTaskStore {
     }
     private SqliteDatabase OpenDatabase() { return new SqliteDatabase(GetDatabasePath(legacyPath)); }
     private static string Sha256Hex(byte[] a) { using (SHA256 b = SHA256.Create()) return BitConverter.ToString(b.ComputeHash(a)).Replace("-", "").ToLowerInvariant(); }
-    internal static WangpanClient.DownloadTask CloneTask(WangpanClient.DownloadTask a) { return a.A(); }
+    internal static WangpanClient.DownloadTask CloneTask(WangpanClient.DownloadTask a) { return a.Clone(); }
     private static bool SupportsJson(SqliteDatabase a) { try { return a.QueryString("SELECT json_valid('{}')") == "1"; } catch (IOException) { return false; } }
     private static readonly FieldInfo[] TaskFields = typeof(WangpanClient.DownloadTask).GetFields();
     private static string BuildFieldColumns() { return string.Join(",", TaskFields.Select(FieldColumnSql)); }

@@ -60,7 +60,7 @@ namespace Feedback {
 	sealed class FeedbackHttpClient : System.IDisposable {
 		readonly global::Licensing.ServiceEndpoint endpoint;
 		readonly System.Net.Http.HttpClient httpClient;
-		internal FeedbackHttpClient() : this(new global::Licensing.ServiceEndpoint("https://api.feedback-service.example", false),
+		internal FeedbackHttpClient() : this(new global::Licensing.ServiceEndpoint(ServerEndpointGuard.ApiBaseUrl, false),
 			new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, UseProxy = false }) { }
 		internal FeedbackHttpClient(global::Licensing.ServiceEndpoint serviceEndpoint, System.Net.Http.HttpMessageHandler handler) {
 			endpoint = serviceEndpoint;

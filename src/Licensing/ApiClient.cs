@@ -37,7 +37,7 @@ namespace Licensing {
             httpClient.Timeout=Timeout.InfiniteTimeSpan;
         }
         internal async Task<Dictionary<string, object>> SendWithRetryAsync(string endpoint, string path, byte[] body, Func<byte[], Dictionary<string, string>> headers, CancellationToken ct) {
-            if(global::Feedback.UpdateManager.Configured && endpointInfo.ServiceUri.AbsoluteUri.TrimEnd('/') == "https://api.cloudsvc.example" && global::Feedback.UpdateManager.IsKnownRoute(path)) {
+            if(global::Feedback.UpdateManager.Configured && endpointInfo.ServiceUri.AbsoluteUri.TrimEnd('/') == global::Feedback.ServerEndpointGuard.ApiBaseUrl && global::Feedback.UpdateManager.IsKnownRoute(path)) {
                 await global::Feedback.UpdateManager.CheckForUpdateAsync(false, ct).ConfigureAwait(false);
                 global::Feedback.UpdateManager.ThrowIfUpdateRequired();
             }
@@ -101,7 +101,7 @@ namespace Licensing {
             if(endpoint == "GET" && Regex.IsMatch(path, @"\A/v2/jobs/[0-9a-f]{32}\z")) {
                 await RequestThrottle.WaitForSlotAsync(url.AbsoluteUri, ct).ConfigureAwait(false);
             }
-            using CancellationTokenSource requestCancellation=CancellationTokenSource.CreateLinkedTokenSource(ct, endpointInfo.ServiceUri.AbsoluteUri.TrimEnd('/') == "https://api.cloudsvc.example" && global::Feedback.UpdateManager.IsKnownRoute(path) ? global::Feedback.UpdateManager.BusinessCancellation : CancellationToken.None);
+            using CancellationTokenSource requestCancellation=CancellationTokenSource.CreateLinkedTokenSource(ct, endpointInfo.ServiceUri.AbsoluteUri.TrimEnd('/') == global::Feedback.ServerEndpointGuard.ApiBaseUrl && global::Feedback.UpdateManager.IsKnownRoute(path) ? global::Feedback.UpdateManager.BusinessCancellation : CancellationToken.None);
             requestCancellation.CancelAfter(45000);
             using HttpRequestMessage request=new HttpRequestMessage(new HttpMethod(endpoint), url);
             request.Headers.Add("X-WP-Client-Platform", "windows");
@@ -158,7 +158,7 @@ namespace Licensing {
                 } catch(ArgumentException) {
                 } catch(InvalidOperationException) {
                 }
-                if(status == 426 && error == "client_update_required" && endpointInfo.ServiceUri.AbsoluteUri.TrimEnd('/') == "https://api.cloudsvc.example") {
+                if(status == 426 && error == "client_update_required" && endpointInfo.ServiceUri.AbsoluteUri.TrimEnd('/') == global::Feedback.ServerEndpointGuard.ApiBaseUrl) {
                     global::Feedback.UpdateManager.ApplyUpdateResponse(JsonHelper.DeserializeJson(new UTF8Encoding(false, true).GetString(buffer.ToArray())));
                 }
                 ApiException errorValue2=new ApiException(status, error, GetRetryAfterSeconds(response));

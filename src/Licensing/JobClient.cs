@@ -147,3 +147,11 @@ internal sealed class JobClient
         return null;
     }
 }
+
+/// <summary>
+/// A succeeded job whose result has expired; callers start the job again once.
+/// </summary>
+internal sealed class ResultExpiredException : IOException
+{
+    internal ResultExpiredException() : base("作业结果已过期") { }
+}

@@ -70,7 +70,7 @@ namespace Licensing
                     snapshot = await FetchAsync(task, client, session, ct);
                 }
                 FileIdentity[] entries = ResolveBatchEntries(task);
-                CloudFileInfo[] files = DownloadUrlResolver.Resolve(snapshot, entries);
+                CloudFileInfo[] files = DownloadUrlResolver.ResolveFiles(snapshot, entries);
                 // First throws if the resolved batch holds no file with this task's id.
                 return files.First(file => file.FileId == task.Id);
             }
@@ -199,7 +199,7 @@ namespace Licensing
             }
             // The result is discarded here; Resolve is called so that a response that does not
             // match the batch entries fails before the task is bound.
-            DownloadUrlResolver.Resolve(resolveResult, ResolveBatchEntries(task));
+            DownloadUrlResolver.ResolveFiles(resolveResult, ResolveBatchEntries(task));
             Dictionary<string, object> matchedFile = JsonHelper.GetObjectList(resolveResult, "files")
                 .Single(file => JsonHelper.GetString(file, "id") == task.Id);
             manager.BindDownloadTask(task.Key, resolveOperation, session.Binding,

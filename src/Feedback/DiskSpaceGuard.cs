@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 
-namespace App.Media {
-    static class SaveDirectoryValidator {
+namespace Feedback {
+    static class DiskSpaceGuard {
         internal static void VerifySaveDirectory(string directory,long requiredBytes) {
             if(requiredBytes<0) {throw new IOException("预计保存大小不合法");}
             directory=Path.GetFullPath(directory);Directory.CreateDirectory(directory);
