@@ -635,7 +635,7 @@ namespace Feedback
                                     Dictionary<string, object> current = await download.RequestJsonAsync("GET", "/v2/licenses/current", null, this.cancellation.Token);
                                     // The licence must be reported as downloadable before the
                                     // stored authorization is rewritten.
-                                    new QuotaSummary(instanceId, current).EnsureDownloadable(summary.Binding, download.GetContentLength());
+                                    new QuotaSummary(instanceId, current).EnsureDownloadable(summary.Binding, download.GetServerTime());
                                     this.cancellation.Token.ThrowIfCancellationRequested();
                                     if (this.authStore.RestoreRecoveryRevision(record.RequestId, endpoint, JsonHelper.GetString(current, "provider_id"), JsonHelper.GetString(current, "provider_type"), summary.Binding))
                                     {

@@ -24,7 +24,7 @@ internal sealed class DownloadSession : IDisposable
 			throw new ArgumentException();
 		this.sender = sender;
 		this.Binding = binding;
-		this.session = LicenseSession.A(response, binding, new Func<byte[], string>(key.SignData));
+		this.session = LicenseSession.Open(response, binding, new Func<byte[], string>(key.SignData));
 		this.ownsResources = ownsResources;
 		if (ownsResources)
 			this.deviceKey = key;
@@ -41,12 +41,12 @@ internal sealed class DownloadSession : IDisposable
 	{
 		// Signing headers are built per payload inside the callback, so each retry gets freshly
 		// computed headers.
-		return this.sender.SendWithRetryAsync(method, path, body, new Func<byte[], Dictionary<string, string>>(delegate(byte[] payload) { return this.session.A(this.Binding, method, path, payload); }), cancellationToken);
+		return this.sender.SendWithRetryAsync(method, path, body, new Func<byte[], Dictionary<string, string>>(delegate(byte[] payload) { return this.session.SignRequest(this.Binding, method, path, payload); }), cancellationToken);
 	}
 
-	internal long GetContentLength()
+	internal long GetServerTime()
 	{
-		return this.session.A();
+		return this.session.GetServerTime();
 	}
 
 	public void Dispose()
