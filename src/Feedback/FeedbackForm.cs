@@ -22,12 +22,14 @@ internal sealed class FeedbackForm : Form
     private readonly Label _count = new Label { AutoSize = true }, _status = new Label { AutoSize = true };
     private readonly FlowLayoutPanel _thumbs = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true };
     private readonly List<ImageAttachment> _selected = new List<ImageAttachment>();
-    private readonly OperationGuard _guard;
+    private readonly BusyOverlay _guard;
     private readonly Func<FeedbackHttpClient> _clientFactory;
     private readonly Action<string, string> _showResult;
     private Dictionary<string, object> _draft;
     private string _reference;
     private bool _busy;
+    // Mono's WinForms lacks Control.DeviceDpi (.NET 4.7); it is read by name where it exists.
+    private new int DeviceDpi => (int?)typeof(Control).GetProperty("DeviceDpi")?.GetValue(this) ?? 96;
     internal FeedbackForm(string code, Func<FeedbackHttpClient> clientFactory = null) : this(code, clientFactory, null) { }
     internal FeedbackForm(string code, Func<FeedbackHttpClient> clientFactory, Action<string, string> showResult)
     {
@@ -65,7 +67,7 @@ internal sealed class FeedbackForm : Form
             foreach (var text in labels) text.MaximumSize = new Size(width, 0);
         };
         page.SizeChanged += (_, __) => update(); Shown += (_, __) => update();
-        _guard = new OperationGuard(this);
+        _guard = new BusyOverlay(this);
         // Closing is refused while an operation runs, so an upload or image read is not cut off
         // halfway.
         FormClosing += (_, e) => { if (_busy) e.Cancel = true; };

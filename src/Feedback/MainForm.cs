@@ -338,7 +338,7 @@ namespace Feedback {
 
         private async Task QueryShareAsync() {
             if (querying || deleting || operating || closing) return;
-            using (BusyOverlay.BusyToken loading = busyOverlay.A("正在查询，请稍候…", () => { if (queryCancellation != null) queryCancellation.Cancel(); }))
+            using (BusyOverlay.BusyToken loading = busyOverlay.Begin("正在查询，请稍候…", () => { if (queryCancellation != null) queryCancellation.Cancel(); }))
             try {
                 Dictionary<string, object> data = MediaLinks.ParseVideoLink(shareLinkTextBox.Text, extractCodeTextBox.Text);
                 queryCancellation = new CancellationTokenSource();
@@ -422,7 +422,7 @@ namespace Feedback {
 
         private async Task EnqueueSelectedAsync() {
             if(querying || deleting || operating || closing) return;
-            using (BusyOverlay.BusyToken loading = busyOverlay.A("正在准备下载，请稍候…", null)) try {
+            using (BusyOverlay.BusyToken loading = busyOverlay.Begin("正在准备下载，请稍候…", null)) try {
             if (shareData==null) return;
             var selected = EnumerateNodes(fileTree.Nodes).Where(node => node.Checked && node.Tag != null).Select(node => (Dictionary<string, object>)node.Tag).ToArray();
             if (selected.Length==0) throw new Exception("请勾选要下载的文件");
@@ -473,7 +473,7 @@ namespace Feedback {
             var disabled = new Dictionary<Control, bool>();
             DisableControls(tabs.TabPages[1], disabled);
             statusLabel.Text = "正在删除任务，请稍候…";
-            using (BusyOverlay.BusyToken loading = busyOverlay.A("正在删除任务，请稍候…", null))
+            using (BusyOverlay.BusyToken loading = busyOverlay.Begin("正在删除任务，请稍候…", null))
             try {
                 int removed = await Task.Run(remove);
                 if (!IsDisposed)
@@ -513,7 +513,7 @@ namespace Feedback {
             var disabled = new Dictionary<Control, bool>();
             DisableControls(tabs.TabPages[1], disabled);
             statusLabel.Text = "正在处理任务，请稍候…";
-            using (BusyOverlay.BusyToken loading = busyOverlay.A("正在处理任务，请稍候…", null))
+            using (BusyOverlay.BusyToken loading = busyOverlay.Begin("正在处理任务，请稍候…", null))
             try {
                 string text = await Task.Run(operation);
                 if (!IsDisposed)

@@ -11,8 +11,8 @@ namespace Feedback
 
     internal sealed class RecoveryForm : Form
     {
-        private readonly ProgressOverlay progressOverlay;
-        private ProgressOverlay.Handle overlayHandle;
+        private readonly BusyOverlay progressOverlay;
+        private BusyOverlay.BusyToken overlayHandle;
         private readonly TextBox codeBox;
         private readonly TextBox reasonBox;
         private readonly CheckBox consentBox;
@@ -108,7 +108,7 @@ namespace Feedback
             this.codeBox.TextChanged += this.OnCodeTextChanged;
             this.pollTimer.Tick += this.OnPollTick;
             this.Shown += this.OnShown;
-            this.progressOverlay = new ProgressOverlay(this);
+            this.progressOverlay = new BusyOverlay(this);
             this.requestList.SelectionMode = SelectionMode.None;
             this.FormClosed += this.OnFormClosed;
         }
@@ -180,7 +180,7 @@ namespace Feedback
                 // stack overlays; background polling passes false and shows none.
                 if (showOverlay && this.overlayHandle == null)
                 {
-                    this.overlayHandle = this.progressOverlay.Show("正在处理，请稍候…", null);
+                    this.overlayHandle = this.progressOverlay.Begin("正在处理，请稍候…", null);
                 }
             }
             if (!value && this.overlayHandle != null)
