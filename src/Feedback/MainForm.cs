@@ -149,7 +149,7 @@ namespace Feedback {
 
         private async void PauseAllForUpdate() {
             if (!UpdateManager.Forced) {
-                if (upgradePromptForm != null) { upgradePromptForm.allowClose = true; upgradePromptForm.Close(); upgradePromptForm = null; }
+                if (upgradePromptForm != null) { upgradePromptForm.AllowClose = true; upgradePromptForm.Close(); upgradePromptForm = null; }
                 foreach (var entry in formEnabledStates) if (!entry.Key.IsDisposed) entry.Key.Enabled = entry.Value;
                 formEnabledStates.Clear();
                 return;
@@ -164,10 +164,10 @@ namespace Feedback {
                     if (queryCancellation != null) queryCancellation.Cancel();
                     await Task.Run(() => downloads.PauseAllTasks());
                     while (await Task.Run(() => downloads.Active)) await Task.Delay(100);
-                    if (UpdateManager.Forced && upgradePromptForm != null) upgradePromptForm.RefreshText(true, UpdateManager.Error != "" ? "暂时无法获取最新升级信息，网络恢复后将自动重新检查。" : null);
+                    if (UpdateManager.Forced && upgradePromptForm != null) upgradePromptForm.UpdateDetails(true, UpdateManager.Error != "" ? "暂时无法获取最新升级信息，网络恢复后将自动重新检查。" : null);
                 } catch (Exception ex) {
                     FeedbackHistory.RecordException(ex, "update_pause", null);
-                    if (upgradePromptForm != null) upgradePromptForm.RefreshText(false, "");
+                    if (upgradePromptForm != null) upgradePromptForm.UpdateDetails(false, "");
                 }
             } finally { pausingForUpdate = false; }
         }
@@ -623,7 +623,7 @@ namespace Feedback {
         private async void OnActivated(object sender, EventArgs e) { if (!checkingForUpdate) await CheckForUpdatesAsync(false); }
         private void OnFormClosedUpdates(object sender, FormClosedEventArgs e) {
             updateCheckTimer.Dispose(); UpdateManager.Changed-=OnUpdateChanged;
-            if(upgradePromptForm!=null){upgradePromptForm.allowClose=true;upgradePromptForm.Close();}
+            if(upgradePromptForm!=null){upgradePromptForm.AllowClose=true;upgradePromptForm.Close();}
             UpdateManager.Initialize(null,null);
         }
         private void OnFormClosedHistory(object sender, FormClosedEventArgs e) { FeedbackHistory.Stop(dataDirectory); statusLabel.Dispose(); }
