@@ -155,7 +155,8 @@ namespace Feedback {
                 return;
             }
             if (updateReminderForm != null && !updateReminderForm.IsDisposed) updateReminderForm.Close();
-            if (upgradePromptForm == null || upgradePromptForm.IsDisposed) { upgradePromptForm = new UpgradePromptForm(true); upgradePromptForm.ExitRequested += () => Close(); upgradePromptForm.Show(this); }
+            // The main window is re-enabled before Close(): Mono ignores Close() on a disabled form.
+            if (upgradePromptForm == null || upgradePromptForm.IsDisposed) { upgradePromptForm = new UpgradePromptForm(true); upgradePromptForm.ExitRequested += () => { Enabled = true; Close(); }; upgradePromptForm.Show(this); }
             foreach (Form form in Application.OpenForms) if (!ReferenceEquals(form, upgradePromptForm)) { if (!formEnabledStates.ContainsKey(form)) formEnabledStates[form] = form.Enabled; form.Enabled = false; }
             if (pausingForUpdate) return;
             pausingForUpdate = true;
@@ -615,7 +616,8 @@ namespace Feedback {
                 while (await Task.Run(() => downloads.Active) && DateTime.UtcNow < deadline) await Task.Delay(100);
                 string settings = JsonHelper.SerializeJson(new ServerOutput<string, string>(serverTextBox.Text, outputTextBox.Text));
                 await Task.Run(() => JsonHelper.WriteAllTextAtomic(Path.Combine(dataDirectory, "settings.json"), settings));
-                closeConfirmed = true; Close();
+                // Re-enabled first, since Mono ignores Close() on a disabled form.
+                closeConfirmed = true; Enabled = true; Close();
             } catch (Exception) { closing=false;Enabled=true;refreshTimer.Start();OnUpdateChanged();FormToast.ShowMessageBox(this, "退出未完成", "下载进度保存未完成，请检查磁盘空间和文件占用后重试。"); }
         }
         private async void OnUpdateTimerTick(object sender, EventArgs e) { await CheckForUpdatesAsync(false); }
