@@ -149,13 +149,14 @@ namespace Feedback {
 
         private async void PauseAllForUpdate() {
             if (!UpdateManager.Forced) {
-                if (upgradePromptForm != null) { upgradePromptForm.allowClose = true; upgradePromptForm.Close(); upgradePromptForm = null; }
+                if (upgradePromptForm != null) { upgradePromptForm.AllowClose = true; upgradePromptForm.Close(); upgradePromptForm = null; }
                 foreach (var entry in formEnabledStates) if (!entry.Key.IsDisposed) entry.Key.Enabled = entry.Value;
                 formEnabledStates.Clear();
                 return;
             }
             if (updateReminderForm != null && !updateReminderForm.IsDisposed) updateReminderForm.Close();
-            if (upgradePromptForm == null || upgradePromptForm.IsDisposed) { upgradePromptForm = new UpgradePromptForm(true); upgradePromptForm.ExitRequested += () => Close(); upgradePromptForm.Show(this); }
+            // The main window is re-enabled before Close(): Mono ignores Close() on a disabled form.
+            if (upgradePromptForm == null || upgradePromptForm.IsDisposed) { upgradePromptForm = new UpgradePromptForm(true); upgradePromptForm.ExitRequested += () => { Enabled = true; Close(); }; upgradePromptForm.Show(this); }
             foreach (Form form in Application.OpenForms) if (!ReferenceEquals(form, upgradePromptForm)) { if (!formEnabledStates.ContainsKey(form)) formEnabledStates[form] = form.Enabled; form.Enabled = false; }
             if (pausingForUpdate) return;
             pausingForUpdate = true;
@@ -164,10 +165,10 @@ namespace Feedback {
                     if (queryCancellation != null) queryCancellation.Cancel();
                     await Task.Run(() => downloads.PauseAllTasks());
                     while (await Task.Run(() => downloads.Active)) await Task.Delay(100);
-                    if (UpdateManager.Forced && upgradePromptForm != null) upgradePromptForm.RefreshText(true, UpdateManager.Error != "" ? "暂时无法获取最新升级信息，网络恢复后将自动重新检查。" : null);
+                    if (UpdateManager.Forced && upgradePromptForm != null) upgradePromptForm.UpdateDetails(true, UpdateManager.Error != "" ? "暂时无法获取最新升级信息，网络恢复后将自动重新检查。" : null);
                 } catch (Exception ex) {
                     FeedbackHistory.RecordException(ex, "update_pause", null);
-                    if (upgradePromptForm != null) upgradePromptForm.RefreshText(false, "");
+                    if (upgradePromptForm != null) upgradePromptForm.UpdateDetails(false, "");
                 }
             } finally { pausingForUpdate = false; }
         }
@@ -338,7 +339,7 @@ namespace Feedback {
 
         private async Task QueryShareAsync() {
             if (querying || deleting || operating || closing) return;
-            using (BusyOverlay.BusyToken loading = busyOverlay.A("正在查询，请稍候…", () => { if (queryCancellation != null) queryCancellation.Cancel(); }))
+            using (BusyOverlay.BusyToken loading = busyOverlay.Begin("正在查询，请稍候…", () => { if (queryCancellation != null) queryCancellation.Cancel(); }))
             try {
                 Dictionary<string, object> data = MediaLinks.ParseVideoLink(shareLinkTextBox.Text, extractCodeTextBox.Text);
                 queryCancellation = new CancellationTokenSource();
@@ -422,7 +423,7 @@ namespace Feedback {
 
         private async Task EnqueueSelectedAsync() {
             if(querying || deleting || operating || closing) return;
-            using (BusyOverlay.BusyToken loading = busyOverlay.A("正在准备下载，请稍候…", null)) try {
+            using (BusyOverlay.BusyToken loading = busyOverlay.Begin("正在准备下载，请稍候…", null)) try {
             if (shareData==null) return;
             var selected = EnumerateNodes(fileTree.Nodes).Where(node => node.Checked && node.Tag != null).Select(node => (Dictionary<string, object>)node.Tag).ToArray();
             if (selected.Length==0) throw new Exception("请勾选要下载的文件");
@@ -473,7 +474,7 @@ namespace Feedback {
             var disabled = new Dictionary<Control, bool>();
             DisableControls(tabs.TabPages[1], disabled);
             statusLabel.Text = "正在删除任务，请稍候…";
-            using (BusyOverlay.BusyToken loading = busyOverlay.A("正在删除任务，请稍候…", null))
+            using (BusyOverlay.BusyToken loading = busyOverlay.Begin("正在删除任务，请稍候…", null))
             try {
                 int removed = await Task.Run(remove);
                 if (!IsDisposed)
@@ -513,7 +514,7 @@ namespace Feedback {
             var disabled = new Dictionary<Control, bool>();
             DisableControls(tabs.TabPages[1], disabled);
             statusLabel.Text = "正在处理任务，请稍候…";
-            using (BusyOverlay.BusyToken loading = busyOverlay.A("正在处理任务，请稍候…", null))
+            using (BusyOverlay.BusyToken loading = busyOverlay.Begin("正在处理任务，请稍候…", null))
             try {
                 string text = await Task.Run(operation);
                 if (!IsDisposed)
@@ -615,7 +616,8 @@ namespace Feedback {
                 while (await Task.Run(() => downloads.Active) && DateTime.UtcNow < deadline) await Task.Delay(100);
                 string settings = JsonHelper.SerializeJson(new ServerOutput<string, string>(serverTextBox.Text, outputTextBox.Text));
                 await Task.Run(() => JsonHelper.WriteAllTextAtomic(Path.Combine(dataDirectory, "settings.json"), settings));
-                closeConfirmed = true; Close();
+                // Re-enabled first, since Mono ignores Close() on a disabled form.
+                closeConfirmed = true; Enabled = true; Close();
             } catch (Exception) { closing=false;Enabled=true;refreshTimer.Start();OnUpdateChanged();FormToast.ShowMessageBox(this, "退出未完成", "下载进度保存未完成，请检查磁盘空间和文件占用后重试。"); }
         }
         private async void OnUpdateTimerTick(object sender, EventArgs e) { await CheckForUpdatesAsync(false); }
@@ -623,7 +625,7 @@ namespace Feedback {
         private async void OnActivated(object sender, EventArgs e) { if (!checkingForUpdate) await CheckForUpdatesAsync(false); }
         private void OnFormClosedUpdates(object sender, FormClosedEventArgs e) {
             updateCheckTimer.Dispose(); UpdateManager.Changed-=OnUpdateChanged;
-            if(upgradePromptForm!=null){upgradePromptForm.allowClose=true;upgradePromptForm.Close();}
+            if(upgradePromptForm!=null){upgradePromptForm.AllowClose=true;upgradePromptForm.Close();}
             UpdateManager.Initialize(null,null);
         }
         private void OnFormClosedHistory(object sender, FormClosedEventArgs e) { FeedbackHistory.Stop(dataDirectory); statusLabel.Dispose(); }
