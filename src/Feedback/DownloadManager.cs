@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -12,9 +13,11 @@ namespace Feedback {
     /// <summary>
     /// The persistent download queue. Tasks live in tasks.json, kept in SQLite by LegacyTaskStore.
     /// The UI gets copies; the resolvers get the live task and read back what these methods set.
-    /// Every change is saved before the method returns.
+    /// Every change is saved before the method returns. Two tasks download at once, using the 32
+    /// connections the program allows at 16 per task.
     /// </summary>
     internal sealed class DownloadManager {
+        private const int RunningLimit = 2;
         private static readonly string[] ResumableStates = { "暂停", "失败", "等待授权", "待重新获取下载地址", "待保存" };
         private readonly object sync = new object();
         private readonly string tasksPath;
@@ -23,9 +26,18 @@ namespace Feedback {
         private readonly Dictionary<string, Job> jobs = new Dictionary<string, Job>();
         private long revision;
 
-        /// <summary>The link source a queued or running task was registered with.</summary>
+        /// <summary>
+        /// The link source a queued or running task was registered with, and its worker once it runs.
+        /// Binding, when set, is the authorization the task was resumed under.
+        /// </summary>
         private sealed class Job {
             internal Func<DownloadTask, bool, CancellationToken, Task<CloudFileInfo>> ShareResolver;
+            internal Func<DownloadTask, bool, CancellationToken, Task<MediaPlan>> MediaResolver;
+            internal RemoteDownloadClient Client;
+            internal LicenseBinding Binding;
+            internal bool RetrySave;
+            internal CancellationTokenSource Cancel;
+            internal Task Worker;
         }
 
         internal DownloadManager(string tasksPath) {
@@ -120,6 +132,7 @@ namespace Feedback {
             lock (sync) {
                 AddTasks(added);
                 foreach (DownloadTask task in added) jobs[task.Key] = new Job { ShareResolver = resolver };
+                Schedule();
             }
         }
 
@@ -295,6 +308,331 @@ namespace Feedback {
                 if (string.IsNullOrEmpty(task.MediaLock)) task.MediaLock = MediaPlan.SerializeCanonical(plan.ParseLock());
                 task.Size = plan.totalBytes;
             });
+        }
+
+        internal void RegisterMediaResolver(string key, Func<DownloadTask, bool, CancellationToken, Task<MediaPlan>> resolver) { Resume(key, new Job { MediaResolver = resolver }); }
+
+        /// <summary>Queues a share task that has no authorization bound yet.</summary>
+        internal void RegisterMediaResolver(string key, Func<DownloadTask, bool, CancellationToken, Task<CloudFileInfo>> resolver) { Resume(key, new Job { ShareResolver = resolver }); }
+
+        /// <summary>Queues a task of the first service version, which gets its link from that service.</summary>
+        internal void ResumeWithService(string key, RemoteDownloadClient client) { Resume(key, new Job { Client = client }); }
+
+        internal void ResumeWithAuthorization(string key, LicenseBinding binding, Func<DownloadTask, bool, CancellationToken, Task<CloudFileInfo>> resolver) { Resume(key, new Job { ShareResolver = resolver, Binding = binding }); }
+
+        /// <summary>Queues the save of a downloaded and checked file whose save failed.</summary>
+        internal void RetrySave(string key) { Resume(key, new Job { RetrySave = true }); }
+
+        /// <summary>
+        /// Queues a resumable task. A queued or running one stays as it is; one whose worker is
+        /// still saving after a pause must wait.
+        /// </summary>
+        private void Resume(string key, Job job) {
+            lock (sync) {
+                DownloadTask task = Find(key);
+                if (jobs.ContainsKey(key)) {
+                    if (task.State == "排队" || task.State == "下载中") return;
+                    throw new IOException("正在暂停，请稍后点击继续");
+                }
+                if (!IsResumable(task)) return;
+                Enqueue(task, job);
+                Schedule();
+                Save(task);
+            }
+        }
+
+        /// <summary>
+        /// Resumes every resumable task the way MainForm resumes one. Tasks still saving after a
+        /// pause, and old-service tasks when no client is given, are left; nothing resumes while
+        /// an authorization switch waits. Returns the number queued.
+        /// </summary>
+        internal int ResumeAllTasksWithMedia(RemoteDownloadClient client, Func<DownloadTask, bool, CancellationToken, Task<CloudFileInfo>> shareResolver, Func<DownloadTask, bool, CancellationToken, Task<MediaPlan>> mediaResolver) {
+            lock (sync) {
+                if (File.Exists(AuthSwitchJournal.GetMarkerPath(tasksPath))) return 0;
+                List<DownloadTask> queued = new List<DownloadTask>();
+                foreach (DownloadTask task in tasks) {
+                    if (!IsResumable(task) || jobs.ContainsKey(task.Key)) continue;
+                    Job job = !string.IsNullOrEmpty(task.PendingPublishSha256) ? new Job { RetrySave = true }
+                        : task.Kind == "media" ? new Job { MediaResolver = mediaResolver }
+                        : string.IsNullOrEmpty(task.V2Instance) ? (client == null ? null : new Job { Client = client })
+                        : new Job { ShareResolver = shareResolver, Binding = task.V2BindingVersion == 0 ? null : GetAuthorization(task) };
+                    if (job == null) continue;
+                    Enqueue(task, job);
+                    queued.Add(task);
+                }
+                Schedule();
+                Save(queued.ToArray());
+                return queued.Count;
+            }
+        }
+
+        private void Enqueue(DownloadTask task, Job job) {
+            jobs[task.Key] = job;
+            task.State = "排队";
+            task.Rate = 0;
+            task.Note = null;
+        }
+
+        internal void MarkTaskPaused(string key) { Pause(task => task.Key == key); }
+
+        internal void PauseAllTasks() { Pause(task => true); }
+
+        /// <summary>
+        /// A queued task stops at once. A running one is told to stop and stays Active until its
+        /// worker has saved the progress; the download data is kept for 继续.
+        /// </summary>
+        private void Pause(Func<DownloadTask, bool> selected) {
+            List<CancellationTokenSource> stopping = new List<CancellationTokenSource>();
+            lock (sync) {
+                DownloadTask[] paused = tasks.Where(task => selected(task) && (task.State == "排队" || task.State == "下载中")).ToArray();
+                foreach (DownloadTask task in paused) {
+                    task.State = "暂停";
+                    task.Note = "已检查已下载内容保留";
+                    task.Rate = 0;
+                    Job job;
+                    if (!jobs.TryGetValue(task.Key, out job)) continue;
+                    if (job.Worker == null) jobs.Remove(task.Key); else stopping.Add(job.Cancel);
+                }
+                Save(paused);
+            }
+            // Cancelling outside the lock, so a worker that stops at once can finish.
+            foreach (CancellationTokenSource cancel in stopping) cancel.Cancel();
+        }
+
+        /// <summary>
+        /// 重新下载 for a task whose content changed: a new generation starts from nothing, the old
+        /// download data stays until the new file is saved. The MD5 is learned again from the new
+        /// link, and a media task accepts a new plan.
+        /// </summary>
+        internal void RestartFromScratch(string key) {
+            Update(key, task => {
+                if (jobs.ContainsKey(key)) throw new IOException("正在暂停，请等待停止后继续");
+                if (task.State != "待确认内容版本") return;
+                if (!string.IsNullOrEmpty(task.PartGeneration)) task.RetiredGenerations.Add(task.PartGeneration);
+                task.PartGeneration = NewId();
+                task.Done = 0; task.Rate = 0; task.Refreshes = 0;
+                task.Sha256 = null; task.PendingPublishSha256 = null; task.Md5 = null; task.MediaLock = null;
+                task.MediaOutput = null; task.MediaOutputSize = 0; task.V2CompletedSource = null;
+                task.V2ListOperation = null; task.V2ResolveOperation = null;
+                DownloadStatistics.ResetDownloadStatistics(task);
+                task.State = "暂停";
+                task.Note = "新副本从头下载；旧已下载内容保留到新文件完成";
+            });
+        }
+
+        /// <summary>Starts queued tasks in list order while fewer than two run.</summary>
+        private void Schedule() {
+            int running = jobs.Values.Count(job => job.Worker != null);
+            foreach (DownloadTask task in tasks) {
+                Job job;
+                if (running >= RunningLimit) break;
+                if (task.State != "排队" || !jobs.TryGetValue(task.Key, out job) || job.Worker != null) continue;
+                task.State = "下载中";
+                task.Refreshes = 0;
+                if (string.IsNullOrEmpty(task.PartGeneration)) task.PartGeneration = NewId();
+                job.Cancel = new CancellationTokenSource();
+                job.Worker = Task.Run(() => RunAsync(task, job));
+                running++;
+            }
+            Bump();
+        }
+
+        private async Task RunAsync(DownloadTask task, Job job) {
+            Exception failure = null;
+            try {
+                if (job.RetrySave) RetrySaveDownloaded(task);
+                else if (job.MediaResolver != null) await DownloadMediaAsync(task, job, job.Cancel.Token);
+                else await DownloadFileAsync(task, job, job.Cancel.Token);
+            } catch (Exception ex) { failure = ex; }
+            lock (sync) {
+                try {
+                    // A paused task keeps its state; the save below is what Active waits for.
+                    if (failure != null && !(job.Cancel.IsCancellationRequested && task.State == "暂停")) Fail(task, failure);
+                    task.Rate = 0;
+                    Save(task);
+                } catch (Exception ex) {
+                    ErrorReporter.ScheduleReport(tasksPath, task.Key, ex);
+                } finally {
+                    jobs.Remove(task.Key);
+                    Schedule();
+                }
+            }
+        }
+
+        /// <summary>The state and note a failed run leaves, as StatusText and ErrorReporter show them.</summary>
+        private void Fail(DownloadTask task, Exception error) {
+            ApiException api = error as ApiException;
+            if (!string.IsNullOrEmpty(task.PendingPublishSha256)) {
+                task.State = "待保存";
+                task.Note = "保存未完成，原检查记录保留；检查目标和暂存后点击重试保存";
+            } else if (error is ResourceChangedException || error is IntegrityException || api != null && api.ErrorCode == "file_changed" ||
+                new[] { "文件内容版本变化", "文件检查失败", "文件内容版本发生变化", "原文件内容版本已变化" }.Contains(error.Message)) {
+                task.State = "待确认内容版本";
+                task.Note = error is IntegrityException ? "缺少可信原文件信息，旧已下载内容保留；不能跨新链接自动续传" : api != null ? api.Message : "文件内容或版本已变化，不能合并原下载已下载内容。";
+            } else if (error is ServiceException || error is ServiceUnavailableException || error is ResultExpiredException) {
+                task.State = "待重新获取下载地址";
+                task.Note = ErrorReporter.GetUserMessage(error);
+            } else if (error is InvalidOperationException || error is PlatformAuthStore.AuthorizationChangedException || api != null && (api.StatusCode == 403 || ApiException.IsLicenseError(api)) ||
+                new[] { "请先授权对应平台", "请先核对原服务地址再切换任务授权", ServerEndpointGuard.ForeignGrantMessage }.Contains(error.Message)) {
+                task.State = "等待授权";
+                task.Note = ErrorReporter.FindErrorMessage(error, error.Message);
+            } else {
+                task.State = "失败";
+                task.Note = ErrorReporter.GetUserMessage(error);
+                ErrorReporter.ScheduleReport(tasksPath, task.Key, error);
+            }
+        }
+
+        /// <summary>
+        /// A share file, or a file of the first service version: an earlier finished copy of the
+        /// same file is copied, otherwise the file is downloaded in checked chunks, resuming from
+        /// the saved ones. Up to three expired links are replaced on the way.
+        /// </summary>
+        private async Task DownloadFileAsync(DownloadTask task, Job job, CancellationToken token) {
+            SetNote(task, "正在获取新直链");
+            CloudFileInfo info = await ResolveFileAsync(task, job, false, token);
+            string part = Path.Combine(StagingDirectory(task, task.PartGeneration), "file.part"), manifest = part + ".chunks";
+            Stopwatch watch = Stopwatch.StartNew();
+            long network = 0, carried = 0;
+            bool resumed = File.Exists(manifest), copied = !resumed && CopyVerifier.TryCopyVerified(task, info, GetTasksSnapshot(), part, token);
+            // Saved chunks are reused only if both sides name the same trusted MD5.
+            if (resumed) FileVerifier.ValidateHashConsistency(task.Md5, info.Md5, true);
+            else if (copied) SetNote(task, "已检查同文件副本，保存其他选择路径");
+            else Change(task, item => {
+                DownloadStatistics.ResetDownloadStatistics(item);
+                // An MD5 learned from the link is checked with the next resolve, which is why the
+                // current one goes.
+                if (string.IsNullOrEmpty(item.Md5) && FileVerifier.IsMd5Text(info.Md5)) { item.Md5 = info.Md5; item.V2ResolveOperation = null; }
+            });
+            // The chunk record belongs to this file and generation, whatever link serves it.
+            string resource = "file:" + task.Id + ":" + task.Size + ":" + task.PartGeneration;
+            while (!copied) {
+                SetNote(task, "直连百度 CDN");
+                try {
+                    await new ChunkDownloader().DownloadAsync(info, resource, part, manifest, task.Workers, token, Progress(task, watch, received => network = carried + received));
+                    break;
+                } catch (ServiceException) when (task.Refreshes < 3) { }
+                carried = network;
+                Change(task, item => { item.Refreshes++; item.Note = "链接失效，自动重取（" + item.Refreshes + "/3）"; });
+                info = await ResolveFileAsync(task, job, true, token);
+                FileVerifier.ValidateHashConsistency(task.Md5, info.Md5, true);
+            }
+            FileVerifier.VerifyFileHash(part, string.IsNullOrEmpty(task.Md5) ? info.Md5 : task.Md5);
+            string sha256 = ChunkDownloader.Sha256FileHex(part);
+            Change(task, item => {
+                item.PendingPublishSha256 = sha256;
+                item.V2CompletedSource = CopyVerifier.ComputeKey(info);
+                if (!copied) item.Note = "完整文件待保存";
+                DownloadStatistics.SetDownloadStatistics(item, network, watch.ElapsedMilliseconds);
+            });
+            Publish(task, part, null);
+        }
+
+        private async Task<CloudFileInfo> ResolveFileAsync(DownloadTask task, Job job, bool refresh, CancellationToken token) {
+            if (job.Binding != null) GetAuthorization(task).EnsureSameBinding(job.Binding);
+            if (job.Client == null) return await job.ShareResolver(task, refresh, token);
+            Dictionary<string, object> request = RemoteDownloadClient.BuildShareRequest(task.Share, task.Code);
+            request["id"] = task.Id;
+            request["path"] = task.Path;
+            CloudFileInfo info = CloudFileInfo.CreateFromResponse(await job.Client.RequestDownloadUrlAsync("/v1/jobs", request, token));
+            if (info.FileId != task.Id || info.Size != task.Size) throw new IOException("获取下载地址返回其他文件");
+            return info;
+        }
+
+        /// <summary>
+        /// A video: its streams are downloaded into the task's staging folder, merged into one MP4
+        /// (or copied when there is one stream), checked and saved.
+        /// </summary>
+        private async Task DownloadMediaAsync(DownloadTask task, Job job, CancellationToken token) {
+            SetNote(task, "正在获取新直链");
+            MediaPlan plan = await job.MediaResolver(task, false, token);
+            string staging = StagingDirectory(task, task.PartGeneration);
+            Stopwatch watch = Stopwatch.StartNew();
+            long network = 0;
+            if (!Directory.Exists(staging)) Change(task, DownloadStatistics.ResetDownloadStatistics);
+            SetNote(task, "下载音视频");
+            string merged = await OfflineDownloader.DownloadMediaWithMergeAsync(refresh => job.MediaResolver(task, refresh, token), plan, staging, task.Workers, token,
+                Progress(task, watch, received => network = received),
+                (video, audio, directory, cancel) => { SetNote(task, "正在合并 MP4"); return MediaMerger.MergeAsync(video, audio, directory, cancel); });
+            string sha256 = ChunkDownloader.Sha256FileHex(merged);
+            Change(task, item => {
+                item.MediaOutput = merged;
+                item.MediaOutputSize = new FileInfo(merged).Length;
+                item.PendingPublishSha256 = sha256;
+                item.Note = "MP4 待保存";
+                DownloadStatistics.SetDownloadStatistics(item, network, watch.ElapsedMilliseconds);
+            });
+            Publish(task, merged, "MP4 已保存");
+        }
+
+        /// <summary>
+        /// Saves again a file that was checked but not saved. The staged file must still hash to
+        /// the checked value; a file already moved to the target before the record was saved needs
+        /// only the record.
+        /// </summary>
+        private void RetrySaveDownloaded(DownloadTask task) {
+            SetNote(task, "重试保存已检查文件");
+            bool media = task.Kind == "media";
+            string staged = media ? task.MediaOutput : Path.Combine(StagingDirectory(task, task.PartGeneration), "file.part");
+            if (!File.Exists(staged) && File.Exists(task.Output) && ChunkDownloader.Sha256FileHex(task.Output) == task.PendingPublishSha256) { Complete(task, media ? "MP4 已保存" : null); return; }
+            if (media && new FileInfo(staged).Length != task.MediaOutputSize || ChunkDownloader.Sha256FileHex(staged) != task.PendingPublishSha256) throw new IOException("暂存文件已变化");
+            Publish(task, staged, media ? "MP4 已保存" : null);
+        }
+
+        /// <summary>Moves the checked file to its target, which it never overwrites.</summary>
+        private void Publish(DownloadTask task, string staged, string note) {
+            if (File.Exists(task.Output)) throw new IOException("保存目标已存在，请选择其他保存目录");
+            DiskSpaceGuard.VerifySaveDirectory(Path.GetDirectoryName(task.Output), 0);
+            File.Move(staged, task.Output);
+            Complete(task, note);
+        }
+
+        /// <summary>The file is saved: its download data, old generations included, goes.</summary>
+        private void Complete(DownloadTask task, string note) {
+            foreach (string generation in Generations(task)) DeleteStaging(task, generation);
+            Change(task, item => {
+                item.Sha256 = item.PendingPublishSha256;
+                item.PendingPublishSha256 = null;
+                item.MediaOutput = null;
+                item.MediaOutputSize = 0;
+                item.RetiredGenerations.Clear();
+                item.Done = item.Size;
+                item.Rate = 0;
+                item.State = "完成";
+                item.Note = note;
+            });
+        }
+
+        /// <summary>
+        /// Progress from the download parts: bytes done, and bytes received this run, from which the
+        /// speed column shows MiB/s over about a second.
+        /// </summary>
+        private Action<long, long> Progress(DownloadTask task, Stopwatch watch, Action<long> received) {
+            long lastBytes = 0;
+            double lastSeconds = 0;
+            return (done, bytes) => {
+                received(bytes);
+                lock (sync) {
+                    task.Done = done;
+                    double seconds = watch.Elapsed.TotalSeconds;
+                    if (bytes < lastBytes) lastBytes = bytes;
+                    if (seconds - lastSeconds >= 1) {
+                        task.Rate = (bytes - lastBytes) / 1048576.0 / (seconds - lastSeconds);
+                        lastBytes = bytes;
+                        lastSeconds = seconds;
+                    }
+                    Bump();
+                }
+            };
+        }
+
+        /// <summary>A note shown while the task runs; a pause note is kept.</summary>
+        private void SetNote(DownloadTask task, string note) {
+            lock (sync) if (task.State == "下载中") { task.Note = note; Bump(); }
+        }
+
+        private void Change(DownloadTask task, Action<DownloadTask> change) {
+            lock (sync) { change(task); Save(task); }
         }
 
         private void Update(string key, Action<DownloadTask> change) {

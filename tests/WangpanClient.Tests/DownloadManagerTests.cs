@@ -50,9 +50,10 @@ public class DownloadManagerTests : IDisposable
         Assert.Equal(Path.Combine(Output, "docs", "a.txt"), tasks[0].Output);
         Assert.Equal(new string('b', 32), tasks[0].Md5);
         Assert.Null(tasks[1].Md5);
-        Assert.All(tasks, task => Assert.Equal("排队", task.State));
+        Assert.All(tasks, task => Assert.Equal("下载中", task.State));
 
-        // Nothing is registered after a start, so queued tasks come back paused, ready for 继续.
+        // Nothing is registered after a start, so queued and running tasks come back paused, ready
+        // for 继续.
         DownloadTask[] again = new DownloadManager(TasksPath).GetTasksSnapshot();
         Assert.Equal(tasks.Select(task => task.Key + task.Output + task.V2Batch + task.Size), again.Select(task => task.Key + task.Output + task.V2Batch + task.Size));
         Assert.All(again, task => { Assert.Equal("暂停", task.State); Assert.True(DownloadManager.IsResumable(task)); });
