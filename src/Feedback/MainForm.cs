@@ -666,7 +666,7 @@ namespace Feedback {
         private void OnRefreshTick(object sender, EventArgs e) { bool active; if(!downloads.TryGetRunning(out active)) return; if(active || displayedRevision != downloads.DisplayRevision) RefreshTasks(); else UpdateTaskButtons(visibleTasks,tasksLocked); }
         private void OnAuthClick(object sender, EventArgs e) {
             if (deleting || operating || querying || closing) { ShowStatus("正在处理任务，请稍候。"); return; }
-            using (var dialog = new B(dataDirectory, downloads)) dialog.ShowDialog(this);
+            using (var dialog = new AuthorizationManagerForm(dataDirectory, downloads)) dialog.ShowDialog(this);
             RefreshAuthHint();
         }
         private void OnFeedbackClick(object sender, EventArgs e) {

@@ -55,6 +55,8 @@ namespace Licensing
             catch (UnauthorizedAccessException) { return null; }
             catch (IOException) { return null; }
             catch (ArgumentException) { return null; }
+            // Mono has no Windows identity (WindowsIdentity.User is not implemented there).
+            catch (NotImplementedException) { return null; }
         }
 
         /// <summary>
