@@ -114,7 +114,7 @@ namespace Feedback
                 using (DownloadSession session = await DownloadSessionFactory.OpenSessionAsync(authorization.Binding.Endpoint, authorization.Binding.Binding, this.cancellation.Token))
                 {
                     Dictionary<string, object> current = await session.RequestJsonAsync("GET", "/v2/licenses/current", null, this.cancellation.Token);
-                    return "\n" + PlanStatusFormatter.BuildStatusText(new QuotaSummary(authorization.Binding.Binding.InstanceId, current), current, session.GetContentLength());
+                    return "\n" + PlanStatusFormatter.BuildStatusText(new QuotaSummary(authorization.Binding.Binding.InstanceId, current), current, session.GetServerTime());
                 }
             }
             catch (Exception exception) when (!this.cancellation.IsCancellationRequested)
@@ -132,7 +132,7 @@ namespace Feedback
             this.SetBusy(true);
             try
             {
-                using (this.busyOverlay.A("正在查询授权状态…", null))
+                using (this.busyOverlay.Begin("正在查询授权状态…", null))
                 {
                     string[] texts = await Task.Run(() => this.ReadPlatformsAsync());
                     if (!this.IsDisposed)
@@ -192,7 +192,7 @@ namespace Feedback
                     using (var session = new DownloadSession(sender, key, summary.Binding, activation, false))
                     {
                         Dictionary<string, object> current = await session.RequestJsonAsync("GET", "/v2/licenses/current", null, token);
-                        new QuotaSummary(instanceId, current).EnsureDownloadable(summary.Binding, session.GetContentLength());
+                        new QuotaSummary(instanceId, current).EnsureDownloadable(summary.Binding, session.GetServerTime());
                         return new PlatformAuthStore.PlatformAuthorization(JsonHelper.GetString(current, "provider_id"), JsonHelper.GetString(current, "provider_type"), null, new LicenseSelectionStore.SelectionState(endpoint, summary.Binding));
                     }
                 }
@@ -213,7 +213,7 @@ namespace Feedback
             {
                 return false;
             }
-            using (this.busyOverlay.A("正在暂停并保存下载进度…", null))
+            using (this.busyOverlay.Begin("正在暂停并保存下载进度…", null))
             {
                 await Task.Run(() => this.downloads.PauseAllTasks());
                 DateTime deadline = DateTime.UtcNow.AddSeconds(30);
@@ -266,7 +266,7 @@ namespace Feedback
             try
             {
                 PlatformAuthStore.PlatformAuthorization activated;
-                using (this.busyOverlay.A("正在激活，请稍候…", null))
+                using (this.busyOverlay.Begin("正在激活，请稍候…", null))
                 {
                     CancellationToken token = this.cancellation.Token;
                     activated = await Task.Run(() => this.ActivateCodeAsync(code, authorizations, token));

@@ -270,7 +270,8 @@ public class DownloadTransferTests : IDisposable
 
     byte[] MakeMp4(string input) {
         string path = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".mp4");
-        Run("ffmpeg", "-v error " + input + " -f mp4 \"" + path + "\"");
+        // Fragmented, as DASH sites serve their streams.
+        Run("ffmpeg", "-v error " + input + " -movflags frag_keyframe+empty_moov+default_base_moof -f mp4 \"" + path + "\"");
         return File.ReadAllBytes(path);
     }
 
