@@ -473,7 +473,7 @@ namespace Feedback {
                 task.State = "待重新获取下载地址";
                 task.Note = ErrorReporter.GetUserMessage(error);
             } else if (error is InvalidOperationException || error is PlatformAuthStore.AuthorizationChangedException || api != null && (api.StatusCode == 403 || ApiException.IsLicenseError(api)) ||
-                new[] { "请先授权对应平台", "请先核对原服务地址再切换任务授权", ServerEndpointGuard.ForeignGrantMessage }.Contains(error.Message)) {
+                new[] { "请先选择授权", "请先核对原服务地址再切换任务授权", ServerEndpointGuard.ForeignGrantMessage }.Contains(error.Message)) {
                 task.State = "等待授权";
                 task.Note = ErrorReporter.FindErrorMessage(error, error.Message);
             } else {

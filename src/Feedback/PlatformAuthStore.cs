@@ -204,7 +204,7 @@ namespace Feedback{
             TypeFor(id);
             return Transaction<PlatformAuthorization>(delegate{
                 PlatformAuthorization record=Records().SingleOrDefault(delegate(PlatformAuthorization candidate){return candidate.ProviderId==id;});
-                if(record==null)throw new IOException("请先授权对应平台");
+                if(record==null)throw new IOException("请先选择授权");
                 return record;
             });
         }
