@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Feedback;
 using Xunit;
 
@@ -37,10 +39,9 @@ public class Mp4MergeTests : IDisposable
     private string PacketHash(string file, string stream) => Run("ffmpeg", "-nostdin -v error -i " + file + " -map 0:" + stream + " -c copy -f streamhash -").Split(',').Last();
 
     [Fact]
-    public void VideoAndAudioStreamsMergeIntoOneMp4()
+    public async Task VideoAndAudioStreamsMergeIntoOneMp4()
     {
-        string output = Path.Combine(dir, "merged.mp4");
-        Mp4Boxes.MergeFiles(video, audio, output, () => { });
+        string output = await MediaMerger.MergeAsync(video, audio, dir, CancellationToken.None);
 
         // Both tracks play for the two seconds the streams hold.
         string probe = Run("ffprobe", "-v error -show_entries stream=codec_type,duration -of csv=p=0 " + output);
@@ -51,7 +52,7 @@ public class Mp4MergeTests : IDisposable
     }
 
     [Fact]
-    public void MalformedInputEndsInFormatErrorAndLeavesNoOutput()
+    public async Task MalformedInputEndsInFormatErrorAndLeavesNoOutput()
     {
         byte[] bytes = File.ReadAllBytes(video);
         string truncated = Path.Combine(dir, "truncated.mp4"), page = Path.Combine(dir, "page.mp4"), plain = Path.Combine(dir, "plain.mp4"), hybrid = Path.Combine(dir, "hybrid.mp4");
@@ -62,13 +63,12 @@ public class Mp4MergeTests : IDisposable
         Run("ffmpeg", "-nostdin -v error -i stream0.mp4 -c copy plain.mp4");
         Run("ffmpeg", "-nostdin -v error -i stream0.mp4 -c copy -movflags frag_keyframe hybrid.mp4");
 
-        string output = Path.Combine(dir, "merged.mp4");
         // The last pair swaps the streams: the video file has no sound track.
         foreach (var pair in new[] { new[] { truncated, audio }, new[] { page, audio }, new[] { plain, audio }, new[] { hybrid, audio }, new[] { audio, video } })
         {
-            var error = Assert.Throws<IOException>(() => Mp4Boxes.MergeFiles(pair[0], pair[1], output, () => { }));
+            var error = await Assert.ThrowsAsync<IOException>(() => MediaMerger.MergeAsync(pair[0], pair[1], dir, CancellationToken.None));
             Assert.Equal(BoxReader.InvalidMp4().Message, error.Message);
-            Assert.False(File.Exists(output));
+            Assert.Empty(Directory.GetFiles(dir, "merge-*"));
         }
     }
 }
