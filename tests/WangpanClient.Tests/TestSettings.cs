@@ -1,0 +1,3 @@
+// The forms share Mono's one WinForms thread and the program's static state (UpdateManager,
+// FeedbackHistory), so the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
