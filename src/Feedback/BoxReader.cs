@@ -197,11 +197,8 @@ namespace Feedback {
                         break;
                     case "mdhd":
                         track.MediaHeader = CopyBox(data, offset, next);
-                        // Version 1 widens the creation and modification times to 64 bits, moving
-                        // the timescale from byte 12 to byte 20 of the payload.
-                        int field = payload;
-                        field = payload + (ReadField(data, ref field, next) >> 24 == 1 ? 20 : 12);
-                        track.Timescale = ReadField(data, ref field, next);
+                        // mdhd keeps its timescale where mvhd does.
+                        track.Timescale = Mp4Boxes.ReadDuration(track.MediaHeader);
                         break;
                     case "hdlr":
                         // minf may hold a QuickTime data handler; only the media handler counts.

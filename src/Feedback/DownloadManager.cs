@@ -636,11 +636,7 @@ namespace Feedback {
         }
 
         private void Update(string key, Action<DownloadTask> change) {
-            lock (sync) {
-                DownloadTask task = Find(key);
-                change(task);
-                Save(task);
-            }
+            lock (sync) Change(Find(key), change);
         }
 
         private DownloadTask Find(string key) {

@@ -88,7 +88,7 @@ namespace Feedback
 
         internal RecoveryRecord CreateRecord(string endpoint, string instanceId, string deviceId, string fingerprint, string code, string reason)
         {
-            string codeHash = ActivationProtocol.HashSha256Hex(Encoding.ASCII.GetBytes(ActivationProtocol.NormalizeActivationCode(code)));
+            string codeHash = RecoveryRecord.HashActivationCode(code);
             return Transaction(() =>
             {
                 List<RecoveryRecord> records = Records();
@@ -119,7 +119,7 @@ namespace Feedback
                 List<RecoveryRecord> records = Records();
                 RecoveryRecord saved = Find(records, record);
                 Dictionary<string, object> kept = new Dictionary<string, object>();
-                foreach (string key in new[] { "application_id", "query_token", "status" })
+                foreach (string key in RecoveryRecord.ResultKeys)
                 {
                     object value;
                     if (!result.TryGetValue(key, out value) || !(value is string)) throw new IOException("恢复响应字段不合法");
@@ -149,6 +149,7 @@ namespace Feedback
             internal readonly int Sequence;
             internal readonly string Reason;
             internal readonly Dictionary<string, object> Result;
+            internal static readonly string[] ResultKeys = { "application_id", "query_token", "status" };
 
             /// <summary>
             /// Ids are lowercase hex (32 for request, instance and device, 64 for fingerprint and
@@ -170,14 +171,19 @@ namespace Feedback
 
             internal void VerifyCode(string code)
             {
-                if (ActivationProtocol.HashSha256Hex(Encoding.ASCII.GetBytes(ActivationProtocol.NormalizeActivationCode(code))) != CodeHash) throw new IOException("原授权码与原申请不一致");
+                if (HashActivationCode(code) != CodeHash) throw new IOException("原授权码与原申请不一致");
+            }
+
+            internal static string HashActivationCode(string code)
+            {
+                return ActivationProtocol.HashSha256Hex(Encoding.ASCII.GetBytes(ActivationProtocol.NormalizeActivationCode(code)));
             }
 
             internal static RecoveryRecord FromRow(Dictionary<string, object> row)
             {
                 object result;
                 row.TryGetValue("result", out result);
-                if (result != null && !(result is Dictionary<string, object> saved && saved.Count == 3 && new[] { "application_id", "query_token", "status" }.All(key => saved.TryGetValue(key, out object value) && value is string))) throw new IOException("恢复申请结果不合法");
+                if (result != null && !(result is Dictionary<string, object> saved && saved.Count == 3 && ResultKeys.All(key => saved.TryGetValue(key, out object value) && value is string))) throw new IOException("恢复申请结果不合法");
                 return new RecoveryRecord((string)row["request_id"], (string)row["endpoint"], (string)row["instance"], (string)row["device"], (string)row["fingerprint"], (string)row["code_hash"], (int)row["sequence"], (string)row["reason"], (Dictionary<string, object>)result);
             }
 
