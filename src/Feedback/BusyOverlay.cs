@@ -10,7 +10,7 @@ namespace Feedback
     /// Covers a form while an operation runs. Each Begin hands out a token; the newest undisposed
     /// token's message shows over the whole client area, with a cancel button when that token has a
     /// cancel action. The form's other controls are disabled meanwhile, so neither mouse nor
-    /// keyboard reaches them, and their state is restored as soon as the last token is disposed.
+    /// keyboard reaches them, and their state and order are restored as soon as the last token is disposed.
     /// </summary>
     internal sealed class BusyOverlay : IDisposable
     {
@@ -91,7 +91,9 @@ namespace Feedback
                 return;
             }
 
+            // The panel goes back behind the form's other controls, so they stand in their old order.
             panel.Visible = false;
+            panel.SendToBack();
             foreach (KeyValuePair<Control, bool> entry in enabledStates)
             {
                 if (!entry.Key.IsDisposed)

@@ -197,7 +197,7 @@ namespace Licensing
                 ct.ThrowIfCancellationRequested();
                 return await FetchAsync(task, client, session, ct, false);
             }
-            // The result is discarded here; Resolve is called so that a response that does not
+            // The result is discarded here; ResolveFiles is called so that a response that does not
             // match the batch entries fails before the task is bound.
             DownloadUrlResolver.ResolveFiles(resolveResult, ResolveBatchEntries(task));
             Dictionary<string, object> matchedFile = JsonHelper.GetObjectList(resolveResult, "files")
