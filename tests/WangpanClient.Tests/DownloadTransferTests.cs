@@ -65,6 +65,21 @@ public class DownloadTransferTests : IDisposable
         return Get(key);
     }
 
+    // Queues the file with only its first chunk answered, pauses it after that chunk, waits until
+    // the download has stopped and lets the server answer again.
+    async Task<string> PausedAfterFirstChunk(byte[] content) {
+        var held = new TaskCompletionSource<bool>();
+        server.Gate = (path, start) => start == 0 ? Task.CompletedTask : held.Task;
+        string key = Queue("1001", "a.bin", content);
+        await WaitFor(() => Get(key).Done >= ChunkDownloader.ChunkSize);
+        manager.MarkTaskPaused(key);
+        Assert.Equal("暂停", Get(key).State);
+        await Finished(key);
+        server.Gate = null;
+        held.SetResult(true);
+        return key;
+    }
+
     static byte[] Content(int length, int seed) { var bytes = new byte[length]; new Random(seed).NextBytes(bytes); return bytes; }
     static string Md5(byte[] data) { using (var md5 = MD5.Create()) return BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
     static string Sha256(byte[] data) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
@@ -74,18 +89,10 @@ public class DownloadTransferTests : IDisposable
     {
         byte[] content = Content(1200000, 1);
         server.Files["/f"] = content;
-        // Only the first chunk is answered until the pause.
-        var held = new TaskCompletionSource<bool>();
-        server.Gate = (path, start) => start == 0 ? Task.CompletedTask : held.Task;
-        string key = Queue("1001", "a.bin", content);
-        await WaitFor(() => Get(key).Done >= ChunkDownloader.ChunkSize);
-        manager.MarkTaskPaused(key);
-        Assert.Equal("暂停", Get(key).State);
-        DownloadTask paused = await Finished(key);
+        string key = await PausedAfterFirstChunk(content);
+        DownloadTask paused = Get(key);
         Assert.Equal("已检查已下载内容保留", paused.Note);
         Assert.Equal(ChunkDownloader.ChunkSize, paused.Done);
-        server.Gate = null;
-        held.SetResult(true);
 
         manager.ResumeWithAuthorization(key, DownloadManager.GetAuthorization(paused), Resolve);
         DownloadTask done = await Finished(key);
@@ -129,14 +136,7 @@ public class DownloadTransferTests : IDisposable
     {
         byte[] content = Content(1100000, 3), changed = Content(1100000, 4);
         server.Files["/f"] = content;
-        var held = new TaskCompletionSource<bool>();
-        server.Gate = (path, start) => start == 0 ? Task.CompletedTask : held.Task;
-        string key = Queue("1001", "a.bin", content);
-        await WaitFor(() => Get(key).Done >= ChunkDownloader.ChunkSize);
-        manager.MarkTaskPaused(key);
-        await Finished(key);
-        server.Gate = null;
-        held.SetResult(true);
+        string key = await PausedAfterFirstChunk(content);
 
         server.Files["/f"] = changed;
         linkMd5 = Md5(changed);
