@@ -145,13 +145,15 @@ namespace Licensing
                 timer.Dispose();
                 owner.ClientSizeChanged -= HandleClientSizeChanged;
                 owner.Deactivate -= HandleDeactivate;
+                owner.FormClosed -= HandleFormClosed;
                 panel.Dispose();
             }
 
             private void HandleFormClosed(object sender, FormClosedEventArgs eventArgs)
             {
-                // Closing the form releases the timer and panel; the table entry goes once the
-                // form is collected.
+                // Closing the form releases the timer and panel and drops the table entry, so a
+                // dialog shown again gets a new overlay.
+                Surfaces.Remove(owner);
                 Dispose();
             }
         }
