@@ -106,6 +106,7 @@ internal static class CopyVerifier {
             input.Position = 0;
             Directory.CreateDirectory(
                 Path.GetDirectoryName(destination));
+            bool created = false;
             try
             {
                 // CreateNew makes the copy fail instead of overwriting if a file appeared at the
@@ -115,6 +116,7 @@ internal static class CopyVerifier {
                     FileAccess.Write,
                     FileShare.None))
                 {
+                    created = true;
                     byte[] copyBuffer = new byte[262144];
                     int copied;
                     while ((copied = input.Read(copyBuffer, 0,
@@ -138,8 +140,9 @@ internal static class CopyVerifier {
             catch
             {
                 // Any failure or cancellation after the copy starts removes the partial file, so
-                // no unverified copy is left at the destination.
-                if (File.Exists(destination)) File.Delete(destination);
+                // no unverified copy is left at the destination; a file this call did not create
+                // stays.
+                if (created && File.Exists(destination)) File.Delete(destination);
                 throw;
             }
         }

@@ -75,6 +75,9 @@ namespace Feedback {
 					flushTimer = new Timer(OnFlushTimer, null, 5000, 5000);
 				} catch (Exception) {
 					events.Clear();
+					// A history that could not be read still gets its periodic save.
+					if (flushTimer == null)
+						flushTimer = new Timer(OnFlushTimer, null, 5000, 5000);
 				}
 			AddEvent(
 				new Dictionary<string, object> {

@@ -96,6 +96,12 @@ namespace Feedback {
 				cancellation.ThrowIfCancellationRequested();
 				if(!resolved.IsVerified || resolved.FileName != null || resolved.FileId != source.FileId || MediaDownloadGuard.BuildResumeKey(resolved, cacheKey) != identity) throw new ResourceChangedException();
 				EnsureStagingNotRedirected(filePath, lockPath);
+				// A retry after the journal was written (the move failed) checks the written file
+				// and moves it, as a resume does.
+				if(attempt > 0 && TryResumeWholeDownload(source, cacheKey, filePath, lockPath, cancellation)) {
+					progress.OnProgress(source.Size, progress.BytesDownloaded);
+					return;
+				}
 				// A final file, lock or journal present here means the staging state changed since
 				// the resume check, so the download stops instead of overwriting it.
 				if(File.Exists(filePath) || File.Exists(lockPath) || File.Exists(filePath + ".whole.json")) throw new ResourceChangedException();

@@ -580,6 +580,11 @@ namespace Feedback
                 Dictionary<string, object> info = await sender.SendWithRetryAsync("GET", "/v2/info", new byte[0], null, this.cancellation.Token);
                 string instanceId = ReadString(info, "instance_id");
                 this.cancellation.Token.ThrowIfCancellationRequested();
+                // Records are kept per device key; a device without one has no saved request.
+                if (!DeviceKey.Exists(instanceId))
+                {
+                    return listResult;
+                }
                 using (var key = DeviceKey.OpenExisting(instanceId))
                 {
                     foreach (var record in this.recoveryStore.GetRecords(instanceId, key.Fingerprint))

@@ -25,7 +25,7 @@ namespace Feedback
             System.Windows.Forms.Label hintLabel = new Label { AutoSize = true, Dock = DockStyle.Fill, Text = "下载完成后，请先退出盘速速，再运行安装包覆盖安装。", Padding = new Padding(0, 12, 0, 8) }; layout.Controls.Add(hintLabel); FlowLayoutPanel buttons = new System.Windows.Forms.FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true }; this.upgradeButton = new Button { Text = "立即升级" }; this.dismissButton = new Button { Text = forced ? "退出" : "稍后再说" }; this.upgradeButton.AutoSize = this.dismissButton.AutoSize = true; buttons.Controls.Add(this.upgradeButton); buttons.Controls.Add(this.dismissButton); layout.Controls.Add(buttons);
             // A forced dialog starts with both buttons disabled until UpdateDetails is called with
             // ready true.
-            ButtonTheme.ApplyTheme(this); ButtonTheme.StylePrimaryButton(this.upgradeButton); this.upgradeButton.Click += this.HandleUpgradeClick; this.dismissButton.Click += this.HandleDismissClick; Shown += this.HandleShown; FormClosing+=this.HandleFormClosing; this.UpdateDetails(!forced,forced?"正在暂停下载并保存进度，请稍候…":null);
+            ButtonTheme.ApplyTheme(this); ButtonTheme.StylePrimaryButton(this.upgradeButton); this.upgradeButton.Click += this.HandleUpgradeClick; this.dismissButton.Click += this.HandleDismissClick; Shown += this.HandleShown; FormClosing+=this.HandleFormClosing; this.UpdateDetails(!forced,null);
         }
         internal void UpdateDetails(bool ready,string note)
         {
