@@ -175,10 +175,10 @@ namespace App.Media
                     }
                     if(status=="succeeded") {
                         Provider=JsonHelper.A(state,"provider_id");
-                        Result=JsonHelper.B(state,"result");
+                        var fetched=JsonHelper.B(state,"result");
                         // The result's provider must equal the reported one, and "universal" is
-                        // refused.
-                        if(JsonHelper.A(Result,"provider_id")!=Provider||Provider=="universal")
+                        // refused. Result is set only once every check has passed.
+                        if(JsonHelper.A(fetched,"provider_id")!=Provider||Provider=="universal")
                             throw new IOException("查询内容平台不一致");
                         serverTime=JsonHelper.a(state,"server_time"); expiresAt=JsonHelper.a(state,"expires_at");
                         // Zero or negative server time, or an expiry not after it, is handled as
@@ -186,6 +186,7 @@ namespace App.Media
                         if(serverTime<=0||expiresAt<=serverTime) throw new ServiceException(410,"query_expired",0,null);
                         // Expired counts elapsed time from this point, matching server_time.
                         stopwatch.Restart();
+                        Result=fetched;
                         return Result;
                     }
                     if(status!="queued"&&status!="running")

@@ -623,6 +623,11 @@ namespace App.Media
                 Dictionary<string, object> info = await client.A("GET", "/v2/info", new byte[0], null, cancellation.Token);
                 string instanceId = RequireString(info, "instance_id");
                 cancellation.Token.ThrowIfCancellationRequested();
+                // Records are kept per device key; a device without one has no saved request.
+                if (!DeviceKey.Exists(instanceId))
+                {
+                    return result;
+                }
                 using (DeviceKey key = DeviceKey.LoadExistingDevice(instanceId))
                 {
                     foreach (RecoveryRecordStore.RecoveryRecord record in recordStore.B(instanceId, key.Fingerprint))

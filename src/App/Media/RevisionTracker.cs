@@ -20,11 +20,11 @@ namespace App.Media
         /// Only a generation at least as high as the stored one replaces the entry. An equal
         /// generation overwrites, so it can clear Pending.
         /// </summary>
-        internal void Record(string account, int generation, bool writeConfirmed)
+        internal void Record(string account, int generation, bool pending)
         {
             RevisionEntry current;
             if (!states.TryGetValue(account, out current) || generation >= current.Revision)
-                states[account] = new RevisionEntry { Revision = generation, Pending = writeConfirmed };
+                states[account] = new RevisionEntry { Revision = generation, Pending = pending };
         }
 
         internal bool HasPending { get { return states.Values.Any(state => state.Pending); } }

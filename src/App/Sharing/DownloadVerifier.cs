@@ -80,11 +80,13 @@ namespace App.Sharing
             // verified.
             stream.Position = 0;
             Directory.CreateDirectory(Path.GetDirectoryName(destination));
+            bool created = false;
             try
             {
                 // CreateNew throws if the destination appeared after the earlier existence check.
                 using (FileStream target = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
+                    created = true;
                     byte[] copyBuffer = new byte[1024 * 256];
                     int copied;
                     while ((copied = stream.Read(copyBuffer, 0, copyBuffer.Length)) > 0)
@@ -104,9 +106,9 @@ namespace App.Sharing
             }
             catch
             {
-                // On cancellation, failure or hash mismatch, the destination is deleted before the
-                // exception is rethrown.
-                if (System.IO.File.Exists(destination))
+                // On cancellation, failure or hash mismatch, the destination this call created is
+                // deleted before the exception is rethrown.
+                if (created && System.IO.File.Exists(destination))
                 {
                     System.IO.File.Delete(destination);
                 }

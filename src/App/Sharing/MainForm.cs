@@ -182,7 +182,7 @@ namespace App.Sharing
             // server and extra text.
             if (string.IsNullOrEmpty(task.V2Instance))
             {
-                TaskRepository.PauseTask(key, new FallbackUrlResolver(server, extra));
+                TaskRepository.ResumeTask(key, new FallbackUrlResolver(server, extra));
                 return;
             }
             // Binding version 0 means no binding key is passed. Any other version resumes under

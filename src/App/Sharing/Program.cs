@@ -47,8 +47,9 @@ namespace App.Sharing {
                     flushTimer = new Timer(OnTimer, null, 5000, 5000);
                 } catch (Exception) {
                     // historyPath may already be set here, so later events are still recorded and
-                    // saved.
+                    // saved; the timer saves them periodically.
                     Events.Clear();
+                    if (flushTimer == null) flushTimer = new Timer(OnTimer, null, 5000, 5000);
                 }
             }
             // Runs outside the lock because Append takes SyncRoot itself.

@@ -90,7 +90,8 @@ namespace App.Sharing
             cancellationToken.ThrowIfCancellationRequested();
             // If the grant changed, the new results are shown and the selection is reset. The
             // throw stops the caller, so nothing is downloaded against the old selection.
-            // lastQueryResult is replaced only when the grant is unchanged.
+            // ShowQueryResults makes the new result lastQueryResult, so the next load compares
+            // against it.
             if (!JsonNormalizer.SameGrant(previous.Result, newResult.Result))
             {
                 this.ShowQueryResults(newResult, BuildQueryResult(newResult));
