@@ -113,6 +113,13 @@ namespace App.Media
                     // stops.
                     if (!freshDescriptor.CD || freshDescriptor.CB != null || freshDescriptor.bZ != descriptor.bZ || MediaIdentityHelper.A(freshDescriptor, targetPath) != identity) throw new MediaIntegrityException();
                     EnsureNoRedirectedPaths(partPath, sidecarPath);
+                    // A retry after the metadata was written (the rename failed) verifies the
+                    // written file and renames it, as a reuse does.
+                    if (attempt > 0 && TryReuseCompleteFile(descriptor, targetPath, partPath, sidecarPath, cancellation))
+                    {
+                        onProgress(descriptor.Cc, received);
+                        return;
+                    }
                     // Files left by an earlier attempt stop the download rather than being
                     // overwritten. A stale .whole file alone is replaced by FileMode.Create.
                     if (File.Exists(partPath) || File.Exists(sidecarPath) || File.Exists(partPath + ".whole.json")) throw new MediaIntegrityException();
