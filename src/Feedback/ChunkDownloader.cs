@@ -24,12 +24,12 @@ namespace Feedback {
         internal static string Sha256FileHex(string path) { using (SHA256 sha = SHA256.Create()) using (FileStream file = File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "").ToLowerInvariant(); }
         private static readonly Random RetryJitter = new Random();
         internal async Task DownloadAsync(CloudFileInfo source, string resourceId, string targetPath, string manifestPath, int parallelism, CancellationToken cancellationToken, Action<long, long> progress) {
-            if (source.IsVerified) throw new IOException("完整响应媒体不能分段续传");
+            if (source.IsSingleResponse) throw new IOException("完整响应媒体不能分段续传");
             resourceId = MediaDownloadGuard.BuildResumeKey(source, resourceId);
             // A non-empty target with no manifest cannot be checked piece by piece, so it is
             // refused rather than overwritten.
-            if (source.FileName != null && File.Exists(targetPath) && new FileInfo(targetPath).Length > 0 && !File.Exists(manifestPath)) throw new ResourceChangedException();
-            if (source.FileName != null && File.Exists(manifestPath) && JsonHelper.GetString(JsonHelper.DeserializeJson(File.ReadAllText(manifestPath)), "identity") != resourceId) throw new ResourceChangedException();
+            if (source.ETag != null && File.Exists(targetPath) && new FileInfo(targetPath).Length > 0 && !File.Exists(manifestPath)) throw new ResourceChangedException();
+            if (source.ETag != null && File.Exists(manifestPath) && JsonHelper.GetString(JsonHelper.DeserializeJson(File.ReadAllText(manifestPath)), "identity") != resourceId) throw new ResourceChangedException();
             // The cap is 512 GiB. At 512 KiB per chunk this gives at most 1,048,576 chunks, so
             // chunkCount fits in an int.
             if (source.Size < 0 || source.Size > 549755813888L) throw new IOException("文件大小不支持");

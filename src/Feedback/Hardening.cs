@@ -263,11 +263,11 @@ namespace Feedback
         internal string DownloadUrl;
         internal string UserAgent;
         internal string Md5;
-        internal string FileName;
-        internal string Tag;
-        internal string Path;
+        internal string ETag;
+        internal string PrefixSha256;
+        internal string Referer;
         internal long Size;
-        internal bool IsVerified;
+        internal bool IsSingleResponse;
 
         internal static CloudFileInfo CreateFromResponse(Dictionary<string, object> item)
         {

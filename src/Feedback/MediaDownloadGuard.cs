@@ -46,21 +46,19 @@ namespace Feedback {
             // Size must be a whole int or long from 1 up to 549755813888 bytes, which is 512 GiB.
             // Fractional or string numbers are rejected.
             if (!ab.TryGetValue("size", out am) || (!(am is int) && !(am is long) || Convert.ToInt64(am) <= 0 || Convert.ToInt64(am) > 549755813888L)) throw new IOException("媒体大小不合法");
-            // The fields are reused: FileId holds the role, FileName holds the etag (null in
-            // single-response mode), Tag holds the prefix hash, Path holds the Referer, and
-            // IsVerified marks single-response mode.
-            return new CloudFileInfo { FileId = ad, DownloadUrl = ae, UserAgent = aj, Size = Convert.ToInt64(am), FileName = al ? null : af, Tag = ag, Path = ak, IsVerified = al };
+            // FileId holds the role, and ETag is null in single-response mode.
+            return new CloudFileInfo { FileId = ad, DownloadUrl = ae, UserAgent = aj, Size = Convert.ToInt64(am), ETag = al ? null : af, PrefixSha256 = ag, Referer = ak, IsSingleResponse = al };
         }
 
         internal static string BuildResumeKey(CloudFileInfo aa, string ab) {
             // Size and prefix hash are mixed into the key, so a resource with a different identity
             // never resumes from old data.
-            if (aa.IsVerified) return ab + ":single-response:" + ChunkDownloader.Sha256Hex(Encoding.UTF8.GetBytes(aa.Size + "\n" + aa.Tag));
-            return aa.FileName == null ? ab : ab + ":" + ChunkDownloader.Sha256Hex(Encoding.UTF8.GetBytes(aa.Size + "\n" + aa.FileName + "\n" + aa.Tag));
+            if (aa.IsSingleResponse) return ab + ":single-response:" + ChunkDownloader.Sha256Hex(Encoding.UTF8.GetBytes(aa.Size + "\n" + aa.PrefixSha256));
+            return aa.ETag == null ? ab : ab + ":" + ChunkDownloader.Sha256Hex(Encoding.UTF8.GetBytes(aa.Size + "\n" + aa.ETag + "\n" + aa.PrefixSha256));
         }
 
         internal static bool IsCacheValid(CloudFileInfo aa, string ab, string ac, string ad, CancellationToken ae) {
-            if (aa.IsVerified) {
+            if (aa.IsSingleResponse) {
                 return MediaDownloader.TryResumeWholeDownload(aa, ab, ac, ad, ae);
             }
             ae.ThrowIfCancellationRequested();
@@ -108,14 +106,14 @@ namespace Feedback {
 
         internal static void AddConditionalHeaders(CloudFileInfo aa, HttpRequestMessage ab) {
             // Requests that have neither an etag nor single-response mode get no extra headers.
-            if (aa.FileName == null && !aa.IsVerified) {
+            if (aa.ETag == null && !aa.IsSingleResponse) {
                 return;
             }
-            ab.Headers.TryAddWithoutValidation("Referer", aa.Path);
-            if (!aa.IsVerified) {
+            ab.Headers.TryAddWithoutValidation("Referer", aa.Referer);
+            if (!aa.IsSingleResponse) {
                 // If-Match carries the quoted etag so the server answers 412 when the file has
                 // changed.
-                ab.Headers.TryAddWithoutValidation("If-Match", aa.FileName);
+                ab.Headers.TryAddWithoutValidation("If-Match", aa.ETag);
             }
         }
 
@@ -123,7 +121,7 @@ namespace Feedback {
             int ae = (int)ac.StatusCode;
             // Redirects are followed here only for guarded descriptors. Any other status returns
             // null.
-            if ((aa.FileName == null && !aa.IsVerified) || (ae != 301 && ae != 302 && ae != 303 && ae != 307 && ae != 308)) {
+            if ((aa.ETag == null && !aa.IsSingleResponse) || (ae != 301 && ae != 302 && ae != 303 && ae != 307 && ae != 308)) {
                 return null;
             }
             // ad counts redirects already followed. Once it reaches 3, the download stops.
@@ -140,7 +138,7 @@ namespace Feedback {
         }
 
         internal static void CheckResponseEtag(CloudFileInfo aa, HttpResponseMessage ab) {
-            if (aa.FileName == null) {
+            if (aa.ETag == null) {
                 return;
             }
             // A 412 means the If-Match precondition failed, so the resource changed.
@@ -153,15 +151,15 @@ namespace Feedback {
             System.Net.Http.Headers.EntityTagHeaderValue ac = ab.Headers.ETag;
             // A 206 response must carry a strong ETag whose text, quotes included, equals the
             // stored one.
-            if (ac == null || ac.IsWeak || ac.ToString() != aa.FileName) {
+            if (ac == null || ac.IsWeak || ac.ToString() != aa.ETag) {
                 throw new ResourceChangedException();
             }
         }
 
         internal static void VerifyFirstChunk(CloudFileInfo aa, long ab, byte[] ac) {
-            // Only the first 1024 bytes of the chunk at offset 0 are hashed against Tag. Chunks at
+            // Only the first 1024 bytes of the chunk at offset 0 are hashed against PrefixSha256. Chunks at
             // other offsets are never checked here.
-            if ((aa.FileName != null || aa.IsVerified) && ab == 0 && ChunkDownloader.Sha256Hex(ac.Take(Math.Min(1024, ac.Length)).ToArray()) != aa.Tag) {
+            if ((aa.ETag != null || aa.IsSingleResponse) && ab == 0 && ChunkDownloader.Sha256Hex(ac.Take(Math.Min(1024, ac.Length)).ToArray()) != aa.PrefixSha256) {
                 throw new ResourceChangedException();
             }
         }

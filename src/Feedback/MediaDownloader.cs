@@ -76,7 +76,7 @@ namespace Feedback {
 			var progress = new ProgressReporter {
 				OnProgress = progressCallback
 			};
-			if(!source.IsVerified || source.FileName != null) throw new IOException("完整响应媒体方案不合法");
+			if(!source.IsSingleResponse || source.ETag != null) throw new IOException("完整响应媒体方案不合法");
 			if(TryResumeWholeDownload(source, cacheKey, filePath, lockPath, cancellation)) {
 				progress.OnProgress(source.Size, 0L);
 				return;
@@ -94,7 +94,7 @@ namespace Feedback {
 				cancellation.ThrowIfCancellationRequested();
 				var resolved = await getSourceAsync(retryAfterFailure);
 				cancellation.ThrowIfCancellationRequested();
-				if(!resolved.IsVerified || resolved.FileName != null || resolved.FileId != source.FileId || MediaDownloadGuard.BuildResumeKey(resolved, cacheKey) != identity) throw new ResourceChangedException();
+				if(!resolved.IsSingleResponse || resolved.ETag != null || resolved.FileId != source.FileId || MediaDownloadGuard.BuildResumeKey(resolved, cacheKey) != identity) throw new ResourceChangedException();
 				EnsureStagingNotRedirected(filePath, lockPath);
 				// A retry after the journal was written (the move failed) checks the written file
 				// and moves it, as a resume does.

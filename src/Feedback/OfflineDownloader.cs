@@ -142,7 +142,7 @@ namespace Feedback
         {
             var reference = JsonHelper.GetObject(lockData, "reference");
             // The referer is built the same way as the reference URL in ParsePlan, which requires
-            // each stream Path to match it.
+            // each stream Referer to match it.
             string kind = JsonHelper.GetString(reference, "kind"), referer = "https://www.bilibili.com/" + (kind == "episode" ? "bangumi/play/ep" + ReadLong(reference, "ep_id") : "video/av" + ReadLong(reference, "aid"));
             var streamList = new List<Dictionary<string, object>>();
             long total = 0;
@@ -270,11 +270,11 @@ namespace Feedback
                 string role = single ? "media" : i == 0 ? "video" : "audio";
                 var selection = JsonHelper.GetObject(stream, "selection");
                 var identity = JsonHelper.GetObject(stream, "identity");
-                // The plan's range_required must equal the inverse of the descriptor's IsVerified
+                // The plan's range_required must equal the inverse of the descriptor's IsSingleResponse
                 // and cookie_required must be exactly false, so a stream built with
                 // "single_response" transfer (range_required false) passes only if its descriptor
-                // reports IsVerified.
-                if (result[i].FileId != role || selection.Count != 4 || identity.Count != 3 || JsonHelper.GetString(selection, "role") != role || ReadLong(selection, "quality") <= 0 || ReadLong(selection, "codec_id") < 0 || !Regex.IsMatch(JsonHelper.GetString(selection, "codec"), @"\A[A-Za-z0-9.,_-]{1,128}\z") || !stream.TryGetValue("range_required", out object rangeRequired) || !(!result[i].IsVerified).Equals(rangeRequired) || !stream.TryGetValue("cookie_required", out object cookieRequired) || !false.Equals(cookieRequired))
+                // reports IsSingleResponse.
+                if (result[i].FileId != role || selection.Count != 4 || identity.Count != 3 || JsonHelper.GetString(selection, "role") != role || ReadLong(selection, "quality") <= 0 || ReadLong(selection, "codec_id") < 0 || !Regex.IsMatch(JsonHelper.GetString(selection, "codec"), @"\A[A-Za-z0-9.,_-]{1,128}\z") || !stream.TryGetValue("range_required", out object rangeRequired) || !(!result[i].IsSingleResponse).Equals(rangeRequired) || !stream.TryGetValue("cookie_required", out object cookieRequired) || !false.Equals(cookieRequired))
                 {
                     throw new IOException("媒体表示不合法");
                 }
@@ -311,9 +311,9 @@ namespace Feedback
             {
                 throw new IOException("分集编号不合法");
             }
-            // Every stream's Path must equal the referer-style page URL, and the summed size must
+            // Every stream's Referer must equal the referer-style page URL, and the summed size must
             // equal total_bytes and stay at or below 549755813888 bytes (2^39, i.e. 512 GiB).
-            if (result.Any((stream) => stream.Path != referenceUrl) || ReadLong(planData, "total_bytes") != result.Sum((stream) => stream.Size) || result.Sum((stream) => stream.Size) > 549755813888L)
+            if (result.Any((stream) => stream.Referer != referenceUrl) || ReadLong(planData, "total_bytes") != result.Sum((stream) => stream.Size) || result.Sum((stream) => stream.Size) > 549755813888L)
             {
                 throw new IOException("媒体方案大小或内容不一致");
             }
