@@ -68,7 +68,7 @@ namespace Feedback {
             Dictionary<string, object> manifest = JsonHelper.DeserializeJson(File.ReadAllText(manifestPath));
             // The sidecar must match this exact key, the size, and a 524288-byte (512 KiB) chunk
             // size, or all hashes are ignored.
-            if (JsonHelper.GetString(manifest, "identity") != BuildResumeKey(source, cacheKey) || JsonHelper.GetLong(manifest, "size") != source.Size || JsonHelper.GetLong(manifest, "chunk") != 524288) return false;
+            if (JsonHelper.GetString(manifest, "identity") != BuildResumeKey(source, cacheKey) || JsonHelper.GetLong(manifest, "size") != source.Size || JsonHelper.GetLong(manifest, "chunk") != ChunkDownloader.ChunkSize) return false;
             Dictionary<string, object> hashes = JsonHelper.GetObject(manifest, "hashes");
             int chunkIndex;
             long offset;
@@ -76,13 +76,13 @@ namespace Feedback {
                 chunkIndex = 0;
                 // Chunks are numbered from 0 as strings. For example, a size of 1200000 gives
                 // chunks "0", "1" and "2", and the last one is 151424 bytes.
-                for (offset = 0; offset < source.Size; offset += 524288) {
+                for (offset = 0; offset < source.Size; offset += ChunkDownloader.ChunkSize) {
                     cancellation.ThrowIfCancellationRequested();
                     object expectedHash;
                     if (!hashes.TryGetValue(chunkIndex++.ToString(), out expectedHash)) {
                         return false;
                     }
-                    byte[] chunk = new byte[(int)Math.Min(524288L, source.Size - offset)];
+                    byte[] chunk = new byte[(int)Math.Min(ChunkDownloader.ChunkSize, source.Size - offset)];
                     int filled = 0, read;
                     // Read can return fewer bytes than asked for, so it loops until the buffer is
                     // full or the stream ends.
