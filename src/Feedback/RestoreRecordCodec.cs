@@ -13,12 +13,12 @@ namespace Feedback
 {
 static class RestoreWorkflow
 {
-    internal static async Task RestoreMediaAsync(Func<bool, Task<CloudFileInfo>> source, CloudFileInfo media, string resourceKey, string checksum, string location, int chunkSize, CancellationToken cancellation, Action<long, long> progressCallback, Action<int> statusCallback)
+    internal static async Task RestoreMediaAsync(Func<bool, Task<CloudFileInfo>> source, CloudFileInfo media, string resourceKey, string partPath, string manifestPath, int parallelism, CancellationToken cancellation, Action<long, long> progressCallback, Action<int> retryCallback)
     {
         // Single-response media skips the chunked path and its change checks entirely.
-        if (media.IsSingleResponse) { await MediaDownloader.DownloadWholeAsync(source, media, resourceKey, checksum, location, cancellation, progressCallback, statusCallback); return; }
+        if (media.IsSingleResponse) { await MediaDownloader.DownloadWholeAsync(source, media, resourceKey, partPath, manifestPath, cancellation, progressCallback, retryCallback); return; }
         if (media.ETag == null) throw new IOException("缺少媒体资源版本");
-        string expectedTag = media.FileId, expectedDigest = MediaDownloadGuard.BuildResumeKey(media, resourceKey);
+        string expectedFileId = media.FileId, expectedResumeKey = MediaDownloadGuard.BuildResumeKey(media, resourceKey);
         long carriedBytes = 0;
         for (int attempt = 0; attempt <= 3; attempt++)
         {
@@ -34,9 +34,9 @@ static class RestoreWorkflow
             // A different FileId or resume key from a refetched source means the remote file
             // changed mid-restore; continuing would splice bytes from two versions, so the restore
             // stops instead of retrying.
-            if (resource.ETag == null || resource.FileId != expectedTag || MediaDownloadGuard.BuildResumeKey(resource, resourceKey) != expectedDigest) throw new ResourceChangedException();
-            try { await new ChunkDownloader().DownloadAsync(resource, resourceKey, checksum, location, chunkSize, cancellation, chunkProgress); break; }
-            catch (ServiceException) { cancellation.ThrowIfCancellationRequested(); if (attempt == 3) throw; carriedBytes += Interlocked.Read(ref lastReported); statusCallback(attempt + 1); }
+            if (resource.ETag == null || resource.FileId != expectedFileId || MediaDownloadGuard.BuildResumeKey(resource, resourceKey) != expectedResumeKey) throw new ResourceChangedException();
+            try { await new ChunkDownloader().DownloadAsync(resource, resourceKey, partPath, manifestPath, parallelism, cancellation, chunkProgress); break; }
+            catch (ServiceException) { cancellation.ThrowIfCancellationRequested(); if (attempt == 3) throw; carriedBytes += Interlocked.Read(ref lastReported); retryCallback(attempt + 1); }
         }
     }
 }
