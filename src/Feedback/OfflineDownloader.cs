@@ -26,7 +26,7 @@ namespace Feedback
                 if (!MediaDownloadGuard.IsCacheValid(segment, segmentKey, partFile, chunkDirectory, cancellation))
                 {
                     long baseOffset = bytesCompleted, baseTotal = totalProgressBase, bytesDelta = 0;
-                    await RestoreWorkflow.RestoreMediaAsync(
+                    await MediaStreamDownloader.DownloadStreamAsync(
                         async (refresh) =>
                         {
                             cancellation.ThrowIfCancellationRequested();
@@ -48,7 +48,7 @@ namespace Feedback
                         (done, total) =>
                         {
                             // Only the latest total reported for this segment is kept; it is added
-                            // to the running base after the restore finishes.
+                            // to the running base after the download finishes.
                             bytesDelta = total;
                             progress(baseOffset + done, baseTotal + total);
                         },
@@ -56,7 +56,7 @@ namespace Feedback
                     totalProgressBase += bytesDelta;
                 }
                 // Cached and downloaded segments both count their full size as done, while the
-                // total base grows only by totals reported during a restore.
+                // total base grows only by totals reported during a download.
                 bytesCompleted += segment.Size;
                 progress(bytesCompleted, totalProgressBase);
             }

@@ -11,9 +11,9 @@ using Licensing;
 
 namespace Feedback
 {
-static class RestoreWorkflow
+static class MediaStreamDownloader
 {
-    internal static async Task RestoreMediaAsync(Func<bool, Task<CloudFileInfo>> source, CloudFileInfo media, string resourceKey, string partPath, string manifestPath, int parallelism, CancellationToken cancellation, Action<long, long> progressCallback, Action<int> retryCallback)
+    internal static async Task DownloadStreamAsync(Func<bool, Task<CloudFileInfo>> source, CloudFileInfo media, string resourceKey, string partPath, string manifestPath, int parallelism, CancellationToken cancellation, Action<long, long> progressCallback, Action<int> retryCallback)
     {
         // Single-response media skips the chunked path and its change checks entirely.
         if (media.IsSingleResponse) { await MediaDownloader.DownloadWholeAsync(source, media, resourceKey, partPath, manifestPath, cancellation, progressCallback, retryCallback); return; }
@@ -32,7 +32,7 @@ static class RestoreWorkflow
             CloudFileInfo resource = await source(attempt > 0);
             cancellation.ThrowIfCancellationRequested();
             // A different FileId or resume key from a refetched source means the remote file
-            // changed mid-restore; continuing would splice bytes from two versions, so the restore
+            // changed mid-download; continuing would splice bytes from two versions, so the download
             // stops instead of retrying.
             if (resource.ETag == null || resource.FileId != expectedFileId || MediaDownloadGuard.BuildResumeKey(resource, resourceKey) != expectedResumeKey) throw new ResourceChangedException();
             try { await new ChunkDownloader().DownloadAsync(resource, resourceKey, partPath, manifestPath, parallelism, cancellation, chunkProgress); break; }
