@@ -19,16 +19,16 @@ namespace Feedback {
 			if((File.Exists(path) || Directory.Exists(path)) && File.GetAttributes(path).HasFlag(FileAttributes.ReparsePoint)) throw new IOException("媒体暂存文件不可重定向");
 		}
 		/// <summary>
-		/// The final file, lock, partial file, journal and journal temp file are all checked,
+		/// The final file, manifest, partial file, journal and journal temp file are all checked,
 		/// because each of them is written or read in this directory.
 		/// </summary>
-		static void EnsureStagingNotRedirected(string filePath, string lockPath) {
-			foreach(var path in new[] { filePath, lockPath, filePath + ".whole", filePath + ".whole.json", filePath + ".whole.json.tmp" }) EnsureNotRedirected(path);
+		static void EnsureStagingNotRedirected(string filePath, string manifestPath) {
+			foreach(var path in new[] { filePath, manifestPath, filePath + ".whole", filePath + ".whole.json", filePath + ".whole.json.tmp" }) EnsureNotRedirected(path);
 		}
-		internal static bool TryResumeWholeDownload(CloudFileInfo source, string cacheKey, string filePath, string lockPath, CancellationToken cancellation) {
+		internal static bool TryResumeWholeDownload(CloudFileInfo source, string cacheKey, string filePath, string manifestPath, CancellationToken cancellation) {
 			cancellation.ThrowIfCancellationRequested();
-			EnsureStagingNotRedirected(filePath, lockPath);
-			if(File.Exists(lockPath)) throw new ResourceChangedException();
+			EnsureStagingNotRedirected(filePath, manifestPath);
+			if(File.Exists(manifestPath)) throw new ResourceChangedException();
 			var partialPath = filePath + ".whole";
 			var journalPath = filePath + ".whole.json";
 			if(!File.Exists(journalPath)) {
@@ -72,12 +72,12 @@ namespace Feedback {
 			return true;
 		}
 		static string ToHex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant(); }
-		internal static async Task DownloadWholeAsync(Func<bool, Task<CloudFileInfo>> getSourceAsync, CloudFileInfo source, string cacheKey, string filePath, string lockPath, CancellationToken cancellation, Action<long, long> progressCallback, Action<int> retryCallback) {
+		internal static async Task DownloadWholeAsync(Func<bool, Task<CloudFileInfo>> getSourceAsync, CloudFileInfo source, string cacheKey, string filePath, string manifestPath, CancellationToken cancellation, Action<long, long> progressCallback, Action<int> retryCallback) {
 			var progress = new ProgressReporter {
 				OnProgress = progressCallback
 			};
 			if(!source.IsSingleResponse || source.ETag != null) throw new IOException("完整响应媒体方案不合法");
-			if(TryResumeWholeDownload(source, cacheKey, filePath, lockPath, cancellation)) {
+			if(TryResumeWholeDownload(source, cacheKey, filePath, manifestPath, cancellation)) {
 				progress.OnProgress(source.Size, 0L);
 				return;
 			}
@@ -95,16 +95,16 @@ namespace Feedback {
 				var resolved = await getSourceAsync(retryAfterFailure);
 				cancellation.ThrowIfCancellationRequested();
 				if(!resolved.IsSingleResponse || resolved.ETag != null || resolved.FileId != source.FileId || MediaDownloadGuard.BuildResumeKey(resolved, cacheKey) != identity) throw new ResourceChangedException();
-				EnsureStagingNotRedirected(filePath, lockPath);
+				EnsureStagingNotRedirected(filePath, manifestPath);
 				// A retry after the journal was written (the move failed) checks the written file
 				// and moves it, as a resume does.
-				if(attempt > 0 && TryResumeWholeDownload(source, cacheKey, filePath, lockPath, cancellation)) {
+				if(attempt > 0 && TryResumeWholeDownload(source, cacheKey, filePath, manifestPath, cancellation)) {
 					progress.OnProgress(source.Size, progress.BytesDownloaded);
 					return;
 				}
-				// A final file, lock or journal present here means the staging state changed since
+				// A final file, manifest or journal present here means the staging state changed since
 				// the resume check, so the download stops instead of overwriting it.
-				if(File.Exists(filePath) || File.Exists(lockPath) || File.Exists(filePath + ".whole.json")) throw new ResourceChangedException();
+				if(File.Exists(filePath) || File.Exists(manifestPath) || File.Exists(filePath + ".whole.json")) throw new ResourceChangedException();
 				progress.OnProgress(0L, progress.BytesDownloaded);
 				try {
 					string contentHash;

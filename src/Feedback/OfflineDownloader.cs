@@ -22,8 +22,8 @@ namespace Feedback
             {
                 // The cache key combines the lock hash and the stream id, so cached chunks from a
                 // different lock are not reused.
-                string segmentKey = plan.planKey + ":" + segment.FileId, partFile = Path.Combine(outputDirectory, segment.FileId + ".part"), chunkDirectory = partFile + ".chunks";
-                if (!MediaDownloadGuard.IsCacheValid(segment, segmentKey, partFile, chunkDirectory, cancellation))
+                string segmentKey = plan.planKey + ":" + segment.FileId, partFile = Path.Combine(outputDirectory, segment.FileId + ".part"), manifestPath = partFile + ".chunks";
+                if (!MediaDownloadGuard.IsCacheValid(segment, segmentKey, partFile, manifestPath, cancellation))
                 {
                     long baseOffset = bytesCompleted, baseTotal = totalProgressBase, bytesDelta = 0;
                     await MediaStreamDownloader.DownloadStreamAsync(
@@ -44,7 +44,7 @@ namespace Feedback
                             // with this FileId.
                             return resolvedPlan.streams.Single((candidate) => candidate.FileId == segment.FileId);
                         },
-                        segment, segmentKey, partFile, chunkDirectory, parallelism, cancellation,
+                        segment, segmentKey, partFile, manifestPath, parallelism, cancellation,
                         (done, total) =>
                         {
                             // Only the latest total reported for this segment is kept; it is added
