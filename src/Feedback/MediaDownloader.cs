@@ -110,7 +110,7 @@ namespace Feedback {
 					string contentHash;
 					using(var handler = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, UseProxy = false, AutomaticDecompression = DecompressionMethods.None })
 					using(var client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan }) {
-						contentHash = await DownloadRangesAsync(client, resolved, filePath + ".whole", cancellation, progress.ReportProgress);
+						contentHash = await DownloadSingleResponseAsync(client, resolved, filePath + ".whole", cancellation, progress.ReportProgress);
 					}
 					cancellation.ThrowIfCancellationRequested();
 					// The journal is written before the rename. A run stopped between the two
@@ -145,7 +145,7 @@ namespace Feedback {
 				await Task.Delay(ChunkDownloader.RetryDelayMs(attempt), cancellation);
 			}
 		}
-		internal static async Task<string> DownloadRangesAsync(HttpClient client, CloudFileInfo source, string destinationPath, CancellationToken cancellation, Action<long, int> progressCallback) {
+		internal static async Task<string> DownloadSingleResponseAsync(HttpClient client, CloudFileInfo source, string destinationPath, CancellationToken cancellation, Action<long, int> progressCallback) {
 			using(var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellation)) {
 				try {
 					var requestUri = new Uri(source.DownloadUrl);
