@@ -25,7 +25,7 @@ namespace Feedback
                 string segmentKey = plan.planKey + ":" + segment.FileId, partFile = Path.Combine(outputDirectory, segment.FileId + ".part"), manifestPath = partFile + ".chunks";
                 if (!MediaDownloadGuard.IsCacheValid(segment, segmentKey, partFile, manifestPath, cancellation))
                 {
-                    long baseOffset = bytesCompleted, baseTotal = totalProgressBase, bytesDelta = 0;
+                    long baseOffset = bytesCompleted, baseTotal = totalProgressBase, segmentTotal = 0;
                     await MediaStreamDownloader.DownloadStreamAsync(
                         async (refresh) =>
                         {
@@ -49,11 +49,11 @@ namespace Feedback
                         {
                             // Only the latest total reported for this segment is kept; it is added
                             // to the running base after the download finishes.
-                            bytesDelta = total;
+                            segmentTotal = total;
                             progress(baseOffset + done, baseTotal + total);
                         },
                         (attempt) => { });
-                    totalProgressBase += bytesDelta;
+                    totalProgressBase += segmentTotal;
                 }
                 // Cached and downloaded segments both count their full size as done, while the
                 // total base grows only by totals reported during a download.
