@@ -61,7 +61,7 @@ namespace Feedback
                 progress(bytesCompleted, totalProgressBase);
             }
             cancellation.ThrowIfCancellationRequested();
-            if (plan.Single)
+            if (plan.IsSingleStream)
             {
                 return CopyToStagingFile(Path.Combine(outputDirectory, "media.part"), outputDirectory, cancellation);
             }
@@ -125,7 +125,7 @@ namespace Feedback
         internal readonly string planKey;
         readonly string lockJson;
 
-        internal bool Single => this.streams.Length == 1;
+        internal bool IsSingleStream => this.streams.Length == 1;
         MediaPlan(CloudFileInfo[] parsedStreams, string canonicalLock)
         {
             this.streams = parsedStreams;
