@@ -198,7 +198,7 @@ namespace Feedback {
                     case "mdhd":
                         track.MediaHeader = CopyBox(data, offset, next);
                         // mdhd keeps its timescale where mvhd does.
-                        track.Timescale = Mp4Boxes.ReadDuration(track.MediaHeader);
+                        track.Timescale = Mp4Boxes.ReadTimescale(track.MediaHeader);
                         break;
                     case "hdlr":
                         // minf may hold a QuickTime data handler; only the media handler counts.

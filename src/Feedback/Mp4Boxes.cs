@@ -111,7 +111,7 @@ namespace Feedback {
         }
 
         // 读取 movie 头中的 timescale，并检查版本与容器范围。
-        internal static long ReadDuration(byte[] header) {
+        internal static long ReadTimescale(byte[] header) {
             int offset = GetFullBoxOffset(header);
             if (header.Length - offset < 4) {
                 throw BoxReader.InvalidMp4();
@@ -121,13 +121,13 @@ namespace Feedback {
                 throw BoxReader.InvalidMp4();
             }
             // The value at this offset is the timescale field, after the creation and modification
-            // times, not a duration. Zero is rejected because it is used as a divisor in
+            // times. Zero is rejected because it is used as a divisor in
             // ScaleTimestamp.
-            long duration = BoxReader.ReadUInt32(header, offset + (version == 1 ? 20 : 12));
-            if (duration == 0) {
+            long timescale = BoxReader.ReadUInt32(header, offset + (version == 1 ? 20 : 12));
+            if (timescale == 0) {
                 throw BoxReader.InvalidMp4();
             }
-            return duration;
+            return timescale;
         }
 
         // duration 位于 movie/track/media 头的固定位置。
@@ -305,7 +305,7 @@ namespace Feedback {
             }
             byte[] output = (byte[])source.EditBox.Clone();
             int offset = GetFullBoxOffset(output);
-            long movieTimescale = ReadDuration(source.MovieHeader);
+            long movieTimescale = ReadTimescale(source.MovieHeader);
             while (offset + 8 <= output.Length) {
                 long size = BoxReader.ReadUInt32(output, offset);
                 int headerSize = 8;
@@ -392,7 +392,7 @@ namespace Feedback {
 
         // 以视频的 movie timescale 为输出刻度，movie 时长取两条轨道中较长者，避免短轨截断播放。
         private static byte[] CreateMovie(Mp4Track video, Mp4Track audio, List<SampleBlock> descriptors, Action cancel) {
-            long outputTimescale = ReadDuration(video.MovieHeader);
+            long outputTimescale = ReadTimescale(video.MovieHeader);
             // The output uses the video's movie timescale. Both track durations are rounded up
             // into that scale, and the longer one becomes the movie and track header duration.
             long outputDuration = Math.Max(ScaleTimestamp(video.Duration, video.Timescale, outputTimescale), ScaleTimestamp(audio.Duration, audio.Timescale, outputTimescale));
