@@ -502,8 +502,7 @@ namespace Feedback {
                     throw BoxReader.InvalidMp4();
                 }
                 success = true;
-                // These fields carry the tracks' sample counts despite their names.
-                return new MergeResult { VideoTrackId = video.SampleCount, AudioTrackId = audio.SampleCount, OutputSize = mediaSize };
+                return new MergeResult { VideoSampleCount = video.SampleCount, AudioSampleCount = audio.SampleCount, OutputSize = mediaSize };
             } finally {
                 // The file is deleted only when this call created it (CreateNew succeeded) and the
                 // merge did not finish. A file that already existed, and so made CreateNew throw,
@@ -531,8 +530,8 @@ namespace Feedback {
         }
 
         internal sealed class MergeResult {
-            internal long VideoTrackId;
-            internal long AudioTrackId;
+            internal long VideoSampleCount;
+            internal long AudioSampleCount;
             internal long OutputSize;
         }
 
