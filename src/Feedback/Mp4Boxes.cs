@@ -205,7 +205,7 @@ namespace Feedback {
         }
 
         // 每个源块输出为一个 chunk；stsc 按相同样本数合并为运行记录。
-        private static byte[] CreateChunkTable(Mp4Track source, List<SampleBlock> descriptors, Action cancel) {
+        private static byte[] CreateSampleTable(Mp4Track source, List<SampleBlock> descriptors, Action cancel) {
             List<SampleBlock> trackDescriptors = new List<SampleBlock>();
             foreach (SampleBlock descriptor in descriptors) {
                 if (object.ReferenceEquals(descriptor.Track, source)) {
@@ -387,7 +387,7 @@ namespace Feedback {
                     output.WriteByte(0);
                 });
             }
-            return MakeBox("trak", RewriteBoxDuration(source.TrackHeader, "tkhd", duration, trackId), ApplyEditList(source, outputTimescale), MakeBox("mdia", RewriteBoxDuration(source.MediaHeader, "mdhd", source.Duration, 0), source.HandlerHeader, MakeBox("minf", mediaHeader, source.DataInformation, CreateChunkTable(source, descriptors, cancel))));
+            return MakeBox("trak", RewriteBoxDuration(source.TrackHeader, "tkhd", duration, trackId), ApplyEditList(source, outputTimescale), MakeBox("mdia", RewriteBoxDuration(source.MediaHeader, "mdhd", source.Duration, 0), source.HandlerHeader, MakeBox("minf", mediaHeader, source.DataInformation, CreateSampleTable(source, descriptors, cancel))));
         }
 
         // 以视频的 movie timescale 为输出刻度，movie 时长取两条轨道中较长者，避免短轨截断播放。
@@ -427,7 +427,7 @@ namespace Feedback {
                 descriptors.Add(new SampleBlock { Track = audio, Chunk = chunk, Order = descriptors.Count });
             }
             // Sorting interleaves video and audio chunks by start time, so both tracks are read
-            // close together during playback. The descriptor list is shared with CreateChunkTable,
+            // close together during playback. The descriptor list is shared with CreateSampleTable,
             // which filters it per track in this same sorted order.
             descriptors.Sort(CompareChunks);
             byte[] fileType = MakeBox("ftyp", CaptureToArray(WriteQuickTimeBrand));
