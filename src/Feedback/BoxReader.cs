@@ -300,7 +300,7 @@ namespace Feedback {
             if (count > fileLength || count * entrySize > end - field) {
                 throw InvalidMp4();
             }
-            ChunkInfo chunk = new ChunkInfo { SampleCount = (int)count, DataOffset = position, FormationTime = track.Duration, SampleDurations = new long[count], SampleCompositionOffsets = new long[count], ByteCounts = new int[count], SampleFlags = new int[count] };
+            ChunkInfo chunk = new ChunkInfo { SampleCount = (int)count, DataOffset = position, DecodeTime = track.Duration, SampleDurations = new long[count], SampleCompositionOffsets = new long[count], ByteCounts = new int[count], SampleFlags = new int[count] };
             long bytes = 0;
             for (int index = 0; index < count; index++) {
                 chunk.SampleDurations[index] = (runFlags & 0x100) != 0 ? ReadField(data, ref field, end) : duration;
@@ -358,7 +358,7 @@ namespace Feedback {
         // 第一个样本在源文件中的绝对位置。
         internal long DataOffset;
         // 第一个样本的解码时间，单位为轨道 timescale。
-        internal long FormationTime;
+        internal long DecodeTime;
         internal long[] SampleDurations;
         // 可为负（版本 1 的 trun）。
         internal long[] SampleCompositionOffsets;

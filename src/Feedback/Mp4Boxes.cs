@@ -519,7 +519,7 @@ namespace Feedback {
             // two timescales without overflow. For example, 3000 at 90000 and 1600 at 48000 give
             // 144000000 on both sides, so the two chunks are equal and Order decides. Because
             // Order is unique, the sort result is always deterministic.
-            return new BigInteger(left.Chunk.FormationTime) * right.Track.Timescale == new BigInteger(right.Chunk.FormationTime) * left.Track.Timescale ? left.Order.CompareTo(right.Order) : (new BigInteger(left.Chunk.FormationTime) * right.Track.Timescale).CompareTo(new BigInteger(right.Chunk.FormationTime) * left.Track.Timescale);
+            return new BigInteger(left.Chunk.DecodeTime) * right.Track.Timescale == new BigInteger(right.Chunk.DecodeTime) * left.Track.Timescale ? left.Order.CompareTo(right.Order) : (new BigInteger(left.Chunk.DecodeTime) * right.Track.Timescale).CompareTo(new BigInteger(right.Chunk.DecodeTime) * left.Track.Timescale);
         }
 
         // ftyp 主品牌 isom，次版本 512，兼容 isom/iso6/mp41。
