@@ -190,8 +190,8 @@ namespace Feedback {
                     case "stsz":
                         // Only samples in fragments are read, so a file that lists samples in
                         // moov itself is refused rather than merged without them.
-                        int count = payload + 8;
-                        if (ReadField(data, ref count, next) != 0) {
+                        int sampleCountField = payload + 8;
+                        if (ReadField(data, ref sampleCountField, next) != 0) {
                             throw InvalidMp4();
                         }
                         break;
@@ -213,9 +213,9 @@ namespace Feedback {
                     case "trex":
                         // After version/flags, track_ID and the description index come the
                         // default sample duration, size and flags.
-                        int value = payload + 12;
+                        int defaultsField = payload + 12;
                         for (int index = 0; index < defaults.Length; index++) {
-                            defaults[index] = ReadField(data, ref value, next);
+                            defaults[index] = ReadField(data, ref defaultsField, next);
                         }
                         break;
                 }
