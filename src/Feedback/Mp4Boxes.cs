@@ -103,11 +103,11 @@ namespace Feedback {
             }
             // A size field of 1 means a 64-bit extended size follows, so the payload starts at
             // byte 16 instead of 8.
-            int pointSize = BoxReader.ReadUInt32(header, 0) == 1 ? 16 : 8;
-            if (header.Length < pointSize) {
+            int headerSize = BoxReader.ReadUInt32(header, 0) == 1 ? 16 : 8;
+            if (header.Length < headerSize) {
                 throw BoxReader.InvalidMp4();
             }
-            return pointSize;
+            return headerSize;
         }
 
         // 读取 movie 头中的 timescale，并检查版本与容器范围。
@@ -170,7 +170,7 @@ namespace Feedback {
         private static byte[] CreateSampleTimeBox(Mp4Track source, bool compositionOffsets, Action cancel) {
             bool trackHasOffsets = false;
             bool hasNegativeOffset = false;
-            List<long[]> attributes = new List<long[]>();
+            List<long[]> runs = new List<long[]>();
             foreach (ChunkInfo chunk in source.Chunks) {
                 cancel();
                 for (int index = 0; index < chunk.SampleCount; index++) {
@@ -179,10 +179,10 @@ namespace Feedback {
                     hasNegativeOffset |= value < 0;
                     // Consecutive equal values are stored as one run. For example, durations
                     // 512,512,512,1024 become the runs (3,512) and (1,1024).
-                    if (attributes.Count > 0 && attributes[attributes.Count - 1][1] == value) {
-                        attributes[attributes.Count - 1][0]++;
+                    if (runs.Count > 0 && runs[runs.Count - 1][1] == value) {
+                        runs[runs.Count - 1][0]++;
                     } else {
-                        attributes.Add(new long[] { 1, value });
+                        runs.Add(new long[] { 1, value });
                     }
                 }
             }
@@ -193,13 +193,13 @@ namespace Feedback {
             // When any offset is negative, the box is written as version 1 (top byte 0x01), which
             // marks offsets as signed 32-bit. Such values must then fit in int.
             return MakeFullBox(compositionOffsets ? "ctts" : "stts", hasNegativeOffset ? 0x01000000 : 0, delegate(Stream output) {
-                WriteUInt32(output, attributes.Count);
-                foreach (long[] attribute in attributes) {
-                    if (hasNegativeOffset && (attribute[1] < int.MinValue || attribute[1] > int.MaxValue)) {
+                WriteUInt32(output, runs.Count);
+                foreach (long[] run in runs) {
+                    if (hasNegativeOffset && (run[1] < int.MinValue || run[1] > int.MaxValue)) {
                         throw BoxReader.InvalidMp4();
                     }
-                    WriteUInt32(output, attribute[0]);
-                    WriteUInt32(output, attribute[1]);
+                    WriteUInt32(output, run[0]);
+                    WriteUInt32(output, run[1]);
                 }
             });
         }
