@@ -92,7 +92,7 @@ namespace Feedback {
         // flags 的高 8 位即 FullBox 的版本号。
         internal static byte[] MakeFullBox(string boxType, int flags, Action<Stream> write) {
             return MakeBox(boxType, CaptureToArray(delegate(Stream output) {
-                WriteUInt32(output, (long)flags);
+                WriteUInt32(output, flags);
                 write(output);
             }));
         }
@@ -157,7 +157,7 @@ namespace Feedback {
             }
             if (boxType == "tkhd") {
                 // tkhd 的轨道 ID 按合并后的轨道顺序重写。
-                PutUInt32(output, offset + (version == 1 ? 20 : 12), (long)trackId);
+                PutUInt32(output, offset + (version == 1 ? 20 : 12), trackId);
             }
             if (boxType == "mvhd") {
                 // 合并后只有两条轨道，下一个可用轨道 ID 为 3。
@@ -219,7 +219,7 @@ namespace Feedback {
                 foreach (ChunkInfo chunk in source.Chunks) {
                     cancel();
                     foreach (int byteCount in chunk.ByteCounts) {
-                        WriteUInt32(output, (long)byteCount);
+                        WriteUInt32(output, byteCount);
                     }
                 }
             });
@@ -341,7 +341,7 @@ namespace Feedback {
                             // media_time must fall inside the media, and its rate must be exactly
                             // 1.0 (0x00010000). It is then filled with the remaining media time
                             // converted to the output scale.
-                            if (index != (long)entryCount - 1 || mediaTime < 0 || mediaTime >= source.Duration || BoxReader.ReadUInt32(output, entry + entrySize - 4) != 0x00010000) {
+                            if (index != entryCount - 1 || mediaTime < 0 || mediaTime >= source.Duration || BoxReader.ReadUInt32(output, entry + entrySize - 4) != 0x00010000) {
                                 throw BoxReader.InvalidMp4();
                             }
                             trackDuration = ScaleTimestamp(source.Duration - mediaTime, source.Timescale, outputTimescale);
@@ -434,7 +434,7 @@ namespace Feedback {
             byte[] movie = CreateMovie(video, audio, descriptors, cancel);
             // Media starts after ftyp, moov and the 16-byte extended mdat header. For example, a
             // 32-byte ftyp and a 5000-byte moov put the first chunk at offset 5048.
-            long mediaSize = BoxReader.CheckedAdd((long)fileType.Length, movie.Length + 16L);
+            long mediaSize = BoxReader.CheckedAdd(fileType.Length, movie.Length + 16L);
             long expectedDataSize = BoxReader.CheckedAdd(video.DataSize, audio.DataSize);
             // Chunks are laid out in sorted order, so each DataOffset is the running total of all
             // earlier chunks' sample sizes. After this loop mediaSize is the predicted size of the
