@@ -434,15 +434,15 @@ namespace Feedback {
             byte[] movie = CreateMovie(video, audio, descriptors, cancel);
             // Media starts after ftyp, moov and the 16-byte extended mdat header. For example, a
             // 32-byte ftyp and a 5000-byte moov put the first chunk at offset 5048.
-            long mediaSize = BoxReader.CheckedAdd(fileType.Length, movie.Length + 16L);
+            long outputSize = BoxReader.CheckedAdd(fileType.Length, movie.Length + 16L);
             long expectedDataSize = BoxReader.CheckedAdd(video.DataSize, audio.DataSize);
             // Chunks are laid out in sorted order, so each DataOffset is the running total of all
-            // earlier chunks' sample sizes. After this loop mediaSize is the predicted size of the
+            // earlier chunks' sample sizes. After this loop outputSize is the predicted size of the
             // whole file.
             foreach (SampleBlock chunk in descriptors) {
-                chunk.DataOffset = mediaSize;
+                chunk.DataOffset = outputSize;
                 foreach (int byteCount in chunk.Chunk.ByteCounts) {
-                    mediaSize = BoxReader.CheckedAdd(mediaSize, byteCount);
+                    outputSize = BoxReader.CheckedAdd(outputSize, byteCount);
                 }
             }
             // Rebuild after offsets are fixed and reject size changes instead of writing a mismatched header.
@@ -454,7 +454,7 @@ namespace Feedback {
             DriveInfo outputDrive = new DriveInfo(outputRoot);
             // This checks only the predicted final size. It does not account for clusters or any
             // other space use.
-            if (outputDrive.AvailableFreeSpace < mediaSize) {
+            if (outputDrive.AvailableFreeSpace < outputSize) {
                 throw new IOException("合并所需空间不足");
             }
             bool ownsOutput = false;
@@ -498,11 +498,11 @@ namespace Feedback {
                 }
                 cancel();
                 // Verify the committed file exactly matches the predicted total size before returning.
-                if (new FileInfo(output).Length != mediaSize) {
+                if (new FileInfo(output).Length != outputSize) {
                     throw BoxReader.InvalidMp4();
                 }
                 success = true;
-                return new MergeResult { VideoSampleCount = video.SampleCount, AudioSampleCount = audio.SampleCount, OutputSize = mediaSize };
+                return new MergeResult { VideoSampleCount = video.SampleCount, AudioSampleCount = audio.SampleCount, OutputSize = outputSize };
             } finally {
                 // The file is deleted only when this call created it (CreateNew succeeded) and the
                 // merge did not finish. A file that already existed, and so made CreateNew throw,
