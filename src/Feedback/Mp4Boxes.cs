@@ -430,7 +430,7 @@ namespace Feedback {
             // close together during playback. The descriptor list is shared with CreateSampleTable,
             // which filters it per track in this same sorted order.
             descriptors.Sort(CompareChunks);
-            byte[] fileType = MakeBox("ftyp", CaptureToArray(WriteQuickTimeBrand));
+            byte[] fileType = MakeBox("ftyp", CaptureToArray(WriteFileTypeBrands));
             byte[] movie = CreateMovie(video, audio, descriptors, cancel);
             // Media starts after ftyp, moov and the 16-byte extended mdat header. For example, a
             // 32-byte ftyp and a 5000-byte moov put the first chunk at offset 5048.
@@ -523,7 +523,7 @@ namespace Feedback {
         }
 
         // ftyp 主品牌 isom，次版本 512，兼容 isom/iso6/mp41。
-        private static void WriteQuickTimeBrand(Stream output) {
+        private static void WriteFileTypeBrands(Stream output) {
             WriteAscii(output, "isom");
             WriteUInt32(output, 512);
             WriteAscii(output, "isomiso6mp41");
