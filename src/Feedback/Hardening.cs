@@ -160,10 +160,10 @@ namespace Feedback
             // https.
             if (!IPAddress.TryParse(value, out address) ||
                 address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) return false;
-            byte[] p = address.GetAddressBytes();
+            byte[] octets = address.GetAddressBytes();
             // Covers 127/8, 10/8, 192.168/16 and 172.16/12, where the second byte is 16 to 31.
-            return p[0] == 127 || p[0] == 10 || (p[0] == 192 && p[1] == 168) ||
-                   (p[0] == 172 && p[1] >= 16 && p[1] <= 31);
+            return octets[0] == 127 || octets[0] == 10 || (octets[0] == 192 && octets[1] == 168) ||
+                   (octets[0] == 172 && octets[1] >= 16 && octets[1] <= 31);
         }
 
         internal static Dictionary<string, object> BuildShareRequest(string text, string password)
