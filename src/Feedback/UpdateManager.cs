@@ -23,22 +23,12 @@ namespace Feedback
 		{
 			get
 			{
-				bool lockTaken = false;
 				System.Threading.CancellationToken result;
-				object obj = default;
-				try
+				lock (syncRoot)
 				{
-					System.Threading.Monitor.Enter(obj = syncRoot, ref lockTaken);
 					// When the policy forces an update, an already-canceled token is handed out,
 					// so new work fails at once even before businessSource itself is canceled.
 					result = ((currentPolicy != null && currentPolicy.IsBelowMinimum(Installed)) ? new System.Threading.CancellationToken(canceled: true) : businessSource.Token);
-				}
-				finally
-				{
-					if (lockTaken)
-					{
-						System.Threading.Monitor.Exit(obj);
-					}
 				}
 				return result;
 			}
@@ -52,20 +42,10 @@ namespace Feedback
 		{
 			get
 			{
-				bool lockTaken = false;
 				bool result;
-				object obj = default;
-				try
+				lock (syncRoot)
 				{
-					System.Threading.Monitor.Enter(obj = syncRoot, ref lockTaken);
 					result = dataDirectory != null;
-				}
-				finally
-				{
-					if (lockTaken)
-					{
-						System.Threading.Monitor.Exit(obj);
-					}
 				}
 				return result;
 			}
@@ -75,20 +55,10 @@ namespace Feedback
 		{
 			get
 			{
-				bool lockTaken = false;
 				bool result;
-				object obj = default;
-				try
+				lock (syncRoot)
 				{
-					System.Threading.Monitor.Enter(obj = syncRoot, ref lockTaken);
 					result = currentPolicy != null && currentPolicy.IsBelowMinimum(Installed);
-				}
-				finally
-				{
-					if (lockTaken)
-					{
-						System.Threading.Monitor.Exit(obj);
-					}
 				}
 				return result;
 			}
@@ -98,20 +68,10 @@ namespace Feedback
 		{
 			get
 			{
-				bool lockTaken = false;
 				UpgradeInfo current;
-				object obj = default;
-				try
+				lock (syncRoot)
 				{
-					System.Threading.Monitor.Enter(obj = syncRoot, ref lockTaken);
 					current = currentPolicy;
-				}
-				finally
-				{
-					if (lockTaken)
-					{
-						System.Threading.Monitor.Exit(obj);
-					}
 				}
 				return current;
 			}
@@ -121,20 +81,10 @@ namespace Feedback
 		{
 			get
 			{
-				bool lockTaken = false;
 				string result;
-				object obj = default;
-				try
+				lock (syncRoot)
 				{
-					System.Threading.Monitor.Enter(obj = syncRoot, ref lockTaken);
 					result = lastError;
-				}
-				finally
-				{
-					if (lockTaken)
-					{
-						System.Threading.Monitor.Exit(obj);
-					}
 				}
 				return result;
 			}
@@ -142,11 +92,8 @@ namespace Feedback
 
 		internal static void Initialize(string directory, System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, object>>> fetch = null)
 		{
-			bool lockTaken = false;
-			object obj = default;
-			try
+			lock (syncRoot)
 			{
-				System.Threading.Monitor.Enter(obj = syncRoot, ref lockTaken);
 				dataDirectory = directory;
 				fetchOverride = fetch;
 				currentPolicy = null;
@@ -178,13 +125,6 @@ namespace Feedback
 					// A missing, unreadable or malformed cache leaves currentPolicy null rather
 					// than failing startup.
 					FeedbackHistory.RecordException(e, "update_cache", null);
-				}
-			}
-			finally
-			{
-				if (lockTaken)
-				{
-					System.Threading.Monitor.Exit(obj);
 				}
 			}
 		}
@@ -297,11 +237,8 @@ namespace Feedback
 		private static void ApplyPolicy(UpgradeInfo info)
 		{
 			System.Threading.CancellationTokenSource cancellationTokenSource = null;
-			bool lockTaken = false;
-			object obj = default;
-			try
+			lock (syncRoot)
 			{
-				System.Threading.Monitor.Enter(obj = syncRoot, ref lockTaken);
 				currentPolicy = info;
 				if (info.IsBelowMinimum(Installed))
 				{
@@ -328,13 +265,6 @@ namespace Feedback
 				catch (System.Exception e)
 				{
 					FeedbackHistory.RecordException(e, "update_cache", null);
-				}
-			}
-			finally
-			{
-				if (lockTaken)
-				{
-					System.Threading.Monitor.Exit(obj);
 				}
 			}
 			RaiseChanged();
@@ -368,12 +298,9 @@ namespace Feedback
 
 		internal static bool ShouldShowReminder(bool always)
 		{
-			bool lockTaken = false;
-			object obj = default;
 			bool result;
-			try
+			lock (syncRoot)
 			{
-				System.Threading.Monitor.Enter(obj = syncRoot, ref lockTaken);
 				if (currentPolicy == null || !currentPolicy.IsUpdateAvailable(Installed))
 				{
 					result = false;
@@ -425,13 +352,6 @@ namespace Feedback
 						}
 					}
 					result = true;
-				}
-			}
-			finally
-			{
-				if (lockTaken)
-				{
-					System.Threading.Monitor.Exit(obj);
 				}
 			}
 			return result;
