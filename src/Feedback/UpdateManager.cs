@@ -108,10 +108,10 @@ namespace Feedback
 				}
 				try
 				{
-					string text = System.IO.Path.Combine(dataDirectory, "client-update.json");
-					if (System.IO.File.Exists(text))
+					string cachePath = System.IO.Path.Combine(dataDirectory, "client-update.json");
+					if (System.IO.File.Exists(cachePath))
 					{
-						System.Collections.Generic.Dictionary<string, object> cached = JsonHelper.DeserializeJson(System.IO.File.ReadAllText(text));
+						System.Collections.Generic.Dictionary<string, object> cached = JsonHelper.DeserializeJson(System.IO.File.ReadAllText(cachePath));
 						// A cached policy is used only if it was saved for this same service
 						// address. A file for another service is ignored.
 						if (JsonHelper.GetString(cached, "service") == ServerEndpointGuard.ApiBaseUrl)
@@ -309,40 +309,38 @@ namespace Feedback
 				{
 					if (!always)
 					{
-						System.DateTime uTCNow = System.DateTime.UtcNow;
 						// The reminder day is the calendar date at UTC+8. For example, 17:00 UTC
 						// already counts as the next day.
-						System.DateTime dateTime = uTCNow.AddHours(8.0);
-						string text = dateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+						string today = System.DateTime.UtcNow.AddHours(8.0).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 						// The key includes the latest version, so a newer release reminds again on
 						// a day already used for an older one.
-						string text2 = ServerEndpointGuard.ApiBaseUrl + "|" + currentPolicy.LatestVersion;
-						string text3 = System.IO.Path.Combine(dataDirectory, "client-update-reminder.json");
+						string reminderKey = ServerEndpointGuard.ApiBaseUrl + "|" + currentPolicy.LatestVersion;
+						string reminderPath = System.IO.Path.Combine(dataDirectory, "client-update-reminder.json");
 						try
 						{
-							System.Collections.Generic.Dictionary<string, object> dictionary = (System.IO.File.Exists(text3) ? JsonHelper.DeserializeJson(System.IO.File.ReadAllText(text3)) : new System.Collections.Generic.Dictionary<string, object>());
-							if (JsonHelper.GetString(dictionary, text2) == text)
+							System.Collections.Generic.Dictionary<string, object> reminders = (System.IO.File.Exists(reminderPath) ? JsonHelper.DeserializeJson(System.IO.File.ReadAllText(reminderPath)) : new System.Collections.Generic.Dictionary<string, object>());
+							if (JsonHelper.GetString(reminders, reminderKey) == today)
 							{
 								return false;
 							}
 							// Entries dated more than 7 days back, or holding non-string values,
 							// are dropped. Ordinal comparison works because yyyy-MM-dd strings
 							// sort in date order.
-							string text4 = System.DateTime.UtcNow.AddHours(8.0).AddDays(-7.0).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-							System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
-							foreach (System.Collections.Generic.KeyValuePair<string, object> item in dictionary)
+							string cutoff = System.DateTime.UtcNow.AddHours(8.0).AddDays(-7.0).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+							System.Collections.Generic.List<string> staleKeys = new System.Collections.Generic.List<string>();
+							foreach (System.Collections.Generic.KeyValuePair<string, object> entry in reminders)
 							{
-								if (!(item.Value is string) || string.CompareOrdinal((string)item.Value, text4) < 0)
+								if (!(entry.Value is string) || string.CompareOrdinal((string)entry.Value, cutoff) < 0)
 								{
-									list.Add(item.Key);
+									staleKeys.Add(entry.Key);
 								}
 							}
-							foreach (string item2 in list)
+							foreach (string key in staleKeys)
 							{
-								dictionary.Remove(item2);
+								reminders.Remove(key);
 							}
-							dictionary[text2] = text;
-							JsonHelper.WriteAllTextAtomic(text3, JsonHelper.SerializeJson(dictionary));
+							reminders[reminderKey] = today;
+							JsonHelper.WriteAllTextAtomic(reminderPath, JsonHelper.SerializeJson(reminders));
 						}
 						catch (System.Exception e)
 						{
