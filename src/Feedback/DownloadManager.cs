@@ -313,7 +313,7 @@ namespace Feedback {
         internal void RegisterMediaResolver(string key, Func<DownloadTask, bool, CancellationToken, Task<MediaPlan>> resolver) { Resume(key, new Job { MediaResolver = resolver }); }
 
         /// <summary>Queues a share task that has no authorization bound yet.</summary>
-        internal void RegisterMediaResolver(string key, Func<DownloadTask, bool, CancellationToken, Task<CloudFileInfo>> resolver) { Resume(key, new Job { ShareResolver = resolver }); }
+        internal void RegisterShareResolver(string key, Func<DownloadTask, bool, CancellationToken, Task<CloudFileInfo>> resolver) { Resume(key, new Job { ShareResolver = resolver }); }
 
         /// <summary>Queues a task of the first service version, which gets its link from that service.</summary>
         internal void ResumeWithService(string key, RemoteDownloadClient client) { Resume(key, new Job { Client = client }); }

@@ -327,9 +327,9 @@ namespace Feedback {
         private void ResumeTask(string key, string server, string token) {
             var item = downloads.GetTasksSnapshot().First(task => task.Key == key);
             if (!string.IsNullOrEmpty(item.PendingPublishSha256)) { downloads.RetrySave(key); return; }
-            if (item.Kind == "media") downloads.RegisterMediaResolver(key, new Func<WangpanClient.DownloadTask, bool, CancellationToken, Task<MediaPlan>>(ResolveMediaAsync));
+            if (item.Kind == "media") downloads.RegisterMediaResolver(key, ResolveMediaAsync);
             else if (string.IsNullOrEmpty(item.V2Instance)) downloads.ResumeWithService(key, new RemoteDownloadClient(server, token));
-            else if (item.V2BindingVersion == 0) downloads.RegisterMediaResolver(key, new Func<WangpanClient.DownloadTask, bool, CancellationToken, Task<CloudFileInfo>>(ResolveShareFileAsync));
+            else if (item.V2BindingVersion == 0) downloads.RegisterShareResolver(key, ResolveShareFileAsync);
             else downloads.ResumeWithAuthorization(key, DownloadManager.GetAuthorization(item), ResolveShareFileAsync);
         }
         private RemoteDownloadClient CreateRemoteClient() { return new RemoteDownloadClient(serverTextBox.Text, accessTokenTextBox.Text); }
@@ -444,7 +444,7 @@ namespace Feedback {
             await Task.Run(() => store.UseAuthorization(authorization, () => {
                 if (selected.All(item => JsonHelper.GetString(item, "kind") == "media")) {
                     string[] keys = downloads.AddVideoKeys(selected, shareData, selection.Endpoint, selection.Binding.InstanceId, outputDirectory);
-                    foreach (string key in keys) downloads.RegisterMediaResolver(key, new Func<WangpanClient.DownloadTask, bool, CancellationToken, Task<MediaPlan>>(ResolveMediaAsync));
+                    foreach (string key in keys) downloads.RegisterMediaResolver(key, ResolveMediaAsync);
                 } else downloads.QueueFiles(selected, shareData, selection, shareIdentity, outputDirectory, 16, ResolveShareFileAsync);
                 return true;
             }));
