@@ -140,7 +140,7 @@ namespace Feedback {
         /// Adds paused video tasks; MainForm then registers the media resolver for each key. The size
         /// is known only once the media plan is resolved.
         /// </summary>
-        internal string[] AddVideoKeys(Dictionary<string, object>[] items, Dictionary<string, object> shareData, string endpoint, string instanceId, string outputDirectory) {
+        internal string[] AddVideoTasks(Dictionary<string, object>[] items, Dictionary<string, object> shareData, string endpoint, string instanceId, string outputDirectory) {
             if (items.Length > 20000) throw new IOException("一次最多加入 20000 个文件路径");
             List<DownloadTask> added = items.Select(item => MediaTaskFactory.CreateTask(item, shareData, endpoint, instanceId, outputDirectory)).ToList();
             foreach (DownloadTask task in added) { task.Size = -1; task.PartGeneration = NewId(); }
@@ -221,7 +221,7 @@ namespace Feedback {
         /// all new or all resumed on the server. They get a batch of their own, so
         /// SetBatchResolveOperation stamps exactly them.
         /// </summary>
-        internal DownloadTask[] RequestDownloadUrl(string key) {
+        internal DownloadTask[] BeginResolveBatch(string key) {
             lock (sync) {
                 DownloadTask requested = Find(key);
                 DownloadTask[] group = tasks.Where(task => task == requested ||
@@ -346,7 +346,7 @@ namespace Feedback {
         /// pause, and old-service tasks when no client is given, are left; nothing resumes while
         /// an authorization switch waits. Returns the number queued.
         /// </summary>
-        internal int ResumeAllTasksWithMedia(RemoteDownloadClient client, Func<DownloadTask, bool, CancellationToken, Task<CloudFileInfo>> shareResolver, Func<DownloadTask, bool, CancellationToken, Task<MediaPlan>> mediaResolver) {
+        internal int ResumeAllTasks(RemoteDownloadClient client, Func<DownloadTask, bool, CancellationToken, Task<CloudFileInfo>> shareResolver, Func<DownloadTask, bool, CancellationToken, Task<MediaPlan>> mediaResolver) {
             lock (sync) {
                 if (File.Exists(AuthSwitchJournal.GetMarkerPath(tasksPath))) return 0;
                 List<DownloadTask> queued = new List<DownloadTask>();
@@ -373,7 +373,7 @@ namespace Feedback {
             task.Note = null;
         }
 
-        internal void MarkTaskPaused(string key) { Pause(task => task.Key == key); }
+        internal void PauseTask(string key) { Pause(task => task.Key == key); }
 
         internal void PauseAllTasks() { Pause(task => true); }
 

@@ -443,7 +443,7 @@ namespace Feedback {
             using (DownloadSession session = await DownloadSessionFactory.OpenSessionAsync(selection.Endpoint,selection.Binding,queryCancellation.Token)) { await PreflightChecker.PreflightAsync(session,shareRef,selected.Select(item => JsonHelper.GetString(item, "id")),queryCancellation.Token); }
             await Task.Run(() => store.UseAuthorization(authorization, () => {
                 if (selected.All(item => JsonHelper.GetString(item, "kind") == "media")) {
-                    string[] keys = downloads.AddVideoKeys(selected, shareData, selection.Endpoint, selection.Binding.InstanceId, outputDirectory);
+                    string[] keys = downloads.AddVideoTasks(selected, shareData, selection.Endpoint, selection.Binding.InstanceId, outputDirectory);
                     foreach (string key in keys) downloads.RegisterMediaResolver(key, ResolveMediaAsync);
                 } else downloads.QueueFiles(selected, shareData, selection, shareIdentity, outputDirectory, 16, ResolveShareFileAsync);
                 return true;
@@ -537,7 +537,7 @@ namespace Feedback {
 
         private async Task PauseTaskAsync(string key) {
             if (key == null) return;
-            await RunQueueOperation(() => { FeedbackHistory.RecordProviderEvent("pause", "unknown", key, "requested"); downloads.MarkTaskPaused(key); return "正在暂停并保存下载进度"; });
+            await RunQueueOperation(() => { FeedbackHistory.RecordProviderEvent("pause", "unknown", key, "requested"); downloads.PauseTask(key); return "正在暂停并保存下载进度"; });
         }
         private async Task ResumeTaskAsync(string key) {
             string server = serverTextBox.Text, token = accessTokenTextBox.Text;
@@ -658,7 +658,7 @@ namespace Feedback {
             string server = serverTextBox.Text, token = accessTokenTextBox.Text;
             await RunQueueOperation(() => {
                 bool needsService = downloads.GetTasksSnapshot().Any(task => DownloadManager.IsResumable(task) && string.IsNullOrEmpty(task.V2Instance) && string.IsNullOrEmpty(task.PendingPublishSha256));
-                int resumed = downloads.ResumeAllTasksWithMedia(needsService ? new RemoteDownloadClient(server, token) : null, ResolveShareFileAsync, ResolveMediaAsync);
+                int resumed = downloads.ResumeAllTasks(needsService ? new RemoteDownloadClient(server, token) : null, ResolveShareFileAsync, ResolveMediaAsync);
                 return resumed != 0 ? "已继续 " + resumed + " 个任务。" : "暂无可继续任务；正在暂停的任务请稍后继续。";
             });
         }

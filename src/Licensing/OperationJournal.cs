@@ -48,7 +48,7 @@ namespace Licensing {
             // The list, identity check and preflight run only when no resolve operation is
             // pending. Otherwise the journaled resolve is resumed as it stands.
             if (string.IsNullOrEmpty(task.V2ResolveOperation)) {
-                this.manager.RequestDownloadUrl(task.Key);
+                this.manager.BeginResolveBatch(task.Key);
                 if (string.IsNullOrEmpty(task.V2ListOperation)) {
                     this.manager.SetListOperation(task.Key, client.Submit("/v2/shares/list", new Dictionary<string, object> { { "url", task.Share } }));
                 }

@@ -82,7 +82,7 @@ namespace Licensing
         {
             if (string.IsNullOrEmpty(task.V2ResolveOperation))
             {
-                DownloadTask[] tasks = manager.RequestDownloadUrl(task.Key);
+                DownloadTask[] tasks = manager.BeginResolveBatch(task.Key);
                 if (string.IsNullOrEmpty(task.V2ListOperation))
                 {
                     var listPayload = new Dictionary<string, object>();

@@ -124,7 +124,7 @@ public class DownloadManagerTests : IDisposable
         // The third keeps its resolve; the first two, cleared, go into the next request together.
         manager.ClearOperations(tasks[0].Key);
         manager.ClearOperations(tasks[1].Key);
-        DownloadTask[] group = manager.RequestDownloadUrl(tasks[0].Key);
+        DownloadTask[] group = manager.BeginResolveBatch(tasks[0].Key);
         Assert.Equal(new[] { tasks[0].Key, tasks[1].Key }, group.Select(task => task.Key));
         manager.SetBatchResolveOperation(group[0].V2Batch, new string('4', 32));
         Assert.Equal(new[] { new string('4', 32), new string('4', 32), new string('9', 32) }, manager.GetTasksSnapshot().Select(task => task.V2ResolveOperation));
@@ -141,7 +141,7 @@ public class DownloadManagerTests : IDisposable
         manager.ApplyAuthorization(key, "baidu", Selection());
 
         var media = new Dictionary<string, object> { { "id", "5001" }, { "title", "第一集" }, { "media_reference", new Dictionary<string, object> { { "kind", "video" }, { "aid", 7 }, { "cid", 5001 } } } };
-        string video = manager.AddVideoKeys(new[] { media }, new Dictionary<string, object> { { "url", "https://www.bilibili.com/video/av7" } }, "https://api.service.example", Instance, Output).Single();
+        string video = manager.AddVideoTasks(new[] { media }, new Dictionary<string, object> { { "url", "https://www.bilibili.com/video/av7" } }, "https://api.service.example", Instance, Output).Single();
         var foreign = new LicenseSelectionStore.SelectionState("https://other.example", new LicenseBinding(Instance, License, Device, 1));
         Assert.Equal("请先核对原服务地址再切换任务授权", Assert.Throws<IOException>(() => manager.ApplyAuthorization(video, "bilibili", foreign)).Message);
         manager.ApplyAuthorization(video, "bilibili", Selection());

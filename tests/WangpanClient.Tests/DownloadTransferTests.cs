@@ -41,7 +41,7 @@ public class DownloadTransferTests : IDisposable
     Task<CloudFileInfo> Resolve(DownloadTask task, bool refresh, CancellationToken token) {
         Interlocked.Increment(ref resolves);
         if (refresh) manager.ClearOperations(task.Key);
-        if (string.IsNullOrEmpty(task.V2ResolveOperation)) { manager.RequestDownloadUrl(task.Key); manager.SetBatchResolveOperation(task.V2Batch, Guid.NewGuid().ToString("N")); }
+        if (string.IsNullOrEmpty(task.V2ResolveOperation)) { manager.BeginResolveBatch(task.Key); manager.SetBatchResolveOperation(task.V2Batch, Guid.NewGuid().ToString("N")); }
         return Task.FromResult(new CloudFileInfo { FileId = task.Id, Size = task.Size, DownloadUrl = server.Prefix + link(refresh), UserAgent = "test", Md5 = linkMd5 });
     }
 
@@ -72,7 +72,7 @@ public class DownloadTransferTests : IDisposable
         server.Gate = (path, start) => start == 0 ? Task.CompletedTask : held.Task;
         string key = Queue("1001", "a.bin", content);
         await WaitFor(() => Get(key).Done >= ChunkDownloader.ChunkSize);
-        manager.MarkTaskPaused(key);
+        manager.PauseTask(key);
         Assert.Equal("暂停", Get(key).State);
         await Finished(key);
         server.Gate = null;
@@ -199,10 +199,10 @@ public class DownloadTransferTests : IDisposable
         server.Gate = null;
         held.SetResult(true);
 
-        Assert.Equal(3, manager.ResumeAllTasksWithMedia(null, Resolve, null));
+        Assert.Equal(3, manager.ResumeAllTasks(null, Resolve, null));
         await WaitFor(() => !manager.Active);
         Assert.All(manager.GetTasksSnapshot(), task => Assert.Equal("完成", task.State));
-        Assert.Equal(0, manager.ResumeAllTasksWithMedia(null, Resolve, null));
+        Assert.Equal(0, manager.ResumeAllTasks(null, Resolve, null));
     }
 
     [Fact]
@@ -215,11 +215,11 @@ public class DownloadTransferTests : IDisposable
         manager.QueueFiles(new[] { file }, Share, selection, new string('a', 64), Output, 16, (task, refresh, token) => answer.Task);
         string key = manager.GetTasksSnapshot()[0].Key;
         await WaitFor(() => Get(key).State == "下载中");
-        manager.MarkTaskPaused(key);
+        manager.PauseTask(key);
         Assert.True(manager.Active);
         Assert.Equal("正在暂停，请稍后点击继续", Assert.Throws<IOException>(() => manager.ResumeWithAuthorization(key, Binding, Resolve)).Message);
         Assert.Equal("正在暂停，请等待停止后继续", Assert.Throws<IOException>(() => manager.RestartFromScratch(key)).Message);
-        Assert.Equal(0, manager.ResumeAllTasksWithMedia(null, Resolve, null));
+        Assert.Equal(0, manager.ResumeAllTasks(null, Resolve, null));
         answer.SetException(new OperationCanceledException());
         DownloadTask paused = await Finished(key);
         Assert.Equal("暂停", paused.State);
@@ -232,11 +232,11 @@ public class DownloadTransferTests : IDisposable
         server.Files["/video"] = video;
         server.Files["/audio"] = audio;
         var item = new Dictionary<string, object> { { "id", "5001" }, { "title", "第一集" }, { "media_reference", new Dictionary<string, object> { { "kind", "video" }, { "aid", 7 }, { "cid", 5001 } } } };
-        string key = manager.AddVideoKeys(new[] { item }, new Dictionary<string, object> { { "url", "https://www.bilibili.com/video/av7" } }, "https://api.service.example", Instance, Output).Single();
+        string key = manager.AddVideoTasks(new[] { item }, new Dictionary<string, object> { { "url", "https://www.bilibili.com/video/av7" } }, "https://api.service.example", Instance, Output).Single();
         var selection = new LicenseSelectionStore.SelectionState("https://api.service.example", Binding);
         manager.RegisterMediaResolver(key, (task, refresh, token) => {
             manager.ApplyAuthorization(task.Key, "bilibili", selection);
-            if (string.IsNullOrEmpty(task.V2ResolveOperation)) { manager.RequestDownloadUrl(task.Key); manager.SetBatchResolveOperation(task.V2Batch, Guid.NewGuid().ToString("N")); }
+            if (string.IsNullOrEmpty(task.V2ResolveOperation)) { manager.BeginResolveBatch(task.Key); manager.SetBatchResolveOperation(task.V2Batch, Guid.NewGuid().ToString("N")); }
             MediaPlan plan = Plan(video, audio);
             manager.BindDownloadTaskWithMedia(task.Key, task.V2ResolveOperation, Binding, new string('c', 32), plan);
             return Task.FromResult(plan);
