@@ -30,12 +30,12 @@ internal sealed class FeedbackForm : Form
     private bool _busy;
     // Mono's WinForms lacks Control.DeviceDpi (.NET 4.7); it is read by name where it exists.
     private new int DeviceDpi => (int?)typeof(Control).GetProperty("DeviceDpi")?.GetValue(this) ?? 96;
-    internal FeedbackForm(string code, Func<FeedbackHttpClient> clientFactory = null) : this(code, clientFactory, null) { }
-    internal FeedbackForm(string code, Func<FeedbackHttpClient> clientFactory, Action<string, string> showResult)
+    internal FeedbackForm(string dataDirectory, Func<FeedbackHttpClient> clientFactory = null) : this(dataDirectory, clientFactory, null) { }
+    internal FeedbackForm(string dataDirectory, Func<FeedbackHttpClient> clientFactory, Action<string, string> showResult)
     {
         _clientFactory = clientFactory ?? CreateClient;
         _showResult = showResult ?? ((title, message) => MessageBox.Show(this, message, title, MessageBoxButtons.OK, title == "反馈已提交" ? MessageBoxIcon.Information : MessageBoxIcon.Warning));
-        FeedbackHistory.Start(code);
+        FeedbackHistory.Start(dataDirectory);
         Text = "问题反馈"; Font = new Font("Microsoft YaHei UI", 9F); AutoScaleMode = AutoScaleMode.Font; Size = new Size(600, 740); MinimumSize = new Size(500, 700);
         StartPosition = FormStartPosition.CenterParent; BackColor = ButtonTheme.SurfaceColor; _code.UseSystemPasswordChar = true;
         var page = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(20) };
@@ -64,7 +64,7 @@ internal sealed class FeedbackForm : Form
             actions.Width = width;
             _submit.Width = _reset.Width = _copy.Width = width - 10;
             _status.MaximumSize = new Size(width, 0);
-            foreach (var text in labels) text.MaximumSize = new Size(width, 0);
+            foreach (var control in labels) control.MaximumSize = new Size(width, 0);
         };
         page.SizeChanged += (_, __) => update(); Shown += (_, __) => update();
         _guard = new BusyOverlay(this);
@@ -274,7 +274,7 @@ internal sealed class FeedbackForm : Form
             _code.Clear(); _submit.Enabled = false; _submit.Text = "已提交"; _status.Text = "反馈已提交\r\n反馈编号：" + reference; _reference = reference; _copy.Visible = true;
             // Scrolling is posted with BeginInvoke so it runs after layout has handled the new
             // status text and the copy button.
-            BeginInvoke((Action)scroll);
+            BeginInvoke((Action)ScrollToStatus);
             FeedbackHistory.RecordProviderEvent("feedback", "unknown", null, "completed");
             _showResult("反馈已提交", _status.Text);
         }
@@ -301,7 +301,7 @@ internal sealed class FeedbackForm : Form
             _thumbs.Controls.Add(item);
         }
     }
-    private void scroll()
+    private void ScrollToStatus()
     {
         // Controls[0] is the page panel added first in the constructor; this depends on that panel
         // staying first.

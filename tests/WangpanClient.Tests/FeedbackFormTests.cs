@@ -56,7 +56,7 @@ public class FeedbackFormTests
                 boxes.Single(box => box.Multiline).Text = "读取分享时卡住";
                 submit.PerformClick();
                 OverlayTests.Pump(() => shown != null);
-                // scroll() takes the form's first control as its page, so the overlay must not stay in front of it.
+                // ScrollToStatus() takes the form's first control as its page, so the overlay must not stay in front of it.
                 Assert.Same(submit.Parent.Parent, form.Controls[0]);
             }
         });
