@@ -90,7 +90,7 @@ internal sealed class FeedbackForm : Form
             // held is refused as a whole.
             if (_selected.Count + dialog.FileNames.Length > 5) { _status.Text = "最多上传 5 张图片。"; return; }
             _busy = true;
-            using (var guard = _guard.Begin("正在读取图片，请稍候…", null))
+            using (_guard.Begin("正在读取图片，请稍候…", null))
                 try
                 {
                     var files = dialog.FileNames;
@@ -242,8 +242,7 @@ internal sealed class FeedbackForm : Form
                             await client.PostFeedbackAsync("/v2/feedback/" + draftId + "/attachments/" + item.Slot, item.Data, item.MediaType, token, CancellationToken.None);
                         }
                         progress.Update("正在确认提交结果，请稍候…");
-                        var result = await client.PostFeedbackAsync("/v2/feedback/" + draftId + "/complete", System.Text.Encoding.UTF8.GetBytes("{}"), "application/json", token, CancellationToken.None);
-                        completed = result;
+                        completed = await client.PostFeedbackAsync("/v2/feedback/" + draftId + "/complete", System.Text.Encoding.UTF8.GetBytes("{}"), "application/json", token, CancellationToken.None);
                     }
                 }
                 catch (Exception error)

@@ -58,7 +58,7 @@ namespace Feedback {
 						)
 							foreach (
 								var item in JsonHelper.GetObjectList(saved, "events")
-									.Where<Dictionary<string, object>>(
+									.Where(
 										IsValidEvent
 									)
 							) events.Add(item);
