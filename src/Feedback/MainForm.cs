@@ -279,7 +279,7 @@ namespace Feedback {
             foreach (Control item in control.Controls) ApplyColors(item, background, text, accent);
         }
         private void RecordFileOpen(string stage, bool fileExists, Process process, Exception error) {
-            try { var val = new Dictionary<string, object>{{"stage",stage},{"file_exists",fileExists},{"utc",DateTime.UtcNow.ToString("o")},{"process_handle_returned",process!=null}}; if(process!=null){ val["process_id"]=process.Id; val["process_already_exited"]=process.HasExited; } if(error!=null){ val["error_type"]=error.GetType().Name; val["hresult"]=error.HResult; if(error is Win32Exception w)val["native_error"]=w.NativeErrorCode; } JsonHelper.WriteAllTextAtomic(Path.Combine(dataDirectory,"last-file-open.private.json"), JsonHelper.SerializeJson(val)); }catch(Exception){}
+            try { var details = new Dictionary<string, object>{{"stage",stage},{"file_exists",fileExists},{"utc",DateTime.UtcNow.ToString("o")},{"process_handle_returned",process!=null}}; if(process!=null){ details["process_id"]=process.Id; details["process_already_exited"]=process.HasExited; } if(error!=null){ details["error_type"]=error.GetType().Name; details["hresult"]=error.HResult; if(error is Win32Exception w)details["native_error"]=w.NativeErrorCode; } JsonHelper.WriteAllTextAtomic(Path.Combine(dataDirectory,"last-file-open.private.json"), JsonHelper.SerializeJson(details)); }catch(Exception){}
         }
 
         private void BuildTabs(TableLayoutPanel layout, TableLayoutPanel form, FlowLayoutPanel actions, TableLayoutPanel taskLayout, Button browseButton) {
@@ -287,19 +287,19 @@ namespace Feedback {
             tabs.Dock = DockStyle.Fill; tabs.Padding = new Point(24,10);
             TabPage file = new TabPage("文件"){Padding=new Padding(16)}, download = new TabPage("下载"){Padding=new Padding(16)}, mine = new TabPage("我的"){Padding=new Padding(16)};
             tabs.TabPages.AddRange(new[] { file, download, mine });
-            TableLayoutPanel filePage, ma; Button auth, feedback, update;
+            TableLayoutPanel filePage, minePanel; Button auth, feedback, update;
             filePage = new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=3};
             filePage.RowStyles.Add(new RowStyle(SizeType.AutoSize));filePage.RowStyles.Add(new RowStyle(SizeType.AutoSize));filePage.RowStyles.Add(new RowStyle(SizeType.Percent,100));filePage.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
             file.Controls.Add(filePage);
             TableLayoutPanel source=new TableLayoutPanel{Dock=DockStyle.Fill,AutoSize=true,ColumnCount=2,RowCount=2};
             source.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));source.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));AddField(source,0,"分享链接或分享文本",shareLinkTextBox);AddField(source,1,"提取码",extractCodeTextBox);filePage.Controls.Add(source,0,0);filePage.Controls.Add(actions,0,1);filePage.Controls.Add(fileTree,0,2);
             taskLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); download.Controls.Add(taskLayout);
-            ma=new TableLayoutPanel{Dock=DockStyle.Top,AutoSize=true,ColumnCount=3,RowCount=4};
-            ma.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));ma.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));ma.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));mine.Controls.Add(ma);AddField(ma,0,"保存目录",outputTextBox);ma.Controls.Add(browseButton,2,0);
-            auth=CreateButton("授权管理");ma.Controls.Add(auth,1,1);auth.Click+=OnAuthClick;
-            feedback=CreateButton("问题反馈");ma.Controls.Add(feedback,1,2);feedback.Click+=OnFeedbackClick;
-            update=CreateButton("检查更新");ma.Controls.Add(update,1,3);update.Click+=OnCheckUpdateClick;
-            ma.AutoSizeMode=AutoSizeMode.GrowAndShrink;ma.RowStyles.Clear();for(int i=0;i<3;i++)ma.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            minePanel=new TableLayoutPanel{Dock=DockStyle.Top,AutoSize=true,ColumnCount=3,RowCount=4};
+            minePanel.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));minePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));minePanel.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));mine.Controls.Add(minePanel);AddField(minePanel,0,"保存目录",outputTextBox);minePanel.Controls.Add(browseButton,2,0);
+            auth=CreateButton("授权管理");minePanel.Controls.Add(auth,1,1);auth.Click+=OnAuthClick;
+            feedback=CreateButton("问题反馈");minePanel.Controls.Add(feedback,1,2);feedback.Click+=OnFeedbackClick;
+            update=CreateButton("检查更新");minePanel.Controls.Add(update,1,3);update.Click+=OnCheckUpdateClick;
+            minePanel.AutoSizeMode=AutoSizeMode.GrowAndShrink;minePanel.RowStyles.Clear();for(int i=0;i<3;i++)minePanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             TableLayoutPanel content=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=2};
             content.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));content.RowStyles.Add(new RowStyle(SizeType.Percent,100));content.RowStyles.Add(new RowStyle(SizeType.Absolute,42));
             content.Controls.Add(tabs,0,0);
@@ -457,10 +457,10 @@ namespace Feedback {
             if (!clearCompleted && id == null) return; if (downloads.Active) { statusLabel.Text = "请先暂停下载，等待停止后再删除任务。"; FormToast.ShowToast(this, statusLabel.Text); return; }
             string text = clearCompleted ? "清除已完成记录？已经保存的文件会保留，仍有关联操作的记录暂时保留。" : "删除这条下载记录？未完成的下载进度会一并删除，之后无法继续该任务；已经保存的文件会保留。";
             if (MessageBox.Show(this, text, "删除任务", MessageBoxButtons.OKCancel, MessageBoxIcon.None) != DialogResult.OK) return;
-            await RunTaskOperation(() => downloads.RemoveTasks(id, clearCompleted), clearCompleted);
+            await RunDeleteOperation(() => downloads.RemoveTasks(id, clearCompleted), clearCompleted);
         }
 
-        internal Task RunTaskOperation(Func<int> remove, bool keepLinked) {
+        internal Task RunDeleteOperation(Func<int> remove, bool keepLinked) {
             if (deleting || operating || querying || closing)
                 return Task.FromResult(0);
             deleteTask = DeleteTasksCoreAsync(remove, keepLinked);
@@ -580,7 +580,7 @@ namespace Feedback {
             else if (action == "重新下载") await RedownloadTaskAsync(key);
             else await ResumeTaskAsync(key);
         }
-        internal static string FormatSize(WangpanClient.DownloadTask task) { if (task.Size < 0) return "未知"; double data = task.Size; string[] array = new string[]{"B","KB","MB","GB","TB"}; int i = 0; while (data >= 1000 && i < array.Length-1) { data /= 1000; i++; } return data.ToString(i == 0 ? "0" : "0.##") + " " + array[i]; }
+        internal static string FormatSize(WangpanClient.DownloadTask task) { if (task.Size < 0) return "未知"; double size = task.Size; string[] units = new string[]{"B","KB","MB","GB","TB"}; int i = 0; while (size >= 1000 && i < units.Length-1) { size /= 1000; i++; } return size.ToString(i == 0 ? "0" : "0.##") + " " + units[i]; }
         private object GetCellValue(WangpanClient.DownloadTask task, int column) { return column == 7 ? FormatSize(task) : column < 5 ? rowCache.GetCell(task,column) : GetCellText(task, column); }
 
         private void RefreshTasks() {

@@ -48,8 +48,8 @@ namespace Feedback {
 				(task.DownloadNetworkBytes > 0 && task.DownloadMilliseconds == 0)) return "统计不可用";
 			// The unit is MiB per second. For example, 5242880 bytes over 2000 ms gives 5 / 2 =
 			// 2.50. The invariant culture keeps the decimal point regardless of the user's locale.
-			double v = task.DownloadNetworkBytes == 0 ? 0 : (task.DownloadNetworkBytes / 1048576.0) * 1000 / task.DownloadMilliseconds;
-			return "平均 " + v.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+			double mibPerSecond = task.DownloadNetworkBytes == 0 ? 0 : (task.DownloadNetworkBytes / 1048576.0) * 1000 / task.DownloadMilliseconds;
+			return "平均 " + mibPerSecond.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
 		}
 		internal static void ResetDownloadStatistics(WangpanClient.DownloadTask task) {
 			task.DownloadStatisticsAvailable = false;

@@ -79,12 +79,12 @@ namespace Feedback
         /// </summary>
         private static int CompareVersions(string left, string right)
         {
-            int[] a = ParseVersion(left), b = ParseVersion(right);
+            int[] leftParts = ParseVersion(left), rightParts = ParseVersion(right);
             for (int index = 0; index < 4; index++)
             {
-                if (a[index] != b[index])
+                if (leftParts[index] != rightParts[index])
                 {
-                    return a[index] < b[index] ? -1 : 1;
+                    return leftParts[index] < rightParts[index] ? -1 : 1;
                 }
             }
 
