@@ -673,7 +673,7 @@ namespace Feedback {
         }
         private void OnFeedbackClick(object sender, EventArgs e) {
             if (deleting || operating || querying || closing) return;
-            using (var dialog = new FeedbackForm(dataDirectory, (Func<FeedbackHttpClient>)null)) dialog.ShowDialog(this);
+            using (var dialog = new FeedbackForm(dataDirectory, null)) dialog.ShowDialog(this);
         }
         private async void OnCheckUpdateClick(object sender, EventArgs e) { await CheckForUpdatesAsync(true); }
 
