@@ -279,7 +279,7 @@ namespace Feedback {
             foreach (Control item in control.Controls) ApplyColors(item, background, text, accent);
         }
         private void RecordFileOpen(string stage, bool fileExists, Process process, Exception error) {
-            try { var val = new Dictionary<string, object>{{"stage",stage},{"file_exists",fileExists},{"utc",DateTime.UtcNow.ToString("o")},{"process_handle_returned",process!=null}}; if(process!=null){ val["process_id"]=process.Id; val["process_already_exited"]=process.HasExited; } if(error!=null){ val["error_type"]=error.GetType().Name; val["hresult"]=error.HResult; if(error is Win32Exception w)val["native_error"]=w.NativeErrorCode; } JsonHelper.WriteAllTextAtomic(Path.Combine(dataDirectory,"last-file-open.private.json"), JsonHelper.SerializeJson(val)); }catch(Exception){}
+            try { var details = new Dictionary<string, object>{{"stage",stage},{"file_exists",fileExists},{"utc",DateTime.UtcNow.ToString("o")},{"process_handle_returned",process!=null}}; if(process!=null){ details["process_id"]=process.Id; details["process_already_exited"]=process.HasExited; } if(error!=null){ details["error_type"]=error.GetType().Name; details["hresult"]=error.HResult; if(error is Win32Exception w)details["native_error"]=w.NativeErrorCode; } JsonHelper.WriteAllTextAtomic(Path.Combine(dataDirectory,"last-file-open.private.json"), JsonHelper.SerializeJson(details)); }catch(Exception){}
         }
 
         private void BuildTabs(TableLayoutPanel layout, TableLayoutPanel form, FlowLayoutPanel actions, TableLayoutPanel taskLayout, Button browseButton) {
@@ -287,19 +287,19 @@ namespace Feedback {
             tabs.Dock = DockStyle.Fill; tabs.Padding = new Point(24,10);
             TabPage file = new TabPage("文件"){Padding=new Padding(16)}, download = new TabPage("下载"){Padding=new Padding(16)}, mine = new TabPage("我的"){Padding=new Padding(16)};
             tabs.TabPages.AddRange(new[] { file, download, mine });
-            TableLayoutPanel filePage, ma; Button auth, feedback, update;
+            TableLayoutPanel filePage, minePanel; Button auth, feedback, update;
             filePage = new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=3};
             filePage.RowStyles.Add(new RowStyle(SizeType.AutoSize));filePage.RowStyles.Add(new RowStyle(SizeType.AutoSize));filePage.RowStyles.Add(new RowStyle(SizeType.Percent,100));filePage.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
             file.Controls.Add(filePage);
             TableLayoutPanel source=new TableLayoutPanel{Dock=DockStyle.Fill,AutoSize=true,ColumnCount=2,RowCount=2};
             source.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));source.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));AddField(source,0,"分享链接或分享文本",shareLinkTextBox);AddField(source,1,"提取码",extractCodeTextBox);filePage.Controls.Add(source,0,0);filePage.Controls.Add(actions,0,1);filePage.Controls.Add(fileTree,0,2);
             taskLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); download.Controls.Add(taskLayout);
-            ma=new TableLayoutPanel{Dock=DockStyle.Top,AutoSize=true,ColumnCount=3,RowCount=4};
-            ma.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));ma.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));ma.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));mine.Controls.Add(ma);AddField(ma,0,"保存目录",outputTextBox);ma.Controls.Add(browseButton,2,0);
-            auth=CreateButton("授权管理");ma.Controls.Add(auth,1,1);auth.Click+=OnAuthClick;
-            feedback=CreateButton("问题反馈");ma.Controls.Add(feedback,1,2);feedback.Click+=OnFeedbackClick;
-            update=CreateButton("检查更新");ma.Controls.Add(update,1,3);update.Click+=OnCheckUpdateClick;
-            ma.AutoSizeMode=AutoSizeMode.GrowAndShrink;ma.RowStyles.Clear();for(int i=0;i<3;i++)ma.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            minePanel=new TableLayoutPanel{Dock=DockStyle.Top,AutoSize=true,ColumnCount=3,RowCount=4};
+            minePanel.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));minePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));minePanel.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));mine.Controls.Add(minePanel);AddField(minePanel,0,"保存目录",outputTextBox);minePanel.Controls.Add(browseButton,2,0);
+            auth=CreateButton("授权管理");minePanel.Controls.Add(auth,1,1);auth.Click+=OnAuthClick;
+            feedback=CreateButton("问题反馈");minePanel.Controls.Add(feedback,1,2);feedback.Click+=OnFeedbackClick;
+            update=CreateButton("检查更新");minePanel.Controls.Add(update,1,3);update.Click+=OnCheckUpdateClick;
+            minePanel.AutoSizeMode=AutoSizeMode.GrowAndShrink;minePanel.RowStyles.Clear();for(int i=0;i<3;i++)minePanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             TableLayoutPanel content=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=2};
             content.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));content.RowStyles.Add(new RowStyle(SizeType.Percent,100));content.RowStyles.Add(new RowStyle(SizeType.Absolute,42));
             content.Controls.Add(tabs,0,0);
@@ -327,9 +327,9 @@ namespace Feedback {
         private void ResumeTask(string key, string server, string token) {
             var item = downloads.GetTasksSnapshot().First(task => task.Key == key);
             if (!string.IsNullOrEmpty(item.PendingPublishSha256)) { downloads.RetrySave(key); return; }
-            if (item.Kind == "media") downloads.RegisterMediaResolver(key, new Func<WangpanClient.DownloadTask, bool, CancellationToken, Task<MediaPlan>>(ResolveMediaAsync));
+            if (item.Kind == "media") downloads.RegisterMediaResolver(key, ResolveMediaAsync);
             else if (string.IsNullOrEmpty(item.V2Instance)) downloads.ResumeWithService(key, new RemoteDownloadClient(server, token));
-            else if (item.V2BindingVersion == 0) downloads.RegisterMediaResolver(key, new Func<WangpanClient.DownloadTask, bool, CancellationToken, Task<CloudFileInfo>>(ResolveShareFileAsync));
+            else if (item.V2BindingVersion == 0) downloads.RegisterShareResolver(key, ResolveShareFileAsync);
             else downloads.ResumeWithAuthorization(key, DownloadManager.GetAuthorization(item), ResolveShareFileAsync);
         }
         private RemoteDownloadClient CreateRemoteClient() { return new RemoteDownloadClient(serverTextBox.Text, accessTokenTextBox.Text); }
@@ -443,8 +443,8 @@ namespace Feedback {
             using (DownloadSession session = await DownloadSessionFactory.OpenSessionAsync(selection.Endpoint,selection.Binding,queryCancellation.Token)) { await PreflightChecker.PreflightAsync(session,shareRef,selected.Select(item => JsonHelper.GetString(item, "id")),queryCancellation.Token); }
             await Task.Run(() => store.UseAuthorization(authorization, () => {
                 if (selected.All(item => JsonHelper.GetString(item, "kind") == "media")) {
-                    string[] keys = downloads.AddVideoKeys(selected, shareData, selection.Endpoint, selection.Binding.InstanceId, outputDirectory);
-                    foreach (string key in keys) downloads.RegisterMediaResolver(key, new Func<WangpanClient.DownloadTask, bool, CancellationToken, Task<MediaPlan>>(ResolveMediaAsync));
+                    string[] keys = downloads.AddVideoTasks(selected, shareData, selection.Endpoint, selection.Binding.InstanceId, outputDirectory);
+                    foreach (string key in keys) downloads.RegisterMediaResolver(key, ResolveMediaAsync);
                 } else downloads.QueueFiles(selected, shareData, selection, shareIdentity, outputDirectory, 16, ResolveShareFileAsync);
                 return true;
             }));
@@ -457,10 +457,10 @@ namespace Feedback {
             if (!clearCompleted && id == null) return; if (downloads.Active) { statusLabel.Text = "请先暂停下载，等待停止后再删除任务。"; FormToast.ShowToast(this, statusLabel.Text); return; }
             string text = clearCompleted ? "清除已完成记录？已经保存的文件会保留，仍有关联操作的记录暂时保留。" : "删除这条下载记录？未完成的下载进度会一并删除，之后无法继续该任务；已经保存的文件会保留。";
             if (MessageBox.Show(this, text, "删除任务", MessageBoxButtons.OKCancel, MessageBoxIcon.None) != DialogResult.OK) return;
-            await RunTaskOperation(() => downloads.RemoveTasks(id, clearCompleted), clearCompleted);
+            await RunDeleteOperation(() => downloads.RemoveTasks(id, clearCompleted), clearCompleted);
         }
 
-        internal Task RunTaskOperation(Func<int> remove, bool keepLinked) {
+        internal Task RunDeleteOperation(Func<int> remove, bool keepLinked) {
             if (deleting || operating || querying || closing)
                 return Task.FromResult(0);
             deleteTask = DeleteTasksCoreAsync(remove, keepLinked);
@@ -537,7 +537,7 @@ namespace Feedback {
 
         private async Task PauseTaskAsync(string key) {
             if (key == null) return;
-            await RunQueueOperation(() => { FeedbackHistory.RecordProviderEvent("pause", "unknown", key, "requested"); downloads.MarkTaskPaused(key); return "正在暂停并保存下载进度"; });
+            await RunQueueOperation(() => { FeedbackHistory.RecordProviderEvent("pause", "unknown", key, "requested"); downloads.PauseTask(key); return "正在暂停并保存下载进度"; });
         }
         private async Task ResumeTaskAsync(string key) {
             string server = serverTextBox.Text, token = accessTokenTextBox.Text;
@@ -580,7 +580,7 @@ namespace Feedback {
             else if (action == "重新下载") await RedownloadTaskAsync(key);
             else await ResumeTaskAsync(key);
         }
-        internal static string FormatSize(WangpanClient.DownloadTask task) { if (task.Size < 0) return "未知"; double data = task.Size; string[] array = new string[]{"B","KB","MB","GB","TB"}; int i = 0; while (data >= 1000 && i < array.Length-1) { data /= 1000; i++; } return data.ToString(i == 0 ? "0" : "0.##") + " " + array[i]; }
+        internal static string FormatSize(WangpanClient.DownloadTask task) { if (task.Size < 0) return "未知"; double size = task.Size; string[] units = new string[]{"B","KB","MB","GB","TB"}; int i = 0; while (size >= 1000 && i < units.Length-1) { size /= 1000; i++; } return size.ToString(i == 0 ? "0" : "0.##") + " " + units[i]; }
         private object GetCellValue(WangpanClient.DownloadTask task, int column) { return column == 7 ? FormatSize(task) : column < 5 ? rowCache.GetCell(task,column) : GetCellText(task, column); }
 
         private void RefreshTasks() {
@@ -658,7 +658,7 @@ namespace Feedback {
             string server = serverTextBox.Text, token = accessTokenTextBox.Text;
             await RunQueueOperation(() => {
                 bool needsService = downloads.GetTasksSnapshot().Any(task => DownloadManager.IsResumable(task) && string.IsNullOrEmpty(task.V2Instance) && string.IsNullOrEmpty(task.PendingPublishSha256));
-                int resumed = downloads.ResumeAllTasksWithMedia(needsService ? new RemoteDownloadClient(server, token) : null, ResolveShareFileAsync, ResolveMediaAsync);
+                int resumed = downloads.ResumeAllTasks(needsService ? new RemoteDownloadClient(server, token) : null, ResolveShareFileAsync, ResolveMediaAsync);
                 return resumed != 0 ? "已继续 " + resumed + " 个任务。" : "暂无可继续任务；正在暂停的任务请稍后继续。";
             });
         }
@@ -673,7 +673,7 @@ namespace Feedback {
         }
         private void OnFeedbackClick(object sender, EventArgs e) {
             if (deleting || operating || querying || closing) return;
-            using (var dialog = new FeedbackForm(dataDirectory, (Func<FeedbackHttpClient>)null)) dialog.ShowDialog(this);
+            using (var dialog = new FeedbackForm(dataDirectory, null)) dialog.ShowDialog(this);
         }
         private async void OnCheckUpdateClick(object sender, EventArgs e) { await CheckForUpdatesAsync(true); }
 
