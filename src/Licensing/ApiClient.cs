@@ -21,22 +21,22 @@ namespace Licensing {
         /// Redirects, cookies and proxies are off, so a 3xx reply reaches the status check below
         /// instead of being followed.
         /// </summary>
-        internal RequestSender(ServiceEndpoint b) : this(b, new HttpClientHandler() {
+        internal RequestSender(ServiceEndpoint endpoint) : this(endpoint, new HttpClientHandler() {
             AllowAutoRedirect=false,
             UseCookies=false,
             UseProxy=false
         }) { }
-        internal RequestSender(ServiceEndpoint b, HttpMessageHandler c) {
-            if(b == null || c == null) {
+        internal RequestSender(ServiceEndpoint endpoint, HttpMessageHandler handler) {
+            if(endpoint == null || handler == null) {
                 throw new ArgumentException();
             }
-            endpointInfo = b;
-            httpClient=new HttpClient(c, true);
+            endpointInfo = endpoint;
+            httpClient=new HttpClient(handler, true);
             // The client-wide timeout is disabled because each attempt sets its own 45-second
             // limit through a linked token.
             httpClient.Timeout=Timeout.InfiniteTimeSpan;
         }
-        internal async Task<Dictionary<string, object>> SendWithRetryAsync(string endpoint, string path, byte[] body, Func<byte[], Dictionary<string, string>> headers, CancellationToken ct) {
+        internal async Task<Dictionary<string, object>> SendWithRetryAsync(string method, string path, byte[] body, Func<byte[], Dictionary<string, string>> headers, CancellationToken ct) {
             if(global::Feedback.UpdateManager.Configured && endpointInfo.ServiceUri.AbsoluteUri.TrimEnd('/') == global::Feedback.ServerEndpointGuard.ApiBaseUrl && global::Feedback.UpdateManager.IsKnownRoute(path)) {
                 await global::Feedback.UpdateManager.CheckForUpdateAsync(false, ct).ConfigureAwait(false);
                 global::Feedback.UpdateManager.ThrowIfUpdateRequired();
@@ -44,7 +44,7 @@ namespace Licensing {
             byte[] payload;
             // The enrollment route allows up to 256 KiB, every other route 32 KiB; a GET must have
             // an empty but non-null body.
-            if((endpoint != "GET" && endpoint != "POST") || body == null || body.Length > (path == "/v2/devices/enroll" ? 256 * 1024 : 32 * 1024) || (endpoint == "GET" && body.Length != 0)) {
+            if((method != "GET" && method != "POST") || body == null || body.Length > (path == "/v2/devices/enroll" ? 256 * 1024 : 32 * 1024) || (method == "GET" && body.Length != 0)) {
                 throw new ArgumentException("服务请求不合法");
             }
             // The body is copied so later changes to the caller's array cannot alter a retried
@@ -54,7 +54,7 @@ namespace Licensing {
                 ct.ThrowIfCancellationRequested();
                 int delay;
                 try {
-                    return await this.SendOnceAsync(endpoint, path, payload, headers, ct).ConfigureAwait(false);
+                    return await this.SendOnceAsync(method, path, payload, headers, ct).ConfigureAwait(false);
                 } catch(ApiException ex) {
                     // Only the first attempt is retried, and only for a 429 with code
                     // "rate_limited" and a usable Retry-After of 1 to 60 seconds.
@@ -90,23 +90,23 @@ namespace Licensing {
             }
             return value != null && Regex.IsMatch(value, @"\A[1-9][0-9]?\z") && int.TryParse(value, out int seconds) && seconds <= 60 ? seconds : 0;
         }
-        private async Task<Dictionary<string, object>> SendOnceAsync(string endpoint, string path, byte[] body, Func<byte[], Dictionary<string, string>>? headers, CancellationToken ct) {
+        private async Task<Dictionary<string, object>> SendOnceAsync(string method, string path, byte[] body, Func<byte[], Dictionary<string, string>>? headers, CancellationToken ct) {
             int maxBytes=path == "/v2/devices/enroll" ? 256 * 1024 : 32 * 1024;
-            if(body == null || body.Length > maxBytes || (endpoint != "GET" && endpoint != "POST") || (endpoint == "GET" && body.Length != 0)) {
+            if(body == null || body.Length > maxBytes || (method != "GET" && method != "POST") || (method == "GET" && body.Length != 0)) {
                 throw new ArgumentException("服务请求不合法");
             }
             byte[] bodyCopy=(byte[])body.Clone();
             Uri url=endpointInfo.CreateRequestUri(path);
             // Job status polls are paced through RequestThrottle, keyed by the full URL.
-            if(endpoint == "GET" && Regex.IsMatch(path, @"\A/v2/jobs/[0-9a-f]{32}\z")) {
+            if(method == "GET" && Regex.IsMatch(path, @"\A/v2/jobs/[0-9a-f]{32}\z")) {
                 await RequestThrottle.WaitForSlotAsync(url.AbsoluteUri, ct).ConfigureAwait(false);
             }
             using CancellationTokenSource requestCancellation=CancellationTokenSource.CreateLinkedTokenSource(ct, endpointInfo.ServiceUri.AbsoluteUri.TrimEnd('/') == global::Feedback.ServerEndpointGuard.ApiBaseUrl && global::Feedback.UpdateManager.IsKnownRoute(path) ? global::Feedback.UpdateManager.BusinessCancellation : CancellationToken.None);
             requestCancellation.CancelAfter(45000);
-            using HttpRequestMessage request=new HttpRequestMessage(new HttpMethod(endpoint), url);
+            using HttpRequestMessage request=new HttpRequestMessage(new HttpMethod(method), url);
             request.Headers.Add("X-WP-Client-Platform", "windows");
             request.Headers.Add("X-WP-Client-Version", global::Feedback.UpdateManager.Installed);
-            if(endpoint == "POST") {
+            if(method == "POST") {
                 request.Content = new ByteArrayContent(bodyCopy);
                 request.Content.Headers.ContentType=new MediaTypeHeaderValue("application/json");
             }
@@ -153,24 +153,24 @@ namespace Licensing {
                 try {
                     // The decoder throws on invalid UTF-8; an unreadable error body leaves the
                     // error code null instead of hiding the HTTP status.
-                    Dictionary<string, object> response_=JsonHelper.DeserializeJson(new UTF8Encoding(false, true).GetString(buffer.ToArray()));
-                    if(response_.TryGetValue("error", out object? errorValue) && errorValue is Dictionary<string, object> inner && inner.TryGetValue("code", out object? codeValue) && codeValue is string innerCode) error=innerCode;
+                    Dictionary<string, object> errorBody=JsonHelper.DeserializeJson(new UTF8Encoding(false, true).GetString(buffer.ToArray()));
+                    if(errorBody.TryGetValue("error", out object? errorValue) && errorValue is Dictionary<string, object> inner && inner.TryGetValue("code", out object? codeValue) && codeValue is string innerCode) error=innerCode;
                 } catch(ArgumentException) {
                 } catch(InvalidOperationException) {
                 }
                 if(status == 426 && error == "client_update_required" && endpointInfo.ServiceUri.AbsoluteUri.TrimEnd('/') == global::Feedback.ServerEndpointGuard.ApiBaseUrl) {
                     global::Feedback.UpdateManager.ApplyUpdateResponse(JsonHelper.DeserializeJson(new UTF8Encoding(false, true).GetString(buffer.ToArray())));
                 }
-                ApiException errorValue2=new ApiException(status, error, GetRetryAfterSeconds(response));
-                errorValue2.RequestTag=path;
+                ApiException apiError=new ApiException(status, error, GetRetryAfterSeconds(response));
+                apiError.RequestTag=path;
                 string media=response.Content.Headers.ContentType == null ? "unspecified" : response.Content.Headers.ContentType.MediaType;
                 // Only the media type category is kept, never the body text.
-                errorValue2.ErrorTag=media == "application/json" || media == "text/html" || media == "text/plain" ? media : "other";
+                apiError.ErrorTag=media == "application/json" || media == "text/html" || media == "text/plain" ? media : "other";
                 string requestId="";
                 // A missing or unreadable request_id is logged as an empty string.
                 try { requestId=JsonHelper.GetString(JsonHelper.DeserializeJson(new UTF8Encoding(false, true).GetString(buffer.ToArray())), "request_id"); } catch(Exception) {}
                 FeedbackHistory.RecordRouteEvent(path, status, requestId, error ?? "request_failed");
-                throw errorValue2;
+                throw apiError;
             }
             Dictionary<string, object> result=JsonHelper.DeserializeJson(new UTF8Encoding(false, true).GetString(buffer.ToArray()));
             FeedbackHistory.RecordRouteEvent(path, status, JsonHelper.GetString(result, "request_id"), "ok");
