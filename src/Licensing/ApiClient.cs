@@ -182,15 +182,15 @@ namespace Licensing {
     internal static class VersionGuard {
         internal const string ProtocolVersion="1.0.0";
         /// <summary>
-        /// Requires protocol_version 2; any ProtocolVersion greater than maximum is accepted even
-        /// though maximum itself may be higher than the client's version.
+        /// Requires protocol major version 2 and a non-negative minor version, and rejects a client
+        /// whose ProtocolVersion is lower than minClientVersion.
         /// </summary>
-        internal static void EnsureCompatible(int protocol_version, int minimum, string maximum) {
-            if(protocol_version != 2 || minimum < 0) throw new ArgumentException("服务协议不兼容，请更新软件");
-            var current=ParseVersion(ProtocolVersion); var peer=ParseVersion(maximum);
-            // Compares major, minor and patch in order; e.g. client 1.0.0 against maximum 1.2.0
+        internal static void EnsureCompatible(int protocolMajor, int protocolMinor, string minClientVersion) {
+            if(protocolMajor != 2 || protocolMinor < 0) throw new ArgumentException("服务协议不兼容，请更新软件");
+            var current=ParseVersion(ProtocolVersion); var required=ParseVersion(minClientVersion);
+            // Compares major, minor and patch in order; e.g. client 1.0.0 against minClientVersion 1.2.0
             // fails at the minor part.
-            for(int i=0;i<3;i++) { if(current[i] > peer[i]) return; if(current[i] < peer[i]) throw new ArgumentException("客户端版本过旧，请更新软件"); }
+            for(int i=0;i<3;i++) { if(current[i] > required[i]) return; if(current[i] < required[i]) throw new ArgumentException("客户端版本过旧，请更新软件"); }
         }
         private static int[] ParseVersion(string version) {
             // Each part is 0 or up to six digits without leading zeros, so int.Parse below cannot
