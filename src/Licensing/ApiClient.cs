@@ -162,10 +162,10 @@ namespace Licensing {
                     global::Feedback.UpdateManager.ApplyUpdateResponse(JsonHelper.DeserializeJson(new UTF8Encoding(false, true).GetString(buffer.ToArray())));
                 }
                 ApiException apiError=new ApiException(status, error, GetRetryAfterSeconds(response));
-                apiError.RequestTag=path;
+                apiError.Route=path;
                 string media=response.Content.Headers.ContentType == null ? "unspecified" : response.Content.Headers.ContentType.MediaType;
                 // Only the media type category is kept, never the body text.
-                apiError.ErrorTag=media == "application/json" || media == "text/html" || media == "text/plain" ? media : "other";
+                apiError.ResponseKind=media == "application/json" || media == "text/html" || media == "text/plain" ? media : "other";
                 string requestId="";
                 // A missing or unreadable request_id is logged as an empty string.
                 try { requestId=JsonHelper.GetString(JsonHelper.DeserializeJson(new UTF8Encoding(false, true).GetString(buffer.ToArray())), "request_id"); } catch(Exception) {}

@@ -354,8 +354,8 @@ namespace Licensing
         };
 
         internal readonly string ErrorCategory;
-        internal string RequestTag;
-        internal string ErrorTag;
+        internal string Route;
+        internal string ResponseKind;
         internal readonly string ErrorCode;
         internal readonly int StatusCode;
         internal readonly int RetryAfterSeconds;
