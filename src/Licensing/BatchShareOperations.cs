@@ -16,32 +16,32 @@ internal static class BatchShareOperations
 	{
 		if (request.Route != "/v2/shares/resolve")
 			throw new IOException("批次操作类型不符");
-		Dictionary<string, object> dictionary =
+		Dictionary<string, object> body =
 			JsonHelper.DeserializeJson(new UTF8Encoding(false, true).GetString(request.Body));
-		if (!dictionary.TryGetValue("file_ids", out object obj1) || !(obj1 is System.Collections.IEnumerable) || obj1 is string)
+		if (!body.TryGetValue("file_ids", out object fileIdsValue) || !(fileIdsValue is System.Collections.IEnumerable) || fileIdsValue is string)
 			throw new IOException("批次文件集合不合法");
-		object[] array = ((System.Collections.IEnumerable)obj1).Cast<object>().ToArray<object>();
-		if (array.Length < 1 || array.Length > 100 || array.Any(delegate(object id) { return !(id is string); }))
+		object[] values = ((System.Collections.IEnumerable)fileIdsValue).Cast<object>().ToArray<object>();
+		if (values.Length < 1 || values.Length > 100 || values.Any(delegate(object id) { return !(id is string); }))
 			throw new IOException("批次文件集合不合法");
-		string[] strArray = array.Cast<string>().ToArray<string>();
-		if (strArray.Distinct<string>().Count<string>() != strArray.Length)
+		string[] ids = values.Cast<string>().ToArray<string>();
+		if (ids.Distinct<string>().Count<string>() != ids.Length)
 			throw new IOException("批次编号重复");
-		return strArray;
+		return ids;
 	}
 
-	internal static void WriteBatchCheck(OperationJournal adapter, string session, IEnumerable<FileIdentity> expected)
+	internal static void WriteBatchCheck(OperationJournal journal, string operationId, IEnumerable<FileIdentity> expected)
 	{
-		string[] strArray = ReadRequestedFileIds(adapter.LoadOperation(session));
-		FileIdentity[] array = expected.ToArray<FileIdentity>();
+		string[] requestedIds = ReadRequestedFileIds(journal.LoadOperation(operationId));
+		FileIdentity[] identities = expected.ToArray<FileIdentity>();
 		// The identities must be non-null, have unique ids, and number the same as the requested
 		// ids. Each id is then looked up, so the set must match exactly.
-		if (array.Length != strArray.Length ||
-		    array.Any(delegate(FileIdentity id) { return (object)id == null; }) ||
-		    array.Select(delegate(FileIdentity id) { return id.FileId; }).Distinct<string>().Count<string>() != array.Length)
+		if (identities.Length != requestedIds.Length ||
+		    identities.Any(delegate(FileIdentity identity) { return (object)identity == null; }) ||
+		    identities.Select(delegate(FileIdentity identity) { return identity.FileId; }).Distinct<string>().Count<string>() != identities.Length)
 			throw new IOException("批次检查文件集合不符");
-		Dictionary<string, object>[] objArray = strArray.Select<string, Dictionary<string, object>>((Func<string, Dictionary<string, object>>) delegate(string id)
+		Dictionary<string, object>[] files = requestedIds.Select<string, Dictionary<string, object>>((Func<string, Dictionary<string, object>>) delegate(string id)
 		{
-			FileIdentity identity = array.SingleOrDefault((Func<FileIdentity, bool>) (x => x.FileId == id));
+			FileIdentity identity = identities.SingleOrDefault((Func<FileIdentity, bool>) (x => x.FileId == id));
 			if (identity == null)
 				throw new IOException("批次检查文件缺失");
 			Dictionary<string, object> dictionary = new Dictionary<string, object>
@@ -59,12 +59,12 @@ internal static class BatchShareOperations
 				dictionary.Add("md5", (object) identity.Md5.ToLowerInvariant());
 			return dictionary;
 		}).ToArray<Dictionary<string, object>>();
-		adapter.SaveFilesPayload(session, Encoding.UTF8.GetBytes(
+		journal.SaveFilesPayload(operationId, Encoding.UTF8.GetBytes(
 			JsonHelper.SerializeJson((object) new Dictionary<string, object>
 			{
 				{
 					"files",
-					(object) objArray
+					(object) files
 				}
 			})));
 	}
@@ -73,36 +73,36 @@ internal static class BatchShareOperations
 	/// Returns null when no check has been saved. Otherwise each entry must match the requested id
 	/// at the same position.
 	/// </summary>
-	internal static FileIdentity[] ReadBatchCheck(OperationJournal adapter, string session)
+	internal static FileIdentity[] ReadBatchCheck(OperationJournal journal, string operationId)
 	{
-		string[] left = ReadRequestedFileIds(adapter.LoadOperation(session));
-		byte[] bytes = adapter.ReadFilesPayload(session);
+		string[] requestedIds = ReadRequestedFileIds(journal.LoadOperation(operationId));
+		byte[] bytes = journal.ReadFilesPayload(operationId);
 		if (bytes == null)
 			return null;
 		Dictionary<string, object> dictionary =
 			JsonHelper.DeserializeJson(new UTF8Encoding(false, true).GetString(bytes));
 		if (dictionary.Count != 1)
 			throw new IOException("批次检查格式不合法");
-		Dictionary<string, object>[] objArray = JsonHelper.GetObjectList(dictionary, "files").ToArray<Dictionary<string, object>>();
-		if (objArray.Length != left.Length)
+		Dictionary<string, object>[] entries = JsonHelper.GetObjectList(dictionary, "files").ToArray<Dictionary<string, object>>();
+		if (entries.Length != requestedIds.Length)
 			throw new IOException("批次检查文件集合不符");
-		FileIdentity[] identities = new FileIdentity[left.Length];
-		for (int index = 0; index < left.Length; ++index)
+		FileIdentity[] identities = new FileIdentity[requestedIds.Length];
+		for (int index = 0; index < requestedIds.Length; ++index)
 		{
-			Dictionary<string, object> dictionary1 = objArray[index];
+			Dictionary<string, object> entry = entries[index];
 			// An entry holds id and size, plus md5 only when present. A present md5 must be a
 			// string.
-			if (dictionary1.Count != 2 + (dictionary1.ContainsKey("md5") ? 1 : 0) ||
-			    JsonHelper.GetString(dictionary1, "id") != left[index] ||
-			    !dictionary1.TryGetValue("size", out object obj1) ||
-			    (!(obj1 is int) && !(obj1 is long) || dictionary1.TryGetValue("md5", out object _) && (dictionary1["md5"] == null || !(dictionary1["md5"] is string))))
+			if (entry.Count != 2 + (entry.ContainsKey("md5") ? 1 : 0) ||
+			    JsonHelper.GetString(entry, "id") != requestedIds[index] ||
+			    !entry.TryGetValue("size", out object size) ||
+			    (!(size is int) && !(size is long) || entry.TryGetValue("md5", out object _) && (entry["md5"] == null || !(entry["md5"] is string))))
 				throw new IOException("批次检查身份不合法");
-			if (dictionary1.ContainsKey("md5")) {
+			if (entry.ContainsKey("md5")) {
 				// Stored digests are reconstructed with the only source FileIdentity accepts for
 				// an MD5.
-				identities[index] = new FileIdentity(left[index], Convert.ToInt64(obj1), JsonHelper.GetString(dictionary1, "md5"), "official_share_metadata");
+				identities[index] = new FileIdentity(requestedIds[index], Convert.ToInt64(size), JsonHelper.GetString(entry, "md5"), "official_share_metadata");
 			} else {
-				identities[index] = new FileIdentity(left[index], Convert.ToInt64(obj1), null, null);
+				identities[index] = new FileIdentity(requestedIds[index], Convert.ToInt64(size), null, null);
 			}
 		}
 		return identities;
