@@ -9,7 +9,7 @@ internal sealed class FileIdentity
 	internal readonly long Size;
 	internal readonly string Md5;
 
-	internal FileIdentity(string id, long size, string md5, string decision_source)
+	internal FileIdentity(string id, long size, string md5, string md5Source)
 	{
 		// The id must be decimal with no leading zeros and at most 30 digits. Size ranges from 0
 		// to 549755813888 bytes, which is 512 GiB.
@@ -19,10 +19,10 @@ internal sealed class FileIdentity
 		{
 			// An MD5 is accepted only from the official share metadata source, and a source is
 			// accepted only alongside an MD5.
-			if (!FileVerifier.IsMd5Text(md5) || decision_source != "official_share_metadata")
+			if (!FileVerifier.IsMd5Text(md5) || md5Source != "official_share_metadata")
 				throw new IOException("文件摘要来源不可信");
 		}
-		if (md5 == null && decision_source != null)
+		if (md5 == null && md5Source != null)
 			throw new IOException("文件摘要缺失");
 		this.FileId = id;
 		this.Size = size;

@@ -11,15 +11,15 @@ namespace Licensing {
         /// Milliseconds to mm:ss below one hour, otherwise h:mm:ss; 3725000 gives "1:02:05" and
         /// negative values give "00:00".
         /// </summary>
-        internal static string FormatDuration(long value) { long s = Math.Max(0, value) / 1000; return s < 3600 ? string.Format(CultureInfo.InvariantCulture, "{0:00}:{1:00}", s / 60, s % 60) : string.Format(CultureInfo.InvariantCulture, "{0}:{1:00}:{2:00}", s / 3600, (s / 60) % 60, s % 60); }
+        internal static string FormatDuration(long milliseconds) { long s = Math.Max(0, milliseconds) / 1000; return s < 3600 ? string.Format(CultureInfo.InvariantCulture, "{0:00}:{1:00}", s / 60, s % 60) : string.Format(CultureInfo.InvariantCulture, "{0}:{1:00}:{2:00}", s / 3600, (s / 60) % 60, s % 60); }
 
-        internal static Dictionary<string,object> ParseVideoLink(string input,string handle)
+        internal static Dictionary<string,object> ParseVideoLink(string input,string password)
         {
             // A match must end at the end of the input, whitespace, a query, or a Chinese comma or
             // full stop, so text pasted after the link is left out.
             var videoPage=Regex.Match(input ?? "","https://www\\.bilibili\\.com/(?:video/(?:BV[A-Za-z0-9]{10}|av[1-9][0-9]*)|bangumi/play/(?:ep|ss)[1-9][0-9]*)/?(?=$|[?\\s，。])(?:\\?[^\\s，。]*)?");
             // Any input that is not a matching video page is handled as a share link.
-            if(!videoPage.Success) return RemoteDownloadClient.BuildShareRequest(input,handle);
+            if(!videoPage.Success) return RemoteDownloadClient.BuildShareRequest(input,password);
             Uri uri=new Uri(videoPage.Value); string page=null;
             foreach(string part in uri.Query.TrimStart('?').Split('&')) if(part.StartsWith("p=",StringComparison.Ordinal)) {
                 string value=part.Substring(2); if(page!=null||!Regex.IsMatch(value,@"\A[1-9][0-9]*\z")||!int.TryParse(value,out _)) throw new System.IO.IOException("视频分集参数不合法"); page=value;
