@@ -17,37 +17,37 @@ internal sealed class JobClient
 
     private readonly LicenseBinding binding;
 
-    internal JobClient(OperationJournal b, LicenseBinding c)
+    internal JobClient(OperationJournal operationJournal, LicenseBinding licenseBinding)
     {
-        if (b == null || c == null)
+        if (operationJournal == null || licenseBinding == null)
         {
             throw new ArgumentException();
         }
 
-        journal = b;
-        binding = c;
+        journal = operationJournal;
+        binding = licenseBinding;
     }
 
     /// <summary>
     /// 登记作业并返回操作编号。
     /// 操作编号先记后发，业务字段不可覆盖保留字段 operation_id。
     /// </summary>
-    internal string Submit(string b, Dictionary<string, object> c)
+    internal string Submit(string route, Dictionary<string, object> fields)
     {
-        if (c == null || c.ContainsKey("operation_id"))
+        if (fields == null || fields.ContainsKey("operation_id"))
         {
             throw new ArgumentException("不能覆盖原操作编号");
         }
 
-        string d = Guid.NewGuid().ToString("N");
+        string operationId = Guid.NewGuid().ToString("N");
         // The round trip through JSON gives a separate dictionary, so adding operation_id leaves
         // the caller's fields untouched.
-        Dictionary<string, object> e = JsonHelper.DeserializeJson(JsonHelper.SerializeJson(c));
-        e.Add("operation_id", d);
+        Dictionary<string, object> body = JsonHelper.DeserializeJson(JsonHelper.SerializeJson(fields));
+        body.Add("operation_id", operationId);
         // The record is saved before anything is sent, so an interrupted job can be resumed under
         // the same operation ID.
-        journal.SaveOperation(new OperationJournal.OperationRecord(binding, d, b, System.Text.Encoding.UTF8.GetBytes(JsonHelper.SerializeJson(e))));
-        return d;
+        journal.SaveOperation(new OperationJournal.OperationRecord(binding, operationId, route, System.Text.Encoding.UTF8.GetBytes(JsonHelper.SerializeJson(body))));
+        return operationId;
     }
 
     /// <summary>
@@ -100,46 +100,46 @@ internal sealed class JobClient
     /// 解析作业状态：succeeded 返回结果，blocked/failed 抛出对应异常，
     /// queued/running 返回 null 以继续轮询。
     /// </summary>
-    internal static Dictionary<string, object> ParseResult(Dictionary<string, object> b)
+    internal static Dictionary<string, object> ParseResult(Dictionary<string, object> response)
     {
-        string c = JsonHelper.GetString(b, "status");
+        string status = JsonHelper.GetString(response, "status");
         // A blocked reason is checked before status, so any non-null reason overrides even a
         // succeeded status.
-        if (b.TryGetValue("blocked_reason", out object d) && d != null)
+        if (response.TryGetValue("blocked_reason", out object blockedReason) && blockedReason != null)
         {
-            if (!(d is string))
+            if (!(blockedReason is string))
             {
                 throw new IOException("作业阻断原因类型不合法");
             }
 
             // Only an expired result on a succeeded job gets its own exception; every other
             // reason, or expiry on another status, maps to a 403 ApiException.
-            if (c == "succeeded" && (string)d == "result_expired")
+            if (status == "succeeded" && (string)blockedReason == "result_expired")
             {
                 throw new ResultExpiredException();
             }
 
-            throw new ApiException(403, (string)d, 0);
+            throw new ApiException(403, (string)blockedReason, 0);
         }
 
-        if (c == "failed")
+        if (status == "failed")
         {
-            throw new ServiceUnavailableException(JsonHelper.GetString(b, "error"));
+            throw new ServiceUnavailableException(JsonHelper.GetString(response, "error"));
         }
 
-        if (c == "succeeded")
+        if (status == "succeeded")
         {
-            if (!b.TryGetValue("result", out object e) || !(e is Dictionary<string, object>))
+            if (!response.TryGetValue("result", out object result) || !(result is Dictionary<string, object>))
             {
                 throw new IOException("作业结果缺失");
             }
 
-            return (Dictionary<string, object>)e;
+            return (Dictionary<string, object>)result;
         }
 
         // Only queued and running return null to keep polling; any unknown status throws so the
         // loop cannot spin on it.
-        if (c != "queued" && c != "running")
+        if (status != "queued" && status != "running")
         {
             throw new IOException("作业状态不合法");
         }
