@@ -276,34 +276,34 @@ namespace Licensing {
                 }
             }
         }
-        internal void SaveOperation(OperationRecord e) {
+        internal void SaveOperation(OperationRecord operationRecord) {
             lock (SyncRoot) {
-                string operation = e.OperationId;
+                string operation = operationRecord.OperationId;
                 Dictionary<string, object> record = new Dictionary<string, object>();
                 record.Add("schema", 1);
-                record.Add("instance", e.Identity.InstanceId);
-                record.Add("license", e.Identity.LicenseId);
-                record.Add("device", e.Identity.DeviceId);
-                record.Add("binding", e.Identity.BindingVersion);
-                record.Add("operation", e.OperationId);
-                record.Add("route", e.Route);
-                record.Add("body", Convert.ToBase64String(e.Body));
+                record.Add("instance", operationRecord.Identity.InstanceId);
+                record.Add("license", operationRecord.Identity.LicenseId);
+                record.Add("device", operationRecord.Identity.DeviceId);
+                record.Add("binding", operationRecord.Identity.BindingVersion);
+                record.Add("operation", operationRecord.OperationId);
+                record.Add("route", operationRecord.Route);
+                record.Add("body", Convert.ToBase64String(operationRecord.Body));
                 this.WriteRecord(operation, false, record);
             }
         }
-        internal OperationRecord LoadOperation(string e) {
+        internal OperationRecord LoadOperation(string operationId) {
             lock (SyncRoot) {
-                Dictionary<string, object> record = this.ReadRecord(e, false);
+                Dictionary<string, object> record = this.ReadRecord(operationId, false);
                 object schema;
                 object binding;
                 // An operation record must have exactly the eight keys written by SaveOperation,
                 // schema 1, an integral binding, and an operation id equal to the one requested.
                 // Any extra or missing key rejects the file.
-                if (record == null || record.Count != 8 || !record.TryGetValue("schema", out schema) || !(schema is int) || (int)schema != 1 || !record.TryGetValue("binding", out binding) || (!(binding is int) && !(binding is long) || JsonHelper.GetString(record, "operation") != e)) {
+                if (record == null || record.Count != 8 || !record.TryGetValue("schema", out schema) || !(schema is int) || (int)schema != 1 || !record.TryGetValue("binding", out binding) || (!(binding is int) && !(binding is long) || JsonHelper.GetString(record, "operation") != operationId)) {
                     throw new IOException("操作记录格式不合法");
                 }
                 try {
-                    return new OperationRecord(new LicenseBinding(JsonHelper.GetString(record, "instance"), JsonHelper.GetString(record, "license"), JsonHelper.GetString(record, "device"), Convert.ToInt64(binding)), e, JsonHelper.GetString(record, "route"), Convert.FromBase64String(JsonHelper.GetString(record, "body")));
+                    return new OperationRecord(new LicenseBinding(JsonHelper.GetString(record, "instance"), JsonHelper.GetString(record, "license"), JsonHelper.GetString(record, "device"), Convert.ToInt64(binding)), operationId, JsonHelper.GetString(record, "route"), Convert.FromBase64String(JsonHelper.GetString(record, "body")));
                 }
                 catch (ArgumentException error) {
                     throw new IOException("操作记录格式不合法", error);
@@ -313,103 +313,103 @@ namespace Licensing {
                 }
             }
         }
-        internal string GetBoundJob(string e) {
+        internal string GetBoundJob(string operationId) {
             lock (SyncRoot) {
-                OperationRecord body = this.LoadOperation(e);
-                if (!File.Exists(this.GetRecordPath(e, true))) {
+                OperationRecord operationRecord = this.LoadOperation(operationId);
+                if (!File.Exists(this.GetRecordPath(operationId, true))) {
                     return "";
                 }
-                Dictionary<string, object> record = this.ReadRecord(e, true);
+                Dictionary<string, object> record = this.ReadRecord(operationId, true);
                 string job = JsonHelper.GetString(record, "job");
                 // A job confirmation is valid only if it has exactly two keys and its body hash
                 // matches the saved operation body, so it cannot be paired with a different
                 // request.
-                if (record.Count != 2 || !IsOperationId(job) || JsonHelper.GetString(record, "body_hash") != ActivationProtocol.HashSha256Hex(body.Body)) {
+                if (record.Count != 2 || !IsOperationId(job) || JsonHelper.GetString(record, "body_hash") != ActivationProtocol.HashSha256Hex(operationRecord.Body)) {
                     throw new IOException("作业确认记录不一致");
                 }
                 return job;
             }
         }
-        internal void BindJob(string e, string f) {
-            if (!IsOperationId(f)) {
+        internal void BindJob(string operationId, string jobId) {
+            if (!IsOperationId(jobId)) {
                 throw new ArgumentException();
             }
             lock (SyncRoot) {
-                OperationRecord body = this.LoadOperation(e);
+                OperationRecord operationRecord = this.LoadOperation(operationId);
                 // Binding is idempotent. Rebinding the same job returns quietly, while a different
                 // job is refused.
-                string bound = this.GetBoundJob(e);
+                string bound = this.GetBoundJob(operationId);
                 if (bound != "") {
-                    if (bound != f) {
+                    if (bound != jobId) {
                         throw new IOException("操作已绑定其他作业");
                     }
                     return;
                 }
-                this.WriteRecord(e, true, new Dictionary<string, object> { { "job", f }, { "body_hash", ActivationProtocol.HashSha256Hex(body.Body) } });
+                this.WriteRecord(operationId, true, new Dictionary<string, object> { { "job", jobId }, { "body_hash", ActivationProtocol.HashSha256Hex(operationRecord.Body) } });
             }
         }
-        private string GetTerminalPath(string e) {
+        private string GetTerminalPath(string operationId) {
             // This call is made only to validate the id and re-check the directory for
             // redirection; its path is not used.
-            this.GetRecordPath(e, false);
-            return Path.Combine(this.directory, e + ".terminal.private.bin");
+            this.GetRecordPath(operationId, false);
+            return Path.Combine(this.directory, operationId + ".terminal.private.bin");
         }
-        private byte[] GetTerminalEntropy(string e) {
-            return Encoding.UTF8.GetBytes("Wangpan.Operation.Terminal.1\n" + this.directory.ToUpperInvariant() + "\n" + e);
+        private byte[] GetTerminalEntropy(string operationId) {
+            return Encoding.UTF8.GetBytes("Wangpan.Operation.Terminal.1\n" + this.directory.ToUpperInvariant() + "\n" + operationId);
         }
-        internal string GetTerminalStatus(string e) {
+        internal string GetTerminalStatus(string operationId) {
             lock (SyncRoot) {
-                OperationRecord body = this.LoadOperation(e);
-                string terminal = this.GetTerminalPath(e);
+                OperationRecord operationRecord = this.LoadOperation(operationId);
+                string terminal = this.GetTerminalPath(operationId);
                 if (!File.Exists(terminal)) {
                     return "";
                 }
-                Dictionary<string, object> record = this.ReadProtected(terminal, this.GetTerminalEntropy(e));
+                Dictionary<string, object> record = this.ReadProtected(terminal, this.GetTerminalEntropy(operationId));
                 string status = JsonHelper.GetString(record, "status");
-                string job = this.GetBoundJob(e);
+                string job = this.GetBoundJob(operationId);
                 // A terminal record is accepted only when a job is already bound and both the job
                 // id and the body hash agree with it. Only "succeeded" and "failed" are valid
                 // states.
-                if (record.Count != 3 || job.Length == 0 || JsonHelper.GetString(record, "job") != job || JsonHelper.GetString(record, "body_hash") != ActivationProtocol.HashSha256Hex(body.Body) || status != "succeeded" && status != "failed") {
+                if (record.Count != 3 || job.Length == 0 || JsonHelper.GetString(record, "job") != job || JsonHelper.GetString(record, "body_hash") != ActivationProtocol.HashSha256Hex(operationRecord.Body) || status != "succeeded" && status != "failed") {
                     throw new IOException("原作业终态记录不一致");
                 }
                 return status;
             }
         }
-        internal void MarkTerminal(string e, string f, string g) {
+        internal void MarkTerminal(string operationId, string jobId, string status) {
             lock (SyncRoot) {
-                OperationRecord body = this.LoadOperation(e);
-                if (g != "succeeded" && g != "failed" || !IsOperationId(f) || this.GetBoundJob(e) != f) {
+                OperationRecord operationRecord = this.LoadOperation(operationId);
+                if (status != "succeeded" && status != "failed" || !IsOperationId(jobId) || this.GetBoundJob(operationId) != jobId) {
                     throw new IOException("原作业终态不合法");
                 }
                 // A terminal state, once written, cannot change. Writing the same state again is a
                 // no-op.
-                string current = this.GetTerminalStatus(e);
+                string current = this.GetTerminalStatus(operationId);
                 if (current.Length != 0) {
-                    if (current != g) {
+                    if (current != status) {
                         throw new IOException("原作业终态不可替换");
                     }
                     return;
                 }
-                this.WriteProtected(this.GetTerminalPath(e), this.GetTerminalEntropy(e), new Dictionary<string, object> { { "body_hash", ActivationProtocol.HashSha256Hex(body.Body) }, { "job", f }, { "status", g } });
+                this.WriteProtected(this.GetTerminalPath(operationId), this.GetTerminalEntropy(operationId), new Dictionary<string, object> { { "body_hash", ActivationProtocol.HashSha256Hex(operationRecord.Body) }, { "job", jobId }, { "status", status } });
             }
         }
-        private string GetFilesPath(string e) {
-            this.GetRecordPath(e, false);
-            return Path.Combine(this.directory, e + ".files.private.bin");
+        private string GetFilesPath(string operationId) {
+            this.GetRecordPath(operationId, false);
+            return Path.Combine(this.directory, operationId + ".files.private.bin");
         }
-        private byte[] GetFilesEntropy(string e) {
-            return Encoding.UTF8.GetBytes("Wangpan.Operation.Files.1\n" + this.directory.ToUpperInvariant() + "\n" + e);
+        private byte[] GetFilesEntropy(string operationId) {
+            return Encoding.UTF8.GetBytes("Wangpan.Operation.Files.1\n" + this.directory.ToUpperInvariant() + "\n" + operationId);
         }
-        internal byte[] ReadFilesPayload(string e) {
+        internal byte[] ReadFilesPayload(string operationId) {
             lock (SyncRoot) {
-                OperationRecord body = this.LoadOperation(e);
-                string file = this.GetFilesPath(e);
+                OperationRecord operationRecord = this.LoadOperation(operationId);
+                string file = this.GetFilesPath(operationId);
                 if (!File.Exists(file)) {
                     return null;
                 }
-                Dictionary<string, object> record = this.ReadProtected(file, this.GetFilesEntropy(e));
-                if (record.Count != 2 || JsonHelper.GetString(record, "body_hash") != ActivationProtocol.HashSha256Hex(body.Body)) {
+                Dictionary<string, object> record = this.ReadProtected(file, this.GetFilesEntropy(operationId));
+                if (record.Count != 2 || JsonHelper.GetString(record, "body_hash") != ActivationProtocol.HashSha256Hex(operationRecord.Body)) {
                     throw new IOException("批次检查记录不一致");
                 }
                 byte[] payload = Convert.FromBase64String(JsonHelper.GetString(record, "payload"));
@@ -419,22 +419,22 @@ namespace Licensing {
                 return payload;
             }
         }
-        internal void SaveFilesPayload(string e, byte[] f) {
-            if (f == null || f.Length < 1 || f.Length > 32768) {
+        internal void SaveFilesPayload(string operationId, byte[] payload) {
+            if (payload == null || payload.Length < 1 || payload.Length > 32768) {
                 throw new IOException("批次检查记录大小不合法");
             }
             lock (SyncRoot) {
-                OperationRecord body = this.LoadOperation(e);
+                OperationRecord operationRecord = this.LoadOperation(operationId);
                 // The files payload is write-once. An identical payload is accepted again, and any
                 // other payload throws.
-                byte[] current = this.ReadFilesPayload(e);
+                byte[] current = this.ReadFilesPayload(operationId);
                 if (current != null) {
-                    if (Convert.ToBase64String(current) != Convert.ToBase64String(f)) {
+                    if (Convert.ToBase64String(current) != Convert.ToBase64String(payload)) {
                         throw new IOException("批次检查记录不可替换");
                     }
                     return;
                 }
-                this.WriteProtected(this.GetFilesPath(e), this.GetFilesEntropy(e), new Dictionary<string, object> { { "body_hash", ActivationProtocol.HashSha256Hex(body.Body) }, { "payload", Convert.ToBase64String(f) } });
+                this.WriteProtected(this.GetFilesPath(operationId), this.GetFilesEntropy(operationId), new Dictionary<string, object> { { "body_hash", ActivationProtocol.HashSha256Hex(operationRecord.Body) }, { "payload", Convert.ToBase64String(payload) } });
             }
         }
 
@@ -443,21 +443,21 @@ namespace Licensing {
             internal readonly string OperationId;
             internal readonly string Route;
             private readonly byte[] body;
-            internal OperationRecord(LicenseBinding e, string f, string g, byte[] h) {
+            internal OperationRecord(LicenseBinding identity, string operationId, string route, byte[] body) {
                 // Only list and resolve routes are journaled. The body must be 1 to 32768 bytes of
                 // strict UTF-8 JSON whose operation_id equals the record's id.
-                if (e == null || !IsOperationId(f) || (g != "/v2/shares/list" && g != "/v2/shares/resolve" || (h == null || h.Length < 1 || h.Length > 32768))) {
+                if (identity == null || !IsOperationId(operationId) || (route != "/v2/shares/list" && route != "/v2/shares/resolve" || (body == null || body.Length < 1 || body.Length > 32768))) {
                     throw new ArgumentException("操作记录不合法");
                 }
-                if (JsonHelper.GetString(JsonHelper.DeserializeJson(new UTF8Encoding(false, true).GetString(h)), "operation_id") != f) {
+                if (JsonHelper.GetString(JsonHelper.DeserializeJson(new UTF8Encoding(false, true).GetString(body)), "operation_id") != operationId) {
                     throw new ArgumentException("操作正文编号不一致");
                 }
-                this.Identity = e;
-                this.OperationId = f;
-                this.Route = g;
+                this.Identity = identity;
+                this.OperationId = operationId;
+                this.Route = route;
                 // The body is cloned on the way in and on every read, so callers cannot alter the
                 // stored bytes or the hash derived from them.
-                this.body = (byte[])h.Clone();
+                this.body = (byte[])body.Clone();
             }
             internal byte[] Body { get { return (byte[])this.body.Clone(); } }
         }
