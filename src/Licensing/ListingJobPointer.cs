@@ -14,10 +14,10 @@ namespace Licensing
     {
         private readonly string pointerPath;
         private readonly OperationJournal journal;
-        internal ListingJobPointer(string c)
+        internal ListingJobPointer(string dataDirectory)
         {
-            this.pointerPath=Path.Combine(Path.GetFullPath(c),"listing-operation.json");
-            this.journal=new OperationJournal(c);
+            this.pointerPath=Path.Combine(Path.GetFullPath(dataDirectory),"listing-operation.json");
+            this.journal=new OperationJournal(dataDirectory);
         }
         internal string StartOrResume(LicenseSelectionStore.SelectionState selection,Dictionary<string,object> body,bool allowEndpointMove=false,bool allowRebind=false)
         {
@@ -83,56 +83,56 @@ namespace Licensing
                 finally{if(i) h.ReleaseMutex();}
             }
         }
-        internal void Discard(string c) { this.RemovePointer(c); }
-        internal void DiscardOperation(string c) { this.RemovePointer(c); }
+        internal void Discard(string operationId) { this.RemovePointer(operationId); }
+        internal void DiscardOperation(string operationId) { this.RemovePointer(operationId); }
         /// <summary>
         /// Deletes the pointer only when it names this operation, is well-formed, and the journal
         /// records that operation as succeeded; returns false if it is absent or names another
         /// operation.
         /// </summary>
-        internal bool TryComplete(string c)
+        internal bool TryComplete(string operationId)
         {
-            using(var d=new Mutex(false,"Local\\Wangpan.Listing."+ActivationProtocol.HashSha256Hex(Encoding.UTF8.GetBytes(this.pointerPath.ToUpperInvariant()))))
+            using(var mutex=new Mutex(false,"Local\\Wangpan.Listing."+ActivationProtocol.HashSha256Hex(Encoding.UTF8.GetBytes(this.pointerPath.ToUpperInvariant()))))
             {
-                var e=false;
-                try{e=d.WaitOne(TimeSpan.FromSeconds(5));}catch(AbandonedMutexException){e=true;}
-                if(!e) throw new IOException("目录作业正在被修改");
+                var acquired=false;
+                try{acquired=mutex.WaitOne(TimeSpan.FromSeconds(5));}catch(AbandonedMutexException){acquired=true;}
+                if(!acquired) throw new IOException("目录作业正在被修改");
                 try
                 {
                     if(!File.Exists(this.pointerPath)) return false;
                     if(new FileInfo(this.pointerPath).Length>2048||(File.GetAttributes(this.pointerPath)&FileAttributes.ReparsePoint)!=0) throw new IOException("目录作业指针不合法");
-                    var f=JsonHelper.DeserializeJson(File.ReadAllText(this.pointerPath));
-                    if(JsonHelper.GetString(f,"operation")!=c) return false;
-                    var g=this.journal.LoadOperation(c);
-                    var h=JsonHelper.DeserializeJson(new UTF8Encoding(false,true).GetString(g.Body));h.Remove("operation_id");
+                    var pointer=JsonHelper.DeserializeJson(File.ReadAllText(this.pointerPath));
+                    if(JsonHelper.GetString(pointer,"operation")!=operationId) return false;
+                    var record=this.journal.LoadOperation(operationId);
+                    var body=JsonHelper.DeserializeJson(new UTF8Encoding(false,true).GetString(record.Body));body.Remove("operation_id");
                     // The stored endpoint must already be in canonical form, with no trailing
                     // slash.
-                    if(f.Count!=4||!f.TryGetValue("schema",out var i)||!(i is int version)||version!=1||new ServiceEndpoint(JsonHelper.GetString(f,"endpoint"),false).ServiceUri.AbsoluteUri.TrimEnd('/')!=JsonHelper.GetString(f,"endpoint")||JsonHelper.GetString(f,"body_hash")!=ActivationProtocol.HashSha256Hex(Encoding.UTF8.GetBytes(JsonHelper.SerializeJson((object)h)))) throw new IOException("目录作业指针不合法");
-                    if(g.Route!="/v2/shares/list"||this.journal.GetTerminalStatus(c)!="succeeded") throw new IOException("目录查询尚未确认成功");
+                    if(pointer.Count!=4||!pointer.TryGetValue("schema",out var schema)||!(schema is int version)||version!=1||new ServiceEndpoint(JsonHelper.GetString(pointer,"endpoint"),false).ServiceUri.AbsoluteUri.TrimEnd('/')!=JsonHelper.GetString(pointer,"endpoint")||JsonHelper.GetString(pointer,"body_hash")!=ActivationProtocol.HashSha256Hex(Encoding.UTF8.GetBytes(JsonHelper.SerializeJson((object)body)))) throw new IOException("目录作业指针不合法");
+                    if(record.Route!="/v2/shares/list"||this.journal.GetTerminalStatus(operationId)!="succeeded") throw new IOException("目录查询尚未确认成功");
                     File.Delete(this.pointerPath);
                     return true;
                 }
-                finally{if(e) d.ReleaseMutex();}
+                finally{if(acquired) mutex.ReleaseMutex();}
             }
         }
-        private void RemovePointer(string c)
+        private void RemovePointer(string operationId)
         {
-            using(var d=new Mutex(false,"Local\\Wangpan.Listing."+ActivationProtocol.HashSha256Hex(Encoding.UTF8.GetBytes(this.pointerPath.ToUpperInvariant()))))
+            using(var mutex=new Mutex(false,"Local\\Wangpan.Listing."+ActivationProtocol.HashSha256Hex(Encoding.UTF8.GetBytes(this.pointerPath.ToUpperInvariant()))))
             {
-                var e=false;
-                try{e=d.WaitOne(TimeSpan.FromSeconds(5));}catch(AbandonedMutexException){e=true;}
-                if(!e) throw new IOException("目录作业正在被修改");
+                var acquired=false;
+                try{acquired=mutex.WaitOne(TimeSpan.FromSeconds(5));}catch(AbandonedMutexException){acquired=true;}
+                if(!acquired) throw new IOException("目录作业正在被修改");
                 try
                 {
                     if(!File.Exists(this.pointerPath)) return;
                     if(new FileInfo(this.pointerPath).Length>2048||(File.GetAttributes(this.pointerPath)&FileAttributes.ReparsePoint)!=0) throw new IOException("目录作业指针不合法");
-                    var f=JsonHelper.DeserializeJson(File.ReadAllText(this.pointerPath));
+                    var pointer=JsonHelper.DeserializeJson(File.ReadAllText(this.pointerPath));
                     // Refuses to delete a pointer that now names a different operation, so a newer
                     // job is not discarded.
-                    if(JsonHelper.GetString(f,"operation")!=c) throw new IOException("目录作业已被其他操作替换");
+                    if(JsonHelper.GetString(pointer,"operation")!=operationId) throw new IOException("目录作业已被其他操作替换");
                     File.Delete(this.pointerPath);
                 }
-                finally{if(e) d.ReleaseMutex();}
+                finally{if(acquired) mutex.ReleaseMutex();}
             }
         }
     }
