@@ -43,26 +43,26 @@ namespace Licensing
                 session.Binding.EnsureSameBinding(binding);
                 var client = new JobClient(journal, binding);
                 Dictionary<string, object> snapshot = null;
-                bool retryRequested = false;
-                bool retryAfterCancel = false;
+                bool resultExpired = false;
+                bool retryAfterUnavailable = false;
                 try { snapshot = await FetchAsync(task, client, session, ct); }
                 catch (ServiceUnavailableException)
                 {
                     // An unavailable service is only retried when the previous resolve operation
                     // had reached a terminal "failed" status; otherwise it propagates.
                     if (!hadFailure) throw;
-                    retryAfterCancel = true;
+                    retryAfterUnavailable = true;
                 }
                 catch (ResultExpiredException)
                 {
-                    retryRequested = true;
+                    resultExpired = true;
                 }
-                if (retryAfterCancel)
+                if (retryAfterUnavailable)
                 {
                     ct.ThrowIfCancellationRequested();
                     snapshot = await FetchAsync(task, client, session, ct);
                 }
-                if (retryRequested)
+                if (resultExpired)
                 {
                     // After an expired result, every stored operation for this task is cleared so
                     // the second fetch starts from a new list job.
@@ -123,7 +123,7 @@ namespace Licensing
                         .ToDictionary(group => group.Key, group => group.First().V2DownloadTask));
                 }
                 Dictionary<string, object> preflightResult = null;
-                bool retryFlag = false;
+                bool shareRefExpired = false;
                 try
                 {
                     preflightResult = await session.RequestJsonAsync(
@@ -139,11 +139,11 @@ namespace Licensing
                     // /v2/shares/list job, which yields a new share_ref.
                     manager.ClearListOperation(task.Key, task.V2ListOperation);
                     ct.ThrowIfCancellationRequested();
-                    retryFlag = true;
+                    shareRefExpired = true;
                 }
                 // The retry passes allowRetry false, so at most one extra list-and-preflight round
                 // happens per call.
-                if (retryFlag) return await FetchAsync(task, client, session, ct, false);
+                if (shareRefExpired) return await FetchAsync(task, client, session, ct, false);
                 // A single file is checked against the license directly; a batch goes through
                 // PreflightChecker with the distinct file count.
                 if (fileIds.Length == 1)
