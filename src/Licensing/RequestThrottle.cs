@@ -26,7 +26,7 @@ namespace Licensing
                 if(!NextSlots.ContainsKey(key)&&NextSlots.Count>=4096)
                 {
                     var expired=NextSlots.Where(p=>p.Value<now-Stopwatch.Frequency*60).Select(p=>p.Key).ToArray();
-                    foreach(var r in expired) NextSlots.Remove(r);
+                    foreach(var staleKey in expired) NextSlots.Remove(staleKey);
                     if(NextSlots.Count>=4096) throw new System.IO.IOException("作业查询过多，请稍后继续原任务");
                 }
                 // The next slot is the later of now and the key's last slot plus 1.1 seconds, so
@@ -39,11 +39,11 @@ namespace Licensing
             while(true)
             {
                 token.ThrowIfCancellationRequested();
-                var r=notBefore-Stopwatch.GetTimestamp();
-                if(r<=0) break;
+                var remainingTicks=notBefore-Stopwatch.GetTimestamp();
+                if(remainingTicks<=0) break;
                 // Sleeps in chunks of at most 1100 ms and at least 1 ms, checking cancellation
                 // between chunks; a reserved slot is kept even if the wait is cancelled.
-                await Task.Delay((int)Math.Min(1100,Math.Max(1,r*1000/Stopwatch.Frequency)),token).ConfigureAwait(false);
+                await Task.Delay((int)Math.Min(1100,Math.Max(1,remainingTicks*1000/Stopwatch.Frequency)),token).ConfigureAwait(false);
             }
         }
     }
