@@ -51,9 +51,9 @@ namespace Licensing
                 // WinForms keeps BackColor when a button is disabled.
                 button.EnabledChanged += delegate
                 {
-                    UpdatePrimaryButton(button);
+                    UpdateButtonColors(button);
                 };
-                UpdatePrimaryButton(button);
+                UpdateButtonColors(button);
             }
 
             if (root is TabControl tabs)
@@ -109,7 +109,7 @@ namespace Licensing
             }
         }
 
-        private static void UpdatePrimaryButton(Button button)
+        private static void UpdateButtonColors(Button button)
         {
             if (SystemInformation.HighContrast)
             {
@@ -141,7 +141,7 @@ namespace Licensing
             button.FlatAppearance.BorderColor = AccentColor;
             button.FlatAppearance.MouseOverBackColor = Color.FromArgb(33, 85, 187);
             button.FlatAppearance.MouseDownBackColor = Color.FromArgb(27, 70, 156);
-            UpdatePrimaryButton(button);
+            UpdateButtonColors(button);
         }
     }
 }
