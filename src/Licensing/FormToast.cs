@@ -10,7 +10,7 @@ namespace Licensing
         /// <summary>
         /// One overlay per form, held weakly so the table never keeps a closed form alive.
         /// </summary>
-        private static readonly ConditionalWeakTable<Form, ToastOverlay> Surfaces =
+        private static readonly ConditionalWeakTable<Form, ToastOverlay> Overlays =
             new ConditionalWeakTable<Form, ToastOverlay>();
 
         internal static void ShowMessageBox(Form owner, string title, string message)
@@ -54,10 +54,10 @@ namespace Licensing
                 return;
             }
 
-            Surfaces.GetValue(owner, CreateSurface).Show(message);
+            Overlays.GetValue(owner, CreateOverlay).Show(message);
         }
 
-        private static ToastOverlay CreateSurface(Form owner)
+        private static ToastOverlay CreateOverlay(Form owner)
         {
             return new ToastOverlay(owner);
         }
@@ -153,7 +153,7 @@ namespace Licensing
             {
                 // Closing the form releases the timer and panel and drops the table entry, so a
                 // dialog shown again gets a new overlay.
-                Surfaces.Remove(owner);
+                Overlays.Remove(owner);
                 Dispose();
             }
         }
