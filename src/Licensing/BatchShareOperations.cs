@@ -36,35 +36,35 @@ internal static class BatchShareOperations
 		// The identities must be non-null, have unique ids, and number the same as the requested
 		// ids. Each id is then looked up, so the set must match exactly.
 		if (identities.Length != requestedIds.Length ||
-		    identities.Any(delegate(FileIdentity identity) { return (object)identity == null; }) ||
+		    identities.Any(delegate(FileIdentity identity) { return identity == null; }) ||
 		    identities.Select(delegate(FileIdentity identity) { return identity.FileId; }).Distinct<string>().Count<string>() != identities.Length)
 			throw new IOException("批次检查文件集合不符");
-		Dictionary<string, object>[] files = requestedIds.Select<string, Dictionary<string, object>>((Func<string, Dictionary<string, object>>) delegate(string id)
+		Dictionary<string, object>[] files = requestedIds.Select<string, Dictionary<string, object>>(delegate(string id)
 		{
-			FileIdentity identity = identities.SingleOrDefault((Func<FileIdentity, bool>) (x => x.FileId == id));
+			FileIdentity identity = identities.SingleOrDefault(x => x.FileId == id);
 			if (identity == null)
 				throw new IOException("批次检查文件缺失");
 			Dictionary<string, object> dictionary = new Dictionary<string, object>
 			{
 				{
 					"id",
-					(object) identity.FileId
+					identity.FileId
 				},
 				{
 					"size",
-					(object) identity.Size
+					identity.Size
 				}
 			};
 			if (identity.Md5 != null)
-				dictionary.Add("md5", (object) identity.Md5.ToLowerInvariant());
+				dictionary.Add("md5", identity.Md5.ToLowerInvariant());
 			return dictionary;
 		}).ToArray<Dictionary<string, object>>();
 		journal.SaveFilesPayload(operationId, Encoding.UTF8.GetBytes(
-			JsonHelper.SerializeJson((object) new Dictionary<string, object>
+			JsonHelper.SerializeJson(new Dictionary<string, object>
 			{
 				{
 					"files",
-					(object) files
+					files
 				}
 			})));
 	}

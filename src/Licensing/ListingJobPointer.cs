@@ -107,7 +107,7 @@ namespace Licensing
                     var body=JsonHelper.DeserializeJson(new UTF8Encoding(false,true).GetString(record.Body));body.Remove("operation_id");
                     // The stored endpoint must already be in canonical form, with no trailing
                     // slash.
-                    if(pointer.Count!=4||!pointer.TryGetValue("schema",out var schema)||!(schema is int version)||version!=1||new ServiceEndpoint(JsonHelper.GetString(pointer,"endpoint"),false).ServiceUri.AbsoluteUri.TrimEnd('/')!=JsonHelper.GetString(pointer,"endpoint")||JsonHelper.GetString(pointer,"body_hash")!=ActivationProtocol.HashSha256Hex(Encoding.UTF8.GetBytes(JsonHelper.SerializeJson((object)body)))) throw new IOException("目录作业指针不合法");
+                    if(pointer.Count!=4||!pointer.TryGetValue("schema",out var schema)||!(schema is int version)||version!=1||new ServiceEndpoint(JsonHelper.GetString(pointer,"endpoint"),false).ServiceUri.AbsoluteUri.TrimEnd('/')!=JsonHelper.GetString(pointer,"endpoint")||JsonHelper.GetString(pointer,"body_hash")!=ActivationProtocol.HashSha256Hex(Encoding.UTF8.GetBytes(JsonHelper.SerializeJson(body)))) throw new IOException("目录作业指针不合法");
                     if(record.Route!="/v2/shares/list"||this.journal.GetTerminalStatus(operationId)!="succeeded") throw new IOException("目录查询尚未确认成功");
                     File.Delete(this.pointerPath);
                     return true;

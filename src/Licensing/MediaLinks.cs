@@ -36,7 +36,7 @@ namespace Licensing {
             foreach(var raw in JsonHelper.GetObjectList(manifest,"items")) {
                 // Each item is round-tripped through JSON so changes below leave the manifest
                 // untouched.
-                var item=JsonHelper.DeserializeJson(JsonHelper.SerializeJson((object)raw)); string id=JsonHelper.GetString(item,"id"), title=JsonHelper.GetString(item,"title");
+                var item=JsonHelper.DeserializeJson(JsonHelper.SerializeJson(raw)); string id=JsonHelper.GetString(item,"id"), title=JsonHelper.GetString(item,"title");
                 // Ids must be unique and 1 to 128 safe characters, and the duration must be a
                 // non-negative whole number.
                 if(!Regex.IsMatch(id,@"\A[A-Za-z0-9:_-]{1,128}\z")||!ids.Add(id)||string.IsNullOrWhiteSpace(title)||!item.TryGetValue("duration_ms",out object duration)||(!(duration is int)&&!(duration is long))||Convert.ToInt64(duration)<0) throw new System.IO.IOException("视频目录条目不合法");

@@ -140,7 +140,7 @@ namespace Licensing {
         private static void VerifyMediaReference(DownloadTask task, Dictionary<string, object> reference) {
             // Both references are compared in canonical form, so key order does not matter. A task
             // with no stored reference always fails.
-            if (string.IsNullOrEmpty(task.MediaReference) || MediaPlan.SerializeCanonical((object)JsonHelper.DeserializeJson(task.MediaReference)) != MediaPlan.SerializeCanonical((object)reference)) {
+            if (string.IsNullOrEmpty(task.MediaReference) || MediaPlan.SerializeCanonical(JsonHelper.DeserializeJson(task.MediaReference)) != MediaPlan.SerializeCanonical(reference)) {
                 throw new IOException("媒体内容身份已变化");
             }
         }
@@ -254,7 +254,7 @@ namespace Licensing {
             // The temp file sits in the same directory so the move stays on one volume, and its
             // random name plus CreateNew keep concurrent writers from sharing a temp file.
             string tmp = Path.Combine(this.directory, Guid.NewGuid().ToString("N") + ".private.tmp");
-            byte[] bytes = Encoding.UTF8.GetBytes(JsonHelper.SerializeJson((object)record));
+            byte[] bytes = Encoding.UTF8.GetBytes(JsonHelper.SerializeJson(record));
             if (bytes.Length > 50000) {
                 throw new IOException("操作记录过大");
             }
