@@ -54,15 +54,15 @@ namespace App.Media
             this.recordPath = recordPath;
             this.Endpoint = endpoint;
             this.handler = request_caller;
-            this.operation = JsonHelper.A(record, "operation");
-            this.token = JsonHelper.A(record, "token");
-            this.requestHash = JsonHelper.A(record, "request_hash");
-            this.bindOperation = JsonHelper.A(record, "bind_operation");
-            this.QueryId = JsonHelper.A(record, "query_id");
+            this.operation = JsonHelper.GetString(record, "operation");
+            this.token = JsonHelper.GetString(record, "token");
+            this.requestHash = JsonHelper.GetString(record, "request_hash");
+            this.bindOperation = JsonHelper.GetString(record, "bind_operation");
+            this.QueryId = JsonHelper.GetString(record, "query_id");
             // The request carries this record's operation id, so a resumed submission repeats the
             // same id.
             request["operation_id"] = this.operation;
-            this.requestBody = Encoding.UTF8.GetBytes(JsonHelper.A(request));
+            this.requestBody = Encoding.UTF8.GetBytes(JsonHelper.SerializeJson(request));
         }
         private static T WithRecordLock<T>(string recordPath, Func<T> op)
         {
@@ -92,17 +92,17 @@ namespace App.Media
                 using(StreamReader reader=new StreamReader(fs,new UTF8Encoding(false,true),false))
                     text=reader.ReadToEnd();
             }
-            Dictionary<string,object> value=JsonHelper.A(text);
+            Dictionary<string,object> value=JsonHelper.DeserializeJson(text);
             // Exactly seven keys with these formats. The endpoint must already be in the canonical
             // form that Create writes.
-            if(value.Count!=7||JsonHelper.a(value,"schema")!=1||
-                !Regex.IsMatch(JsonHelper.A(value,"operation"),@"\A[0-9a-f]{32}\z")||
-                !Regex.IsMatch(JsonHelper.A(value,"bind_operation"),@"\A[0-9a-f]{32}\z")||
-                !Regex.IsMatch(JsonHelper.A(value,"request_hash"),@"\A[0-9a-f]{64}\z")||
-                !Regex.IsMatch(JsonHelper.A(value,"query_id"),@"\A(?:[0-9a-f]{32})?\z")||
-                !Regex.IsMatch(JsonHelper.A(value,"token"),@"\A[A-Za-z0-9_-]{43}\z")||
-                new ApiEndpoint(JsonHelper.A(value,"endpoint"),false).eM.AbsoluteUri.TrimEnd('/')!=
-                JsonHelper.A(value,"endpoint"))
+            if(value.Count!=7||JsonHelper.GetLong(value,"schema")!=1||
+                !Regex.IsMatch(JsonHelper.GetString(value,"operation"),@"\A[0-9a-f]{32}\z")||
+                !Regex.IsMatch(JsonHelper.GetString(value,"bind_operation"),@"\A[0-9a-f]{32}\z")||
+                !Regex.IsMatch(JsonHelper.GetString(value,"request_hash"),@"\A[0-9a-f]{64}\z")||
+                !Regex.IsMatch(JsonHelper.GetString(value,"query_id"),@"\A(?:[0-9a-f]{32})?\z")||
+                !Regex.IsMatch(JsonHelper.GetString(value,"token"),@"\A[A-Za-z0-9_-]{43}\z")||
+                new ApiEndpoint(JsonHelper.GetString(value,"endpoint"),false).eM.AbsoluteUri.TrimEnd('/')!=
+                JsonHelper.GetString(value,"endpoint"))
                 throw new IOException("查询记录格式不合法");
             return value;
         }
@@ -112,9 +112,9 @@ namespace App.Media
             endpoint=new ApiEndpoint(endpoint,false).eM.AbsoluteUri.TrimEnd('/');
             if(string.IsNullOrWhiteSpace(input)) throw new IOException("请粘贴分享链接或完整分享文本");
             var request_body=new Dictionary<string,object>{{"text",input},{"pwd",password??""}};
-            string request_hash=Protocol.Sha256Hex(Encoding.UTF8.GetBytes(JsonHelper.A(request_body)));
+            string request_hash=Protocol.Sha256Hex(Encoding.UTF8.GetBytes(JsonHelper.SerializeJson(request_body)));
             // The serialized request plus 64 bytes must not exceed 32768.
-            if(Encoding.UTF8.GetByteCount(JsonHelper.A(request_body))+64>32768)
+            if(Encoding.UTF8.GetByteCount(JsonHelper.SerializeJson(request_body))+64>32768)
                 throw new IOException("分享文本过长");
             string path=Path.Combine(Path.GetFullPath(dir),"anonymous-query.json");
             return WithRecordLock(path, () => {
@@ -122,8 +122,8 @@ namespace App.Media
                 // A saved record is reused only for the same endpoint and request hash. The same
                 // input then resumes with the same operation, token and query id, and any other
                 // input starts a new record.
-                if(saved==null||JsonHelper.A(saved,"endpoint")!=endpoint||
-                    JsonHelper.A(saved,"request_hash")!=request_hash) {
+                if(saved==null||JsonHelper.GetString(saved,"endpoint")!=endpoint||
+                    JsonHelper.GetString(saved,"request_hash")!=request_hash) {
                     byte[] token=new byte[32];
                     using(RandomNumberGenerator rng=RandomNumberGenerator.Create()) rng.GetBytes(token);
                     saved=new Dictionary<string,object>{
@@ -132,7 +132,7 @@ namespace App.Media
                         {"token",Convert.ToBase64String(token).TrimEnd('=').Replace('+','-').Replace('/','_')},
                         {"bind_operation",Guid.NewGuid().ToString("N")},
                         {"request_hash",request_hash},{"query_id",""}};
-                    JsonHelper.A(path,JsonHelper.A(saved));
+                    JsonHelper.WriteAllTextAtomic(path,JsonHelper.SerializeJson(saved));
                 }
                 return new AnonymousQuery(path,endpoint,saved,request_body,request);
             });
@@ -148,8 +148,8 @@ namespace App.Media
                 var saved=ReadRecord(recordPath);
                 // The id is written only while the file still belongs to this operation, since a
                 // later Create may have replaced it.
-                if(saved!=null&&JsonHelper.A(saved,"operation")==operation)
-                { saved["query_id"]=queryID; JsonHelper.A(recordPath,JsonHelper.A(saved)); }
+                if(saved!=null&&JsonHelper.GetString(saved,"operation")==operation)
+                { saved["query_id"]=queryID; JsonHelper.WriteAllTextAtomic(recordPath,JsonHelper.SerializeJson(saved)); }
                 return true;});
         }
         internal async Task<Dictionary<string,object>> FetchAsync(CancellationToken ct)
@@ -164,23 +164,23 @@ namespace App.Media
                     QueryId.Length==0?requestBody:new byte[0],ct).ConfigureAwait(false);
                 while(true) {
                     ct.ThrowIfCancellationRequested();
-                    SetQueryId(JsonHelper.A(state,"query_id"));
-                    string status=JsonHelper.A(state,"status");
+                    SetQueryId(JsonHelper.GetString(state,"query_id"));
+                    string status=JsonHelper.GetString(state,"status");
                     if(status=="failed") {
                         // A failed query is forgotten, so the next attempt submits afresh.
                         Discard();
                         object detail;
                         state.TryGetValue("user_message",out detail);
-                        throw new ServiceException(502,JsonHelper.A(state,"error"),0,detail as string);
+                        throw new ServiceException(502,JsonHelper.GetString(state,"error"),0,detail as string);
                     }
                     if(status=="succeeded") {
-                        Provider=JsonHelper.A(state,"provider_id");
-                        var fetched=JsonHelper.B(state,"result");
+                        Provider=JsonHelper.GetString(state,"provider_id");
+                        var fetched=JsonHelper.GetObject(state,"result");
                         // The result's provider must equal the reported one, and "universal" is
                         // refused. Result is set only once every check has passed.
-                        if(JsonHelper.A(fetched,"provider_id")!=Provider||Provider=="universal")
+                        if(JsonHelper.GetString(fetched,"provider_id")!=Provider||Provider=="universal")
                             throw new IOException("查询内容平台不一致");
-                        serverTime=JsonHelper.a(state,"server_time"); expiresAt=JsonHelper.a(state,"expires_at");
+                        serverTime=JsonHelper.GetLong(state,"server_time"); expiresAt=JsonHelper.GetLong(state,"expires_at");
                         // Zero or negative server time, or an expiry not after it, is handled as
                         // query_expired. The catch below then discards the record.
                         if(serverTime<=0||expiresAt<=serverTime) throw new ServiceException(410,"query_expired",0,null);
@@ -223,14 +223,14 @@ namespace App.Media
             var response=await values.A("POST","/v2/queries/"+QueryId+"/bind",body,ct)
                 .ConfigureAwait(false);
             // The bound provider must match the query's provider.
-            if(JsonHelper.A(response,"provider_id")!=Provider) throw new IOException("下载绑定平台不一致");
+            if(JsonHelper.GetString(response,"provider_id")!=Provider) throw new IOException("下载绑定平台不一致");
             return response;
         }
         /// <summary>
         /// Deletes only a record still carrying this operation id, so a newer query's record
         /// survives.
         /// </summary>
-        private bool DeleteRecord() { var s=ReadRecord(recordPath); if(s!=null&&JsonHelper.A(s,"operation")==operation) File.Delete(recordPath); return true; }
+        private bool DeleteRecord() { var s=ReadRecord(recordPath); if(s!=null&&JsonHelper.GetString(s,"operation")==operation) File.Delete(recordPath); return true; }
         internal delegate Task<Dictionary<string,object>> RequestHandler(string method,string path,byte[] body,
             Dictionary<string,string> extra_headers,CancellationToken ct);
         private async Task<Dictionary<string,object>> SendAsync(ApiClient api, string method, string path,

@@ -45,10 +45,10 @@ namespace App.Media
                 if (File.Exists(partPath)) throw new MediaIntegrityException();
                 return false;
             }
-            var record = JsonHelper.A(File.ReadAllText(metadataPath));
+            var record = JsonHelper.DeserializeJson(File.ReadAllText(metadataPath));
             // The record must have exactly four entries. The hash must be 64 lowercase hex
             // characters, which matches the output of ToHex.
-            if (record.Count != 4 || JsonHelper.A(record, "transfer") != "single_response" || JsonHelper.A(record, "identity") != MediaIdentityHelper.A(descriptor, targetPath) || JsonHelper.a(record, "size") != descriptor.Cc || !new Regex("\\A[0-9a-f]{64}\\z").IsMatch(JsonHelper.A(record, "sha256"))) throw new MediaIntegrityException();
+            if (record.Count != 4 || JsonHelper.GetString(record, "transfer") != "single_response" || JsonHelper.GetString(record, "identity") != MediaIdentityHelper.A(descriptor, targetPath) || JsonHelper.GetLong(record, "size") != descriptor.Cc || !new Regex("\\A[0-9a-f]{64}\\z").IsMatch(JsonHelper.GetString(record, "sha256"))) throw new MediaIntegrityException();
             // Both files present cannot come from one clean run, so neither is trusted.
             if (File.Exists(partPath) && File.Exists(wholePath)) throw new MediaIntegrityException();
             var sourcePath = File.Exists(partPath) ? partPath : wholePath;
@@ -71,7 +71,7 @@ namespace App.Media
                     hasher.TransformBlock(buffer, 0, read, buffer, 0);
                 }
                 hasher.TransformFinalBlock(new byte[0], 0, 0);
-                if (ToHex(hasher.Hash) != JsonHelper.A(record, "sha256")) throw new MediaIntegrityException();
+                if (ToHex(hasher.Hash) != JsonHelper.GetString(record, "sha256")) throw new MediaIntegrityException();
             }
             cancellation.ThrowIfCancellationRequested();
             if (sourcePath == wholePath) File.Move(wholePath, partPath);
@@ -148,7 +148,7 @@ namespace App.Media
                     // The metadata is written before the rename. If the process stops between the
                     // two steps, it leaves .whole plus .whole.json, which TryReuseCompleteFile
                     // verifies and finishes by renaming.
-                    JsonHelper.A(partPath + ".whole.json", JsonHelper.A(new { transfer = "single_response", identity = identity, size = freshDescriptor.Cc, sha256 = sha256 }));
+                    JsonHelper.WriteAllTextAtomic(partPath + ".whole.json", JsonHelper.SerializeJson(new { transfer = "single_response", identity = identity, size = freshDescriptor.Cc, sha256 = sha256 }));
                     cancellation.ThrowIfCancellationRequested();
                     File.Move(partPath + ".whole", partPath);
                     return;

@@ -283,7 +283,7 @@ namespace App.Media
                     using (var client = new ApiClient(new ApiEndpoint("https://api.licensing.example", false)))
                     {
                         Dictionary<string, object> info = await client.A("GET", "/v2/info", new byte[0], null, cancellation.Token);
-                        ProtocolChecker.A((int)JsonHelper.a(info, "protocol_major"), (int)JsonHelper.a(info, "protocol_minor"), RequireString(info, "min_client_version"));
+                        ProtocolChecker.A((int)JsonHelper.GetLong(info, "protocol_major"), (int)JsonHelper.GetLong(info, "protocol_minor"), RequireString(info, "min_client_version"));
                         string instanceId = RequireString(info, "instance_id");
                         using (DeviceKey key = DeviceKey.LoadExistingDevice(instanceId))
                         {
