@@ -48,20 +48,20 @@ namespace App.Media
             var record = JsonHelper.DeserializeJson(File.ReadAllText(metadataPath));
             // The record must have exactly four entries. The hash must be 64 lowercase hex
             // characters, which matches the output of ToHex.
-            if (record.Count != 4 || JsonHelper.GetString(record, "transfer") != "single_response" || JsonHelper.GetString(record, "identity") != MediaIdentityHelper.A(descriptor, targetPath) || JsonHelper.GetLong(record, "size") != descriptor.Cc || !new Regex("\\A[0-9a-f]{64}\\z").IsMatch(JsonHelper.GetString(record, "sha256"))) throw new MediaIntegrityException();
+            if (record.Count != 4 || JsonHelper.GetString(record, "transfer") != "single_response" || JsonHelper.GetString(record, "identity") != MediaIdentityHelper.BuildResumeKey(descriptor, targetPath) || JsonHelper.GetLong(record, "size") != descriptor.Size || !new Regex("\\A[0-9a-f]{64}\\z").IsMatch(JsonHelper.GetString(record, "sha256"))) throw new MediaIntegrityException();
             // Both files present cannot come from one clean run, so neither is trusted.
             if (File.Exists(partPath) && File.Exists(wholePath)) throw new MediaIntegrityException();
             var sourcePath = File.Exists(partPath) ? partPath : wholePath;
-            if (!File.Exists(sourcePath) || new FileInfo(sourcePath).Length != descriptor.Cc) throw new MediaIntegrityException();
+            if (!File.Exists(sourcePath) || new FileInfo(sourcePath).Length != descriptor.Size) throw new MediaIntegrityException();
             using (var stream = File.OpenRead(sourcePath))
             using (var hasher = SHA256.Create())
             {
-                var header = new byte[(int)Math.Min(1024L, descriptor.Cc)];
+                var header = new byte[(int)Math.Min(1024L, descriptor.Size)];
                 var filled = 0;
                 int read;
                 while (filled < header.Length && (read = stream.Read(header, filled, header.Length - filled)) > 0) filled += read;
                 if (filled != header.Length) throw new MediaIntegrityException();
-                MediaIdentityHelper.A(descriptor, 0L, header);
+                MediaIdentityHelper.VerifyFirstChunk(descriptor, 0L, header);
                 // The stream is rewound so the hash covers the header bytes too.
                 stream.Position = 0L;
                 var buffer = new byte[524288];
@@ -84,20 +84,20 @@ namespace App.Media
         /// </summary>
         internal static async Task DownloadMediaAsync(Func<bool, Task<MediaDescriptor>> fetchDescriptor, MediaDescriptor descriptor, string targetPath, string partPath, string sidecarPath, CancellationToken cancellation, Action<long, long> onProgress, Action<int> onRetry)
         {
-            DownloadLimits.EnsureWithinLimit(descriptor.Cc, true);
-            if (!descriptor.CD || descriptor.CB != null) throw new IOException("完整响应媒体方案不合法");
+            DownloadLimits.EnsureWithinLimit(descriptor.Size, true);
+            if (!descriptor.IsSingleResponse || descriptor.ETag != null) throw new IOException("完整响应媒体方案不合法");
             if (TryReuseCompleteFile(descriptor, targetPath, partPath, sidecarPath, cancellation))
             {
                 // Reports the file as fully present, with no bytes received in this run.
-                onProgress(descriptor.Cc, 0L);
+                onProgress(descriptor.Size, 0L);
                 return;
             }
             Directory.CreateDirectory(Path.GetDirectoryName(partPath));
             // Adds 16 MiB of headroom, so a 100 MiB file needs 116 MiB. checked throws
             // OverflowException instead of wrapping.
-            SaveDirectoryValidator.VerifySaveDirectory(Path.GetDirectoryName(partPath), checked(descriptor.Cc + 16777216L));
+            SaveDirectoryValidator.VerifySaveDirectory(Path.GetDirectoryName(partPath), checked(descriptor.Size + 16777216L));
 
-            var identity = MediaIdentityHelper.A(descriptor, targetPath);
+            var identity = MediaIdentityHelper.BuildResumeKey(descriptor, targetPath);
             // Counts across all attempts and is never reset, so progress includes bytes from
             // failed attempts.
             var received = 0L;
@@ -111,13 +111,13 @@ namespace App.Media
                     cancellation.ThrowIfCancellationRequested();
                     // The fresh details must still describe the same media; otherwise the download
                     // stops.
-                    if (!freshDescriptor.CD || freshDescriptor.CB != null || freshDescriptor.bZ != descriptor.bZ || MediaIdentityHelper.A(freshDescriptor, targetPath) != identity) throw new MediaIntegrityException();
+                    if (!freshDescriptor.IsSingleResponse || freshDescriptor.ETag != null || freshDescriptor.FileId != descriptor.FileId || MediaIdentityHelper.BuildResumeKey(freshDescriptor, targetPath) != identity) throw new MediaIntegrityException();
                     EnsureNoRedirectedPaths(partPath, sidecarPath);
                     // A retry after the metadata was written (the rename failed) verifies the
                     // written file and renames it, as a reuse does.
                     if (attempt > 0 && TryReuseCompleteFile(descriptor, targetPath, partPath, sidecarPath, cancellation))
                     {
-                        onProgress(descriptor.Cc, received);
+                        onProgress(descriptor.Size, received);
                         return;
                     }
                     // Files left by an earlier attempt stop the download rather than being
@@ -148,7 +148,7 @@ namespace App.Media
                     // The metadata is written before the rename. If the process stops between the
                     // two steps, it leaves .whole plus .whole.json, which TryReuseCompleteFile
                     // verifies and finishes by renaming.
-                    JsonHelper.WriteAllTextAtomic(partPath + ".whole.json", JsonHelper.SerializeJson(new { transfer = "single_response", identity = identity, size = freshDescriptor.Cc, sha256 = sha256 }));
+                    JsonHelper.WriteAllTextAtomic(partPath + ".whole.json", JsonHelper.SerializeJson(new { transfer = "single_response", identity = identity, size = freshDescriptor.Size, sha256 = sha256 }));
                     cancellation.ThrowIfCancellationRequested();
                     File.Move(partPath + ".whole", partPath);
                     return;
@@ -183,7 +183,7 @@ namespace App.Media
                     refetch = false;
                 }
                 // Cancellation also ends the wait between attempts.
-                await Task.Delay(RetryDelay.A(attempt), cancellation);
+                await Task.Delay(RetryDelay.RetryDelayMs(attempt), cancellation);
             }
         }
         /// <summary>
@@ -206,15 +206,15 @@ namespace App.Media
             {
                 try
                 {
-                    var requestUri = new Uri(descriptor.bz);
+                    var requestUri = new Uri(descriptor.DownloadUrl);
                     for (var redirectCount = 0; ; redirectCount++)
                     {
                         linkedCts.CancelAfter(40000);
                         using (var request = new HttpRequestMessage(HttpMethod.Get, requestUri))
                         {
-                            request.Headers.TryAddWithoutValidation("User-Agent", descriptor.CA);
-                            MediaIdentityHelper.A(descriptor, request);
-                            request.Headers.Range = new RangeHeaderValue(0L, descriptor.Cc - 1L);
+                            request.Headers.TryAddWithoutValidation("User-Agent", descriptor.UserAgent);
+                            MediaIdentityHelper.AddConditionalHeaders(descriptor, request);
+                            request.Headers.Range = new RangeHeaderValue(0L, descriptor.Size - 1L);
                             request.Headers.TryAddWithoutValidation("Accept-Encoding", "identity");
                             using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, linkedCts.Token))
                             {
@@ -222,13 +222,13 @@ namespace App.Media
                                 // These statuses throw TransientMediaException, which makes the
                                 // next attempt fetch fresh details instead of reusing the link.
                                 if (statusCode == 401 || statusCode == 403 || statusCode == 404 || statusCode == 410) throw new TransientMediaException();
-                                var redirectTarget = MediaIdentityHelper.A(descriptor, requestUri, response, redirectCount);
+                                var redirectTarget = MediaIdentityHelper.ResolveRedirect(descriptor, requestUri, response, redirectCount);
                                 if (redirectTarget != null)
                                 {
                                     requestUri = redirectTarget;
                                     continue;
                                 }
-                                ValidateFullResponse(response, descriptor.Cc);
+                                ValidateFullResponse(response, descriptor.Size);
                                 EnsureNotRedirected(destinationPath);
                                 var holder = new StreamHolder();
                                 using (var responseStream = await response.Content.ReadAsStreamAsync())
@@ -245,7 +245,7 @@ namespace App.Media
                                         {
                                             var written = 0L;
                                             var readBuffer = new byte[524288];
-                                            var verifyBuffer = new byte[(int)Math.Min(1024L, descriptor.Cc)];
+                                            var verifyBuffer = new byte[(int)Math.Min(1024L, descriptor.Size)];
                                             var verifyFilled = 0;
                                             while (true)
                                             {
@@ -256,24 +256,24 @@ namespace App.Media
                                                 linkedCts.CancelAfter(40000);
                                                 var token = linkedCts.Token;
                                                 token.ThrowIfCancellationRequested();
-                                                // Asks for at most one byte more than descriptor.Cc
+                                                // Asks for at most one byte more than descriptor.Size
                                                 // still allows, so any overrun shows up as a single
                                                 // extra byte and fails below without reading a large
-                                                // excess. With Cc = 1000 and 1000 bytes written,
+                                                // excess. With Size = 1000 and 1000 bytes written,
                                                 // only 1 byte is requested.
-                                                var readCount = await holder.stream.ReadAsync(readBuffer, 0, (int)Math.Min(readBuffer.Length, descriptor.Cc - written + 1L), linkedCts.Token);
+                                                var readCount = await holder.stream.ReadAsync(readBuffer, 0, (int)Math.Min(readBuffer.Length, descriptor.Size - written + 1L), linkedCts.Token);
                                                 if (readCount != 0)
                                                 {
                                                     // Reported before the length check with the chunk
                                                     // size, then again below with 0 after the write.
                                                     onProgress(written, readCount);
-                                                    if (readCount > descriptor.Cc - written) throw new IOException("媒体响应过长");
+                                                    if (readCount > descriptor.Size - written) throw new IOException("媒体响应过长");
                                                     if (verifyFilled < verifyBuffer.Length)
                                                     {
                                                         var copyCount = Math.Min(readCount, verifyBuffer.Length - verifyFilled);
                                                         Buffer.BlockCopy(readBuffer, 0, verifyBuffer, verifyFilled, copyCount);
                                                         verifyFilled += copyCount;
-                                                        if (verifyFilled == verifyBuffer.Length) MediaIdentityHelper.A(descriptor, 0L, verifyBuffer);
+                                                        if (verifyFilled == verifyBuffer.Length) MediaIdentityHelper.VerifyFirstChunk(descriptor, 0L, verifyBuffer);
                                                     }
                                                     hasher.TransformBlock(readBuffer, 0, readCount, readBuffer, 0);
                                                     fileStream.Write(readBuffer, 0, readCount);
@@ -283,7 +283,7 @@ namespace App.Media
                                                 else
                                                 {
                                                     linkedCts.Token.ThrowIfCancellationRequested();
-                                                    if (written != descriptor.Cc) throw new EndOfStreamException("媒体响应不完整");
+                                                    if (written != descriptor.Size) throw new EndOfStreamException("媒体响应不完整");
                                                     // The data is forced to disk before the hash is
                                                     // returned and recorded.
                                                     fileStream.Flush(true);
