@@ -101,7 +101,7 @@ namespace App.Media
                 !Regex.IsMatch(JsonHelper.GetString(value,"request_hash"),@"\A[0-9a-f]{64}\z")||
                 !Regex.IsMatch(JsonHelper.GetString(value,"query_id"),@"\A(?:[0-9a-f]{32})?\z")||
                 !Regex.IsMatch(JsonHelper.GetString(value,"token"),@"\A[A-Za-z0-9_-]{43}\z")||
-                new ApiEndpoint(JsonHelper.GetString(value,"endpoint"),false).eM.AbsoluteUri.TrimEnd('/')!=
+                new ApiEndpoint(JsonHelper.GetString(value,"endpoint"),false).ServiceUri.AbsoluteUri.TrimEnd('/')!=
                 JsonHelper.GetString(value,"endpoint"))
                 throw new IOException("查询记录格式不合法");
             return value;
@@ -109,7 +109,7 @@ namespace App.Media
         internal static AnonymousQuery Create(string dir, string endpoint, string input, string password,
             RequestHandler request = null)
         {
-            endpoint=new ApiEndpoint(endpoint,false).eM.AbsoluteUri.TrimEnd('/');
+            endpoint=new ApiEndpoint(endpoint,false).ServiceUri.AbsoluteUri.TrimEnd('/');
             if(string.IsNullOrWhiteSpace(input)) throw new IOException("请粘贴分享链接或完整分享文本");
             var request_body=new Dictionary<string,object>{{"text",input},{"pwd",password??""}};
             string request_hash=Protocol.Sha256Hex(Encoding.UTF8.GetBytes(JsonHelper.SerializeJson(request_body)));
@@ -220,7 +220,7 @@ namespace App.Media
                 throw new IOException("请先查询分享内容");
             var body=new Dictionary<string,object>{{"query_token",token},
                 {"operation_id",bindOperation}};
-            var response=await values.A("POST","/v2/queries/"+QueryId+"/bind",body,ct)
+            var response=await values.RequestJsonAsync("POST","/v2/queries/"+QueryId+"/bind",body,ct)
                 .ConfigureAwait(false);
             // The bound provider must match the query's provider.
             if(JsonHelper.GetString(response,"provider_id")!=Provider) throw new IOException("下载绑定平台不一致");
@@ -239,7 +239,7 @@ namespace App.Media
             var headers=new Dictionary<string,string>{{"X-WP-Query-Token",token}};
             if(handler!=null)
                 return await handler(method,path,body,headers,ct).ConfigureAwait(false);
-            return await api.A(method,path,body,new Func<byte[],Dictionary<string,string>>(bytes=>headers),ct)
+            return await api.SendWithRetryAsync(method,path,body,new Func<byte[],Dictionary<string,string>>(bytes=>headers),ct)
                 .ConfigureAwait(false);
         }
     }

@@ -282,8 +282,8 @@ namespace App.Media
                     Dictionary<string, object> signedRecord;
                     using (var client = new ApiClient(new ApiEndpoint("https://api.licensing.example", false)))
                     {
-                        Dictionary<string, object> info = await client.A("GET", "/v2/info", new byte[0], null, cancellation.Token);
-                        ProtocolChecker.A((int)JsonHelper.GetLong(info, "protocol_major"), (int)JsonHelper.GetLong(info, "protocol_minor"), RequireString(info, "min_client_version"));
+                        Dictionary<string, object> info = await client.SendWithRetryAsync("GET", "/v2/info", new byte[0], null, cancellation.Token);
+                        ProtocolChecker.EnsureCompatible((int)JsonHelper.GetLong(info, "protocol_major"), (int)JsonHelper.GetLong(info, "protocol_minor"), RequireString(info, "min_client_version"));
                         string instanceId = RequireString(info, "instance_id");
                         using (DeviceKey key = DeviceKey.LoadExistingDevice(instanceId))
                         {
@@ -466,7 +466,7 @@ namespace App.Media
                 {
                     using (var client = new ApiClient(new ApiEndpoint(baseUrl, false)))
                     {
-                        Dictionary<string, object> info = await client.A("GET", "/v2/info", new byte[0], null, cancellation.Token);
+                        Dictionary<string, object> info = await client.SendWithRetryAsync("GET", "/v2/info", new byte[0], null, cancellation.Token);
                         string instanceId = RequireString(info, "instance_id");
                         var licenseClient = new LicenseClient(client, instanceId);
                         await licenseClient.VerifyServerAsync(cancellation.Token);
@@ -503,7 +503,7 @@ namespace App.Media
                                 // a new one.
                                 if (saved != null)
                                 {
-                                    Dictionary<string, object> existing = await new ApplicationClient(client, instanceId, key.Fingerprint, key.SignSha256).A(RequireString(saved, "application_id"), RequireString(saved, "query_token"), cancellation.Token);
+                                    Dictionary<string, object> existing = await new ApplicationClient(client, instanceId, key.Fingerprint, key.SignSha256).QueryRecoveryStatusAsync(RequireString(saved, "application_id"), RequireString(saved, "query_token"), cancellation.Token);
                                     string existingStatus = RequireString(existing, "status");
                                     // Pending or approved requests are never resubmitted. The
                                     // intent is still recorded so a later refresh can restore an
@@ -537,7 +537,7 @@ namespace App.Media
                                 {
                                     throw new IOException("原申请结果未确认");
                                 }
-                                Dictionary<string, object> previousResult = await new ApplicationClient(client, instanceId, key.Fingerprint, key.SignSha256).A(RequireString(previousSaved, "application_id"), RequireString(previousSaved, "query_token"), cancellation.Token);
+                                Dictionary<string, object> previousResult = await new ApplicationClient(client, instanceId, key.Fingerprint, key.SignSha256).QueryRecoveryStatusAsync(RequireString(previousSaved, "application_id"), RequireString(previousSaved, "query_token"), cancellation.Token);
                                 string previousStatus = RequireString(previousResult, "status");
                                 // Status is queried again because it may have changed since the
                                 // first query. Only rejected, expired or superseded requests may
@@ -620,7 +620,7 @@ namespace App.Media
             var result = new RecoveryListResult { StatusClient = new RevisionTracker(baseUrl) };
             using (var client = new ApiClient(new ApiEndpoint(baseUrl, false)))
             {
-                Dictionary<string, object> info = await client.A("GET", "/v2/info", new byte[0], null, cancellation.Token);
+                Dictionary<string, object> info = await client.SendWithRetryAsync("GET", "/v2/info", new byte[0], null, cancellation.Token);
                 string instanceId = RequireString(info, "instance_id");
                 cancellation.Token.ThrowIfCancellationRequested();
                 // Records are kept per device key; a device without one has no saved request.
@@ -652,7 +652,7 @@ namespace App.Media
                             continue;
                         }
 
-                        Dictionary<string, object> statusResult = await new ApplicationClient(client, instanceId, key.Fingerprint, key.SignSha256).A(RequireString(saved, "application_id"), RequireString(saved, "query_token"), cancellation.Token);
+                        Dictionary<string, object> statusResult = await new ApplicationClient(client, instanceId, key.Fingerprint, key.SignSha256).QueryRecoveryStatusAsync(RequireString(saved, "application_id"), RequireString(saved, "query_token"), cancellation.Token);
                         string status = RequireString(statusResult, "status");
                         string message = DescribeStatus(status);
                         result.StatusClient.Record(record.YR, record.YS, status == "pending");
