@@ -128,9 +128,9 @@ namespace App.Media
             statusButton.Visible = providerHelpButton.Visible = reapplyCheck.Visible = consentCheck.Visible = false;
             MinimumSize = new Size(500, 500);
             Size = new Size(500, 560);
-            ThemeColors.A(this);
-            ThemeColors.a(submitButton);
-            statusLabel.ForeColor = ThemeColors.ES;
+            ThemeColors.ApplyTheme(this);
+            ThemeColors.StylePrimaryButton(submitButton);
+            statusLabel.ForeColor = ThemeColors.MutedTextColor;
             layout.RowStyles[2].SizeType = SizeType.AutoSize;
             optionsPanel.AutoSize = true;
             optionsPanel.AutoSizeMode = AutoSizeMode.GrowAndShrink;
@@ -223,7 +223,7 @@ namespace App.Media
             {
                 if (showOverlay && busyToken == null)
                 {
-                    busyToken = busyOverlay.A("正在处理，请稍候…", null);
+                    busyToken = busyOverlay.Begin("正在处理，请稍候…", null);
                 }
             }
             if (!value && busyToken != null)
@@ -566,7 +566,7 @@ namespace App.Media
                                 codeBox.Clear();
                                 reapplyCheck.Checked = false;
                                 statusLabel.Text = "恢复申请已保存。" + DescribeStatus(RequireString(response, "status")) + "。审核状态会自动更新。";
-                                MessageNotifier.A(this, "恢复申请已保存，等待后台审核");
+                                MessageNotifier.ShowToast(this, "恢复申请已保存，等待后台审核");
                             }
                         }
                     }
@@ -583,7 +583,7 @@ namespace App.Media
                             consentCheck.Visible = true;
                         }
                         statusLabel.Text = ex is ServiceException || ex is RecoveryStateException ? ex.Message : "暂时无法确认申请结果。请稍后再次点击申请恢复，系统会继续查询原申请。";
-                        MessageNotifier.A(this, "恢复申请未确认", statusLabel.Text);
+                        MessageNotifier.ShowMessageBox(this, "恢复申请未确认", statusLabel.Text);
                     }
                 }
             }
