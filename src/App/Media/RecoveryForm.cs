@@ -483,7 +483,7 @@ namespace App.Media
                             RecoveryRecordStore.RecoveryRecord latest = null;
                             // Among records matching base URL, device and code hash, the one with
                             // the greatest YS wins.
-                            foreach (RecoveryRecordStore.RecoveryRecord record in recordStore.B(instanceId, key.Fingerprint))
+                            foreach (RecoveryRecordStore.RecoveryRecord record in recordStore.GetRecords(instanceId, key.Fingerprint))
                             {
                                 if (record.Yo == baseUrl && record.Yp == deviceId && record.YR == codeHash)
                                 {
@@ -496,7 +496,7 @@ namespace App.Media
 
                             if (latest != null)
                             {
-                                Dictionary<string, object> saved = recordStore.a(latest);
+                                Dictionary<string, object> saved = recordStore.ReadResult(latest);
                                 // When the newest matching record has no saved result, the method
                                 // falls through with reapply false and reuses that record as the
                                 // target, so a retry resends the same request instead of creating
@@ -532,7 +532,7 @@ namespace App.Media
                                     throw new IOException("原申请身份不匹配");
                                 }
                                 previous.A(code);
-                                Dictionary<string, object> previousSaved = recordStore.a(previous);
+                                Dictionary<string, object> previousSaved = recordStore.ReadResult(previous);
                                 if (previousSaved == null)
                                 {
                                     throw new IOException("原申请结果未确认");
@@ -547,11 +547,11 @@ namespace App.Media
                                     statusLabel.Text = "原申请仍待审核或已批准，不需要重新申请。请查看原申请状态。";
                                     return;
                                 }
-                                target = recordStore.A(previous, previousStatus, code, reason);
+                                target = recordStore.CreateRetry(previous, previousStatus, code, reason);
                             }
                             else
                             {
-                                target = latest ?? recordStore.A(baseUrl, instanceId, deviceId, key.Fingerprint, code, reason);
+                                target = latest ?? recordStore.CreateRecord(baseUrl, instanceId, deviceId, key.Fingerprint, code, reason);
                             }
 
                             // The recovery intent is recorded before the request is sent, so an
@@ -559,7 +559,7 @@ namespace App.Media
                             // fails after the server accepted it.
                             authorizationStore.BeginRecovery(target.Yq, baseUrl, grants);
                             Dictionary<string, object> response = await licenseClient.RecoverDeviceAsync(key, deviceId, code, target.Yq, target.Yr, cancellation.Token);
-                            recordStore.A(target, response);
+                            recordStore.SaveResult(target, response);
                             submitted = true;
                             if (!IsDisposed)
                             {
@@ -630,7 +630,7 @@ namespace App.Media
                 }
                 using (DeviceKey key = DeviceKey.LoadExistingDevice(instanceId))
                 {
-                    foreach (RecoveryRecordStore.RecoveryRecord record in recordStore.B(instanceId, key.Fingerprint))
+                    foreach (RecoveryRecordStore.RecoveryRecord record in recordStore.GetRecords(instanceId, key.Fingerprint))
                     {
                         cancellation.Token.ThrowIfCancellationRequested();
                         if (record.Yo != baseUrl)
@@ -638,7 +638,7 @@ namespace App.Media
                             continue;
                         }
 
-                        Dictionary<string, object> saved = recordStore.a(record);
+                        Dictionary<string, object> saved = recordStore.ReadResult(record);
                         if (saved == null)
                         {
                             // Records with no saved result count as not pending, so on their own
