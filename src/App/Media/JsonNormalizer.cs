@@ -27,12 +27,12 @@ namespace App.Media
             return value;
         }
 
-        internal static bool SameGrant(Dictionary<string, object> snapshot, Dictionary<string, object> session)
+        internal static bool SameQueryResult(Dictionary<string, object> previous, Dictionary<string, object> current)
         {
-            // False when either side is null, or when the snapshot has an empty provider_id or
+            // False when either side is null, or when previous has an empty provider_id or
             // share_identity.
-            if (snapshot == null || session == null || string.IsNullOrEmpty(JsonHelper.Required(snapshot, "provider_id")) || string.IsNullOrEmpty(JsonHelper.Required(snapshot, "share_identity"))) return false;
-            return JsonHelper.Serialize(Canonical(snapshot)) == JsonHelper.Serialize(Canonical(session));
+            if (previous == null || current == null || string.IsNullOrEmpty(JsonHelper.Required(previous, "provider_id")) || string.IsNullOrEmpty(JsonHelper.Required(previous, "share_identity"))) return false;
+            return JsonHelper.Serialize(Canonical(previous)) == JsonHelper.Serialize(Canonical(current));
         }
     }
 }

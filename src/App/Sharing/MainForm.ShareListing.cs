@@ -92,7 +92,7 @@ namespace App.Sharing
             // throw stops the caller, so nothing is downloaded against the old selection.
             // ShowQueryResults makes the new result lastQueryResult, so the next load compares
             // against it.
-            if (!JsonNormalizer.SameGrant(previous.Result, newResult.Result))
+            if (!JsonNormalizer.SameQueryResult(previous.Result, newResult.Result))
             {
                 this.ShowQueryResults(newResult, BuildQueryResult(newResult));
                 this.ResetSelection();
