@@ -617,7 +617,7 @@ namespace App.Media
         /// </summary>
         private async Task<RecoveryListResult> FetchRecoveryListAsync(string baseUrl)
         {
-            var result = new RecoveryListResult { StatusClient = new RevisionTracker(baseUrl) };
+            var result = new RecoveryListResult { Tracker = new RevisionTracker(baseUrl) };
             using (var client = new ApiClient(new ApiEndpoint(baseUrl, false)))
             {
                 Dictionary<string, object> info = await client.SendWithRetryAsync("GET", "/v2/info", new byte[0], null, cancellation.Token);
@@ -643,7 +643,7 @@ namespace App.Media
                         {
                             // Records with no saved result count as not pending, so on their own
                             // they do not keep the poll timer running.
-                            result.StatusClient.Record(record.YR, record.YS, false);
+                            result.Tracker.Record(record.YR, record.YS, false);
                             result.Entries.Add(new RecoveryEntry
                             {
                                 Record = record,
@@ -655,7 +655,7 @@ namespace App.Media
                         Dictionary<string, object> statusResult = await new ApplicationClient(client, instanceId, key.Fingerprint, key.SignSha256).QueryRecoveryStatusAsync(RequireString(saved, "application_id"), RequireString(saved, "query_token"), cancellation.Token);
                         string status = RequireString(statusResult, "status");
                         string message = DescribeStatus(status);
-                        result.StatusClient.Record(record.YR, record.YS, status == "pending");
+                        result.Tracker.Record(record.YR, record.YS, status == "pending");
                         // A licence is restored only for approved requests that still carry a
                         // recovery intent for this base URL. Otherwise the approved text is shown
                         // as is.
@@ -728,7 +728,7 @@ namespace App.Media
                     {
                         // The tracker is replaced only after a successful fetch. SetBusy(false) in
                         // finally then rechecks the submit button against it.
-                        revisionTracker = result.StatusClient;
+                        revisionTracker = result.Tracker;
                         entriesList.Items.Clear();
                         foreach (RecoveryEntry entry in result.Entries)
                         {
@@ -737,7 +737,7 @@ namespace App.Media
                         statusLabel.Text = result.Entries.Count == 0 ? "本设备没有保存的恢复申请，填写原码和原因后申请，后台审核。" : "审核状态已自动更新；原套餐期限和已用额度保留。";
                         // Polling continues only while some request is pending. After an error the
                         // timer is started so the query is retried.
-                        if (result.StatusClient.HasPending)
+                        if (result.Tracker.HasPending)
                         {
                             pollTimer.Start();
                         }
@@ -782,12 +782,12 @@ namespace App.Media
         }
 
         /// <summary>
-        /// StatusClient is built during the fetch and replaces revisionTracker only when the fetch
+        /// Tracker is built during the fetch and replaces revisionTracker only when the fetch
         /// succeeds.
         /// </summary>
         private sealed class RecoveryListResult
         {
-            internal RevisionTracker StatusClient;
+            internal RevisionTracker Tracker;
             internal readonly List<RecoveryEntry> Entries = new List<RecoveryEntry>();
         }
     }
