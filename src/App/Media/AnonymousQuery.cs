@@ -49,11 +49,11 @@ namespace App.Media
             get { return Result != null && expiresAt <= serverTime + (long)stopwatch.Elapsed.TotalSeconds; }
         }
         private AnonymousQuery(string recordPath, string endpoint, Dictionary<string, object> record,
-            Dictionary<string, object> request, RequestHandler request_caller)
+            Dictionary<string, object> request, RequestHandler handler)
         {
             this.recordPath = recordPath;
             this.Endpoint = endpoint;
-            this.handler = request_caller;
+            this.handler = handler;
             this.operation = JsonHelper.GetString(record, "operation");
             this.token = JsonHelper.GetString(record, "token");
             this.requestHash = JsonHelper.GetString(record, "request_hash");
@@ -68,9 +68,9 @@ namespace App.Media
         {
             // The name hashes the uppercased full path, so paths differing only in case share one
             // lock. The Local\ prefix limits the lock to the current session.
-            string str = "Local\\Wangpan.AnonymousQuery." +
+            string mutexName = "Local\\Wangpan.AnonymousQuery." +
                 Protocol.Sha256Hex(Encoding.UTF8.GetBytes(recordPath.ToUpperInvariant()));
-            using (Mutex mutex = new Mutex(false, str))
+            using (Mutex mutex = new Mutex(false, mutexName))
             { bool got = false;
                 try {
                     try { got = mutex.WaitOne(TimeSpan.FromSeconds(5)); }
@@ -107,7 +107,7 @@ namespace App.Media
             return value;
         }
         internal static AnonymousQuery Create(string dir, string endpoint, string input, string password,
-            RequestHandler request = null)
+            RequestHandler handler = null)
         {
             endpoint=new ApiEndpoint(endpoint,false).ServiceUri.AbsoluteUri.TrimEnd('/');
             if(string.IsNullOrWhiteSpace(input)) throw new IOException("请粘贴分享链接或完整分享文本");
@@ -134,7 +134,7 @@ namespace App.Media
                         {"request_hash",request_hash},{"query_id",""}};
                     JsonHelper.WriteAllTextAtomic(path,JsonHelper.SerializeJson(saved));
                 }
-                return new AnonymousQuery(path,endpoint,saved,request_body,request);
+                return new AnonymousQuery(path,endpoint,saved,request_body,handler);
             });
         }
         internal void Discard() { WithRecordLock(recordPath,DeleteRecord); }
@@ -213,14 +213,14 @@ namespace App.Media
             }}
         }
         internal async Task<Dictionary<string,object>> BindAsync
-            (ApiSession values,CancellationToken ct)
+            (ApiSession session,CancellationToken ct)
         {
             // Binding needs a finished query with an id.
             if(Result==null||QueryId.Length==0)
                 throw new IOException("请先查询分享内容");
             var body=new Dictionary<string,object>{{"query_token",token},
                 {"operation_id",bindOperation}};
-            var response=await values.RequestJsonAsync("POST","/v2/queries/"+QueryId+"/bind",body,ct)
+            var response=await session.RequestJsonAsync("POST","/v2/queries/"+QueryId+"/bind",body,ct)
                 .ConfigureAwait(false);
             // The bound provider must match the query's provider.
             if(JsonHelper.GetString(response,"provider_id")!=Provider) throw new IOException("下载绑定平台不一致");
@@ -230,7 +230,7 @@ namespace App.Media
         /// Deletes only a record still carrying this operation id, so a newer query's record
         /// survives.
         /// </summary>
-        private bool DeleteRecord() { var s=ReadRecord(recordPath); if(s!=null&&JsonHelper.GetString(s,"operation")==operation) File.Delete(recordPath); return true; }
+        private bool DeleteRecord() { var saved=ReadRecord(recordPath); if(saved!=null&&JsonHelper.GetString(saved,"operation")==operation) File.Delete(recordPath); return true; }
         internal delegate Task<Dictionary<string,object>> RequestHandler(string method,string path,byte[] body,
             Dictionary<string,string> extra_headers,CancellationToken ct);
         private async Task<Dictionary<string,object>> SendAsync(ApiClient api, string method, string path,
