@@ -52,46 +52,46 @@ namespace App.Media {
             updating=true;
             try {
                 GuideProgress.GuideStep step=guide.Current;
-                var iOperation=operationMode && step==GuideProgress.GuideStep.rU;
-                if(step!=lastStep) {if(iOperation) {preferUpper=false;userMoved=false;}lastStep=step;}
+                var isOperationStep=operationMode && step==GuideProgress.GuideStep.rU;
+                if(step!=lastStep) {if(isOperationStep) {preferUpper=false;userMoved=false;}lastStep=step;}
                 // Any other visible form owned by the same window, such as a dialog, hides the
                 // guide.
                 if(!guide.Active||owner.IsDisposed||!owner.Visible||!owner.Enabled||owner.WindowState==FormWindowState.Minimized||!canShow()||owner.OwnedForms.Any(form=>form!=this&&form.Visible)) {Hide();return;}
                 if(progressProvider!=null) {card.A(progressProvider());}
                 Control anchor=anchorProvider==null?owner:anchorProvider();
-                var gTarget = Rectangle.Intersect(anchor.RectangleToScreen(anchor.ClientRectangle),Screen.FromControl(owner).WorkingArea);
+                var anchorArea = Rectangle.Intersect(anchor.RectangleToScreen(anchor.ClientRectangle),Screen.FromControl(owner).WorkingArea);
                 // A 500px-wide target gives min(400, 476) = 400; a 240px target gives 216, below
                 // the 220 minimum, so the guide hides.
-                var iAnchorWidth = Math.Min(400, gTarget.Width - 24);
-                if(iAnchorWidth < 220) {Hide();return;}
+                var overlayWidth = Math.Min(400, anchorArea.Width - 24);
+                if(overlayWidth < 220) {Hide();return;}
                 // Minus 4 for the form's 2px padding on each side.
-                card.Width=iAnchorWidth - 4;
+                card.Width=overlayWidth - 4;
                 card.PerformLayout();
-                var iMeasuredWidth = iAnchorWidth - 4 - card.Padding.Horizontal;
-                int height = card.Controls[0].GetPreferredSize(new Size(iMeasuredWidth,0)).Height
+                var contentWidth = overlayWidth - 4 - card.Padding.Horizontal;
+                int height = card.Controls[0].GetPreferredSize(new Size(contentWidth,0)).Height
                     + card.Padding.Vertical + 4;
-                if(height>gTarget.Height-24) {Hide();return;}
-                Rectangle top=new Rectangle(gTarget.Right-iAnchorWidth-12,gTarget.Top + 12,iAnchorWidth,height),
-                    bottom=new Rectangle(top.Left,gTarget.Bottom-height-12,iAnchorWidth,height);
+                if(height>anchorArea.Height-24) {Hide();return;}
+                Rectangle top=new Rectangle(anchorArea.Right-overlayWidth-12,anchorArea.Top + 12,overlayWidth,height),
+                    bottom=new Rectangle(top.Left,anchorArea.Bottom-height-12,overlayWidth,height);
                 Control[] obstacles=obstacleProvider().Where(control => control!=null && control.Visible).ToArray();
                 Rectangle[] obstacleBounds=obstacles.Select(control => control.RectangleToScreen(control.ClientRectangle)).ToArray();
                 // Overlap is summed as area in long, so one large obstacle outweighs several small
                 // ones.
                 long overlapTop=obstacleBounds.Sum(bounds => OverlapArea(top,bounds)),overlapBottom=obstacleBounds.Sum(bounds => OverlapArea(bottom,bounds));
-                var iAvoidEqualSides = !iOperation && overlapTop==overlapBottom && (operationMode || step==GuideProgress.GuideStep.rV);
+                var upperOnTie = !isOperationStep && overlapTop==overlapBottom && (operationMode || step==GuideProgress.GuideStep.rV);
                 // Without a user choice, the side with less overlap wins and ties go to
-                // iAvoidEqualSides; the iOperation step defaults to the bottom.
-                var iUseUpper = userMoved?preferUpper:!iOperation&&(overlapTop==overlapBottom?iAvoidEqualSides:overlapTop<overlapBottom);
-                var iUpper=iUseUpper;Rectangle target=iUpper?top:bottom;
+                // upperOnTie; when isOperationStep, the bottom is the default.
+                var upper = userMoved?preferUpper:!isOperationStep&&(overlapTop==overlapBottom?upperOnTie:overlapTop<overlapBottom);
+                Rectangle target=upper?top:bottom;
                 // Flip only when the other side is completely clear.
-                if((iUpper ? overlapTop : overlapBottom) > 0 && (iUpper ? overlapBottom : overlapTop) == 0 && (!iOperation || userMoved)) {
-                    iUpper = !iUpper;
-                    target = iUpper ? top : bottom;
+                if((upper ? overlapTop : overlapBottom) > 0 && (upper ? overlapBottom : overlapTop) == 0 && (!isOperationStep || userMoved)) {
+                    upper = !upper;
+                    target = upper ? top : bottom;
                 }
                 // Still covering an obstacle, so hide rather than obscure it.
-                if((iUpper ? overlapTop : overlapBottom) > 0) {Hide();return;}
-                shownUpper=iUpper;
-                card.dH.Text=iUpper?"移到下方":"移到上方";
+                if((upper ? overlapTop : overlapBottom) > 0) {Hide();return;}
+                shownUpper=upper;
+                card.dH.Text=upper?"移到下方":"移到上方";
                 // Skips resetting identical bounds on every 150ms tick.
                 if(Bounds!=target) {Bounds=target;}
                 // Calls made during this pass are ignored, so one more pass is queued to settle
