@@ -239,7 +239,7 @@ namespace App.Media
             var headers=new Dictionary<string,string>{{"X-WP-Query-Token",token}};
             if(handler!=null)
                 return await handler(method,path,body,headers,ct).ConfigureAwait(false);
-            return await api.SendWithRetryAsync(method,path,body,new Func<byte[],Dictionary<string,string>>(bytes=>headers),ct)
+            return await api.SendWithRetryAsync(method,path,body,bytes=>headers,ct)
                 .ConfigureAwait(false);
         }
     }

@@ -254,8 +254,7 @@ namespace App.Media
                                                 // transfer. This is why the client timeout is
                                                 // infinite.
                                                 linkedCts.CancelAfter(40000);
-                                                var token = linkedCts.Token;
-                                                token.ThrowIfCancellationRequested();
+                                                linkedCts.Token.ThrowIfCancellationRequested();
                                                 // Asks for at most one byte more than descriptor.Size
                                                 // still allows, so any overrun shows up as a single
                                                 // extra byte and fails below without reading a large
@@ -320,10 +319,9 @@ namespace App.Media
             {
                 case 200:
                 case 206:
-                    if (response.Content.Headers.ContentEncoding.Any(new Func<string, bool>(IsNotIdentityEncoding))) throw new IOException("媒体响应编码无效");
+                    if (response.Content.Headers.ContentEncoding.Any(IsNotIdentityEncoding)) throw new IOException("媒体响应编码无效");
                     IEnumerable<string> values;
-                    string[] headerNames = new[] { "Content-Range", "Content-Length", "Content-Encoding" };
-                    foreach (var headerName in headerNames)
+                    foreach (var headerName in new[] { "Content-Range", "Content-Length", "Content-Encoding" })
                     {
                         // Repeated copies of these headers are rejected rather than resolved.
                         if (response.Content.Headers.TryGetValues(headerName, out values) && System.Linq.Enumerable.Count(values) != 1) throw new IOException("媒体响应头重复");
