@@ -18,7 +18,7 @@ namespace App.Media {
         protected override void OnMeasureItem(MeasureItemEventArgs e) {
             // Measured at the same width drawn in OnDrawItem, and the extra 32 matches the 16px
             // top and bottom text inset, so wrapped text fits its row.
-            if(e.Index>=0 && e.Index<Items.Count) {e.ItemHeight=TextRenderer.MeasureText(Convert.ToString(Items[e.Index]),Font,new Size(TextWidth - 16,int.MaxValue),TextFormatFlags.NoPrefix|TextFormatFlags.TextBoxControl|TextFormatFlags.WordBreak).Height+32;}
+            if(e.Index>=0 && e.Index<Items.Count) {e.ItemHeight=TextRenderer.MeasureText(Convert.ToString(Items[e.Index]),Font,new Size(TextWidth - 16,int.MaxValue),TextFlags).Height+32;}
             base.OnMeasureItem(e);
         }
         protected override void OnDrawItem(DrawItemEventArgs e) {
