@@ -482,12 +482,12 @@ namespace App.Media
                             string codeHash = Protocol.Sha256Hex(Encoding.ASCII.GetBytes(code));
                             RecoveryRecordStore.RecoveryRecord latest = null;
                             // Among records matching base URL, device and code hash, the one with
-                            // the greatest YS wins.
+                            // the greatest Sequence wins.
                             foreach (RecoveryRecordStore.RecoveryRecord record in recordStore.GetRecords(instanceId, key.Fingerprint))
                             {
-                                if (record.Yo == baseUrl && record.Yp == deviceId && record.YR == codeHash)
+                                if (record.Endpoint == baseUrl && record.DeviceId == deviceId && record.CodeHash == codeHash)
                                 {
-                                    if (latest == null || record.YS > latest.YS)
+                                    if (latest == null || record.Sequence > latest.Sequence)
                                     {
                                         latest = record;
                                     }
@@ -633,7 +633,7 @@ namespace App.Media
                     foreach (RecoveryRecordStore.RecoveryRecord record in recordStore.GetRecords(instanceId, key.Fingerprint))
                     {
                         cancellation.Token.ThrowIfCancellationRequested();
-                        if (record.Yo != baseUrl)
+                        if (record.Endpoint != baseUrl)
                         {
                             continue;
                         }
