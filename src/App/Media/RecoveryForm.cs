@@ -128,9 +128,9 @@ namespace App.Media
             statusButton.Visible = providerHelpButton.Visible = reapplyCheck.Visible = consentCheck.Visible = false;
             MinimumSize = new Size(500, 500);
             Size = new Size(500, 560);
-            ThemeColors.A(this);
-            ThemeColors.a(submitButton);
-            statusLabel.ForeColor = ThemeColors.ES;
+            ThemeColors.ApplyTheme(this);
+            ThemeColors.StylePrimaryButton(submitButton);
+            statusLabel.ForeColor = ThemeColors.MutedTextColor;
             layout.RowStyles[2].SizeType = SizeType.AutoSize;
             optionsPanel.AutoSize = true;
             optionsPanel.AutoSizeMode = AutoSizeMode.GrowAndShrink;
@@ -223,7 +223,7 @@ namespace App.Media
             {
                 if (showOverlay && busyToken == null)
                 {
-                    busyToken = busyOverlay.A("正在处理，请稍候…", null);
+                    busyToken = busyOverlay.Begin("正在处理，请稍候…", null);
                 }
             }
             if (!value && busyToken != null)
@@ -282,8 +282,8 @@ namespace App.Media
                     Dictionary<string, object> signedRecord;
                     using (var client = new ApiClient(new ApiEndpoint("https://api.licensing.example", false)))
                     {
-                        Dictionary<string, object> info = await client.A("GET", "/v2/info", new byte[0], null, cancellation.Token);
-                        ProtocolChecker.A((int)JsonHelper.a(info, "protocol_major"), (int)JsonHelper.a(info, "protocol_minor"), RequireString(info, "min_client_version"));
+                        Dictionary<string, object> info = await client.SendWithRetryAsync("GET", "/v2/info", new byte[0], null, cancellation.Token);
+                        ProtocolChecker.EnsureCompatible((int)JsonHelper.GetLong(info, "protocol_major"), (int)JsonHelper.GetLong(info, "protocol_minor"), RequireString(info, "min_client_version"));
                         string instanceId = RequireString(info, "instance_id");
                         using (DeviceKey key = DeviceKey.LoadExistingDevice(instanceId))
                         {
@@ -466,7 +466,7 @@ namespace App.Media
                 {
                     using (var client = new ApiClient(new ApiEndpoint(baseUrl, false)))
                     {
-                        Dictionary<string, object> info = await client.A("GET", "/v2/info", new byte[0], null, cancellation.Token);
+                        Dictionary<string, object> info = await client.SendWithRetryAsync("GET", "/v2/info", new byte[0], null, cancellation.Token);
                         string instanceId = RequireString(info, "instance_id");
                         var licenseClient = new LicenseClient(client, instanceId);
                         await licenseClient.VerifyServerAsync(cancellation.Token);
@@ -482,12 +482,12 @@ namespace App.Media
                             string codeHash = Protocol.Sha256Hex(Encoding.ASCII.GetBytes(code));
                             RecoveryRecordStore.RecoveryRecord latest = null;
                             // Among records matching base URL, device and code hash, the one with
-                            // the greatest YS wins.
-                            foreach (RecoveryRecordStore.RecoveryRecord record in recordStore.B(instanceId, key.Fingerprint))
+                            // the greatest Sequence wins.
+                            foreach (RecoveryRecordStore.RecoveryRecord record in recordStore.GetRecords(instanceId, key.Fingerprint))
                             {
-                                if (record.Yo == baseUrl && record.Yp == deviceId && record.YR == codeHash)
+                                if (record.Endpoint == baseUrl && record.DeviceId == deviceId && record.CodeHash == codeHash)
                                 {
-                                    if (latest == null || record.YS > latest.YS)
+                                    if (latest == null || record.Sequence > latest.Sequence)
                                     {
                                         latest = record;
                                     }
@@ -496,14 +496,14 @@ namespace App.Media
 
                             if (latest != null)
                             {
-                                Dictionary<string, object> saved = recordStore.a(latest);
+                                Dictionary<string, object> saved = recordStore.ReadResult(latest);
                                 // When the newest matching record has no saved result, the method
                                 // falls through with reapply false and reuses that record as the
                                 // target, so a retry resends the same request instead of creating
                                 // a new one.
                                 if (saved != null)
                                 {
-                                    Dictionary<string, object> existing = await new ApplicationClient(client, instanceId, key.Fingerprint, key.SignSha256).A(RequireString(saved, "application_id"), RequireString(saved, "query_token"), cancellation.Token);
+                                    Dictionary<string, object> existing = await new ApplicationClient(client, instanceId, key.Fingerprint, key.SignSha256).QueryRecoveryStatusAsync(RequireString(saved, "application_id"), RequireString(saved, "query_token"), cancellation.Token);
                                     string existingStatus = RequireString(existing, "status");
                                     // Pending or approved requests are never resubmitted. The
                                     // intent is still recorded so a later refresh can restore an
@@ -532,12 +532,12 @@ namespace App.Media
                                     throw new IOException("原申请身份不匹配");
                                 }
                                 previous.A(code);
-                                Dictionary<string, object> previousSaved = recordStore.a(previous);
+                                Dictionary<string, object> previousSaved = recordStore.ReadResult(previous);
                                 if (previousSaved == null)
                                 {
                                     throw new IOException("原申请结果未确认");
                                 }
-                                Dictionary<string, object> previousResult = await new ApplicationClient(client, instanceId, key.Fingerprint, key.SignSha256).A(RequireString(previousSaved, "application_id"), RequireString(previousSaved, "query_token"), cancellation.Token);
+                                Dictionary<string, object> previousResult = await new ApplicationClient(client, instanceId, key.Fingerprint, key.SignSha256).QueryRecoveryStatusAsync(RequireString(previousSaved, "application_id"), RequireString(previousSaved, "query_token"), cancellation.Token);
                                 string previousStatus = RequireString(previousResult, "status");
                                 // Status is queried again because it may have changed since the
                                 // first query. Only rejected, expired or superseded requests may
@@ -547,11 +547,11 @@ namespace App.Media
                                     statusLabel.Text = "原申请仍待审核或已批准，不需要重新申请。请查看原申请状态。";
                                     return;
                                 }
-                                target = recordStore.A(previous, previousStatus, code, reason);
+                                target = recordStore.CreateRetry(previous, previousStatus, code, reason);
                             }
                             else
                             {
-                                target = latest ?? recordStore.A(baseUrl, instanceId, deviceId, key.Fingerprint, code, reason);
+                                target = latest ?? recordStore.CreateRecord(baseUrl, instanceId, deviceId, key.Fingerprint, code, reason);
                             }
 
                             // The recovery intent is recorded before the request is sent, so an
@@ -559,14 +559,14 @@ namespace App.Media
                             // fails after the server accepted it.
                             authorizationStore.BeginRecovery(target.Yq, baseUrl, grants);
                             Dictionary<string, object> response = await licenseClient.RecoverDeviceAsync(key, deviceId, code, target.Yq, target.Yr, cancellation.Token);
-                            recordStore.A(target, response);
+                            recordStore.SaveResult(target, response);
                             submitted = true;
                             if (!IsDisposed)
                             {
                                 codeBox.Clear();
                                 reapplyCheck.Checked = false;
                                 statusLabel.Text = "恢复申请已保存。" + DescribeStatus(RequireString(response, "status")) + "。审核状态会自动更新。";
-                                MessageNotifier.A(this, "恢复申请已保存，等待后台审核");
+                                MessageNotifier.ShowToast(this, "恢复申请已保存，等待后台审核");
                             }
                         }
                     }
@@ -583,7 +583,7 @@ namespace App.Media
                             consentCheck.Visible = true;
                         }
                         statusLabel.Text = ex is ServiceException || ex is RecoveryStateException ? ex.Message : "暂时无法确认申请结果。请稍后再次点击申请恢复，系统会继续查询原申请。";
-                        MessageNotifier.A(this, "恢复申请未确认", statusLabel.Text);
+                        MessageNotifier.ShowMessageBox(this, "恢复申请未确认", statusLabel.Text);
                     }
                 }
             }
@@ -617,10 +617,10 @@ namespace App.Media
         /// </summary>
         private async Task<RecoveryListResult> FetchRecoveryListAsync(string baseUrl)
         {
-            var result = new RecoveryListResult { StatusClient = new RevisionTracker(baseUrl) };
+            var result = new RecoveryListResult { Tracker = new RevisionTracker(baseUrl) };
             using (var client = new ApiClient(new ApiEndpoint(baseUrl, false)))
             {
-                Dictionary<string, object> info = await client.A("GET", "/v2/info", new byte[0], null, cancellation.Token);
+                Dictionary<string, object> info = await client.SendWithRetryAsync("GET", "/v2/info", new byte[0], null, cancellation.Token);
                 string instanceId = RequireString(info, "instance_id");
                 cancellation.Token.ThrowIfCancellationRequested();
                 // Records are kept per device key; a device without one has no saved request.
@@ -630,20 +630,20 @@ namespace App.Media
                 }
                 using (DeviceKey key = DeviceKey.LoadExistingDevice(instanceId))
                 {
-                    foreach (RecoveryRecordStore.RecoveryRecord record in recordStore.B(instanceId, key.Fingerprint))
+                    foreach (RecoveryRecordStore.RecoveryRecord record in recordStore.GetRecords(instanceId, key.Fingerprint))
                     {
                         cancellation.Token.ThrowIfCancellationRequested();
-                        if (record.Yo != baseUrl)
+                        if (record.Endpoint != baseUrl)
                         {
                             continue;
                         }
 
-                        Dictionary<string, object> saved = recordStore.a(record);
+                        Dictionary<string, object> saved = recordStore.ReadResult(record);
                         if (saved == null)
                         {
                             // Records with no saved result count as not pending, so on their own
                             // they do not keep the poll timer running.
-                            result.StatusClient.Record(record.YR, record.YS, false);
+                            result.Tracker.Record(record.YR, record.YS, false);
                             result.Entries.Add(new RecoveryEntry
                             {
                                 Record = record,
@@ -652,10 +652,10 @@ namespace App.Media
                             continue;
                         }
 
-                        Dictionary<string, object> statusResult = await new ApplicationClient(client, instanceId, key.Fingerprint, key.SignSha256).A(RequireString(saved, "application_id"), RequireString(saved, "query_token"), cancellation.Token);
+                        Dictionary<string, object> statusResult = await new ApplicationClient(client, instanceId, key.Fingerprint, key.SignSha256).QueryRecoveryStatusAsync(RequireString(saved, "application_id"), RequireString(saved, "query_token"), cancellation.Token);
                         string status = RequireString(statusResult, "status");
                         string message = DescribeStatus(status);
-                        result.StatusClient.Record(record.YR, record.YS, status == "pending");
+                        result.Tracker.Record(record.YR, record.YS, status == "pending");
                         // A licence is restored only for approved requests that still carry a
                         // recovery intent for this base URL. Otherwise the approved text is shown
                         // as is.
@@ -728,7 +728,7 @@ namespace App.Media
                     {
                         // The tracker is replaced only after a successful fetch. SetBusy(false) in
                         // finally then rechecks the submit button against it.
-                        revisionTracker = result.StatusClient;
+                        revisionTracker = result.Tracker;
                         entriesList.Items.Clear();
                         foreach (RecoveryEntry entry in result.Entries)
                         {
@@ -737,7 +737,7 @@ namespace App.Media
                         statusLabel.Text = result.Entries.Count == 0 ? "本设备没有保存的恢复申请，填写原码和原因后申请，后台审核。" : "审核状态已自动更新；原套餐期限和已用额度保留。";
                         // Polling continues only while some request is pending. After an error the
                         // timer is started so the query is retried.
-                        if (result.StatusClient.HasPending)
+                        if (result.Tracker.HasPending)
                         {
                             pollTimer.Start();
                         }
@@ -782,12 +782,12 @@ namespace App.Media
         }
 
         /// <summary>
-        /// StatusClient is built during the fetch and replaces revisionTracker only when the fetch
+        /// Tracker is built during the fetch and replaces revisionTracker only when the fetch
         /// succeeds.
         /// </summary>
         private sealed class RecoveryListResult
         {
-            internal RevisionTracker StatusClient;
+            internal RevisionTracker Tracker;
             internal readonly List<RecoveryEntry> Entries = new List<RecoveryEntry>();
         }
     }
