@@ -333,7 +333,7 @@ namespace Feedback {
             else downloads.ResumeWithAuthorization(key, DownloadManager.GetAuthorization(item), ResolveShareFileAsync);
         }
         private RemoteDownloadClient CreateRemoteClient() { return new RemoteDownloadClient(serverTextBox.Text, accessTokenTextBox.Text); }
-        private Task SaveSettingsAsync() { string json = JsonHelper.SerializeJson(new ServerOutput<string, string>(serverTextBox.Text, outputTextBox.Text)); return Task.Run(() => JsonHelper.WriteAllTextAtomic(Path.Combine(dataDirectory, "settings.json"), json)); }
+        private Task SaveSettingsAsync() { string json = JsonHelper.SerializeJson(new { server = serverTextBox.Text, output = outputTextBox.Text }); return Task.Run(() => JsonHelper.WriteAllTextAtomic(Path.Combine(dataDirectory, "settings.json"), json)); }
 
         internal void ShowStatus(string text, IDisposable token = null) { statusLabel.Text = text; if (token != null) token.Dispose(); FormToast.ShowToast(this, text); }
 
@@ -614,7 +614,7 @@ namespace Feedback {
                 await Task.Run(() => downloads.PauseAllTasks());
                 DateTime deadline = DateTime.UtcNow.AddSeconds(15);
                 while (await Task.Run(() => downloads.Active) && DateTime.UtcNow < deadline) await Task.Delay(100);
-                string settings = JsonHelper.SerializeJson(new ServerOutput<string, string>(serverTextBox.Text, outputTextBox.Text));
+                string settings = JsonHelper.SerializeJson(new { server = serverTextBox.Text, output = outputTextBox.Text });
                 await Task.Run(() => JsonHelper.WriteAllTextAtomic(Path.Combine(dataDirectory, "settings.json"), settings));
                 // Re-enabled first, since Mono ignores Close() on a disabled form.
                 closeConfirmed = true; Enabled = true; Close();

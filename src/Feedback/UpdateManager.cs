@@ -259,7 +259,7 @@ namespace Feedback
 					{
 						// The service address is saved next to the fields, so Initialize can
 						// reject a cache written for another service.
-						JsonHelper.WriteAllTextAtomic(System.IO.Path.Combine(dataDirectory, "client-update.json"), JsonHelper.SerializeJson(new global::Licensing.ServicePolicyPair<string, System.Collections.Generic.Dictionary<string, object>>(ServerEndpointGuard.ApiBaseUrl, info.RawFields)));
+						JsonHelper.WriteAllTextAtomic(System.IO.Path.Combine(dataDirectory, "client-update.json"), JsonHelper.SerializeJson(new { service = ServerEndpointGuard.ApiBaseUrl, policy = info.RawFields }));
 					}
 				}
 				catch (System.Exception e)
