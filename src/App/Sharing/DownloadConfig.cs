@@ -30,13 +30,13 @@ namespace App.Sharing {
             configPath = Path.GetFullPath(path);
             defaultFolderProvider = defaultFolder ?? GetDefaultDownloadRoot;
             verifyFolder = verify ?? SaveDirectoryValidator.VerifySaveDirectory;
-            writeFile = write ?? JsonHelper.A;
+            writeFile = write ?? JsonHelper.WriteAllTextAtomic;
             try {
-                var stored = JsonHelper.A(File.ReadAllText(configPath));
+                var stored = JsonHelper.DeserializeJson(File.ReadAllText(configPath));
                 if (stored == null) throw new IOException("配置内容不是有效的设置对象");
                 settings = stored;
-                server = JsonHelper.A(settings, "server");
-                output = JsonHelper.A(settings, "output");
+                server = JsonHelper.GetString(settings, "server");
+                output = JsonHelper.GetString(settings, "output");
                 // A blank or missing output means first-run setup is still needed.
                 needsInitialization = string.IsNullOrWhiteSpace(output);
                 if (needsInitialization) output = "";
@@ -113,7 +113,7 @@ namespace App.Sharing {
             updated["server"] = serverUrl ?? "";
             updated["output"] = folder;
             // If this write throws, the in-memory state and the corrupt flag stay unchanged.
-            writeFile(configPath, JsonHelper.A(updated));
+            writeFile(configPath, JsonHelper.SerializeJson(updated));
             lock (sync) {
                 settings = updated;
                 output = folder;

@@ -29,15 +29,15 @@ namespace App.Sharing {
                     // reloaded and the timer is not restarted.
                     if (historyPath == path) return;
                     historyPath = path;
-                    artifactHash = JsonHelper.A(BuildClientInfo(), "artifact");
+                    artifactHash = JsonHelper.GetString(BuildClientInfo(), "artifact");
                     Events.Clear();
                     // A history file larger than 10 MiB (10485760 bytes) is not read, so the
                     // history starts empty.
                     if (File.Exists(historyPath) && new FileInfo(historyPath).Length <= 10485760) {
-                        var stored = JsonHelper.A(File.ReadAllText(historyPath, Encoding.UTF8));
+                        var stored = JsonHelper.DeserializeJson(File.ReadAllText(historyPath, Encoding.UTF8));
                         // Stored events are reused only if they were written by an executable with
                         // the same SHA-256 hash. A different build starts with an empty history.
-                        if (JsonHelper.A(stored, "artifact") == artifactHash && stored.ContainsKey("events")) foreach (var item in JsonHelper.b(stored, "events")) if (IsValidEvent(item)) Events.Add(item);
+                        if (JsonHelper.GetString(stored, "artifact") == artifactHash && stored.ContainsKey("events")) foreach (var item in JsonHelper.GetObjectList(stored, "events")) if (IsValidEvent(item)) Events.Add(item);
                     }
                     // Writes the file straight away so the folder exists and the artifact hash is
                     // recorded even if no event follows.
@@ -59,7 +59,7 @@ namespace App.Sharing {
         private static void RemoveExpired(long now) {
             var before = Events.Count;
             // 259200 seconds is 3 days. Older events are dropped.
-            Events.RemoveAll(item => JsonHelper.a(item, "time") < now - 259200);
+            Events.RemoveAll(item => JsonHelper.GetLong(item, "time") < now - 259200);
             // Caps the history at 1000 entries by removing from the front, where the oldest
             // appended events sit.
             if (Events.Count > 1000) Events.RemoveRange(0, Events.Count - 1000);
@@ -67,7 +67,7 @@ namespace App.Sharing {
         }
         internal static void PruneAndTouch(long now) { lock (SyncRoot) { RemoveExpired(now); if (historyPath != null) FileTimestamps.A(Path.GetDirectoryName(historyPath), DateTimeOffset.FromUnixTimeSeconds(now).UtcDateTime); } }
         private static void Save() {
-            if (historyPath != null) { JsonHelper.A(historyPath, JsonHelper.A(new Dictionary<string, object> { ["artifact"] = artifactHash, ["events"] = Events })); dirty = false; }
+            if (historyPath != null) { JsonHelper.WriteAllTextAtomic(historyPath, JsonHelper.SerializeJson(new Dictionary<string, object> { ["artifact"] = artifactHash, ["events"] = Events })); dirty = false; }
         }
         internal static void Shutdown(string directory) {
             lock (SyncRoot) {
@@ -182,7 +182,7 @@ namespace App.Sharing {
                     // ToArray so its final block is written.
                     using (var gzip = new GZipStream(buffer, CompressionMode.Compress, true)) {
                         // "truncated" is true when the 1000-event cap has been reached.
-                        var json = Encoding.UTF8.GetBytes(JsonHelper.A(new Dictionary<string, object> { ["schema"] = 1, ["client"] = client, ["events"] = Events.ToArray(), ["truncated"] = Events.Count >= 1000, ["local_logs"] = CollectLocalLogs() }));
+                        var json = Encoding.UTF8.GetBytes(JsonHelper.SerializeJson(new Dictionary<string, object> { ["schema"] = 1, ["client"] = client, ["events"] = Events.ToArray(), ["truncated"] = Events.Count >= 1000, ["local_logs"] = CollectLocalLogs() }));
                         if (json.Length > 10485760) throw new IOException("日志超过上传限制，请联系管理员后重试。");
                         gzip.Write(json, 0, json.Length);
                     }

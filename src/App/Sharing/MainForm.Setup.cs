@@ -165,14 +165,14 @@ namespace App.Sharing
             {
                 FileTree.Nodes.Clear();
                 var folders = new System.Collections.Generic.Dictionary<string, System.Windows.Forms.TreeNode>();
-                foreach (var directory in share.Directories) EnsureFolderNode(folders, JsonHelper.A(directory, "path"));
+                foreach (var directory in share.Directories) EnsureFolderNode(folders, JsonHelper.GetString(directory, "path"));
                 foreach (var file in share.Files)
                 {
-                    var path = JsonHelper.A(file, "path");
+                    var path = JsonHelper.GetString(file, "path");
                     var slash = path.LastIndexOf('/');
                     var parent = slash < 0 ? null : EnsureFolderNode(folders, path.Substring(0, slash));
-                    var isMedia = JsonHelper.A(file, "kind") == "media";
-                    var node = new System.Windows.Forms.TreeNode(JsonHelper.A(file, "name") + " · " + (isMedia ? $"{(global::App.Media.MediaSource.FormatDuration(JsonHelper.a(file, "duration_ms")))} · 视频" : (JsonHelper.a(file, "size") / 1_000_000.0).ToString("F2") + " MB")) { Tag = file, Checked = isMedia && file.ContainsKey("default_selected") && (bool)file["default_selected"] };
+                    var isMedia = JsonHelper.GetString(file, "kind") == "media";
+                    var node = new System.Windows.Forms.TreeNode(JsonHelper.GetString(file, "name") + " · " + (isMedia ? $"{(global::App.Media.MediaSource.FormatDuration(JsonHelper.GetLong(file, "duration_ms")))} · 视频" : (JsonHelper.GetLong(file, "size") / 1_000_000.0).ToString("F2") + " MB")) { Tag = file, Checked = isMedia && file.ContainsKey("default_selected") && (bool)file["default_selected"] };
                     if (parent is null) FileTree.Nodes.Add(node);
                     else parent.Nodes.Add(node);
                 }

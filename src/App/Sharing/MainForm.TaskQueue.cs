@@ -49,7 +49,7 @@ namespace App.Sharing
                 cancelSource = new CancellationTokenSource(); isBusy = true;
                 QueueButton.Enabled = ReadFileButton.Enabled = false;
                 var totalSize = 0L;
-                foreach (var file in files) if (JsonHelper.A(file, "kind") != "media") totalSize = checked(totalSize + JsonHelper.a(file, "size"));
+                foreach (var file in files) if (JsonHelper.GetString(file, "kind") != "media") totalSize = checked(totalSize + JsonHelper.GetLong(file, "size"));
                 await i();
                 var savePath = Settings.Output;
                 if (string.IsNullOrWhiteSpace(savePath)) throw new IOException("请先到我的页面选择有效的下载目录后重试。");
@@ -68,11 +68,11 @@ namespace App.Sharing
                     pendingToken = JsonHelper.A(response, "share_ref");
                     await at.A(query, pendingToken, files.Select(GetItemId), cancelSource.Token);
                 }
-                var context = JsonHelper.B(response, "query_context");
-                if (JsonHelper.A(context, "provider_id") != lastQueryResult.Provider) throw new IOException("下载来源平台不一致");
+                var context = JsonHelper.GetObject(response, "query_context");
+                if (JsonHelper.GetString(context, "provider_id") != lastQueryResult.Provider) throw new IOException("下载来源平台不一致");
                 var queued = await Task.Run(() => store.RunWithGrant(grant, () =>
                 {
-                    if (files.All(file => JsonHelper.A(file, "kind") == "media"))
+                    if (files.All(file => JsonHelper.GetString(file, "kind") == "media"))
                     {
                         var taskIds = TaskRepository.a(files, context, binding.wz, binding.XA.eI, savePath);
                         foreach (var taskId in taskIds) TaskRepository.A(taskId, A);

@@ -20,7 +20,7 @@ namespace App.Sharing
             // Rejects null or over 32768 characters before parsing. The root needs version exactly
             // 1 (an int), enabled as a bool, and rules as a list. The string check matters because
             // a string is also IEnumerable and would be walked character by character.
-            if (json == null || json.Length > 32768) throw new IOException("推荐规则暂不可用，请重试。"); try{Dictionary<string,object> root=JsonHelper.A(json);object version;object enabled;object rules;if(!root.TryGetValue("version",out version)||!(version is int)||(int)version!=1||!root.TryGetValue("enabled",out enabled)||!(enabled is bool)||!root.TryGetValue("rules",out rules)||rules is string||!(rules is System.Collections.IEnumerable)) throw new FormatException();StringBuilder text=new StringBuilder((bool)enabled?"当前开放新增推荐。":"当前停止新增推荐；已有关系仍在原期限内按规则兑现。");
+            if (json == null || json.Length > 32768) throw new IOException("推荐规则暂不可用，请重试。"); try{Dictionary<string,object> root=JsonHelper.DeserializeJson(json);object version;object enabled;object rules;if(!root.TryGetValue("version",out version)||!(version is int)||(int)version!=1||!root.TryGetValue("enabled",out enabled)||!(enabled is bool)||!root.TryGetValue("rules",out rules)||rules is string||!(rules is System.Collections.IEnumerable)) throw new FormatException();StringBuilder text=new StringBuilder((bool)enabled?"当前开放新增推荐。":"当前停止新增推荐；已有关系仍在原期限内按规则兑现。");
 // A true restore_review discards the enabled or paused opening and uses the review notice instead.
 // Each rule must be a string of at most 2000 characters, with 1 to 12 rules. Two rules give
 // "opening\r\n\r\n1. a\r\n\r\n2. b".

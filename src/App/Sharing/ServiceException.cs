@@ -28,7 +28,7 @@ namespace App.Sharing
             {
                 // For media, the size from the resolved media lock is checked as well as
                 // task.Size, and both must be within the limit.
-                EnsureWithinLimit(MediaResolver.A(JsonHelper.A(task.MediaLock)).DB, true);
+                EnsureWithinLimit(MediaResolver.A(JsonHelper.DeserializeJson(task.MediaLock)).DB, true);
             }
         }
 
@@ -36,12 +36,12 @@ namespace App.Sharing
         {
             // Media entries are left out here and checked at download time instead. A size of
             // exactly 100000000000 bytes still passes.
-            Dictionary<string, object>[] oversized = entries.Where(entry => JsonHelper.A(entry, "kind") != "media" && JsonHelper.a(entry, "size") > MaxFileBytes).ToArray();
+            Dictionary<string, object>[] oversized = entries.Where(entry => JsonHelper.GetString(entry, "kind") != "media" && JsonHelper.GetLong(entry, "size") > MaxFileBytes).ToArray();
             if (oversized.Length == 0) return null;
             IEnumerable<string> names = oversized.Take(5).Select(entry =>
             {
-                string path = JsonHelper.A(entry, "path");
-                return string.IsNullOrEmpty(path) ? JsonHelper.A(entry, "name") : path;
+                string path = JsonHelper.GetString(entry, "path");
+                return string.IsNullOrEmpty(path) ? JsonHelper.GetString(entry, "name") : path;
             });
             // At most five names are listed. For 8 oversized entries, five names are followed by
             // "另有3个超限文件。".
@@ -411,7 +411,7 @@ namespace App.Sharing
                         // Reparse points and files over 1024 bytes are refused rather than
                         // followed or read.
                         if ((info.Attributes & FileAttributes.ReparsePoint) != 0 || info.Length > 1024) throw new IOException("反馈信息无法读取。");
-                        string token = JsonHelper.A(JsonHelper.A(File.ReadAllText(path, System.Text.Encoding.UTF8)), "token");
+                        string token = JsonHelper.GetString(JsonHelper.DeserializeJson(File.ReadAllText(path, System.Text.Encoding.UTF8)), "token");
                         // Exactly 64 lowercase hex characters, which matches the 32 random bytes
                         // generated below.
                         if (!System.Text.RegularExpressions.Regex.IsMatch(token, @"\A[0-9a-f]{64}\z")) throw new IOException("反馈信息无法读取。");
@@ -422,7 +422,7 @@ namespace App.Sharing
                     // BitConverter yields "AB-CD-…". Dashes are stripped and letters lowered so a
                     // later read passes the format check.
                     string newToken = BitConverter.ToString(randomBytes).Replace("-", "").ToLowerInvariant();
-                    JsonHelper.A(path, JsonHelper.A(new Dictionary<string, object> { { "token", newToken } }));
+                    JsonHelper.WriteAllTextAtomic(path, JsonHelper.SerializeJson(new Dictionary<string, object> { { "token", newToken } }));
                     return newToken;
                 }
                 finally
