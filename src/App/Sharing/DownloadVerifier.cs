@@ -14,7 +14,7 @@ namespace App.Sharing
         /// </summary>
         internal static string BuildSignatureHash(ChecksumInfo info)
         {
-            return Protocol.Sha256Hex(System.Text.Encoding.UTF8.GetBytes(info.SourceKey + "\n" + info.SourcePath));
+            return ActivationProtocol.HashSha256Hex(System.Text.Encoding.UTF8.GetBytes(info.SourceKey + "\n" + info.SourcePath));
         }
         private static bool HasSameSource(WangpanClient.DownloadTask candidate, WangpanClient.DownloadTask task, ChecksumInfo info)
         {

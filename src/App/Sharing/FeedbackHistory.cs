@@ -92,7 +92,7 @@ namespace App.Sharing {
             var entry = new Dictionary<string, object> { ["stage"] = stage, ["provider"] = provider, ["outcome"] = outcome };
             // Only the first 32 hex characters of the SHA-256 of the task are kept, never the task
             // text.
-            if (task != null) entry["task"] = Protocol.Sha256Hex(Encoding.UTF8.GetBytes(task)).Substring(0, 32);
+            if (task != null) entry["task"] = ActivationProtocol.HashSha256Hex(Encoding.UTF8.GetBytes(task)).Substring(0, 32);
             Append(entry);
         }
         internal static void RecordRouteEvent(string route, int status, string requestId, string code = "ok") {
@@ -116,7 +116,7 @@ namespace App.Sharing {
         internal static void RecordError(Exception error, string stage = "failure", string task = null) {
             try {
                 var entry = new Dictionary<string, object> { ["stage"] = stage, ["type"] = DescribeType(error.GetType()), ["raw_error"] = error.ToString() };
-                if (task != null) entry["task"] = Protocol.Sha256Hex(Encoding.UTF8.GetBytes(task)).Substring(0, 32);
+                if (task != null) entry["task"] = ActivationProtocol.HashSha256Hex(Encoding.UTF8.GetBytes(task)).Substring(0, 32);
                 if (error is ServiceException serviceError) { entry["status"] = serviceError.HttpStatus; entry["code"] = serviceError.ErrorCode; }
                 // When an exception is both kinds, this code overwrites the ServiceException code.
                 if (error is CodedException codedError) entry["code"] = codedError.cF;
@@ -132,7 +132,7 @@ namespace App.Sharing {
             // gives "-05:00".
             var info = new Dictionary<string, object> { ["kind"] = "windows", ["version"] = assembly.GetName().Version.ToString(), ["build"] = assembly.ManifestModule.ModuleVersionId.ToString("N"), ["system"] = Environment.OSVersion.Version.ToString(), ["timezone"] = (TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow) < TimeSpan.Zero ? "-" : "+") + TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).ToString("hh\\:mm"), ["network"] = "unknown" };
             // This hash is the key that decides whether stored history is reused at startup.
-            if (File.Exists(assembly.Location)) info["artifact"] = Protocol.Sha256Hex(File.ReadAllBytes(assembly.Location));
+            if (File.Exists(assembly.Location)) info["artifact"] = ActivationProtocol.HashSha256Hex(File.ReadAllBytes(assembly.Location));
             return info;
         }
         /// <summary>

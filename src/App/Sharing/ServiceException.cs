@@ -389,7 +389,7 @@ namespace App.Sharing
             string path = Path.GetFullPath(Path.Combine(directory, "feedback-device.private.json"));
             // The lock name hashes the upper-cased full path, so differently cased spellings of
             // one file share a lock. "Local\" limits the lock to the current session.
-            using (System.Threading.Mutex mutex = new System.Threading.Mutex(false, @"Local\Wangpan.Feedback." + Protocol.Sha256Hex(System.Text.Encoding.UTF8.GetBytes(path.ToUpperInvariant()))))
+            using (System.Threading.Mutex mutex = new System.Threading.Mutex(false, @"Local\Wangpan.Feedback." + ActivationProtocol.HashSha256Hex(System.Text.Encoding.UTF8.GetBytes(path.ToUpperInvariant()))))
             {
                 bool acquired = false;
                 try
@@ -446,7 +446,7 @@ namespace App.Sharing
                 string binding = bindingRevision.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 // The field order, the prefix and the trailing newline are all part of the signed
                 // bytes. Any change alters the signature. Non-ASCII characters are encoded as '?'.
-                byte[] payload = System.Text.Encoding.ASCII.GetBytes("WANGPAN-FEEDBACK-1\n" + account.eI + "\n" + account.ei + "\n" + account.eJ + "\n" + binding + "\n" + Protocol.Sha256Hex(body) + "\n");
+                byte[] payload = System.Text.Encoding.ASCII.GetBytes("WANGPAN-FEEDBACK-1\n" + account.eI + "\n" + account.ei + "\n" + account.eJ + "\n" + binding + "\n" + ActivationProtocol.HashSha256Hex(body) + "\n");
                 using (DeviceKey key = DeviceKey.LoadExistingDevice(account.eI))
                 {
                     headers.Add("X-WP-Feedback-Signature", key.SignSha256(payload));
