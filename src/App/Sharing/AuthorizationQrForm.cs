@@ -65,7 +65,7 @@ namespace App.Sharing
                 try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(CommerceAuthorization.BuildActionUrl(kind)) { UseShellExecute = true }); }
                 catch { statusLabel.Text = "浏览器未能打开，请稍后重试。"; }
             };
-            App.Media.ControlStyler.A(this); App.Media.ControlStyler.a(backButton);
+            Licensing.ButtonTheme.ApplyTheme(this); Licensing.ButtonTheme.StylePrimaryButton(backButton);
             // This runs after styling, so any minimum width set by the styler is cleared and its
             // height kept, letting buttons shrink at the 390-pixel minimum width.
             foreach (var button in new Button[] { retryButton, guideButton, backButton }) { button.MinimumSize = new System.Drawing.Size(0, button.MinimumSize.Height); }

@@ -69,7 +69,7 @@ internal static class CommerceAuthorization {
             buttons.Controls.Add(okButton); buttons.Controls.Add(cancelButton);
             // Esc maps to Cancel. Only the OK button makes the prompt return true.
             layout.Controls.Add(buttons, 0, 1); dialog.CancelButton = cancelButton;
-            ControlStyler.A(dialog); ControlStyler.a(okButton);
+            ButtonTheme.ApplyTheme(dialog); ButtonTheme.StylePrimaryButton(okButton);
             return dialog.ShowDialog(owner) == DialogResult.OK;
         }
     }

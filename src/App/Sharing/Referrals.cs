@@ -78,7 +78,7 @@ using(HttpResponseMessage response = await client.SendAsync(request,HttpCompleti
             this.reloadButton.Click += this.HandleReloadClick; Shown += this.HandleShown; FormClosed += this.HandleFormClosed;
             // Keeps the minimum height left after styling but clears the minimum width, so the
             // buttons can shrink with the window.
-            ControlStyler.A(this); ControlStyler.a(miniProgramButton); foreach (Button button in new[] { this.reloadButton, miniProgramButton, backButton }) button.MinimumSize = new Size(0, button.MinimumSize.Height);
+            ButtonTheme.ApplyTheme(this); ButtonTheme.StylePrimaryButton(miniProgramButton); foreach (Button button in new[] { this.reloadButton, miniProgramButton, backButton }) button.MinimumSize = new Size(0, button.MinimumSize.Height);
         }
         private async Task LoadRulesAsync()
         {
