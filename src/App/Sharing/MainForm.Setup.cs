@@ -83,7 +83,7 @@ namespace App.Sharing
         private bool isDirty;
         private bool isReady;
         private bool isConnected;
-        private readonly global::App.Media.aI ThemeState;
+        private readonly global::Licensing.RowCache rowCache;
         private bool isSyncing;
 
         private void WireUpEvents()

@@ -503,9 +503,9 @@ namespace App.Sharing
                     result = FormatSize(task);
                     break;
                 default:
-                    // Columns below 5 come from the theme text. Columns 5 and 6 are the action
+                    // Columns below 5 come from the row cache. Columns 5 and 6 are the action
                     // texts, and column 7 is the formatted size.
-                    result = (column < 5) ? ThemeState.GetCellText(task, column) : GetActionText(task, column);
+                    result = (column < 5) ? rowCache.GetCell(task, column) : GetActionText(task, column);
                     break;
             }
             return result;
@@ -572,7 +572,7 @@ namespace App.Sharing
                         DownloadTask after = tasks[index];
                         // A row is also repainted when its membership in the failing set flips,
                         // even if its display fields are the same.
-                        if (!ThemeContext.SameDisplay(before, after)
+                        if (!RowCache.SameTask(before, after)
                             || the_other_one.Contains(before.Key) != failing.Contains(after.Key))
                         {
                             TaskGrid.InvalidateRow(index);
