@@ -442,18 +442,18 @@ namespace App.Sharing
             if (account == null || BindingCode.Length != 0) return headers;
             try
             {
-                long bindingRevision = account.ej;
+                long bindingRevision = account.BindingVersion;
                 string binding = bindingRevision.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 // The field order, the prefix and the trailing newline are all part of the signed
                 // bytes. Any change alters the signature. Non-ASCII characters are encoded as '?'.
-                byte[] payload = System.Text.Encoding.ASCII.GetBytes("WANGPAN-FEEDBACK-1\n" + account.eI + "\n" + account.ei + "\n" + account.eJ + "\n" + binding + "\n" + ActivationProtocol.HashSha256Hex(body) + "\n");
-                using (DeviceKey key = DeviceKey.LoadExistingDevice(account.eI))
+                byte[] payload = System.Text.Encoding.ASCII.GetBytes("WANGPAN-FEEDBACK-1\n" + account.InstanceId + "\n" + account.LicenseId + "\n" + account.DeviceId + "\n" + binding + "\n" + ActivationProtocol.HashSha256Hex(body) + "\n");
+                using (DeviceKey key = DeviceKey.LoadExistingDevice(account.InstanceId))
                 {
                     headers.Add("X-WP-Feedback-Signature", key.SignSha256(payload));
                 }
-                headers.Add("X-WP-Feedback-Instance", account.eI);
-                headers.Add("X-WP-Feedback-License", account.ei);
-                headers.Add("X-WP-Feedback-Device", account.eJ);
+                headers.Add("X-WP-Feedback-Instance", account.InstanceId);
+                headers.Add("X-WP-Feedback-License", account.LicenseId);
+                headers.Add("X-WP-Feedback-Device", account.DeviceId);
                 headers.Add("X-WP-Feedback-Binding", binding);
             }
             catch (Exception)
