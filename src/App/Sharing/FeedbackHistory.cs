@@ -65,7 +65,7 @@ namespace App.Sharing {
             if (Events.Count > 1000) Events.RemoveRange(0, Events.Count - 1000);
             if (before != Events.Count) dirty = true;
         }
-        internal static void PruneAndTouch(long now) { lock (SyncRoot) { RemoveExpired(now); if (historyPath != null) FileTimestamps.A(Path.GetDirectoryName(historyPath), DateTimeOffset.FromUnixTimeSeconds(now).UtcDateTime); } }
+        internal static void PruneAndTouch(long now) { lock (SyncRoot) { RemoveExpired(now); if (historyPath != null) FileTimestamps.TouchDirectory(Path.GetDirectoryName(historyPath), DateTimeOffset.FromUnixTimeSeconds(now).UtcDateTime); } }
         private static void Save() {
             if (historyPath != null) { JsonHelper.WriteAllTextAtomic(historyPath, JsonHelper.SerializeJson(new Dictionary<string, object> { ["artifact"] = artifactHash, ["events"] = Events })); dirty = false; }
         }
@@ -119,7 +119,7 @@ namespace App.Sharing {
                 if (task != null) entry["task"] = ActivationProtocol.HashSha256Hex(Encoding.UTF8.GetBytes(task)).Substring(0, 32);
                 if (error is ServiceException serviceError) { entry["status"] = serviceError.HttpStatus; entry["code"] = serviceError.ErrorCode; }
                 // When an exception is both kinds, this code overwrites the ServiceException code.
-                if (error is CodedException codedError) entry["code"] = codedError.cF;
+                if (error is CodedException codedError) entry["code"] = codedError.ErrorCode;
                 entry["frames"] = (new StackTrace(error, true).GetFrames() ?? new StackFrame[0]).Select(DescribeFrame).ToArray(); Append(entry);
                 // Saves at once instead of waiting for the timer, so the error is on disk even if
                 // the process ends soon after.

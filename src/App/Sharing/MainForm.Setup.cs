@@ -88,7 +88,7 @@ namespace App.Sharing
 
         private void WireUpEvents()
         {
-            global::App.Sharing.AppUpdate.A(DataFolder, null);
+            global::App.Sharing.AppUpdate.Initialize(DataFolder, null);
             global::App.Sharing.AppUpdate.Changed += OnRefreshRequested;
             refreshTimer = new System.Windows.Forms.Timer
             {

@@ -33,7 +33,7 @@ namespace App.Sharing
             string originalText = this.OutputTextBox.Text;
             try
             {
-                await this.Settings.A(this.ServerTextBox.Text);
+                await this.Settings.SetOutputAsync(this.ServerTextBox.Text);
                 // The form may have closed during the await.
                 if (this.IsDisposed) return;
                 // The saved path is written only if the user has not edited the box while the
@@ -57,11 +57,11 @@ namespace App.Sharing
             {
                 if (checkPath && !string.Equals(expectedPath, this.Settings.Output, StringComparison.Ordinal))
                 {
-                    await this.Settings.A(expectedPath, selectedPath);
+                    await this.Settings.SetOutputAndServerAsync(expectedPath, selectedPath);
                 }
                 else
                 {
-                    await this.Settings.a(selectedPath);
+                    await this.Settings.ReapplyOutputAsync(selectedPath);
                 }
                 if (this.IsDisposed) return;
                 // The box is refreshed only if it still shows the requested path and the settings

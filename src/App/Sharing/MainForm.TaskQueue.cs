@@ -18,7 +18,7 @@ namespace App.Sharing
                 return;
             }
 
-            var progress = Presenter.A("正在准备下载，请稍候…", null);
+            var progress = Presenter.Begin("正在准备下载，请稍候…", null);
             try
             {
                 if (queryContext == null || lastQueryResult == null) return;
@@ -87,8 +87,8 @@ namespace App.Sharing
             }
             catch (Exception error)
             {
-                ErrorLogger.A(Path.Combine(DataFolder, "tasks.json"), "", error);
-                statusLabel.Text = error is ServiceException ? error.Message : ErrorLogger.A(error, "");
+                ErrorLogger.ScheduleReport(Path.Combine(DataFolder, "tasks.json"), "", error);
+                statusLabel.Text = error is ServiceException ? error.Message : ErrorLogger.FindErrorMessage(error, "");
                 progress.Dispose();
                 if (CommerceAuthorization.IsAuthorizationError(error))
                 {
@@ -96,7 +96,7 @@ namespace App.Sharing
                 }
                 else
                 {
-                    MessageNotifier.A(this, "无法加入下载", statusLabel.Text);
+                    MessageNotifier.ShowMessageBox(this, "无法加入下载", statusLabel.Text);
                 }
             }
             finally

@@ -28,7 +28,7 @@ namespace App.Sharing
             {
                 // For media, the size from the resolved media lock is checked as well as
                 // task.Size, and both must be within the limit.
-                EnsureWithinLimit(MediaResolver.A(JsonHelper.DeserializeJson(task.MediaLock)).DB, true);
+                EnsureWithinLimit(MediaResolver.CreatePlan(JsonHelper.DeserializeJson(task.MediaLock)).totalBytes, true);
             }
         }
 
