@@ -74,13 +74,13 @@ namespace App.Sharing
                 {
                     if (files.All(file => JsonHelper.GetString(file, "kind") == "media"))
                     {
-                        var taskIds = TaskRepository.a(files, context, binding.wz, binding.XA.eI, savePath);
-                        foreach (var taskId in taskIds) TaskRepository.A(taskId, A);
+                        var taskIds = TaskRepository.AddVideoTasks(files, context, binding.wz, binding.XA.eI, savePath);
+                        foreach (var taskId in taskIds) TaskRepository.RegisterMediaResolver(taskId, ResolveMediaAsync);
                         return taskIds.Length > 0;
                     }
-                    var before = TaskRepository.A().Length;
-                    TaskRepository.A(files, context, binding, resultToken, savePath, 16, a);
-                    return TaskRepository.A().Length > before;
+                    var before = TaskRepository.GetTasksSnapshot().Length;
+                    TaskRepository.QueueFiles(files, context, binding, resultToken, savePath, 16, StartBaiduTask);
+                    return TaskRepository.GetTasksSnapshot().Length > before;
                 }));
                 currentSession = binding; K(); await i(); A("已加入下载队列。", progress); M();
                 if (downloadManager != null) downloadManager.A(queued);
@@ -127,7 +127,7 @@ namespace App.Sharing
                 ? "清除已完成记录？已经保存的文件会保留，仍有关联操作的记录暂时保留。"
                 : "删除这条下载记录？未完成的下载进度会一并删除，之后无法继续该任务；已经保存的文件会保留。";
             if (MessageBox.Show(this, message, "删除任务", MessageBoxButtons.OKCancel) != DialogResult.OK) return;
-            await A(() => TaskRepository.A(id, clearOnly), clearOnly);
+            await A(() => TaskRepository.RemoveTasks(id, clearOnly), clearOnly);
         }
     }
 }

@@ -135,7 +135,7 @@ namespace App.Sharing
             ServerOriginGuard.EnsureOfficialServer(grant.ServerUrl);
             return grant;
         }
-        private Task<ResumeItem> StartBilibiliTask(DownloadTask task, bool resume, CancellationToken token)
+        private Task<ResumeItem> ResolveMediaAsync(DownloadTask task, bool resume, CancellationToken token)
         {
             BilibiliDownloadClosure closure = new BilibiliDownloadClosure();
             closure.Task = task;
@@ -175,7 +175,7 @@ namespace App.Sharing
             }
             if (task.Kind == "media")
             {
-                TaskRepository.ResumeTask(key, new Func<DownloadTask, bool, CancellationToken, Task<ResumeItem>>(StartBilibiliTask));
+                TaskRepository.ResumeTask(key, new Func<DownloadTask, bool, CancellationToken, Task<ResumeItem>>(ResolveMediaAsync));
                 return;
             }
             // Tasks without a V2 instance are routed to the fallback resolver built from the given
