@@ -42,7 +42,7 @@ void OnDisplayed(object sender, EventArgs e)
 
 void NavigateByState()
 {
- if(isBusy || isCheckingUpdate || isCancelling || isClosing || Presenter.Active)
+ if(isQuerying || isCheckingUpdate || isOperating || isClosing || Presenter.Active)
   return;
  if(downloadManager.Current == GuideProgress.GuideStep.SelectFolder)
  {
@@ -78,7 +78,7 @@ void NavigateByState()
 
 bool CanNavigate()
 {
- return !isBusy && !isClosing && !Presenter.Active && !AppUpdate.Forced;
+ return !isQuerying && !isClosing && !Presenter.Active && !AppUpdate.Forced;
 }
 
 int GetSelectedTabIndex()
@@ -181,7 +181,7 @@ void OnSaveSelected(object sender, EventArgs e)
 
 void OnRetryAll(object sender, EventArgs e)
 {
- RenderTasks(downloadTasks, isDirty);
+ RenderTasks(downloadTasks, tasksLocked);
 }
 
 void OnUpdateCheck(object sender, EventArgs e)
@@ -189,12 +189,12 @@ void OnUpdateCheck(object sender, EventArgs e)
  bool running;
  if(!TaskRepository.TryGetRunning(out running))
   return;
- if(running || LastSelectedIndex != TaskRepository.DisplayRevision)
+ if(running || displayedRevision != TaskRepository.DisplayRevision)
  {
   ReloadTaskList();
   return;
  }
- RenderTasks(downloadTasks, isDirty);
+ RenderTasks(downloadTasks, tasksLocked);
 }
 
 string GetPauseMessage()
@@ -372,9 +372,9 @@ async void OnRefreshRequested()
    form.Enabled = false;
   }
  }
- if(isFetching)
+ if(pausingForUpdate)
   return;
- isFetching = true;
+ pausingForUpdate = true;
  try
  {
   try
@@ -396,13 +396,13 @@ async void OnRefreshRequested()
  }
  finally
  {
-  isFetching = false;
+  pausingForUpdate = false;
  }
 }
 
 async void SaveStateIfRefreshing()
 {
- if(!isRefreshing)
+ if(!outputEdited)
   return;
  try
  {

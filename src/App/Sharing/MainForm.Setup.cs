@@ -14,13 +14,13 @@ namespace App.Sharing
         private System.Windows.Forms.Timer refreshTimer;
         private UpgradeDialog detailsSource;
         private UpgradeDialog queueSource;
-        private bool isFetching;
+        private bool pausingForUpdate;
         private bool isTaskBusy;
         private readonly System.Collections.Generic.Dictionary<System.Windows.Forms.Form, bool> FormStates;
         private readonly DownloadConfig Settings;
         private readonly System.Windows.Forms.Label InfoLabel;
-        private System.Threading.Tasks.Task CurrentTask;
-        private bool isRefreshing;
+        private System.Threading.Tasks.Task saveTask;
+        private bool outputEdited;
         private global::App.Media.AnonymousQuery lastQueryResult;
         private string selectedProvider;
         private string selectedShareRef;
@@ -34,8 +34,8 @@ namespace App.Sharing
         private System.Windows.Forms.Button directoryBrowseButton;
         private CheckoutFlow orderStatusPanel;
         private global::App.Sharing.PageNavigator downloadManager;
-        private bool isPaused;
-        private bool hasChanges;
+        private bool guideCheckRunning;
+        private bool guideChecked;
         private readonly System.Windows.Forms.TextBox ServerTextBox;
         private readonly System.Windows.Forms.TextBox ExtraTextBox;
         private readonly System.Windows.Forms.TextBox ShareLinkTextBox;
@@ -65,26 +65,26 @@ namespace App.Sharing
         private global::App.Media.al.ahd currentSession;
         private string resultToken;
         private string pendingToken;
-        private bool isSearching;
-        private bool isLoadingTree;
+        private bool updatingChecks;
+        private bool closeConfirmed;
         private bool isClosing;
-        private bool isBusy;
+        private bool isQuerying;
         private bool isCheckingUpdate;
-        private bool isCancelling;
-        private System.Threading.Tasks.Task LoadTask;
-        private System.Threading.Tasks.Task QueueTask;
-        private System.Threading.Tasks.Task RefreshTask;
+        private bool isOperating;
+        private System.Threading.Tasks.Task operationTask;
+        private System.Threading.Tasks.Task queryTask;
+        private System.Threading.Tasks.Task deleteTask;
         private System.Threading.CancellationTokenSource cancelSource;
         private readonly BusyOverlay Presenter;
         private int pendingCount;
         private WangpanClient.DownloadTask[] downloadTasks;
         private System.Collections.Generic.HashSet<string> PendingIds;
-        private long LastSelectedIndex;
-        private bool isDirty;
-        private bool isReady;
-        private bool isConnected;
+        private long displayedRevision;
+        private bool tasksLocked;
+        private bool hasActiveTasks;
+        private bool hasResumableTasks;
         private readonly global::Licensing.RowCache rowCache;
-        private bool isSyncing;
+        private bool deletionAllowedShown;
 
         private void WireUpEvents()
         {
@@ -332,7 +332,7 @@ namespace App.Sharing
 
         private void OpenDirectoryDialog()
         {
-            if (isCheckingUpdate || isCancelling || isBusy || isClosing)
+            if (isCheckingUpdate || isOperating || isQuerying || isClosing)
             {
                 ShowNotice("正在处理任务，请稍候。", null);
                 return;

@@ -41,7 +41,7 @@ namespace App.Sharing
                 if (this.OutputTextBox.Text == originalText)
                 {
                     this.OutputTextBox.Text = this.Settings.Output;
-                    this.isRefreshing = false;
+                    this.outputEdited = false;
                 }
                 this.InfoLabel.Text = "";
             }
@@ -69,7 +69,7 @@ namespace App.Sharing
                 if (this.OutputTextBox.Text == expectedPath && !this.Settings.IsCorrupt && !this.Settings.NeedsInitialization)
                 {
                     this.OutputTextBox.Text = this.Settings.Output;
-                    this.isRefreshing = false;
+                    this.outputEdited = false;
                     this.InfoLabel.Text = "";
                 }
             }
@@ -217,20 +217,20 @@ namespace App.Sharing
 
         private async void RunStateCheck()
         {
-            if (this.hasChanges || this.isPaused || this.downloadManager == null || !this.Visible || !this.Enabled
-                || this.WindowState == FormWindowState.Minimized || this.IsDisposed || this.isClosing || this.isBusy
+            if (this.guideChecked || this.guideCheckRunning || this.downloadManager == null || !this.Visible || !this.Enabled
+                || this.WindowState == FormWindowState.Minimized || this.IsDisposed || this.isClosing || this.isQuerying
                 || this.Presenter.Active || AppUpdate.Forced || this.MainTabs.SelectedIndex != 0
                 || this.OwnedForms.Any(IsFormVisible))
             {
                 return;
             }
             // This guard is set before the await and cleared in finally, so overlapping timer
-            // ticks return early. hasChanges is set whatever the result is.
-            this.isPaused = true;
+            // ticks return early. guideChecked is set whatever the result is.
+            this.guideCheckRunning = true;
             try
             {
                 bool result = await Task.Run(new Func<bool>(this.ExecuteOnState));
-                this.hasChanges = true;
+                this.guideChecked = true;
                 if (result && !this.IsDisposed && !this.isClosing)
                 {
                     this.downloadManager.A();
@@ -238,7 +238,7 @@ namespace App.Sharing
             }
             finally
             {
-                this.isPaused = false;
+                this.guideCheckRunning = false;
             }
         }
 

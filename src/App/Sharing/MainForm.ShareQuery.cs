@@ -39,14 +39,14 @@ namespace App.Sharing
 
         private async void OnReloadPendingAsync(object sender, EventArgs e)
         {
-            QueueTask = ReloadPendingAsync();
-            await QueueTask;
+            queryTask = ReloadPendingAsync();
+            await queryTask;
         }
 
         private async void OnRefreshClickAsync(object sender, EventArgs e)
         {
-            QueueTask = RefreshTasksAsync();
-            await QueueTask;
+            queryTask = RefreshTasksAsync();
+            await queryTask;
         }
 
         private async void OnConnectAsync(object sender, EventArgs e)
@@ -88,7 +88,7 @@ namespace App.Sharing
 
         private async Task QueryShareAsync()
         {
-            if (isBusy || isCheckingUpdate || isCancelling || isClosing)
+            if (isQuerying || isCheckingUpdate || isOperating || isClosing)
             {
                 return;
             }
@@ -101,7 +101,7 @@ namespace App.Sharing
                         string shareCode = ShareLinkTextBox.Text;
                         string sharePassword = CodeTextBox.Text;
                         cancelSource = new CancellationTokenSource();
-                        isBusy = true;
+                        isQuerying = true;
                         ReadFileButton.Enabled = (QueueButton.Enabled = false);
                         ClearState();
                         AnonymousQuery query = await System.Threading.Tasks.Task.Run(() => AnonymousQuery.Create(DataFolder, "https://api.sharing-service.example", shareCode, sharePassword, null));
@@ -147,7 +147,7 @@ namespace App.Sharing
                 }
                 finally
                 {
-                    isBusy = false;
+                    isQuerying = false;
                     ReadFileButton.Enabled = true;
                     if (cancelSource != null)
                     {

@@ -18,20 +18,20 @@ namespace App.Sharing
     internal sealed partial class MainForm : Form {
         protected override async void OnFormClosing(FormClosingEventArgs e) {
             if(Presenter!=null&&Presenter.Active&&e.CloseReason==CloseReason.UserClosing&&!ForcedUpdater.Forced){e.Cancel=true;return;}
-            if(isLoadingTree)return;
+            if(closeConfirmed)return;
             e.Cancel=true;if(isClosing)return;
             isClosing=true;Enabled=false;RefreshTimer.Stop();
             try {
                 if(cancelSource!=null)cancelSource.Cancel();
-                await QueueTask;await LoadTask;await RefreshTask;statusLabel.Text="正在暂停并保存下载进度…";await Task.Run(new Action(ClearQueue));
+                await queryTask;await operationTask;await deleteTask;statusLabel.Text="正在暂停并保存下载进度…";await Task.Run(new Action(ClearQueue));
                 DateTime waitUntil=DateTime.UtcNow.AddSeconds(15);
                 while(await Task.Run(new Func<bool>(IsDownloadActive))&&DateTime.UtcNow<waitUntil)await Task.Delay(100);
                 await CleanupUserSession();
-                isLoadingTree=true;Close();
+                closeConfirmed=true;Close();
             } catch(Exception) { isClosing=false;Enabled=true;RefreshTimer.Start();OnRefreshRequested();MessageNotifier.Show(this,"退出未完成","下载进度保存未完成，请检查磁盘空间和文件占用后重试。"); }
         }
         private async Task GuardedTaskAction(int rowIndex, int column) {
-            if(rowIndex<0||rowIndex>=downloadTasks.Length||column<5||column>6||isCheckingUpdate||isCancelling||isBusy||isClosing||!TaskGrid.Enabled)return;
+            if(rowIndex<0||rowIndex>=downloadTasks.Length||column<5||column>6||isCheckingUpdate||isOperating||isQuerying||isClosing||!TaskGrid.Enabled)return;
             DownloadTask task=downloadTasks[rowIndex];string key=task.Key;string label=TaskDeleteExitActionLabel(task,column);
             if(label.Length==0)return;
             if(column==6){if(ConfirmDelete(rowIndex))DeleteTask(false,key);return;}
@@ -41,7 +41,7 @@ namespace App.Sharing
             else await Resume(key);
         }
         private async Task TaskAction(Func<string> work) {
-            isCancelling=true;BeginTaskOperation();RefreshTimer.Stop();
+            isOperating=true;BeginTaskOperation();RefreshTimer.Stop();
             Dictionary<Control,bool> disabledControls=new Dictionary<Control,bool>();
             DisableControls(MainTabs.TabPages[1],disabledControls);
             statusLabel.Text="正在处理任务，请稍候…";
@@ -55,7 +55,7 @@ namespace App.Sharing
                         if(!IsDisposed){progress.Dispose();MessageNotifier.Show(this,"任务操作未完成",ErrorLogger.Describe(x,""));}
                     }
                 } finally {
-                    isCancelling=false;
+                    isOperating=false;
                     if(!IsDisposed){foreach(KeyValuePair<Control,bool> item in disabledControls)item.Key.Enabled=item.Value;RefreshTaskControls();if(!isClosing)RefreshTimer.Start();}
                 }
             }

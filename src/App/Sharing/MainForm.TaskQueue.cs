@@ -13,7 +13,7 @@ namespace App.Sharing
     {
         private async Task StartDownloadAsync()
         {
-            if (isBusy || isCheckingUpdate || isCancelling || isClosing)
+            if (isQuerying || isCheckingUpdate || isOperating || isClosing)
             {
                 return;
             }
@@ -46,7 +46,7 @@ namespace App.Sharing
                 {
                     throw new IOException("查询与授权服务不一致，请重新查询。");
                 }
-                cancelSource = new CancellationTokenSource(); isBusy = true;
+                cancelSource = new CancellationTokenSource(); isQuerying = true;
                 QueueButton.Enabled = ReadFileButton.Enabled = false;
                 var totalSize = 0L;
                 foreach (var file in files) if (JsonHelper.GetString(file, "kind") != "media") totalSize = checked(totalSize + JsonHelper.GetLong(file, "size"));
@@ -101,7 +101,7 @@ namespace App.Sharing
             }
             finally
             {
-                isBusy = false;
+                isQuerying = false;
                 ReadFileButton.Enabled = true;
                 QueueButton.Enabled = queryContext != null;
                 if (cancelSource != null) { cancelSource.Dispose(); cancelSource = null; }
@@ -111,7 +111,7 @@ namespace App.Sharing
 
         private async void RemoveTask(bool clearOnly, string taskId)
         {
-            if (isCheckingUpdate || isCancelling || isBusy || isClosing)
+            if (isCheckingUpdate || isOperating || isQuerying || isClosing)
             {
                 A("正在处理任务，请稍候。", null);
                 return;

@@ -200,9 +200,9 @@ namespace App.Sharing
         }
         private Task SaveSettings()
         {
-            // The running save is kept in CurrentTask so other code can observe or await it.
-            this.CurrentTask = this.SaveSettingsAsync(OutputTextBox.Text, ServerTextBox.Text, isRefreshing);
-            return CurrentTask;
+            // The running save is kept in saveTask so other code can observe or await it.
+            this.saveTask = this.SaveSettingsAsync(OutputTextBox.Text, ServerTextBox.Text, outputEdited);
+            return saveTask;
         }
         internal void ShowStatus(string text, IDisposable resource = null)
         {
@@ -252,9 +252,9 @@ namespace App.Sharing
         }
         private void ClearChecks()
         {
-            // isSearching stops OnNodeChecked from cascading and recounting for each node. The
+            // updatingChecks stops OnNodeChecked from cascading and recounting for each node. The
             // count is refreshed once, after the loop.
-            this.isSearching = true;
+            this.updatingChecks = true;
             FileTree.BeginUpdate();
             try
             {
@@ -266,7 +266,7 @@ namespace App.Sharing
             finally
             {
                 FileTree.EndUpdate();
-                this.isSearching = false;
+                this.updatingChecks = false;
             }
             UpdateQueueButtonText();
         }
@@ -274,18 +274,18 @@ namespace App.Sharing
         {
                     // Setting child.Checked raises this event again. The flag makes the nested
                     // events return at once, so only the node the user clicked drives the cascade.
-                    if (isSearching)
+                    if (updatingChecks)
                     {
                         return;
                     }
-                    isSearching = true;
+                    updatingChecks = true;
                     try
                     {
                         SetChildrenChecked(e.Node, e.Node.Checked);
                     }
                     finally
                     {
-                        isSearching = false;
+                        updatingChecks = false;
                     }
                     UpdateQueueButtonText();
         }
@@ -319,12 +319,12 @@ namespace App.Sharing
         {
                 // While any busy flag is set, this returns an already-completed task instead of
                 // starting work, so callers can always await the result.
-                if (isCheckingUpdate || isCancelling || isBusy || isClosing)
+                if (isCheckingUpdate || isOperating || isQuerying || isClosing)
                 {
                     return Task.FromResult(0);
                 }
-                RefreshTask = RunExclusiveAsync(work, keepInUse);
-                return RefreshTask;
+                deleteTask = RunExclusiveAsync(work, keepInUse);
+                return deleteTask;
         }
         private static void DisableControls(Control control, Dictionary<Control, bool> states)
         {
@@ -359,12 +359,12 @@ namespace App.Sharing
         }
         internal Task ProcessTasks(Func<string> selector)
         {
-            if (isCancelling || isCheckingUpdate || isBusy || isClosing)
+            if (isOperating || isCheckingUpdate || isQuerying || isClosing)
             {
                 return Task.FromResult(0);
             }
-            LoadTask = ProcessTasksAsync(selector);
-            return LoadTask;
+            operationTask = ProcessTasksAsync(selector);
+            return operationTask;
         }
         private void OpenTaskFile(string key)
         {
@@ -407,7 +407,7 @@ namespace App.Sharing
             {
                 bool running;
                 // Deletion requires all busy flags to be clear and TryGetRunning to succeed.
-                return !isCancelling && !isCheckingUpdate && !isBusy && !isClosing && TaskRepository.TryGetRunning(out running);
+                return !isOperating && !isCheckingUpdate && !isQuerying && !isClosing && TaskRepository.TryGetRunning(out running);
             }
         }
         private bool CanDelete(int row)
@@ -419,12 +419,12 @@ namespace App.Sharing
         {
             var deletionAllowed = DeletionAllowed;
             ClearCompletedButton.Enabled = deletionAllowed;
-            // isSyncing holds the last deletion state that was drawn. Column 6 (the delete
+            // deletionAllowedShown holds the last deletion state that was drawn. Column 6 (the delete
             // buttons) is repainted only when that state changes, and only once the grid has a
             // handle.
-            if (deletionAllowed != isSyncing)
+            if (deletionAllowed != deletionAllowedShown)
             {
-                isSyncing = deletionAllowed;
+                deletionAllowedShown = deletionAllowed;
                 if (TaskGrid.IsHandleCreated)
                 {
                     TaskGrid.InvalidateColumn(6);
@@ -512,7 +512,7 @@ namespace App.Sharing
         }
         private void RefreshTasks()
         {
-            if (isCheckingUpdate || isCancelling)
+            if (isCheckingUpdate || isOperating)
             {
                 return;
             }
@@ -537,8 +537,8 @@ namespace App.Sharing
                 {
                     taskFilter = new Func<DownloadTask, bool>(IsPendingOrRunning);
                 }
-                isReady = tasks.Any(taskFilter);
-                isConnected = tasks.Any(DownloadQueue.IsResumable);
+                hasActiveTasks = tasks.Any(taskFilter);
+                hasResumableTasks = tasks.Any(DownloadQueue.IsResumable);
                 bool countChanged = TaskGrid.RowCount != tasks.Length;
                 if (countChanged)
                 {
@@ -579,15 +579,15 @@ namespace App.Sharing
                         }
                     }
                 }
-                LastSelectedIndex = displayRevision;
-                isDirty = connected;
+                displayedRevision = displayRevision;
+                tasksLocked = connected;
                 UpdateButtons(tasks, connected);
             }
         }
         private void UpdateButtons(DownloadTask[] tasks, bool connected)
         {
             UpdateDeleteState();
-            if (isCheckingUpdate || isCancelling)
+            if (isCheckingUpdate || isOperating)
             {
                 return;
             }
@@ -604,10 +604,10 @@ namespace App.Sharing
             ResumeSelectedButton.Text = downloadTask != null && downloadTask.State != "完成"
                 && !string.IsNullOrEmpty(downloadTask.PendingPublishSha256)
                 ? "重试保存" : "继续";
-            PauseAllButton.Enabled = isReady;
+            PauseAllButton.Enabled = hasActiveTasks;
             // Resume-all is enabled only when the snapshot reported connected as false and at
             // least one task is resumable.
-            ResumeAllButton.Enabled = !connected && isConnected;
+            ResumeAllButton.Enabled = !connected && hasResumableTasks;
             RedownloadButton.Enabled = downloadTask != null && downloadTask.State == "待确认内容版本";
             OpenFileButton.Enabled = downloadTask != null && downloadTask.State == "完成";
         }
@@ -645,11 +645,11 @@ namespace App.Sharing
         }
         private void OnRefreshStarted(object sender, System.EventArgs e)
         {
-            isRefreshing = true;
+            outputEdited = true;
         }
         private bool IsIdle()
         {
-                    return !isCheckingUpdate && !isCancelling && !isBusy && !isClosing;
+                    return !isCheckingUpdate && !isOperating && !isQuerying && !isClosing;
         }
         private void ReloadAndNavigate()
         {
@@ -661,7 +661,7 @@ namespace App.Sharing
         }
         private bool CanStartAction()
         {
-                    return !isCheckingUpdate && !isCancelling && !isBusy && !isClosing;
+                    return !isCheckingUpdate && !isOperating && !isQuerying && !isClosing;
         }
         private void OnBrowseClick(object sender, System.EventArgs e)
         {
@@ -671,7 +671,7 @@ namespace App.Sharing
         {
             // The same idle check as elsewhere: no options dialog opens while any busy flag is
             // set.
-            if (isCheckingUpdate || isCancelling || isBusy || isClosing)
+            if (isCheckingUpdate || isOperating || isQuerying || isClosing)
             {
                 return;
             }
