@@ -36,7 +36,7 @@ void OnTimerTick(object sender, EventArgs e)
 
 void OnDisplayed(object sender, EventArgs e)
 {
- if(mainLayout != null)
+ if(myPageLayout != null)
   ApplyButtonLayout();
 }
 
@@ -321,12 +321,12 @@ async Task RefreshAsync(bool isManual)
     Dialogs.Show(this, "检查更新未完成", AppUpdate.Error);
    return;
   }
-  if(queueSource != null && !queueSource.IsDisposed)
+  if(updateReminderForm != null && !updateReminderForm.IsDisposed)
    return;
   if(AppUpdate.IsUpgradeAvailable(isManual))
   {
-   queueSource = new UpgradeDialog(false);
-   queueSource.Show(this);
+   updateReminderForm = new UpgradeDialog(false);
+   updateReminderForm.Show(this);
   }
   else if(isManual)
    Dialogs.Show(this, "当前版本无需升级。");
@@ -341,11 +341,11 @@ async void OnRefreshRequested()
 {
  if(!AppUpdate.Forced)
  {
-  if(detailsSource != null)
+  if(upgradePromptForm != null)
   {
-   detailsSource.AllowClose = true;
-   detailsSource.Close();
-   detailsSource = null;
+   upgradePromptForm.AllowClose = true;
+   upgradePromptForm.Close();
+   upgradePromptForm = null;
   }
   foreach(var pair in FormStates)
   {
@@ -355,17 +355,17 @@ async void OnRefreshRequested()
   FormStates.Clear();
   return;
  }
- if(queueSource != null && !queueSource.IsDisposed)
-  queueSource.Close();
- if(detailsSource == null || detailsSource.IsDisposed)
+ if(updateReminderForm != null && !updateReminderForm.IsDisposed)
+  updateReminderForm.Close();
+ if(upgradePromptForm == null || upgradePromptForm.IsDisposed)
  {
-  detailsSource = new UpgradeDialog(true);
-  detailsSource.ExitRequested += ExitForUpdate;
-  detailsSource.Show(this);
+  upgradePromptForm = new UpgradeDialog(true);
+  upgradePromptForm.ExitRequested += ExitForUpdate;
+  upgradePromptForm.Show(this);
  }
  foreach(Form form in Application.OpenForms)
  {
-  if((object)form != (object)detailsSource)
+  if((object)form != (object)upgradePromptForm)
   {
    if(!FormStates.ContainsKey(form))
     FormStates[form] = form.Enabled;
@@ -384,14 +384,14 @@ async void OnRefreshRequested()
    await Task.Run(() => PauseAllTransfers());
    while(await Task.Run(() => HasRunningTransfers()))
     await Task.Delay(100);
-   if(AppUpdate.Forced && detailsSource != null)
-    detailsSource.UpdateDetails(true, AppUpdate.Error != "" ? "暂时无法获取最新升级信息，网络恢复后将自动重新检查。" : null);
+   if(AppUpdate.Forced && upgradePromptForm != null)
+    upgradePromptForm.UpdateDetails(true, AppUpdate.Error != "" ? "暂时无法获取最新升级信息，网络恢复后将自动重新检查。" : null);
   }
   catch(Exception ex)
   {
    FeedbackHistory.RecordError(ex, "update_pause", null);
-   if(detailsSource != null)
-    detailsSource.UpdateDetails(false, "");
+   if(upgradePromptForm != null)
+    upgradePromptForm.UpdateDetails(false, "");
   }
  }
  finally

@@ -11,9 +11,9 @@ namespace App.Sharing
         internal MainForm(string folder) : this(folder, false) { }
 
         private const string HintText = "可先粘贴链接查询，下载时请先授权。";
-        private System.Windows.Forms.Timer refreshTimer;
-        private UpgradeDialog detailsSource;
-        private UpgradeDialog queueSource;
+        private System.Windows.Forms.Timer updateCheckTimer;
+        private UpgradeDialog upgradePromptForm;
+        private UpgradeDialog updateReminderForm;
         private bool pausingForUpdate;
         private bool isTaskBusy;
         private readonly System.Collections.Generic.Dictionary<System.Windows.Forms.Form, bool> FormStates;
@@ -22,10 +22,10 @@ namespace App.Sharing
         private System.Threading.Tasks.Task saveTask;
         private bool outputEdited;
         private global::App.Media.AnonymousQuery lastQueryResult;
-        private string selectedProvider;
-        private string selectedShareRef;
-        private System.Windows.Forms.TableLayoutPanel mainLayout;
-        private System.Windows.Forms.TableLayoutPanel downloadPanel;
+        private string queriedShareText;
+        private string queriedExtractCode;
+        private System.Windows.Forms.TableLayoutPanel myPageLayout;
+        private System.Windows.Forms.TableLayoutPanel commercePanel;
         private System.Windows.Forms.TableLayoutPanel directoryLayout;
         private System.Windows.Forms.Label directoryLabel;
         private System.Windows.Forms.Button authButton;
@@ -37,7 +37,7 @@ namespace App.Sharing
         private bool guideCheckRunning;
         private bool guideChecked;
         private readonly System.Windows.Forms.TextBox ServerTextBox;
-        private readonly System.Windows.Forms.TextBox ExtraTextBox;
+        private readonly System.Windows.Forms.TextBox AccessTokenTextBox;
         private readonly System.Windows.Forms.TextBox ShareLinkTextBox;
         private readonly System.Windows.Forms.TextBox CodeTextBox;
         private readonly System.Windows.Forms.TextBox OutputTextBox;
@@ -56,14 +56,14 @@ namespace App.Sharing
 
         /// <summary>查询说明标签。</summary>
         private readonly System.Windows.Forms.Label statusLabel;
-        private readonly System.Windows.Forms.Label StatusLabel;
+        private readonly System.Windows.Forms.Label authHintLabel;
         private readonly System.Windows.Forms.Timer RefreshTimer;
         private readonly System.Windows.Forms.TabControl MainTabs;
         private readonly string DataFolder;
         private readonly global::App.Sharing.DownloadQueue TaskRepository;
         private System.Collections.Generic.Dictionary<string, object> queryContext;
         private global::App.Media.al.ahd currentSession;
-        private string resultToken;
+        private string shareIdentity;
         private string pendingToken;
         private bool updatingChecks;
         private bool closeConfirmed;
@@ -76,7 +76,7 @@ namespace App.Sharing
         private System.Threading.Tasks.Task deleteTask;
         private System.Threading.CancellationTokenSource cancelSource;
         private readonly BusyOverlay Presenter;
-        private int pendingCount;
+        private int authHintVersion;
         private WangpanClient.DownloadTask[] downloadTasks;
         private System.Collections.Generic.HashSet<string> PendingIds;
         private long displayedRevision;
@@ -90,12 +90,12 @@ namespace App.Sharing
         {
             global::App.Sharing.AppUpdate.Initialize(DataFolder, null);
             global::App.Sharing.AppUpdate.Changed += OnRefreshRequested;
-            refreshTimer = new System.Windows.Forms.Timer
+            updateCheckTimer = new System.Windows.Forms.Timer
             {
                 Interval = 60_000
             };
-            refreshTimer.Tick += OnRefreshTimerTick;
-            refreshTimer.Start();
+            updateCheckTimer.Tick += OnRefreshTimerTick;
+            updateCheckTimer.Start();
             Shown += OnFormShown;
             Activated += OnFormActivated;
             FormClosed += OnFormClosed;
@@ -149,8 +149,8 @@ namespace App.Sharing
             queryContext = null;
             currentSession = null;
             lastQueryResult = null;
-            selectedProvider = selectedShareRef = null;
-            pendingToken = resultToken = null;
+            queriedShareText = queriedExtractCode = null;
+            pendingToken = shareIdentity = null;
             FileTree.Nodes.Clear();
             UpdateButtonStates();
             QueueButton.Enabled = false;
@@ -177,7 +177,7 @@ namespace App.Sharing
                     else parent.Nodes.Add(node);
                 }
                 FileTree.ExpandAll(); lastQueryResult = query;
-                resultToken = share.ShareIdentity;
+                shareIdentity = share.ShareIdentity;
                 pendingToken = null; currentSession = null;
                 queryContext = new System.Collections.Generic.Dictionary<string, object> { { "provider_id", query.Provider } };
                 UpdateButtonStates();
@@ -201,22 +201,22 @@ namespace App.Sharing
         private System.Windows.Forms.Button CreateMyPage(System.Windows.Forms.TabPage page, System.Windows.Forms.Button browseButton)
         {
             page.AutoScroll = true;
-            mainLayout = new System.Windows.Forms.TableLayoutPanel { Name = "MyPageContent", Dock = System.Windows.Forms.DockStyle.Top, AutoSize = true, AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink, ColumnCount = 1, RowCount = 6, Margin = System.Windows.Forms.Padding.Empty };
-            mainLayout.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 100));
-            for (int row = 0; row < 6; row++) mainLayout.RowStyles.Add(new RowStyle(System.Windows.Forms.SizeType.AutoSize));
-            page.Controls.Add(mainLayout);
+            myPageLayout = new System.Windows.Forms.TableLayoutPanel { Name = "MyPageContent", Dock = System.Windows.Forms.DockStyle.Top, AutoSize = true, AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink, ColumnCount = 1, RowCount = 6, Margin = System.Windows.Forms.Padding.Empty };
+            myPageLayout.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 100));
+            for (int row = 0; row < 6; row++) myPageLayout.RowStyles.Add(new RowStyle(System.Windows.Forms.SizeType.AutoSize));
+            page.Controls.Add(myPageLayout);
             orderStatusPanel = new CheckoutFlow(this, DataFolder, TaskRepository, new System.Func<bool>(IsCheckoutAvailable), new System.Action(OnOrderChanged), new System.Action(OpenDirectoryDialog));
-            downloadPanel = global::App.Sharing.CommerceAuthorization.CreateCommerceActionPanel(this, new System.Func<bool>(IsCommerceEnabled), new System.Action<System.Windows.Forms.Form>(OnFormShownAsync), new System.Action<System.Windows.Forms.Form>(OnActivatedAsync));
-            mainLayout.Controls.Add(downloadPanel, 0, 0);
-            mainLayout.Controls.Add(orderStatusPanel.OrderStatus, 0, 1);
+            commercePanel = global::App.Sharing.CommerceAuthorization.CreateCommerceActionPanel(this, new System.Func<bool>(IsCommerceEnabled), new System.Action<System.Windows.Forms.Form>(OnFormShownAsync), new System.Action<System.Windows.Forms.Form>(OnActivatedAsync));
+            myPageLayout.Controls.Add(commercePanel, 0, 0);
+            myPageLayout.Controls.Add(orderStatusPanel.OrderStatus, 0, 1);
             authButton = CreateActionButton("授权管理");
-            mainLayout.Controls.Add(authButton, 0, 2);
+            myPageLayout.Controls.Add(authButton, 0, 2);
             authButton.Click += OnAuthClick;
             feedbackButton = CreateActionButton("问题反馈");
-            mainLayout.Controls.Add(feedbackButton, 0, 3);
+            myPageLayout.Controls.Add(feedbackButton, 0, 3);
             feedbackButton.Click += OnFeedbackClick;
             updateButton = CreateActionButton("检查更新");
-            mainLayout.Controls.Add(updateButton, 0, 4);
+            myPageLayout.Controls.Add(updateButton, 0, 4);
             updateButton.Click += OnLoadAsync;
             directoryLayout = new System.Windows.Forms.TableLayoutPanel { Name = "DownloadDirectorySection", Dock = System.Windows.Forms.DockStyle.Top, AutoSize = true, AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink, ColumnCount = 2, RowCount = 3 };
             directoryLayout.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 100));
@@ -232,7 +232,7 @@ namespace App.Sharing
             directoryLayout.Layout += OnLayoutChanged;
             OutputTextBox.SizeChanged += OnResized;
             directoryLayout.Paint += OnFooterPaint;
-            mainLayout.Controls.Add(directoryLayout, 0, 5);
+            myPageLayout.Controls.Add(directoryLayout, 0, 5);
             page.SizeChanged += OnTimerTick;
             FontChanged += OnDisplayed;
             return authButton;
@@ -253,10 +253,10 @@ namespace App.Sharing
         private void ApplyButtonLayout()
         {
             var buttonHeight = Math.Max(44, Font.Height + 20);
-            mainLayout.SuspendLayout();
-            downloadPanel.SuspendLayout();
+            myPageLayout.SuspendLayout();
+            commercePanel.SuspendLayout();
             directoryLayout.SuspendLayout();
-            foreach (var button in System.Linq.Enumerable.OfType<System.Windows.Forms.Button>(downloadPanel.Controls).Concat(new[]{authButton,feedbackButton,updateButton}))
+            foreach (var button in System.Linq.Enumerable.OfType<System.Windows.Forms.Button>(commercePanel.Controls).Concat(new[]{authButton,feedbackButton,updateButton}))
             {
                 button.AutoSize = false;
                 button.Dock = System.Windows.Forms.DockStyle.Fill;
@@ -264,11 +264,11 @@ namespace App.Sharing
                 button.Height = buttonHeight;
                 button.Margin = new Padding(0, 0, 0, 12);
             }
-            downloadPanel.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
-            downloadPanel.Padding = System.Windows.Forms.Padding.Empty;
-            downloadPanel.Margin = new Padding(0, 0, 0, 12);
-            downloadPanel.Controls[0].Margin = new Padding(0, 0, 6, 0);
-            downloadPanel.Controls[1].Margin = new Padding(6, 0, 0, 0);
+            commercePanel.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
+            commercePanel.Padding = System.Windows.Forms.Padding.Empty;
+            commercePanel.Margin = new Padding(0, 0, 0, 12);
+            commercePanel.Controls[0].Margin = new Padding(0, 0, 6, 0);
+            commercePanel.Controls[1].Margin = new Padding(6, 0, 0, 0);
             directoryLayout.Margin = new Padding(0, 12, 0, 0);
             directoryLayout.Padding = new Padding(0, 20, 0, 0);
             directoryLabel.Padding = System.Windows.Forms.Padding.Empty;
@@ -281,8 +281,8 @@ namespace App.Sharing
             directoryBrowseButton.MinimumSize = new System.Drawing.Size(0, buttonHeight);
             InfoLabel.Margin = new Padding(0, 8, 0, 0);
             directoryLayout.ResumeLayout(true);
-            downloadPanel.ResumeLayout(true);
-            mainLayout.ResumeLayout(true);
+            commercePanel.ResumeLayout(true);
+            myPageLayout.ResumeLayout(true);
             ResizeTabPadding();
         }
 

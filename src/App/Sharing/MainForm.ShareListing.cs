@@ -85,7 +85,7 @@ namespace App.Sharing
         {
             AnonymousQuery previous = this.lastQueryResult;
             previous.Discard();
-            AnonymousQuery newResult = await Task.Run(() => AnonymousQuery.Create(this.DataFolder, previous.Endpoint, this.selectedProvider, this.selectedShareRef, null));
+            AnonymousQuery newResult = await Task.Run(() => AnonymousQuery.Create(this.DataFolder, previous.Endpoint, this.queriedShareText, this.queriedExtractCode, null));
             await newResult.FetchAsync(cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
             // If the grant changed, the new results are shown and the selection is reset. The
@@ -161,7 +161,7 @@ namespace App.Sharing
                                 }
                             }
                             this.FileTree.ExpandAll();
-                            this.resultToken = fileList.ShareIdentity;
+                            this.shareIdentity = fileList.ShareIdentity;
                             this.pendingToken = fileList.ShareReference;
                             this.currentSession = gateKey.Binding;
                             this.queryContext = metadata;
@@ -244,14 +244,14 @@ namespace App.Sharing
 
         private async void RefreshLicenseHint()
         {
-            int counterSnapshot = ++this.pendingCount;
+            int counterSnapshot = ++this.authHintVersion;
             bool cached = await Task.Run(new Func<bool>(this.HasLocalFiles));
             // Each call takes a new number, and only the latest one may write the label. A slower,
             // earlier check that finishes after a newer one started is dropped, so an old answer
             // never overwrites a newer one.
-            if (this.IsDisposed || this.isClosing || counterSnapshot != this.pendingCount) return;
+            if (this.IsDisposed || this.isClosing || counterSnapshot != this.authHintVersion) return;
             string statusText = cached ? "已保存通用授权，所有平台共用下载次数。" : HintText;
-            this.StatusLabel.Text = statusText;
+            this.authHintLabel.Text = statusText;
         }
     }
 }

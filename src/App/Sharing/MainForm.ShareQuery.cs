@@ -67,7 +67,7 @@ namespace App.Sharing
         private async void OnResumeTasksAsync(object sender, EventArgs e)
         {
             string shareCode = ServerTextBox.Text;
-            string sharePassword = ExtraTextBox.Text;
+            string sharePassword = AccessTokenTextBox.Text;
             await RunInBackgroundAsync(delegate
             {
                 DownloadTask[] tasks = TaskRepository.GetAllTasks();
@@ -126,8 +126,8 @@ namespace App.Sharing
                         CancellationToken token = cancelSource.Token;
                         token.ThrowIfCancellationRequested();
                         ShareInfo info = await System.Threading.Tasks.Task.Run(() => BuildQueryResult(query));
-                        selectedProvider = shareCode;
-                        selectedShareRef = sharePassword;
+                        queriedShareText = shareCode;
+                        queriedExtractCode = sharePassword;
                         ShowQueryResults(query, info);
                         FinishBusyStatus(statusLabel.Text, busy);
                     }

@@ -84,7 +84,7 @@ namespace App.Sharing
             }
         }
         private async Task Resume(string key) {
-            string saveDirectory=ServerTextBox.Text, fileName=ExtraTextBox.Text;
+            string saveDirectory=ServerTextBox.Text, fileName=AccessTokenTextBox.Text;
             if(key==null)return;
             await TaskAction(delegate {FeedbackHistory.RecordStageEvent("resume","unknown",key,"requested");Enqueue(key,saveDirectory,fileName);return "已加入队列继续下载";});
         }
@@ -96,7 +96,7 @@ namespace App.Sharing
         private async Task Redownload(string key) {
             if(key==null)return;
             if(MessageBox.Show(this,"将从头重新下载此文件。此前的下载内容会保留到新文件下载完成。是否继续？","确认重新下载",MessageBoxButtons.OKCancel,MessageBoxIcon.None,MessageBoxDefaultButton.Button2)!=DialogResult.OK)return;
-            string saveDirectory=ServerTextBox.Text, fileName=ExtraTextBox.Text;
+            string saveDirectory=ServerTextBox.Text, fileName=AccessTokenTextBox.Text;
             Task work=TaskAction(delegate {TaskRepository.Restart(key);Enqueue(key,saveDirectory,fileName);return "已加入队列继续下载";});
             await work;
         }

@@ -79,7 +79,7 @@ namespace App.Sharing
                         return taskIds.Length > 0;
                     }
                     var before = TaskRepository.GetTasksSnapshot().Length;
-                    TaskRepository.QueueFiles(files, context, binding, resultToken, savePath, 16, StartBaiduTask);
+                    TaskRepository.QueueFiles(files, context, binding, shareIdentity, savePath, 16, StartBaiduTask);
                     return TaskRepository.GetTasksSnapshot().Length > before;
                 }));
                 currentSession = binding; K(); await i(); A("已加入下载队列。", progress); M();

@@ -73,16 +73,16 @@ namespace App.Sharing
                         // statusLabel has to leave oldPanel before oldPanel.Dispose() runs,
                         // because disposing a control also disposes its children.
                         oldPanel.Controls.Remove((System.Windows.Forms.Control)statusLabel);
-                        StatusLabel.Text = HintText;
-                        StatusLabel.Dock = System.Windows.Forms.DockStyle.Fill;
-                        StatusLabel.AutoEllipsis = true;
+                        authHintLabel.Text = HintText;
+                        authHintLabel.Dock = System.Windows.Forms.DockStyle.Fill;
+                        authHintLabel.AutoEllipsis = true;
                         System.Windows.Forms.TableLayoutPanel tableLayoutPanel7 = new System.Windows.Forms.TableLayoutPanel();
                         tableLayoutPanel7.Dock = System.Windows.Forms.DockStyle.Fill;
                         tableLayoutPanel7.ColumnCount = 1;
                         tableLayoutPanel7.Padding = new System.Windows.Forms.Padding(16, 0, 16, 0);
                         System.Windows.Forms.TableLayoutPanel tableLayoutPanel8 = tableLayoutPanel7;
                         tableLayoutPanel8.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
-                        tableLayoutPanel8.Controls.Add((System.Windows.Forms.Control)StatusLabel, 0, 0);
+                        tableLayoutPanel8.Controls.Add((System.Windows.Forms.Control)authHintLabel, 0, 0);
                         tableLayoutPanel4.Controls.Add((System.Windows.Forms.Control)tableLayoutPanel8, 0, 1);
                         Controls.Add((System.Windows.Forms.Control)tableLayoutPanel4);
                         ConfigureTabs(button, pageButton);
@@ -196,7 +196,7 @@ namespace App.Sharing
         }
         private FallbackUrlResolver CreateFallbackResolver()
         {
-            return new FallbackUrlResolver(ServerTextBox.Text, ExtraTextBox.Text);
+            return new FallbackUrlResolver(ServerTextBox.Text, AccessTokenTextBox.Text);
         }
         private Task SaveSettings()
         {
@@ -613,16 +613,16 @@ namespace App.Sharing
         }
         private void OnFormClosed(object sender, System.Windows.Forms.FormClosedEventArgs e)
         {
-                    refreshTimer.Dispose();
+                    updateCheckTimer.Dispose();
                     // AppUpdate is static. Removing the handler stops it from calling back into,
                     // and holding on to, the closed form.
                     AppUpdate.Changed -= OnRefreshRequested;
-                    if (detailsSource != null)
+                    if (upgradePromptForm != null)
                     {
-                        // AllowClose is set before Close, so the details window accepts being
+                        // AllowClose is set before Close, so the upgrade prompt accepts being
                         // closed from here.
-                        detailsSource.AllowClose = true;
-                        detailsSource.Close();
+                        upgradePromptForm.AllowClose = true;
+                        upgradePromptForm.Close();
                     }
                     AppUpdate.Configure(null, null);
         }
