@@ -127,7 +127,7 @@ bool HasLocalFiles()
  return false;
 }
 
-void OnFormClosed(object sender, FormClosedEventArgs e)
+void OnFormClosedHistory(object sender, FormClosedEventArgs e)
 {
  FeedbackHistory.Shutdown(DataFolder);
  statusLabel.Dispose();
@@ -284,23 +284,23 @@ internal sealed class ShareInfo
 
 async void CheckUpdateInBackground()
 {
- await RefreshAsync(false);
+ await CheckForUpdatesAsync(false);
 }
 
 async void RecheckUpdate()
 {
- OnRefreshRequested();
- await RefreshAsync(false);
+ OnUpdateChanged();
+ await CheckForUpdatesAsync(false);
 }
 
 async void CheckUpdateIfIdle()
 {
  if(isCheckingUpdate)
   return;
- await RefreshAsync(false);
+ await CheckForUpdatesAsync(false);
 }
 
-async Task RefreshAsync(bool isManual)
+async Task CheckForUpdatesAsync(bool isManual)
 {
  if(isCheckingUpdate || isClosing)
   return;
@@ -312,7 +312,7 @@ async Task RefreshAsync(bool isManual)
    return;
   if(AppUpdate.Forced)
   {
-   OnRefreshRequested();
+   OnUpdateChanged();
    return;
   }
   if(AppUpdate.Error != "")
@@ -337,7 +337,7 @@ async Task RefreshAsync(bool isManual)
  }
 }
 
-async void OnRefreshRequested()
+async void PauseAllForUpdate()
 {
  if(!AppUpdate.Forced)
  {

@@ -86,10 +86,10 @@ namespace App.Sharing
         private readonly global::Licensing.RowCache rowCache;
         private bool deletionAllowedShown;
 
-        private void WireUpEvents()
+        private void InitializeUpdates()
         {
             global::App.Sharing.AppUpdate.Initialize(DataFolder, null);
-            global::App.Sharing.AppUpdate.Changed += OnRefreshRequested;
+            global::App.Sharing.AppUpdate.Changed += OnUpdateChanged;
             updateCheckTimer = new System.Windows.Forms.Timer
             {
                 Interval = 60_000
@@ -98,14 +98,14 @@ namespace App.Sharing
             updateCheckTimer.Start();
             Shown += OnFormShown;
             Activated += OnFormActivated;
-            FormClosed += OnFormClosed;
+            FormClosed += OnFormClosedUpdates;
         }
 
-        private void OnRefreshRequested()
+        private void OnUpdateChanged()
         {
             if (IsDisposed || isClosing || !IsHandleCreated) return;
-            if (InvokeRequired) { BeginInvoke(new System.Action(OnRefreshRequested)); return; }
-            ReloadViewAsync();
+            if (InvokeRequired) { BeginInvoke(new System.Action(OnUpdateChanged)); return; }
+            PauseAllForUpdate();
         }
 
         private void AddStatusLabel(System.Windows.Forms.TableLayoutPanel panel, int row = 1, int column = 1, int columnSpan = 2)

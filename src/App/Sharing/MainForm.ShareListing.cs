@@ -210,9 +210,9 @@ namespace App.Sharing
             await this.orderStatusPanel.A(form, this.Presenter);
         }
 
-        private async void OnRefreshRequested()
+        private async void CheckForUpdatesManually()
         {
-            await this.RefreshAsync(true);
+            await this.CheckForUpdatesAsync(true);
         }
 
         private async void RunStateCheck()

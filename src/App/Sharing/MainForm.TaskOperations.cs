@@ -28,7 +28,7 @@ namespace App.Sharing
                 while(await Task.Run(new Func<bool>(IsDownloadActive))&&DateTime.UtcNow<waitUntil)await Task.Delay(100);
                 await CleanupUserSession();
                 closeConfirmed=true;Close();
-            } catch(Exception) { isClosing=false;Enabled=true;RefreshTimer.Start();OnRefreshRequested();MessageNotifier.Show(this,"退出未完成","下载进度保存未完成，请检查磁盘空间和文件占用后重试。"); }
+            } catch(Exception) { isClosing=false;Enabled=true;RefreshTimer.Start();OnUpdateChanged();MessageNotifier.Show(this,"退出未完成","下载进度保存未完成，请检查磁盘空间和文件占用后重试。"); }
         }
         private async Task GuardedTaskAction(int rowIndex, int column) {
             if(rowIndex<0||rowIndex>=downloadTasks.Length||column<5||column>6||isCheckingUpdate||isOperating||isQuerying||isClosing||!TaskGrid.Enabled)return;

@@ -611,12 +611,12 @@ namespace App.Sharing
             RedownloadButton.Enabled = downloadTask != null && downloadTask.State == "待确认内容版本";
             OpenFileButton.Enabled = downloadTask != null && downloadTask.State == "完成";
         }
-        private void OnFormClosed(object sender, System.Windows.Forms.FormClosedEventArgs e)
+        private void OnFormClosedUpdates(object sender, System.Windows.Forms.FormClosedEventArgs e)
         {
                     updateCheckTimer.Dispose();
                     // AppUpdate is static. Removing the handler stops it from calling back into,
                     // and holding on to, the closed form.
-                    AppUpdate.Changed -= OnRefreshRequested;
+                    AppUpdate.Changed -= OnUpdateChanged;
                     if (upgradePromptForm != null)
                     {
                         // AllowClose is set before Close, so the upgrade prompt accepts being
