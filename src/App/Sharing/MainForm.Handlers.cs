@@ -91,19 +91,19 @@ Control GetSelectedTab()
  return MainTabs.SelectedTab;
 }
 
-void OnRefreshClick(object sender, EventArgs e)
+void OnShownCheckGuide(object sender, EventArgs e)
 {
- LayoutAsync();
+ CheckGuideAutoStart();
 }
 
-void OnToolbarRefresh(object sender, EventArgs e)
+void OnActivatedCheckGuide(object sender, EventArgs e)
 {
- LayoutAsync();
+ CheckGuideAutoStart();
 }
 
-void OnMenuRefresh(object sender, EventArgs e)
+void OnRefreshTickCheckGuide(object sender, EventArgs e)
 {
- LayoutAsync();
+ CheckGuideAutoStart();
 }
 
 static bool IsFormVisible(Form form)
@@ -111,7 +111,7 @@ static bool IsFormVisible(Form form)
  return form.Visible;
 }
 
-bool ExecuteOnState()
+bool ShouldStartGuide()
 {
  return downloadManager.Evaluate(HasAuthorizationHistory);
 }

@@ -286,7 +286,7 @@ namespace App.Sharing
             ResizeTabPadding();
         }
 
-        private void ConfigureTabs(System.Windows.Forms.Button primary, System.Windows.Forms.Button secondary)
+        private void SetUpGuide(System.Windows.Forms.Button primary, System.Windows.Forms.Button secondary)
         {
             var builder = new ButtonPanelBuilder();
             builder.primaryButton = primary;
@@ -295,9 +295,9 @@ namespace App.Sharing
             downloadManager = new global::App.Sharing.PageNavigator(DataFolder);
             builder.switcher = new global::App.Media.TutorialOverlay(this, downloadManager, false, new System.Action(NavigateByState), new System.Func<bool>(CanNavigate), new System.Func<System.Windows.Forms.Control[]>(builder.GetButtons), new System.Func<int>(GetSelectedTabIndex), new System.Func<System.Windows.Forms.Control>(GetSelectedTab));
             MainTabs.SelectedIndexChanged += builder.OnTabChanged;
-            Shown += OnRefreshClick;
-            Activated += OnToolbarRefresh;
-            RefreshTimer.Tick += OnMenuRefresh;
+            Shown += OnShownCheckGuide;
+            Activated += OnActivatedCheckGuide;
+            RefreshTimer.Tick += OnRefreshTickCheckGuide;
         }
 
         private bool HasAuthorizationHistory()

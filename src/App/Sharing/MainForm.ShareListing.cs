@@ -215,7 +215,7 @@ namespace App.Sharing
             await this.CheckForUpdatesAsync(true);
         }
 
-        private async void RunStateCheck()
+        private async void CheckGuideAutoStart()
         {
             if (this.guideChecked || this.guideCheckRunning || this.downloadManager == null || !this.Visible || !this.Enabled
                 || this.WindowState == FormWindowState.Minimized || this.IsDisposed || this.isClosing || this.isQuerying
@@ -229,7 +229,7 @@ namespace App.Sharing
             this.guideCheckRunning = true;
             try
             {
-                bool result = await Task.Run(new Func<bool>(this.ExecuteOnState));
+                bool result = await Task.Run(new Func<bool>(this.ShouldStartGuide));
                 this.guideChecked = true;
                 if (result && !this.IsDisposed && !this.isClosing)
                 {

@@ -85,7 +85,7 @@ namespace App.Sharing
                         tableLayoutPanel8.Controls.Add((System.Windows.Forms.Control)authHintLabel, 0, 0);
                         tableLayoutPanel4.Controls.Add((System.Windows.Forms.Control)tableLayoutPanel8, 0, 1);
                         Controls.Add((System.Windows.Forms.Control)tableLayoutPanel4);
-                        ConfigureTabs(button, pageButton);
+                        SetUpGuide(button, pageButton);
                         // This must stay last: every control still needed has been moved out of
                         // oldPanel by this point.
                         oldPanel.Dispose();
