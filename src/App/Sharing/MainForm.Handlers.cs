@@ -29,12 +29,12 @@ void OnFooterPaint(object sender, PaintEventArgs e)
   e.Graphics.DrawLine(pen, 0, 0, directoryLayout.ClientSize.Width, 0);
 }
 
-void OnTimerTick(object sender, EventArgs e)
+void OnMyPageSizeChanged(object sender, EventArgs e)
 {
  ResizeTabPadding();
 }
 
-void OnDisplayed(object sender, EventArgs e)
+void OnFormFontChanged(object sender, EventArgs e)
 {
  if(myPageLayout != null)
   ApplyButtonLayout();
@@ -116,7 +116,7 @@ bool ShouldStartGuide()
  return downloadManager.Evaluate(HasAuthorizationHistory);
 }
 
-bool HasLocalFiles()
+bool HasSavedAuthorization()
 {
  try
  {
@@ -400,7 +400,7 @@ async void PauseAllForUpdate()
  }
 }
 
-async void SaveStateIfRefreshing()
+async void SaveOutputIfEdited()
 {
  if(!outputEdited)
   return;

@@ -108,7 +108,7 @@ namespace App.Sharing
             PauseAllForUpdate();
         }
 
-        private void AddStatusLabel(System.Windows.Forms.TableLayoutPanel panel, int row = 1, int column = 1, int columnSpan = 2)
+        private void AddInfoLabel(System.Windows.Forms.TableLayoutPanel panel, int row = 1, int column = 1, int columnSpan = 2)
         {
             InfoLabel.Dock = System.Windows.Forms.DockStyle.Fill;
             InfoLabel.Margin = new Padding(0, 0, 0, 12);
@@ -228,13 +228,13 @@ namespace App.Sharing
             directoryLayout.Controls.Add(OutputTextBox, 0, 1);
             directoryBrowseButton = browseButton;
             directoryLayout.Controls.Add(browseButton, 1, 1);
-            AddStatusLabel(directoryLayout, 2, 0, 2);
+            AddInfoLabel(directoryLayout, 2, 0, 2);
             directoryLayout.Layout += OnLayoutChanged;
             OutputTextBox.SizeChanged += OnResized;
             directoryLayout.Paint += OnFooterPaint;
             myPageLayout.Controls.Add(directoryLayout, 0, 5);
-            page.SizeChanged += OnTimerTick;
-            FontChanged += OnDisplayed;
+            page.SizeChanged += OnMyPageSizeChanged;
+            FontChanged += OnFormFontChanged;
             return authButton;
         }
         private void ResizeTabPadding()

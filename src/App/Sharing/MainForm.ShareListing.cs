@@ -245,12 +245,12 @@ namespace App.Sharing
         private async void RefreshLicenseHint()
         {
             int counterSnapshot = ++this.authHintVersion;
-            bool cached = await Task.Run(new Func<bool>(this.HasLocalFiles));
+            bool hasAuthorization = await Task.Run(new Func<bool>(this.HasSavedAuthorization));
             // Each call takes a new number, and only the latest one may write the label. A slower,
             // earlier check that finishes after a newer one started is dropped, so an old answer
             // never overwrites a newer one.
             if (this.IsDisposed || this.isClosing || counterSnapshot != this.authHintVersion) return;
-            string statusText = cached ? "已保存通用授权，所有平台共用下载次数。" : HintText;
+            string statusText = hasAuthorization ? "已保存通用授权，所有平台共用下载次数。" : HintText;
             this.authHintLabel.Text = statusText;
         }
     }

@@ -643,7 +643,7 @@ namespace App.Sharing
             // The info label takes up space only while it has text.
             InfoLabel.Visible = !string.IsNullOrEmpty(InfoLabel.Text);
         }
-        private void OnRefreshStarted(object sender, System.EventArgs e)
+        private void OnOutputTextChanged(object sender, System.EventArgs e)
         {
             outputEdited = true;
         }
@@ -663,11 +663,11 @@ namespace App.Sharing
         {
                     return !isCheckingUpdate && !isOperating && !isQuerying && !isClosing;
         }
-        private void OnBrowseClick(object sender, System.EventArgs e)
+        private void OnAuthClick(object sender, System.EventArgs e)
         {
                     OpenDirectoryDialog();
         }
-        private void OnOptionsClick(object sender, System.EventArgs e)
+        private void OnFeedbackClick(object sender, System.EventArgs e)
         {
             // The same idle check as elsewhere: no options dialog opens while any busy flag is
             // set.
