@@ -669,13 +669,13 @@ namespace App.Sharing
         }
         private void OnFeedbackClick(object sender, System.EventArgs e)
         {
-            // The same idle check as elsewhere: no options dialog opens while any busy flag is
+            // The same idle check as elsewhere: no feedback form opens while any busy flag is
             // set.
             if (isCheckingUpdate || isOperating || isQuerying || isClosing)
             {
                 return;
             }
-            using (OptionsDialog dialog = new OptionsDialog(DataFolder, null))
+            using (FeedbackForm dialog = new FeedbackForm(DataFolder, null))
             {
                 dialog.ShowDialog(this);
             }
