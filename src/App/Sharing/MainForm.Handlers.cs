@@ -203,7 +203,7 @@ string GetPauseMessage()
  return "正在暂停全部任务并保存下载进度";
 }
 
-void CancelTransfers()
+void CancelQuery()
 {
  if(cancelSource != null)
   cancelSource.Cancel();

@@ -152,7 +152,7 @@ namespace App.Sharing
             queriedShareText = queriedExtractCode = null;
             pendingToken = shareIdentity = null;
             FileTree.Nodes.Clear();
-            UpdateButtonStates();
+            UpdateQueueButtonText();
             QueueButton.Enabled = false;
             downloadManager?.D();
         }
@@ -165,12 +165,12 @@ namespace App.Sharing
             {
                 FileTree.Nodes.Clear();
                 var folders = new System.Collections.Generic.Dictionary<string, System.Windows.Forms.TreeNode>();
-                foreach (var directory in share.Directories) EnsureFolderNode(folders, JsonHelper.GetString(directory, "path"));
+                foreach (var directory in share.Directories) FindOrCreateNode(folders, JsonHelper.GetString(directory, "path"));
                 foreach (var file in share.Files)
                 {
                     var path = JsonHelper.GetString(file, "path");
                     var slash = path.LastIndexOf('/');
-                    var parent = slash < 0 ? null : EnsureFolderNode(folders, path.Substring(0, slash));
+                    var parent = slash < 0 ? null : FindOrCreateNode(folders, path.Substring(0, slash));
                     var isMedia = JsonHelper.GetString(file, "kind") == "media";
                     var node = new System.Windows.Forms.TreeNode(JsonHelper.GetString(file, "name") + " · " + (isMedia ? $"{(global::App.Media.MediaSource.FormatDuration(JsonHelper.GetLong(file, "duration_ms")))} · 视频" : (JsonHelper.GetLong(file, "size") / 1_000_000.0).ToString("F2") + " MB")) { Tag = file, Checked = isMedia && file.ContainsKey("default_selected") && (bool)file["default_selected"] };
                     if (parent is null) FileTree.Nodes.Add(node);
@@ -180,7 +180,7 @@ namespace App.Sharing
                 shareIdentity = share.ShareIdentity;
                 pendingToken = null; currentSession = null;
                 queryContext = new System.Collections.Generic.Dictionary<string, object> { { "provider_id", query.Provider } };
-                UpdateButtonStates();
+                UpdateQueueButtonText();
                 QueueButton.Enabled = share.Files.Length > 0;
                 statusLabel.Text = $"查询完成，共 {share.Files.Length} 个文件。勾选后加入下载队列。";
                 downloadManager?.A(share.Files.Length);

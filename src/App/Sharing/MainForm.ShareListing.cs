@@ -20,7 +20,7 @@ namespace App.Sharing
             {
                 // This handler is async void, so an exception here would be rethrown on the UI
                 // context. It is dropped instead.
-                await this.ReadShareAsync();
+                await this.QueryShareAsync();
             }
             catch
             {
@@ -95,13 +95,13 @@ namespace App.Sharing
             if (!JsonNormalizer.SameGrant(previous.Result, newResult.Result))
             {
                 this.ShowQueryResults(newResult, BuildQueryResult(newResult));
-                this.ResetSelection();
+                this.ClearChecks();
                 throw new IOException("分享内容已变化，已更新查询结果，请重新勾选要下载的文件。");
             }
             this.lastQueryResult = newResult;
         }
 
-        private async Task DownloadFileAsync(AuthorizationStore.PlatformGrant gateKey, Dictionary<string, object> metadata, ShareInfo fileList, CancellationToken cancellationToken)
+        private async Task ApplyShareListingAsync(AuthorizationStore.PlatformGrant gateKey, Dictionary<string, object> metadata, ShareInfo fileList, CancellationToken cancellationToken)
         {
             // The lambda rebuilds FileTree, so this must start on the UI thread. After each
             // Task.Delay the await resumes on the same context.
@@ -109,7 +109,7 @@ namespace App.Sharing
             {
                 throw new InvalidOperationException("UI thread required");
             }
-            AuthorizationStore scheduler = this.GetAuthorizationStore();
+            AuthorizationStore scheduler = this.CreateAuthorizationStore();
             Stopwatch stopwatch = Stopwatch.StartNew();
             try
             {
@@ -134,7 +134,7 @@ namespace App.Sharing
                             var folders = new Dictionary<string, TreeNode>();
                             foreach (Dictionary<string, object> directory in fileList.Directories)
                             {
-                                this.GetFolderNode(folders, JsonHelper.ReadString(directory, "path"));
+                                this.FindOrCreateNode(folders, JsonHelper.ReadString(directory, "path"));
                             }
                             foreach (Dictionary<string, object> file in fileList.Files)
                             {
@@ -142,7 +142,7 @@ namespace App.Sharing
                                 int slash = path.LastIndexOf('/');
                                 // A path with no slash goes at the root. "a/b/c.mp4" goes under
                                 // the folder node for "a/b".
-                                TreeNode parent = slash < 0 ? null : this.GetFolderNode(folders, path.Substring(0, slash));
+                                TreeNode parent = slash < 0 ? null : this.FindOrCreateNode(folders, path.Substring(0, slash));
                                 bool isMedia = JsonHelper.ReadString(file, "kind") == "media";
                                 var node = new TreeNode(string.Concat(JsonHelper.ReadString(file, "name"), " · ", isMedia
                                     ? string.Concat(MediaSource.FormatDuration(JsonHelper.ReadNumber(file, "duration_ms")), " · 视频")
@@ -165,7 +165,7 @@ namespace App.Sharing
                             this.pendingToken = fileList.ShareReference;
                             this.currentSession = gateKey.Binding;
                             this.queryContext = metadata;
-                            this.UpdateQueueButtons();
+                            this.UpdateQueueButtonText();
                             this.QueueButton.Enabled = fileList.Files.Length > 0;
                             this.statusLabel.Text = string.Concat("读取完成，共 ", fileList.Files.Length, " 个文件。勾选文件或目录后加入队列。");
                             return true;

@@ -37,15 +37,15 @@ namespace App.Sharing
             await HandleCellClickAsync(e.RowIndex, e.ColumnIndex);
         }
 
-        private async void OnReloadPendingAsync(object sender, EventArgs e)
+        private async void OnReadClick(object sender, EventArgs e)
         {
-            queryTask = ReloadPendingAsync();
+            queryTask = QueryShareAsync();
             await queryTask;
         }
 
-        private async void OnRefreshClickAsync(object sender, EventArgs e)
+        private async void OnEnqueueClick(object sender, EventArgs e)
         {
-            queryTask = RefreshTasksAsync();
+            queryTask = EnqueueSelectedAsync();
             await queryTask;
         }
 
@@ -92,7 +92,7 @@ namespace App.Sharing
             {
                 return;
             }
-            using (BusyToken busy = Presenter.Show("正在查询，请稍候…", CancelTransfers))
+            using (BusyToken busy = Presenter.Show("正在查询，请稍候…", CancelQuery))
             {
                 try
                 {

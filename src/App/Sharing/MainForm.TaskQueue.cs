@@ -11,7 +11,7 @@ namespace App.Sharing
 {
     internal sealed partial class MainForm : Form
     {
-        private async Task StartDownloadAsync()
+        private async Task EnqueueSelectedAsync()
         {
             if (isQuerying || isCheckingUpdate || isOperating || isClosing)
             {
@@ -22,7 +22,7 @@ namespace App.Sharing
             try
             {
                 if (queryContext == null || lastQueryResult == null) return;
-                var files = A(FileTree.Nodes)
+                var files = EnumerateNodes(FileTree.Nodes)
                     .Where(IsCheckedNodeWithData)
                     .Select(GetNodeData)
                     .ToArray();
@@ -50,7 +50,7 @@ namespace App.Sharing
                 QueueButton.Enabled = ReadFileButton.Enabled = false;
                 var totalSize = 0L;
                 foreach (var file in files) if (JsonHelper.GetString(file, "kind") != "media") totalSize = checked(totalSize + JsonHelper.GetLong(file, "size"));
-                await i();
+                await SaveSettings();
                 var savePath = Settings.Output;
                 if (string.IsNullOrWhiteSpace(savePath)) throw new IOException("请先到我的页面选择有效的下载目录后重试。");
                 savePath = DownloadConfig.NormalizeFolder(savePath);
@@ -82,7 +82,7 @@ namespace App.Sharing
                     TaskRepository.QueueFiles(files, context, binding, shareIdentity, savePath, 16, StartBaiduTask);
                     return TaskRepository.GetTasksSnapshot().Length > before;
                 }));
-                currentSession = binding; K(); await i(); A("已加入下载队列。", progress); M();
+                currentSession = binding; ClearChecks(); await SaveSettings(); A("已加入下载队列。", progress); M();
                 if (downloadManager != null) downloadManager.A(queued);
             }
             catch (Exception error)
