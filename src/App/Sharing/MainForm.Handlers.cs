@@ -141,12 +141,12 @@ void OnCellValueNeeded(object sender, DataGridViewCellValueEventArgs e)
 
 bool IsCellEnabled(int row, int column)
 {
- return column != 6 || CanActOnRow(row);
+ return column != 6 || CanDelete(row);
 }
 
 void OnCellPainting(object sender, DataGridViewCellPaintingEventArgs e)
 {
- if(e.RowIndex >= 0 && e.ColumnIndex == 6 && !CanActOnRow(e.RowIndex))
+ if(e.RowIndex >= 0 && e.ColumnIndex == 6 && !CanDelete(e.RowIndex))
  {
   e.PaintBackground(e.ClipBounds, true);
   var bounds = e.CellBounds;
@@ -164,40 +164,40 @@ void OnCellPainting(object sender, DataGridViewCellPaintingEventArgs e)
  }
 }
 
-void OnStartAll(object sender, EventArgs e)
+void OnDeleteSelectedClick(object sender, EventArgs e)
 {
- SetPaused(false, null);
+ RemoveTask(false, null);
 }
 
-void OnPauseAll(object sender, EventArgs e)
+void OnClearCompletedClick(object sender, EventArgs e)
 {
- SetPaused(true, null);
+ RemoveTask(true, null);
 }
 
-void OnSaveSelected(object sender, EventArgs e)
+void OnOpenFileClick(object sender, EventArgs e)
 {
- SaveSelection(GetSelectedItems());
+ OpenTaskFile(GetSelectedTaskKey());
 }
 
-void OnRetryAll(object sender, EventArgs e)
+void OnSelectionChanged(object sender, EventArgs e)
 {
- RenderTasks(downloadTasks, tasksLocked);
+ UpdateButtons(downloadTasks, tasksLocked);
 }
 
-void OnUpdateCheck(object sender, EventArgs e)
+void OnRefreshTick(object sender, EventArgs e)
 {
  bool running;
  if(!TaskRepository.TryGetRunning(out running))
   return;
  if(running || displayedRevision != TaskRepository.DisplayRevision)
  {
-  ReloadTaskList();
+  RefreshTasks();
   return;
  }
- RenderTasks(downloadTasks, tasksLocked);
+ UpdateButtons(downloadTasks, tasksLocked);
 }
 
-string GetPauseMessage()
+string PauseAllAndReport()
 {
  TaskRepository.PauseAll();
  return "正在暂停全部任务并保存下载进度";
@@ -244,7 +244,7 @@ static bool IsPendingOrRunning(WangpanClient.DownloadTask task)
  return task.State == "排队" || task.State == "下载中";
 }
 
-void ClearQueue()
+void PauseAllTasks()
 {
  TaskRepository.PauseAll();
 }
@@ -381,8 +381,8 @@ async void PauseAllForUpdate()
   {
    if(cancelSource != null)
     cancelSource.Cancel();
-   await Task.Run(() => PauseAllTransfers());
-   while(await Task.Run(() => HasRunningTransfers()))
+   await Task.Run(() => PauseAllTasks());
+   while(await Task.Run(() => IsDownloadActive()))
     await Task.Delay(100);
    if(AppUpdate.Forced && upgradePromptForm != null)
     upgradePromptForm.UpdateDetails(true, AppUpdate.Error != "" ? "暂时无法获取最新升级信息，网络恢复后将自动重新检查。" : null);

@@ -334,7 +334,7 @@ namespace App.Sharing
         {
             if (isCheckingUpdate || isOperating || isQuerying || isClosing)
             {
-                ShowNotice("正在处理任务，请稍候。", null);
+                ShowStatus("正在处理任务，请稍候。", null);
                 return;
             }
             using (var dialog = new B(DataFolder, TaskRepository, downloadManager, orderStatusPanel))

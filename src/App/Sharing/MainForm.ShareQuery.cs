@@ -34,7 +34,7 @@ namespace App.Sharing
 
         private async void OnCellClickAsync(object sender, DataGridViewCellEventArgs e)
         {
-            await HandleCellClickAsync(e.RowIndex, e.ColumnIndex);
+            await HandleCellActionAsync(e.RowIndex, e.ColumnIndex);
         }
 
         private async void OnReadClick(object sender, EventArgs e)
@@ -49,26 +49,26 @@ namespace App.Sharing
             await queryTask;
         }
 
-        private async void OnConnectAsync(object sender, EventArgs e)
+        private async void OnPauseSelectedClick(object sender, EventArgs e)
         {
-            await ConnectAsync(GetSelectedKeys());
+            await Pause(GetSelectedTaskKey());
         }
 
-        private async void OnReloadClickAsync(object sender, EventArgs e)
+        private async void OnResumeSelectedClick(object sender, EventArgs e)
         {
-            await ReloadSelectionAsync(GetSelectedKeys());
+            await Resume(GetSelectedTaskKey());
         }
 
-        private async void OnRunStatusAsync(object sender, EventArgs e)
+        private async void OnPauseAllClick(object sender, EventArgs e)
         {
-            await RunInBackgroundAsync(GetPauseMessage);
+            await RunQueueOperation(PauseAllAndReport);
         }
 
-        private async void OnResumeTasksAsync(object sender, EventArgs e)
+        private async void OnResumeAllClick(object sender, EventArgs e)
         {
             string shareCode = ServerTextBox.Text;
             string sharePassword = AccessTokenTextBox.Text;
-            await RunInBackgroundAsync(delegate
+            await RunQueueOperation(delegate
             {
                 DownloadTask[] tasks = TaskRepository.GetAllTasks();
                 bool canResume = tasks.Any((DownloadTask task) => DownloadQueue.IsResumable(task) && string.IsNullOrEmpty(task.V2Instance) && string.IsNullOrEmpty(task.PendingPublishSha256));
@@ -81,9 +81,9 @@ namespace App.Sharing
             });
         }
 
-        private async void OnReloadTasksAsync(object sender, EventArgs e)
+        private async void OnRedownloadClick(object sender, EventArgs e)
         {
-            await ReloadSelectedTasksAsync(GetSelectedKeys());
+            await Redownload(GetSelectedTaskKey());
         }
 
         private async Task QueryShareAsync()
@@ -129,12 +129,12 @@ namespace App.Sharing
                         queriedShareText = shareCode;
                         queriedExtractCode = sharePassword;
                         ShowQueryResults(query, info);
-                        FinishBusyStatus(statusLabel.Text, busy);
+                        ShowStatus(statusLabel.Text, busy);
                     }
                     catch (System.OperationCanceledException)
                     {
                         ClearState();
-                        FinishBusyStatus("查询已取消，可重新查询。", busy);
+                        ShowStatus("查询已取消，可重新查询。", busy);
                     }
                     catch (Exception ex2)
                     {

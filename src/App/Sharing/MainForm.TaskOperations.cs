@@ -23,25 +23,25 @@ namespace App.Sharing
             isClosing=true;Enabled=false;RefreshTimer.Stop();
             try {
                 if(cancelSource!=null)cancelSource.Cancel();
-                await queryTask;await operationTask;await deleteTask;statusLabel.Text="正在暂停并保存下载进度…";await Task.Run(new Action(ClearQueue));
+                await queryTask;await operationTask;await deleteTask;statusLabel.Text="正在暂停并保存下载进度…";await Task.Run(new Action(PauseAllTasks));
                 DateTime waitUntil=DateTime.UtcNow.AddSeconds(15);
                 while(await Task.Run(new Func<bool>(IsDownloadActive))&&DateTime.UtcNow<waitUntil)await Task.Delay(100);
                 await CleanupUserSession();
                 closeConfirmed=true;Close();
             } catch(Exception) { isClosing=false;Enabled=true;RefreshTimer.Start();OnUpdateChanged();MessageNotifier.Show(this,"退出未完成","下载进度保存未完成，请检查磁盘空间和文件占用后重试。"); }
         }
-        private async Task GuardedTaskAction(int rowIndex, int column) {
+        private async Task HandleCellActionAsync(int rowIndex, int column) {
             if(rowIndex<0||rowIndex>=downloadTasks.Length||column<5||column>6||isCheckingUpdate||isOperating||isQuerying||isClosing||!TaskGrid.Enabled)return;
-            DownloadTask task=downloadTasks[rowIndex];string key=task.Key;string label=TaskDeleteExitActionLabel(task,column);
+            DownloadTask task=downloadTasks[rowIndex];string key=task.Key;string label=GetActionText(task,column);
             if(label.Length==0)return;
-            if(column==6){if(ConfirmDelete(rowIndex))DeleteTask(false,key);return;}
+            if(column==6){if(CanDelete(rowIndex))RemoveTask(false,key);return;}
             if(label=="暂停")await Pause(key);
             else if(label=="打开文件")OpenTaskFile(key);
             else if(label=="重新下载")await Redownload(key);
             else await Resume(key);
         }
-        private async Task TaskAction(Func<string> work) {
-            isOperating=true;BeginTaskOperation();RefreshTimer.Stop();
+        private async Task RunOperationCoreAsync(Func<string> work) {
+            isOperating=true;UpdateDeleteState();RefreshTimer.Stop();
             Dictionary<Control,bool> disabledControls=new Dictionary<Control,bool>();
             DisableControls(MainTabs.TabPages[1],disabledControls);
             statusLabel.Text="正在处理任务，请稍候…";
@@ -49,19 +49,19 @@ namespace App.Sharing
                 try {
                     try {
                         string result=await Task.Run(work);
-                        if(!IsDisposed)CompleteOperation(result,progress);
+                        if(!IsDisposed)ShowStatus(result,progress);
                     } catch (Exception x) {
                         ErrorLogger.Log(Path.Combine(DataFolder,"tasks.json"),"",x);
                         if(!IsDisposed){progress.Dispose();MessageNotifier.Show(this,"任务操作未完成",ErrorLogger.Describe(x,""));}
                     }
                 } finally {
                     isOperating=false;
-                    if(!IsDisposed){foreach(KeyValuePair<Control,bool> item in disabledControls)item.Key.Enabled=item.Value;RefreshTaskControls();if(!isClosing)RefreshTimer.Start();}
+                    if(!IsDisposed){foreach(KeyValuePair<Control,bool> item in disabledControls)item.Key.Enabled=item.Value;RefreshTasks();if(!isClosing)RefreshTimer.Start();}
                 }
             }
         }
-        private async Task DeleteAction(Func<int> work, bool keepInUse) {
-            isCheckingUpdate=true;BeginTaskOperation();RefreshTimer.Stop();
+        private async Task DeleteTasksCoreAsync(Func<int> work, bool keepInUse) {
+            isCheckingUpdate=true;UpdateDeleteState();RefreshTimer.Stop();
             Dictionary<Control,bool> controlStates=new Dictionary<Control,bool>();
             DisableControls(MainTabs.TabPages[1],controlStates);
             statusLabel.Text="正在删除任务，请稍候…";
@@ -69,7 +69,7 @@ namespace App.Sharing
                 try {
                     try {
                         int count=await Task.Run(work);
-                        if(!IsDisposed)CompleteOperation("已移除 "+count+" 条记录，已下载文件保留。"+(keepInUse?"仍在使用的记录会暂时保留。":""),dialog);
+                        if(!IsDisposed)ShowStatus("已移除 "+count+" 条记录，已下载文件保留。"+(keepInUse?"仍在使用的记录会暂时保留。":""),dialog);
                     } catch (Exception x) {
                         if(!IsDisposed){
                             statusLabel.Text=ErrorLogger.Describe(x,x.Message.Contains("授权切换")?"授权切换尚未完成，请完全退出软件后重试。":"未能完成删除，请检查磁盘空间和文件占用后重试。已下载文件保留。");
@@ -79,25 +79,25 @@ namespace App.Sharing
                     }
                 } finally {
                     isCheckingUpdate=false;
-                    if(!IsDisposed){foreach(KeyValuePair<Control,bool> item in controlStates)item.Key.Enabled=item.Value;RefreshTaskControls();if(!isClosing)RefreshTimer.Start();}
+                    if(!IsDisposed){foreach(KeyValuePair<Control,bool> item in controlStates)item.Key.Enabled=item.Value;RefreshTasks();if(!isClosing)RefreshTimer.Start();}
                 }
             }
         }
         private async Task Resume(string key) {
             string saveDirectory=ServerTextBox.Text, fileName=AccessTokenTextBox.Text;
             if(key==null)return;
-            await TaskAction(delegate {FeedbackHistory.RecordStageEvent("resume","unknown",key,"requested");Enqueue(key,saveDirectory,fileName);return "已加入队列继续下载";});
+            await RunOperationCoreAsync(delegate {FeedbackHistory.RecordStageEvent("resume","unknown",key,"requested");ResumeTask(key,saveDirectory,fileName);return "已加入队列继续下载";});
         }
         private async Task Pause(string key) {
             if(key==null)return;
-            Task work=TaskAction(delegate {FeedbackHistory.RecordStageEvent("pause","unknown",key,"requested");TaskRepository.Pause(key);return "正在暂停并保存下载进度";});
+            Task work=RunOperationCoreAsync(delegate {FeedbackHistory.RecordStageEvent("pause","unknown",key,"requested");TaskRepository.Pause(key);return "正在暂停并保存下载进度";});
             await work;
         }
         private async Task Redownload(string key) {
             if(key==null)return;
             if(MessageBox.Show(this,"将从头重新下载此文件。此前的下载内容会保留到新文件下载完成。是否继续？","确认重新下载",MessageBoxButtons.OKCancel,MessageBoxIcon.None,MessageBoxDefaultButton.Button2)!=DialogResult.OK)return;
             string saveDirectory=ServerTextBox.Text, fileName=AccessTokenTextBox.Text;
-            Task work=TaskAction(delegate {TaskRepository.Restart(key);Enqueue(key,saveDirectory,fileName);return "已加入队列继续下载";});
+            Task work=RunOperationCoreAsync(delegate {TaskRepository.Restart(key);ResumeTask(key,saveDirectory,fileName);return "已加入队列继续下载";});
             await work;
         }
     }

@@ -82,7 +82,7 @@ namespace App.Sharing
                     TaskRepository.QueueFiles(files, context, binding, shareIdentity, savePath, 16, StartBaiduTask);
                     return TaskRepository.GetTasksSnapshot().Length > before;
                 }));
-                currentSession = binding; ClearChecks(); await SaveSettings(); A("已加入下载队列。", progress); M();
+                currentSession = binding; ClearChecks(); await SaveSettings(); ShowStatus("已加入下载队列。", progress); RefreshTasks();
                 if (downloadManager != null) downloadManager.A(queued);
             }
             catch (Exception error)
@@ -113,21 +113,21 @@ namespace App.Sharing
         {
             if (isCheckingUpdate || isOperating || isQuerying || isClosing)
             {
-                A("正在处理任务，请稍候。", null);
+                ShowStatus("正在处理任务，请稍候。", null);
                 return;
             }
-            var id = taskId ?? L();
+            var id = taskId ?? GetSelectedTaskKey();
             if (!clearOnly && id == null) return;
             if (!clearOnly && PendingIds.Contains(id))
             {
-                A("请先暂停此任务，等待停止后再删除。", null);
+                ShowStatus("请先暂停此任务，等待停止后再删除。", null);
                 return;
             }
             var message = clearOnly
                 ? "清除已完成记录？已经保存的文件会保留，仍有关联操作的记录暂时保留。"
                 : "删除这条下载记录？未完成的下载进度会一并删除，之后无法继续该任务；已经保存的文件会保留。";
             if (MessageBox.Show(this, message, "删除任务", MessageBoxButtons.OKCancel) != DialogResult.OK) return;
-            await A(() => TaskRepository.RemoveTasks(id, clearOnly), clearOnly);
+            await RunTaskOperation(() => TaskRepository.RemoveTasks(id, clearOnly), clearOnly);
         }
     }
 }

@@ -161,7 +161,7 @@ namespace App.Sharing
             closure.Resolvers.RunWithGrant<bool>(closure.Profile, closure.StartBaiduDownload);
             return new ShareLinkSession(TaskRepository, new DownloadStateStore(DataFolder), closure.ResolveBaiduLink).StartAsync(closure.Task, resume, token);
         }
-        private void ResumeTaskWithResolver(string key, string server, string extra)
+        private void ResumeTask(string key, string server, string extra)
         {
             // First() throws if no task with this key exists, so callers must pass a key from the
             // current repository.
@@ -315,7 +315,7 @@ namespace App.Sharing
                         }
                     }
         }
-        internal Task RunExclusive(Func<int> work, bool keepInUse)
+        internal Task RunTaskOperation(Func<int> work, bool keepInUse)
         {
                 // While any busy flag is set, this returns an already-completed task instead of
                 // starting work, so callers can always await the result.
@@ -323,7 +323,7 @@ namespace App.Sharing
                 {
                     return Task.FromResult(0);
                 }
-                deleteTask = RunExclusiveAsync(work, keepInUse);
+                deleteTask = DeleteTasksCoreAsync(work, keepInUse);
                 return deleteTask;
         }
         private static void DisableControls(Control control, Dictionary<Control, bool> states)
@@ -357,13 +357,13 @@ namespace App.Sharing
                 }
                 return downloadTasks[index].Key;
         }
-        internal Task ProcessTasks(Func<string> selector)
+        internal Task RunQueueOperation(Func<string> operation)
         {
             if (isOperating || isCheckingUpdate || isQuerying || isClosing)
             {
                 return Task.FromResult(0);
             }
-            operationTask = ProcessTasksAsync(selector);
+            operationTask = RunOperationCoreAsync(operation);
             return operationTask;
         }
         private void OpenTaskFile(string key)
