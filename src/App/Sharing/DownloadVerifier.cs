@@ -9,19 +9,19 @@ namespace App.Sharing
     internal static class DownloadVerifier
     {
         /// <summary>
-        /// Hashes the source key and path joined by a newline, so a different key or path gives a
-        /// different signature.
+        /// Hashes the download URL and user agent joined by a newline, so a different URL or user agent
+        /// gives a different key.
         /// </summary>
-        internal static string BuildSignatureHash(ChecksumInfo info)
+        internal static string ComputeSourceKey(ChecksumInfo info)
         {
-            return ActivationProtocol.HashSha256Hex(System.Text.Encoding.UTF8.GetBytes(info.SourceKey + "\n" + info.SourcePath));
+            return ActivationProtocol.HashSha256Hex(System.Text.Encoding.UTF8.GetBytes(info.DownloadUrl + "\n" + info.UserAgent));
         }
         private static bool HasSameSource(WangpanClient.DownloadTask candidate, WangpanClient.DownloadTask task, ChecksumInfo info)
         {
             // && binds tighter than ||. A match needs either the same resolve operation plus the
-            // recorded completed-source signature, or valid MD5s on both tasks that each equal
+            // recorded completed-source key, or valid MD5s on both tasks that each equal
             // info.Md5.
-            return candidate.V2ResolveOperation == task.V2ResolveOperation && candidate.V2CompletedSource == BuildSignatureHash(info) || FileIntegrity.IsValidHash(info.Md5) && FileIntegrity.IsValidHash(candidate.Md5) && FileIntegrity.IsValidHash(task.Md5) && candidate.Md5.Equals(info.Md5, StringComparison.OrdinalIgnoreCase) && task.Md5.Equals(info.Md5, StringComparison.OrdinalIgnoreCase);
+            return candidate.V2ResolveOperation == task.V2ResolveOperation && candidate.V2CompletedSource == ComputeSourceKey(info) || FileIntegrity.IsValidHash(info.Md5) && FileIntegrity.IsValidHash(candidate.Md5) && FileIntegrity.IsValidHash(task.Md5) && candidate.Md5.Equals(info.Md5, StringComparison.OrdinalIgnoreCase) && task.Md5.Equals(info.Md5, StringComparison.OrdinalIgnoreCase);
         }
         internal static bool TryCopyVerifiedDuplicate(WangpanClient.DownloadTask task, ChecksumInfo info, IEnumerable<WangpanClient.DownloadTask> tasks, string destination, System.Threading.CancellationToken cancellationToken)
         {
