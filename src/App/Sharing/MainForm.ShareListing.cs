@@ -51,17 +51,17 @@ namespace App.Sharing
             }
         }
 
-        private async Task SaveSettingsAsync(string expectedPath, string selectedPath, bool checkPath)
+        private async Task SaveSettingsAsync(string expectedPath, string serverUrl, bool checkPath)
         {
             try
             {
                 if (checkPath && !string.Equals(expectedPath, this.Settings.Output, StringComparison.Ordinal))
                 {
-                    await this.Settings.SetOutputAndServerAsync(expectedPath, selectedPath);
+                    await this.Settings.SetOutputAndServerAsync(expectedPath, serverUrl);
                 }
                 else
                 {
-                    await this.Settings.ReapplyOutputAsync(selectedPath);
+                    await this.Settings.ReapplyOutputAsync(serverUrl);
                 }
                 if (this.IsDisposed) return;
                 // The box is refreshed only if it still shows the requested path and the settings

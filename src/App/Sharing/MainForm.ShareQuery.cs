@@ -66,13 +66,13 @@ namespace App.Sharing
 
         private async void OnResumeAllClick(object sender, EventArgs e)
         {
-            string shareCode = ServerTextBox.Text;
-            string sharePassword = AccessTokenTextBox.Text;
+            string server = ServerTextBox.Text;
+            string token = AccessTokenTextBox.Text;
             await RunQueueOperation(delegate
             {
                 DownloadTask[] tasks = TaskRepository.GetAllTasks();
-                bool canResume = tasks.Any((DownloadTask task) => DownloadQueue.IsResumable(task) && string.IsNullOrEmpty(task.V2Instance) && string.IsNullOrEmpty(task.PendingPublishSha256));
-                int resumed = TaskRepository.ResumeAll(canResume ? new FallbackUrlResolver(shareCode, sharePassword) : null, ResolveMediaAsync, ResolveResumeAsync);
+                bool needsService = tasks.Any((DownloadTask task) => DownloadQueue.IsResumable(task) && string.IsNullOrEmpty(task.V2Instance) && string.IsNullOrEmpty(task.PendingPublishSha256));
+                int resumed = TaskRepository.ResumeAll(needsService ? new FallbackUrlResolver(server, token) : null, ResolveMediaAsync, ResolveResumeAsync);
                 if (resumed != 0)
                 {
                     return "已继续 " + resumed + " 个任务。";
@@ -98,14 +98,14 @@ namespace App.Sharing
                 {
                     try
                     {
-                        string shareCode = ShareLinkTextBox.Text;
-                        string sharePassword = CodeTextBox.Text;
+                        string shareText = ShareLinkTextBox.Text;
+                        string extractCode = CodeTextBox.Text;
                         cancelSource = new CancellationTokenSource();
                         isQuerying = true;
                         ReadFileButton.Enabled = (QueueButton.Enabled = false);
                         ClearState();
-                        AnonymousQuery query = await System.Threading.Tasks.Task.Run(() => AnonymousQuery.Create(DataFolder, "https://api.sharing-service.example", shareCode, sharePassword, null));
-                        bool fallbackUsed = false;
+                        AnonymousQuery query = await System.Threading.Tasks.Task.Run(() => AnonymousQuery.Create(DataFolder, "https://api.sharing-service.example", shareText, extractCode, null));
+                        bool queryExpired = false;
                         try
                         {
                             await query.FetchAsync(cancelSource.Token);
@@ -116,18 +116,18 @@ namespace App.Sharing
                             {
                                 throw;
                             }
-                            fallbackUsed = true;
+                            queryExpired = true;
                         }
-                        if (fallbackUsed)
+                        if (queryExpired)
                         {
-                            query = await System.Threading.Tasks.Task.Run(() => AnonymousQuery.Create(DataFolder, "https://api.sharing-service.example", shareCode, sharePassword, null));
+                            query = await System.Threading.Tasks.Task.Run(() => AnonymousQuery.Create(DataFolder, "https://api.sharing-service.example", shareText, extractCode, null));
                             await query.FetchAsync(cancelSource.Token);
                         }
                         CancellationToken token = cancelSource.Token;
                         token.ThrowIfCancellationRequested();
                         ShareInfo info = await System.Threading.Tasks.Task.Run(() => BuildQueryResult(query));
-                        queriedShareText = shareCode;
-                        queriedExtractCode = sharePassword;
+                        queriedShareText = shareText;
+                        queriedExtractCode = extractCode;
                         ShowQueryResults(query, info);
                         ShowStatus(statusLabel.Text, busy);
                     }
@@ -136,11 +136,11 @@ namespace App.Sharing
                         ClearState();
                         ShowStatus("查询已取消，可重新查询。", busy);
                     }
-                    catch (Exception ex2)
+                    catch (Exception error)
                     {
                         ClearState();
-                        ErrorLog.Write(Path.Combine(DataFolder, "tasks.json"), "", ex2);
-                        statusLabel.Text = ((ex2 is ServiceException) ? ex2.Message : ErrorLog.Describe(ex2, ""));
+                        ErrorLog.Write(Path.Combine(DataFolder, "tasks.json"), "", error);
+                        statusLabel.Text = ((error is ServiceException) ? error.Message : ErrorLog.Describe(error, ""));
                         busy.Dispose();
                         Dialogs.Show(this, "分享查询失败", statusLabel.Text);
                     }

@@ -84,9 +84,9 @@ namespace App.Sharing
             }
         }
         private async Task Resume(string key) {
-            string saveDirectory=ServerTextBox.Text, fileName=AccessTokenTextBox.Text;
+            string server=ServerTextBox.Text, token=AccessTokenTextBox.Text;
             if(key==null)return;
-            await RunOperationCoreAsync(delegate {FeedbackHistory.RecordStageEvent("resume","unknown",key,"requested");ResumeTask(key,saveDirectory,fileName);return "已加入队列继续下载";});
+            await RunOperationCoreAsync(delegate {FeedbackHistory.RecordStageEvent("resume","unknown",key,"requested");ResumeTask(key,server,token);return "已加入队列继续下载";});
         }
         private async Task Pause(string key) {
             if(key==null)return;
@@ -96,8 +96,8 @@ namespace App.Sharing
         private async Task Redownload(string key) {
             if(key==null)return;
             if(MessageBox.Show(this,"将从头重新下载此文件。此前的下载内容会保留到新文件下载完成。是否继续？","确认重新下载",MessageBoxButtons.OKCancel,MessageBoxIcon.None,MessageBoxDefaultButton.Button2)!=DialogResult.OK)return;
-            string saveDirectory=ServerTextBox.Text, fileName=AccessTokenTextBox.Text;
-            Task work=RunOperationCoreAsync(delegate {TaskRepository.Restart(key);ResumeTask(key,saveDirectory,fileName);return "已加入队列继续下载";});
+            string server=ServerTextBox.Text, token=AccessTokenTextBox.Text;
+            Task work=RunOperationCoreAsync(delegate {TaskRepository.Restart(key);ResumeTask(key,server,token);return "已加入队列继续下载";});
             await work;
         }
     }

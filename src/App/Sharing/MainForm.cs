@@ -161,7 +161,7 @@ namespace App.Sharing
             closure.Resolvers.RunWithGrant<bool>(closure.Profile, closure.StartBaiduDownload);
             return new ShareLinkSession(TaskRepository, new DownloadStateStore(DataFolder), closure.ResolveBaiduLink).StartAsync(closure.Task, resume, token);
         }
-        private void ResumeTask(string key, string server, string extra)
+        private void ResumeTask(string key, string server, string token)
         {
             // First() throws if no task with this key exists, so callers must pass a key from the
             // current repository.
@@ -179,10 +179,10 @@ namespace App.Sharing
                 return;
             }
             // Tasks without a V2 instance are routed to the fallback resolver built from the given
-            // server and extra text.
+            // server and token.
             if (string.IsNullOrEmpty(task.V2Instance))
             {
-                TaskRepository.ResumeTask(key, new FallbackUrlResolver(server, extra));
+                TaskRepository.ResumeTask(key, new FallbackUrlResolver(server, token));
                 return;
             }
             // Binding version 0 means no binding key is passed. Any other version resumes under
