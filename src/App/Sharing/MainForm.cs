@@ -19,7 +19,7 @@ namespace App.Sharing
                         // The old panel is detached first so the new layout can take its place; it
                         // is disposed only at the end, after the controls it held have been moved
                         // out.
-                        this.Controls.Remove((System.Windows.Forms.Control)oldPanel);
+                        this.Controls.Remove(oldPanel);
                         this.MainTabs.Dock = System.Windows.Forms.DockStyle.Fill;
                         this.MainTabs.Padding = new System.Drawing.Point(24, 10);
                         System.Windows.Forms.TabPage item = new System.Windows.Forms.TabPage("文件");
@@ -29,62 +29,58 @@ namespace App.Sharing
                         System.Windows.Forms.TabPage tabPage3 = new System.Windows.Forms.TabPage("我的");
                         tabPage3.Padding = new System.Windows.Forms.Padding(16);
                         this.MainTabs.TabPages.AddRange(new System.Windows.Forms.TabPage[] { item, tabPage2, tabPage3 });
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel3 = new System.Windows.Forms.TableLayoutPanel();
-                        tableLayoutPanel3.Dock = System.Windows.Forms.DockStyle.Fill;
-                        tableLayoutPanel3.ColumnCount = 1;
-                        tableLayoutPanel3.RowCount = 3;
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel = tableLayoutPanel3;
+                        System.Windows.Forms.TableLayoutPanel filePageLayout = new System.Windows.Forms.TableLayoutPanel();
+                        filePageLayout.Dock = System.Windows.Forms.DockStyle.Fill;
+                        filePageLayout.ColumnCount = 1;
+                        filePageLayout.RowCount = 3;
                         // The first two rows (the input fields and the action bar) take their
                         // natural height, and the file tree fills whatever height is left.
-                        tableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
-                        tableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
-                        tableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
-                        tableLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
-                        item.Controls.Add((System.Windows.Forms.Control)tableLayoutPanel);
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel5 = new System.Windows.Forms.TableLayoutPanel();
-                        tableLayoutPanel5.Dock = System.Windows.Forms.DockStyle.Fill;
-                        tableLayoutPanel5.AutoSize = true;
-                        tableLayoutPanel5.ColumnCount = 2;
-                        tableLayoutPanel5.RowCount = 2;
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel2 = tableLayoutPanel5;
-                        tableLayoutPanel2.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
-                        tableLayoutPanel2.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
+                        filePageLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
+                        filePageLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
+                        filePageLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
+                        filePageLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
+                        item.Controls.Add(filePageLayout);
+                        System.Windows.Forms.TableLayoutPanel sourceFields = new System.Windows.Forms.TableLayoutPanel();
+                        sourceFields.Dock = System.Windows.Forms.DockStyle.Fill;
+                        sourceFields.AutoSize = true;
+                        sourceFields.ColumnCount = 2;
+                        sourceFields.RowCount = 2;
+                        sourceFields.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
+                        sourceFields.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
                         // Each call adds its own AutoSize row style, so rows 0 and 1 line up with
                         // the two style entries added here.
-                        AddLabeledRow(tableLayoutPanel2, 0, "分享链接或分享文本", ShareLinkTextBox);
-                        AddLabeledRow(tableLayoutPanel2, 1, "提取码（链接已包含时可留空）", CodeTextBox);
-                        tableLayoutPanel.Controls.Add((System.Windows.Forms.Control)tableLayoutPanel2, 0, 0);
-                        tableLayoutPanel.Controls.Add((System.Windows.Forms.Control)actionBar, 0, 1);
-                        tableLayoutPanel.Controls.Add((System.Windows.Forms.Control)FileTree, 0, 2);
+                        AddLabeledRow(sourceFields, 0, "分享链接或分享文本", ShareLinkTextBox);
+                        AddLabeledRow(sourceFields, 1, "提取码（链接已包含时可留空）", CodeTextBox);
+                        filePageLayout.Controls.Add(sourceFields, 0, 0);
+                        filePageLayout.Controls.Add(actionBar, 0, 1);
+                        filePageLayout.Controls.Add(FileTree, 0, 2);
                         downloadPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
-                        tabPage2.Controls.Add((System.Windows.Forms.Control)downloadPanel);
+                        tabPage2.Controls.Add(downloadPanel);
                         Button button = CreateMyPage(tabPage3, pageButton);
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel6 = new System.Windows.Forms.TableLayoutPanel();
-                        tableLayoutPanel6.Dock = System.Windows.Forms.DockStyle.Fill;
-                        tableLayoutPanel6.ColumnCount = 1;
-                        tableLayoutPanel6.RowCount = 2;
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel4 = tableLayoutPanel6;
-                        tableLayoutPanel4.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
-                        tableLayoutPanel4.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
+                        System.Windows.Forms.TableLayoutPanel content = new System.Windows.Forms.TableLayoutPanel();
+                        content.Dock = System.Windows.Forms.DockStyle.Fill;
+                        content.ColumnCount = 1;
+                        content.RowCount = 2;
+                        content.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
+                        content.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
                         // Row 0 holds the tabs and fills the window; row 1 is a fixed 42-pixel
                         // strip for the status line.
-                        tableLayoutPanel4.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 42f));
-                        tableLayoutPanel4.Controls.Add((System.Windows.Forms.Control)MainTabs, 0, 0);
+                        content.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 42f));
+                        content.Controls.Add(MainTabs, 0, 0);
                         // statusLabel has to leave oldPanel before oldPanel.Dispose() runs,
                         // because disposing a control also disposes its children.
-                        oldPanel.Controls.Remove((System.Windows.Forms.Control)statusLabel);
+                        oldPanel.Controls.Remove(statusLabel);
                         authHintLabel.Text = HintText;
                         authHintLabel.Dock = System.Windows.Forms.DockStyle.Fill;
                         authHintLabel.AutoEllipsis = true;
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel7 = new System.Windows.Forms.TableLayoutPanel();
-                        tableLayoutPanel7.Dock = System.Windows.Forms.DockStyle.Fill;
-                        tableLayoutPanel7.ColumnCount = 1;
-                        tableLayoutPanel7.Padding = new System.Windows.Forms.Padding(16, 0, 16, 0);
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel8 = tableLayoutPanel7;
-                        tableLayoutPanel8.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
-                        tableLayoutPanel8.Controls.Add((System.Windows.Forms.Control)authHintLabel, 0, 0);
-                        tableLayoutPanel4.Controls.Add((System.Windows.Forms.Control)tableLayoutPanel8, 0, 1);
-                        Controls.Add((System.Windows.Forms.Control)tableLayoutPanel4);
+                        System.Windows.Forms.TableLayoutPanel hintHost = new System.Windows.Forms.TableLayoutPanel();
+                        hintHost.Dock = System.Windows.Forms.DockStyle.Fill;
+                        hintHost.ColumnCount = 1;
+                        hintHost.Padding = new System.Windows.Forms.Padding(16, 0, 16, 0);
+                        hintHost.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
+                        hintHost.Controls.Add(authHintLabel, 0, 0);
+                        content.Controls.Add(hintHost, 0, 1);
+                        Controls.Add(content);
                         SetUpGuide(button, pageButton);
                         // This must stay last: every control still needed has been moved out of
                         // oldPanel by this point.
@@ -107,9 +103,9 @@ namespace App.Sharing
                 // The 6-pixel top padding lowers the caption to line up with the text inside the
                 // docked box next to it.
                 label.Padding = new System.Windows.Forms.Padding(0, 6, 0, 0);
-                panel.Controls.Add((System.Windows.Forms.Control)label, 0, row);
+                panel.Controls.Add(label, 0, row);
                 textBox.Dock = System.Windows.Forms.DockStyle.Fill;
-                panel.Controls.Add((System.Windows.Forms.Control)textBox, 1, row);
+                panel.Controls.Add(textBox, 1, row);
         }
         private static void AddLabeledRow(System.Windows.Forms.TableLayoutPanel panel, int row, string caption, System.Windows.Forms.NumericUpDown numberBox)
         {
@@ -120,9 +116,9 @@ namespace App.Sharing
                 label.Text = caption;
                 label.AutoSize = true;
                 label.Padding = new System.Windows.Forms.Padding(0, 6, 0, 0);
-                panel.Controls.Add((System.Windows.Forms.Control)label, 0, row);
+                panel.Controls.Add(label, 0, row);
                 numberBox.Dock = System.Windows.Forms.DockStyle.Fill;
-                panel.Controls.Add((System.Windows.Forms.Control)numberBox, 1, row);
+                panel.Controls.Add(numberBox, 1, row);
         }
         private AuthorizationStore CreateAuthorizationStore()
         {
