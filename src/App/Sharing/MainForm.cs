@@ -14,7 +14,7 @@ namespace App.Sharing
     internal sealed partial class MainForm : Form
     {
         private void BuildLayout(System.Windows.Forms.TableLayoutPanel oldPanel, System.Windows.Forms.TableLayoutPanel headerPanel, System.Windows.Forms.FlowLayoutPanel actionBar,
-            System.Windows.Forms.TableLayoutPanel downloadPanel, System.Windows.Forms.Button pageButton)
+            System.Windows.Forms.TableLayoutPanel downloadPanel, System.Windows.Forms.Button browseButton)
         {
                         // The old panel is detached first so the new layout can take its place; it
                         // is disposed only at the end, after the controls it held have been moved
@@ -22,13 +22,13 @@ namespace App.Sharing
                         this.Controls.Remove(oldPanel);
                         this.MainTabs.Dock = System.Windows.Forms.DockStyle.Fill;
                         this.MainTabs.Padding = new System.Drawing.Point(24, 10);
-                        System.Windows.Forms.TabPage item = new System.Windows.Forms.TabPage("文件");
-                        item.Padding = new System.Windows.Forms.Padding(16);
-                        System.Windows.Forms.TabPage tabPage2 = new System.Windows.Forms.TabPage("下载");
-                        tabPage2.Padding = new System.Windows.Forms.Padding(16);
-                        System.Windows.Forms.TabPage tabPage3 = new System.Windows.Forms.TabPage("我的");
-                        tabPage3.Padding = new System.Windows.Forms.Padding(16);
-                        this.MainTabs.TabPages.AddRange(new System.Windows.Forms.TabPage[] { item, tabPage2, tabPage3 });
+                        System.Windows.Forms.TabPage filePage = new System.Windows.Forms.TabPage("文件");
+                        filePage.Padding = new System.Windows.Forms.Padding(16);
+                        System.Windows.Forms.TabPage downloadPage = new System.Windows.Forms.TabPage("下载");
+                        downloadPage.Padding = new System.Windows.Forms.Padding(16);
+                        System.Windows.Forms.TabPage myPage = new System.Windows.Forms.TabPage("我的");
+                        myPage.Padding = new System.Windows.Forms.Padding(16);
+                        this.MainTabs.TabPages.AddRange(new System.Windows.Forms.TabPage[] { filePage, downloadPage, myPage });
                         System.Windows.Forms.TableLayoutPanel filePageLayout = new System.Windows.Forms.TableLayoutPanel();
                         filePageLayout.Dock = System.Windows.Forms.DockStyle.Fill;
                         filePageLayout.ColumnCount = 1;
@@ -39,7 +39,7 @@ namespace App.Sharing
                         filePageLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
                         filePageLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
                         filePageLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
-                        item.Controls.Add(filePageLayout);
+                        filePage.Controls.Add(filePageLayout);
                         System.Windows.Forms.TableLayoutPanel sourceFields = new System.Windows.Forms.TableLayoutPanel();
                         sourceFields.Dock = System.Windows.Forms.DockStyle.Fill;
                         sourceFields.AutoSize = true;
@@ -55,8 +55,8 @@ namespace App.Sharing
                         filePageLayout.Controls.Add(actionBar, 0, 1);
                         filePageLayout.Controls.Add(FileTree, 0, 2);
                         downloadPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
-                        tabPage2.Controls.Add(downloadPanel);
-                        Button button = CreateMyPage(tabPage3, pageButton);
+                        downloadPage.Controls.Add(downloadPanel);
+                        Button button = CreateMyPage(myPage, browseButton);
                         System.Windows.Forms.TableLayoutPanel content = new System.Windows.Forms.TableLayoutPanel();
                         content.Dock = System.Windows.Forms.DockStyle.Fill;
                         content.ColumnCount = 1;
@@ -81,7 +81,7 @@ namespace App.Sharing
                         hintHost.Controls.Add(authHintLabel, 0, 0);
                         content.Controls.Add(hintHost, 0, 1);
                         Controls.Add(content);
-                        SetUpGuide(button, pageButton);
+                        SetUpGuide(button, browseButton);
                         // This must stay last: every control still needed has been moved out of
                         // oldPanel by this point.
                         oldPanel.Dispose();
