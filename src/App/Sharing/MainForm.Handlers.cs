@@ -365,7 +365,7 @@ async void PauseAllForUpdate()
  }
  foreach(Form form in Application.OpenForms)
  {
-  if((object)form != (object)upgradePromptForm)
+  if(form != upgradePromptForm)
   {
    if(!FormStates.ContainsKey(form))
     FormStates[form] = form.Enabled;

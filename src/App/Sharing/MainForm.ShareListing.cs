@@ -250,8 +250,7 @@ namespace App.Sharing
             // earlier check that finishes after a newer one started is dropped, so an old answer
             // never overwrites a newer one.
             if (this.IsDisposed || this.isClosing || counterSnapshot != this.authHintVersion) return;
-            string statusText = hasAuthorization ? "已保存通用授权，所有平台共用下载次数。" : HintText;
-            this.authHintLabel.Text = statusText;
+            this.authHintLabel.Text = hasAuthorization ? "已保存通用授权，所有平台共用下载次数。" : HintText;
         }
     }
 }

@@ -123,8 +123,7 @@ namespace App.Sharing
                             query = await System.Threading.Tasks.Task.Run(() => AnonymousQuery.Create(DataFolder, "https://api.sharing-service.example", shareText, extractCode, null));
                             await query.FetchAsync(cancelSource.Token);
                         }
-                        CancellationToken token = cancelSource.Token;
-                        token.ThrowIfCancellationRequested();
+                        cancelSource.Token.ThrowIfCancellationRequested();
                         ShareInfo info = await System.Threading.Tasks.Task.Run(() => BuildQueryResult(query));
                         queriedShareText = shareText;
                         queriedExtractCode = extractCode;

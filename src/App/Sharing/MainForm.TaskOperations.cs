@@ -90,15 +90,13 @@ namespace App.Sharing
         }
         private async Task Pause(string key) {
             if(key==null)return;
-            Task work=RunOperationCoreAsync(delegate {FeedbackHistory.RecordStageEvent("pause","unknown",key,"requested");TaskRepository.Pause(key);return "正在暂停并保存下载进度";});
-            await work;
+            await RunOperationCoreAsync(delegate {FeedbackHistory.RecordStageEvent("pause","unknown",key,"requested");TaskRepository.Pause(key);return "正在暂停并保存下载进度";});
         }
         private async Task Redownload(string key) {
             if(key==null)return;
             if(MessageBox.Show(this,"将从头重新下载此文件。此前的下载内容会保留到新文件下载完成。是否继续？","确认重新下载",MessageBoxButtons.OKCancel,MessageBoxIcon.None,MessageBoxDefaultButton.Button2)!=DialogResult.OK)return;
             string server=ServerTextBox.Text, token=AccessTokenTextBox.Text;
-            Task work=RunOperationCoreAsync(delegate {TaskRepository.Restart(key);ResumeTask(key,server,token);return "已加入队列继续下载";});
-            await work;
+            await RunOperationCoreAsync(delegate {TaskRepository.Restart(key);ResumeTask(key,server,token);return "已加入队列继续下载";});
         }
     }
 

@@ -237,14 +237,9 @@ namespace App.Sharing
         }
         private void UpdateQueueButtonText()
         {
-                    if (nodeFilter == null)
-                    {
-                        // The predicate delegate is created once and reused on every count.
-                        nodeFilter = new Func<TreeNode, bool>(IsCheckedWithTag);
-                    }
                     // This counts every checked node carrying a tag at any depth, not just
                     // top-level nodes.
-                    QueueButton.Text = "加入下载队列（" + EnumerateNodes(FileTree.Nodes).Count(nodeFilter) + "）";
+                    QueueButton.Text = "加入下载队列（" + EnumerateNodes(FileTree.Nodes).Count(IsCheckedWithTag) + "）";
         }
         private void ClearChecks()
         {
@@ -470,7 +465,7 @@ namespace App.Sharing
                     {
                         return "未知";
                     }
-                    double num = (double)task.Size;
+                    double num = task.Size;
                     string[] array = new string[]
                     {
                         "B",
@@ -529,11 +524,7 @@ namespace App.Sharing
                 HashSet<string> the_other_one = PendingIds;
                 downloadTasks = tasks;
                 PendingIds = failing;
-                if (taskFilter == null)
-                {
-                    taskFilter = new Func<DownloadTask, bool>(IsPendingOrRunning);
-                }
-                hasActiveTasks = tasks.Any(taskFilter);
+                hasActiveTasks = tasks.Any(IsPendingOrRunning);
                 hasResumableTasks = tasks.Any(DownloadQueue.IsResumable);
                 bool countChanged = TaskGrid.RowCount != tasks.Length;
                 if (countChanged)
