@@ -27,8 +27,8 @@ namespace App.Sharing
             Font = new System.Drawing.Font("Microsoft YaHei UI", 9f); StartPosition = FormStartPosition.CenterParent;
             Size = new System.Drawing.Size(500, 650); MinimumSize = new System.Drawing.Size(390, 520);
             ShowInTaskbar = false;
-            var root = new TableLayoutPanel(); root.Dock = DockStyle.Fill; root.Padding = new Padding(22); root.ColumnCount = 1; root.RowCount = 5;
-            var layout = root; layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            var layout = new TableLayoutPanel(); layout.Dock = DockStyle.Fill; layout.Padding = new Padding(22); layout.ColumnCount = 1; layout.RowCount = 5;
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             // Rows 2 to 4 size to their content, so row 1 alone takes the remaining height for the
             // QR image.
@@ -36,18 +36,17 @@ namespace App.Sharing
             Controls.Add(layout);
             statusLabel = new Label { AutoSize = true, Dock = DockStyle.Fill }; layout.Controls.Add(statusLabel, 0, 0);
             qrPicture = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, MinimumSize = new System.Drawing.Size(120, 140), AccessibleName = "微信小程序码" }; layout.Controls.Add(qrPicture, 0, 1);
-            var layoutControls = layout.Controls; var hintLabel = new Label();
+            var hintLabel = new Label();
             hintLabel.Text = kind == "referral" ? "使用手机微信扫码，在推荐中心生成本人的专属分享卡片、查看记录和领取奖励。" : "手机领取／购买后，将授权码输入本电脑使用。\n可自行将码传到电脑，或查看原码手动输入。";
-            hintLabel.AutoSize = true; hintLabel.Dock = DockStyle.Fill; hintLabel.Padding = new Padding(0, 12, 0, 12); layoutControls.Add(hintLabel, 0, 2);
+            hintLabel.AutoSize = true; hintLabel.Dock = DockStyle.Fill; hintLabel.Padding = new Padding(0, 12, 0, 12); layout.Controls.Add(hintLabel, 0, 2);
             retryButton = new Button { Text = "重新读取小程序码", Dock = DockStyle.Fill }; layout.Controls.Add(retryButton, 0, 3);
-            var buttonRow = new TableLayoutPanel(); buttonRow.Dock = DockStyle.Fill; buttonRow.AutoSize = true; buttonRow.ColumnCount = 2;
-            var buttons = buttonRow; buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50)); buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-            var openGuide = new Button(); openGuide.Text = "打开引导页"; openGuide.Dock = DockStyle.Fill; var guideButton = openGuide;
-            var back = new Button(); back.Text = (kind == "referral" ? "返回推荐规则" : "返回授权管理"); back.Dock = DockStyle.Fill; back.DialogResult = DialogResult.OK;
-            var backButton = back;
+            var buttons = new TableLayoutPanel(); buttons.Dock = DockStyle.Fill; buttons.AutoSize = true; buttons.ColumnCount = 2;
+            buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50)); buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+            var guideButton = new Button(); guideButton.Text = "打开引导页"; guideButton.Dock = DockStyle.Fill;
+            var backButton = new Button(); backButton.Text = (kind == "referral" ? "返回推荐规则" : "返回授权管理"); backButton.Dock = DockStyle.Fill; backButton.DialogResult = DialogResult.OK;
             buttons.Controls.Add(guideButton);
             buttons.Controls.Add(backButton);
-            layout.Controls.Add(buttonRow, 0, 4);
+            layout.Controls.Add(buttons, 0, 4);
             // Esc presses the back button, so it also closes the dialog with DialogResult.OK.
             CancelButton = backButton;
             // 窗口首次显示后再加载小程序码，确保错误提示写入已存在的 WinForms 界面；
