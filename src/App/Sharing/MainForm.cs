@@ -511,9 +511,9 @@ namespace App.Sharing
             // newer than the data shown.
             long displayRevision = TaskRepository.DisplayRevision;
             DownloadTask[] tasks;
-            bool connected;
+            bool locked;
             HashSet<string> failing;
-            if (TaskRepository.TryGetSnapshot(out tasks, out connected, out failing))
+            if (TaskRepository.TryGetSnapshot(out tasks, out locked, out failing))
             {
                 // The grid shows the snapshot in reverse order.
                 Array.Reverse(tasks);
@@ -521,7 +521,7 @@ namespace App.Sharing
                 // GetSelectedTaskKey indexes into the old array.
                 string text = GetSelectedTaskKey();
                 DownloadTask[] old = downloadTasks;
-                HashSet<string> the_other_one = PendingIds;
+                HashSet<string> previousPendingIds = PendingIds;
                 downloadTasks = tasks;
                 PendingIds = failing;
                 hasActiveTasks = tasks.Any(IsPendingOrRunning);
@@ -560,18 +560,18 @@ namespace App.Sharing
                         // A row is also repainted when its membership in the failing set flips,
                         // even if its display fields are the same.
                         if (!RowCache.SameTask(before, after)
-                            || the_other_one.Contains(before.Key) != failing.Contains(after.Key))
+                            || previousPendingIds.Contains(before.Key) != failing.Contains(after.Key))
                         {
                             TaskGrid.InvalidateRow(index);
                         }
                     }
                 }
                 displayedRevision = displayRevision;
-                tasksLocked = connected;
-                UpdateButtons(tasks, connected);
+                tasksLocked = locked;
+                UpdateButtons(tasks, locked);
             }
         }
-        private void UpdateButtons(DownloadTask[] tasks, bool connected)
+        private void UpdateButtons(DownloadTask[] tasks, bool locked)
         {
             UpdateDeleteState();
             if (isCheckingUpdate || isOperating)
@@ -592,9 +592,9 @@ namespace App.Sharing
                 && !string.IsNullOrEmpty(downloadTask.PendingPublishSha256)
                 ? "重试保存" : "继续";
             PauseAllButton.Enabled = hasActiveTasks;
-            // Resume-all is enabled only when the snapshot reported connected as false and at
+            // Resume-all is enabled only when the snapshot reported locked as false and at
             // least one task is resumable.
-            ResumeAllButton.Enabled = !connected && hasResumableTasks;
+            ResumeAllButton.Enabled = !locked && hasResumableTasks;
             RedownloadButton.Enabled = downloadTask != null && downloadTask.State == "待确认内容版本";
             OpenFileButton.Enabled = downloadTask != null && downloadTask.State == "完成";
         }
