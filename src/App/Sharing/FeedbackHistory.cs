@@ -29,15 +29,15 @@ namespace App.Sharing {
                     // reloaded and the timer is not restarted.
                     if (historyPath == path) return;
                     historyPath = path;
-                    artifactHash = JsonHelper.A(BuildClientInfo(), "artifact");
+                    artifactHash = JsonHelper.GetString(BuildClientInfo(), "artifact");
                     Events.Clear();
                     // A history file larger than 10 MiB (10485760 bytes) is not read, so the
                     // history starts empty.
                     if (File.Exists(historyPath) && new FileInfo(historyPath).Length <= 10485760) {
-                        var stored = JsonHelper.A(File.ReadAllText(historyPath, Encoding.UTF8));
+                        var stored = JsonHelper.DeserializeJson(File.ReadAllText(historyPath, Encoding.UTF8));
                         // Stored events are reused only if they were written by an executable with
                         // the same SHA-256 hash. A different build starts with an empty history.
-                        if (JsonHelper.A(stored, "artifact") == artifactHash && stored.ContainsKey("events")) foreach (var item in JsonHelper.b(stored, "events")) if (IsValidEvent(item)) Events.Add(item);
+                        if (JsonHelper.GetString(stored, "artifact") == artifactHash && stored.ContainsKey("events")) foreach (var item in JsonHelper.GetObjectList(stored, "events")) if (IsValidEvent(item)) Events.Add(item);
                     }
                     // Writes the file straight away so the folder exists and the artifact hash is
                     // recorded even if no event follows.
@@ -59,15 +59,15 @@ namespace App.Sharing {
         private static void RemoveExpired(long now) {
             var before = Events.Count;
             // 259200 seconds is 3 days. Older events are dropped.
-            Events.RemoveAll(item => JsonHelper.a(item, "time") < now - 259200);
+            Events.RemoveAll(item => JsonHelper.GetLong(item, "time") < now - 259200);
             // Caps the history at 1000 entries by removing from the front, where the oldest
             // appended events sit.
             if (Events.Count > 1000) Events.RemoveRange(0, Events.Count - 1000);
             if (before != Events.Count) dirty = true;
         }
-        internal static void PruneAndTouch(long now) { lock (SyncRoot) { RemoveExpired(now); if (historyPath != null) FileTimestamps.A(Path.GetDirectoryName(historyPath), DateTimeOffset.FromUnixTimeSeconds(now).UtcDateTime); } }
+        internal static void PruneAndTouch(long now) { lock (SyncRoot) { RemoveExpired(now); if (historyPath != null) FileTimestamps.TouchDirectory(Path.GetDirectoryName(historyPath), DateTimeOffset.FromUnixTimeSeconds(now).UtcDateTime); } }
         private static void Save() {
-            if (historyPath != null) { JsonHelper.A(historyPath, JsonHelper.A(new Dictionary<string, object> { ["artifact"] = artifactHash, ["events"] = Events })); dirty = false; }
+            if (historyPath != null) { JsonHelper.WriteAllTextAtomic(historyPath, JsonHelper.SerializeJson(new Dictionary<string, object> { ["artifact"] = artifactHash, ["events"] = Events })); dirty = false; }
         }
         internal static void Shutdown(string directory) {
             lock (SyncRoot) {
@@ -92,7 +92,7 @@ namespace App.Sharing {
             var entry = new Dictionary<string, object> { ["stage"] = stage, ["provider"] = provider, ["outcome"] = outcome };
             // Only the first 32 hex characters of the SHA-256 of the task are kept, never the task
             // text.
-            if (task != null) entry["task"] = Protocol.Sha256Hex(Encoding.UTF8.GetBytes(task)).Substring(0, 32);
+            if (task != null) entry["task"] = ActivationProtocol.HashSha256Hex(Encoding.UTF8.GetBytes(task)).Substring(0, 32);
             Append(entry);
         }
         internal static void RecordRouteEvent(string route, int status, string requestId, string code = "ok") {
@@ -116,10 +116,10 @@ namespace App.Sharing {
         internal static void RecordError(Exception error, string stage = "failure", string task = null) {
             try {
                 var entry = new Dictionary<string, object> { ["stage"] = stage, ["type"] = DescribeType(error.GetType()), ["raw_error"] = error.ToString() };
-                if (task != null) entry["task"] = Protocol.Sha256Hex(Encoding.UTF8.GetBytes(task)).Substring(0, 32);
+                if (task != null) entry["task"] = ActivationProtocol.HashSha256Hex(Encoding.UTF8.GetBytes(task)).Substring(0, 32);
                 if (error is ServiceException serviceError) { entry["status"] = serviceError.HttpStatus; entry["code"] = serviceError.ErrorCode; }
                 // When an exception is both kinds, this code overwrites the ServiceException code.
-                if (error is CodedException codedError) entry["code"] = codedError.cF;
+                if (error is CodedException codedError) entry["code"] = codedError.ErrorCode;
                 entry["frames"] = (new StackTrace(error, true).GetFrames() ?? new StackFrame[0]).Select(DescribeFrame).ToArray(); Append(entry);
                 // Saves at once instead of waiting for the timer, so the error is on disk even if
                 // the process ends soon after.
@@ -132,7 +132,7 @@ namespace App.Sharing {
             // gives "-05:00".
             var info = new Dictionary<string, object> { ["kind"] = "windows", ["version"] = assembly.GetName().Version.ToString(), ["build"] = assembly.ManifestModule.ModuleVersionId.ToString("N"), ["system"] = Environment.OSVersion.Version.ToString(), ["timezone"] = (TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow) < TimeSpan.Zero ? "-" : "+") + TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).ToString("hh\\:mm"), ["network"] = "unknown" };
             // This hash is the key that decides whether stored history is reused at startup.
-            if (File.Exists(assembly.Location)) info["artifact"] = Protocol.Sha256Hex(File.ReadAllBytes(assembly.Location));
+            if (File.Exists(assembly.Location)) info["artifact"] = ActivationProtocol.HashSha256Hex(File.ReadAllBytes(assembly.Location));
             return info;
         }
         /// <summary>
@@ -182,7 +182,7 @@ namespace App.Sharing {
                     // ToArray so its final block is written.
                     using (var gzip = new GZipStream(buffer, CompressionMode.Compress, true)) {
                         // "truncated" is true when the 1000-event cap has been reached.
-                        var json = Encoding.UTF8.GetBytes(JsonHelper.A(new Dictionary<string, object> { ["schema"] = 1, ["client"] = client, ["events"] = Events.ToArray(), ["truncated"] = Events.Count >= 1000, ["local_logs"] = CollectLocalLogs() }));
+                        var json = Encoding.UTF8.GetBytes(JsonHelper.SerializeJson(new Dictionary<string, object> { ["schema"] = 1, ["client"] = client, ["events"] = Events.ToArray(), ["truncated"] = Events.Count >= 1000, ["local_logs"] = CollectLocalLogs() }));
                         if (json.Length > 10485760) throw new IOException("日志超过上传限制，请联系管理员后重试。");
                         gzip.Write(json, 0, json.Length);
                     }

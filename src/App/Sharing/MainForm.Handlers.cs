@@ -29,20 +29,20 @@ void OnFooterPaint(object sender, PaintEventArgs e)
   e.Graphics.DrawLine(pen, 0, 0, directoryLayout.ClientSize.Width, 0);
 }
 
-void OnTimerTick(object sender, EventArgs e)
+void OnMyPageSizeChanged(object sender, EventArgs e)
 {
  ResizeTabPadding();
 }
 
-void OnDisplayed(object sender, EventArgs e)
+void OnFormFontChanged(object sender, EventArgs e)
 {
- if(mainLayout != null)
+ if(myPageLayout != null)
   ApplyButtonLayout();
 }
 
 void NavigateByState()
 {
- if(isBusy || isCheckingUpdate || isCancelling || isClosing || Presenter.Active)
+ if(isQuerying || isCheckingUpdate || isOperating || isClosing || Presenter.Active)
   return;
  if(downloadManager.Current == GuideProgress.GuideStep.SelectFolder)
  {
@@ -78,7 +78,7 @@ void NavigateByState()
 
 bool CanNavigate()
 {
- return !isBusy && !isClosing && !Presenter.Active && !AppUpdate.Forced;
+ return !isQuerying && !isClosing && !Presenter.Active && !AppUpdate.Forced;
 }
 
 int GetSelectedTabIndex()
@@ -91,19 +91,19 @@ Control GetSelectedTab()
  return MainTabs.SelectedTab;
 }
 
-void OnRefreshClick(object sender, EventArgs e)
+void OnShownCheckGuide(object sender, EventArgs e)
 {
- LayoutAsync();
+ CheckGuideAutoStart();
 }
 
-void OnToolbarRefresh(object sender, EventArgs e)
+void OnActivatedCheckGuide(object sender, EventArgs e)
 {
- LayoutAsync();
+ CheckGuideAutoStart();
 }
 
-void OnMenuRefresh(object sender, EventArgs e)
+void OnRefreshTickCheckGuide(object sender, EventArgs e)
 {
- LayoutAsync();
+ CheckGuideAutoStart();
 }
 
 static bool IsFormVisible(Form form)
@@ -111,12 +111,12 @@ static bool IsFormVisible(Form form)
  return form.Visible;
 }
 
-bool ExecuteOnState()
+bool ShouldStartGuide()
 {
  return downloadManager.Evaluate(HasAuthorizationHistory);
 }
 
-bool HasLocalFiles()
+bool HasSavedAuthorization()
 {
  try
  {
@@ -127,7 +127,7 @@ bool HasLocalFiles()
  return false;
 }
 
-void OnFormClosed(object sender, FormClosedEventArgs e)
+void OnFormClosedHistory(object sender, FormClosedEventArgs e)
 {
  FeedbackHistory.Shutdown(DataFolder);
  statusLabel.Dispose();
@@ -141,12 +141,12 @@ void OnCellValueNeeded(object sender, DataGridViewCellValueEventArgs e)
 
 bool IsCellEnabled(int row, int column)
 {
- return column != 6 || CanActOnRow(row);
+ return column != 6 || CanDelete(row);
 }
 
 void OnCellPainting(object sender, DataGridViewCellPaintingEventArgs e)
 {
- if(e.RowIndex >= 0 && e.ColumnIndex == 6 && !CanActOnRow(e.RowIndex))
+ if(e.RowIndex >= 0 && e.ColumnIndex == 6 && !CanDelete(e.RowIndex))
  {
   e.PaintBackground(e.ClipBounds, true);
   var bounds = e.CellBounds;
@@ -164,46 +164,46 @@ void OnCellPainting(object sender, DataGridViewCellPaintingEventArgs e)
  }
 }
 
-void OnStartAll(object sender, EventArgs e)
+void OnDeleteSelectedClick(object sender, EventArgs e)
 {
- SetPaused(false, null);
+ RemoveTask(false, null);
 }
 
-void OnPauseAll(object sender, EventArgs e)
+void OnClearCompletedClick(object sender, EventArgs e)
 {
- SetPaused(true, null);
+ RemoveTask(true, null);
 }
 
-void OnSaveSelected(object sender, EventArgs e)
+void OnOpenFileClick(object sender, EventArgs e)
 {
- SaveSelection(GetSelectedItems());
+ OpenTaskFile(GetSelectedTaskKey());
 }
 
-void OnRetryAll(object sender, EventArgs e)
+void OnSelectionChanged(object sender, EventArgs e)
 {
- RenderTasks(downloadTasks, isDirty);
+ UpdateButtons(downloadTasks, tasksLocked);
 }
 
-void OnUpdateCheck(object sender, EventArgs e)
+void OnRefreshTick(object sender, EventArgs e)
 {
  bool running;
  if(!TaskRepository.TryGetRunning(out running))
   return;
- if(running || LastSelectedIndex != TaskRepository.DisplayRevision)
+ if(running || displayedRevision != TaskRepository.DisplayRevision)
  {
-  ReloadTaskList();
+  RefreshTasks();
   return;
  }
- RenderTasks(downloadTasks, isDirty);
+ UpdateButtons(downloadTasks, tasksLocked);
 }
 
-string GetPauseMessage()
+string PauseAllAndReport()
 {
  TaskRepository.PauseAll();
  return "正在暂停全部任务并保存下载进度";
 }
 
-void CancelTransfers()
+void CancelQuery()
 {
  if(cancelSource != null)
   cancelSource.Cancel();
@@ -244,7 +244,7 @@ static bool IsPendingOrRunning(WangpanClient.DownloadTask task)
  return task.State == "排队" || task.State == "下载中";
 }
 
-void ClearQueue()
+void PauseAllTasks()
 {
  TaskRepository.PauseAll();
 }
@@ -284,23 +284,23 @@ internal sealed class ShareInfo
 
 async void CheckUpdateInBackground()
 {
- await RefreshAsync(false);
+ await CheckForUpdatesAsync(false);
 }
 
 async void RecheckUpdate()
 {
- OnRefreshRequested();
- await RefreshAsync(false);
+ OnUpdateChanged();
+ await CheckForUpdatesAsync(false);
 }
 
 async void CheckUpdateIfIdle()
 {
  if(isCheckingUpdate)
   return;
- await RefreshAsync(false);
+ await CheckForUpdatesAsync(false);
 }
 
-async Task RefreshAsync(bool isManual)
+async Task CheckForUpdatesAsync(bool isManual)
 {
  if(isCheckingUpdate || isClosing)
   return;
@@ -312,7 +312,7 @@ async Task RefreshAsync(bool isManual)
    return;
   if(AppUpdate.Forced)
   {
-   OnRefreshRequested();
+   OnUpdateChanged();
    return;
   }
   if(AppUpdate.Error != "")
@@ -321,12 +321,12 @@ async Task RefreshAsync(bool isManual)
     Dialogs.Show(this, "检查更新未完成", AppUpdate.Error);
    return;
   }
-  if(queueSource != null && !queueSource.IsDisposed)
+  if(updateReminderForm != null && !updateReminderForm.IsDisposed)
    return;
   if(AppUpdate.IsUpgradeAvailable(isManual))
   {
-   queueSource = new UpgradeDialog(false);
-   queueSource.Show(this);
+   updateReminderForm = new UpgradeDialog(false);
+   updateReminderForm.Show(this);
   }
   else if(isManual)
    Dialogs.Show(this, "当前版本无需升级。");
@@ -337,15 +337,15 @@ async Task RefreshAsync(bool isManual)
  }
 }
 
-async void OnRefreshRequested()
+async void PauseAllForUpdate()
 {
  if(!AppUpdate.Forced)
  {
-  if(detailsSource != null)
+  if(upgradePromptForm != null)
   {
-   detailsSource.AllowClose = true;
-   detailsSource.Close();
-   detailsSource = null;
+   upgradePromptForm.AllowClose = true;
+   upgradePromptForm.Close();
+   upgradePromptForm = null;
   }
   foreach(var pair in FormStates)
   {
@@ -355,54 +355,54 @@ async void OnRefreshRequested()
   FormStates.Clear();
   return;
  }
- if(queueSource != null && !queueSource.IsDisposed)
-  queueSource.Close();
- if(detailsSource == null || detailsSource.IsDisposed)
+ if(updateReminderForm != null && !updateReminderForm.IsDisposed)
+  updateReminderForm.Close();
+ if(upgradePromptForm == null || upgradePromptForm.IsDisposed)
  {
-  detailsSource = new UpgradeDialog(true);
-  detailsSource.ExitRequested += ExitForUpdate;
-  detailsSource.Show(this);
+  upgradePromptForm = new UpgradeDialog(true);
+  upgradePromptForm.ExitRequested += ExitForUpdate;
+  upgradePromptForm.Show(this);
  }
  foreach(Form form in Application.OpenForms)
  {
-  if((object)form != (object)detailsSource)
+  if(form != upgradePromptForm)
   {
    if(!FormStates.ContainsKey(form))
     FormStates[form] = form.Enabled;
    form.Enabled = false;
   }
  }
- if(isFetching)
+ if(pausingForUpdate)
   return;
- isFetching = true;
+ pausingForUpdate = true;
  try
  {
   try
   {
    if(cancelSource != null)
     cancelSource.Cancel();
-   await Task.Run(() => PauseAllTransfers());
-   while(await Task.Run(() => HasRunningTransfers()))
+   await Task.Run(() => PauseAllTasks());
+   while(await Task.Run(() => IsDownloadActive()))
     await Task.Delay(100);
-   if(AppUpdate.Forced && detailsSource != null)
-    detailsSource.UpdateDetails(true, AppUpdate.Error != "" ? "暂时无法获取最新升级信息，网络恢复后将自动重新检查。" : null);
+   if(AppUpdate.Forced && upgradePromptForm != null)
+    upgradePromptForm.UpdateDetails(true, AppUpdate.Error != "" ? "暂时无法获取最新升级信息，网络恢复后将自动重新检查。" : null);
   }
   catch(Exception ex)
   {
    FeedbackHistory.RecordError(ex, "update_pause", null);
-   if(detailsSource != null)
-    detailsSource.UpdateDetails(false, "");
+   if(upgradePromptForm != null)
+    upgradePromptForm.UpdateDetails(false, "");
   }
  }
  finally
  {
-  isFetching = false;
+  pausingForUpdate = false;
  }
 }
 
-async void SaveStateIfRefreshing()
+async void SaveOutputIfEdited()
 {
- if(!isRefreshing)
+ if(!outputEdited)
   return;
  try
  {

@@ -11,21 +11,21 @@ namespace App.Sharing
         internal MainForm(string folder) : this(folder, false) { }
 
         private const string HintText = "可先粘贴链接查询，下载时请先授权。";
-        private System.Windows.Forms.Timer refreshTimer;
-        private UpgradeDialog detailsSource;
-        private UpgradeDialog queueSource;
-        private bool isFetching;
+        private System.Windows.Forms.Timer updateCheckTimer;
+        private UpgradeDialog upgradePromptForm;
+        private UpgradeDialog updateReminderForm;
+        private bool pausingForUpdate;
         private bool isTaskBusy;
         private readonly System.Collections.Generic.Dictionary<System.Windows.Forms.Form, bool> FormStates;
         private readonly DownloadConfig Settings;
         private readonly System.Windows.Forms.Label InfoLabel;
-        private System.Threading.Tasks.Task CurrentTask;
-        private bool isRefreshing;
+        private System.Threading.Tasks.Task saveTask;
+        private bool outputEdited;
         private global::App.Media.AnonymousQuery lastQueryResult;
-        private string selectedProvider;
-        private string selectedShareRef;
-        private System.Windows.Forms.TableLayoutPanel mainLayout;
-        private System.Windows.Forms.TableLayoutPanel downloadPanel;
+        private string queriedShareText;
+        private string queriedExtractCode;
+        private System.Windows.Forms.TableLayoutPanel myPageLayout;
+        private System.Windows.Forms.TableLayoutPanel commercePanel;
         private System.Windows.Forms.TableLayoutPanel directoryLayout;
         private System.Windows.Forms.Label directoryLabel;
         private System.Windows.Forms.Button authButton;
@@ -34,10 +34,10 @@ namespace App.Sharing
         private System.Windows.Forms.Button directoryBrowseButton;
         private CheckoutFlow orderStatusPanel;
         private global::App.Sharing.PageNavigator downloadManager;
-        private bool isPaused;
-        private bool hasChanges;
+        private bool guideCheckRunning;
+        private bool guideChecked;
         private readonly System.Windows.Forms.TextBox ServerTextBox;
-        private readonly System.Windows.Forms.TextBox ExtraTextBox;
+        private readonly System.Windows.Forms.TextBox AccessTokenTextBox;
         private readonly System.Windows.Forms.TextBox ShareLinkTextBox;
         private readonly System.Windows.Forms.TextBox CodeTextBox;
         private readonly System.Windows.Forms.TextBox OutputTextBox;
@@ -56,59 +56,59 @@ namespace App.Sharing
 
         /// <summary>查询说明标签。</summary>
         private readonly System.Windows.Forms.Label statusLabel;
-        private readonly System.Windows.Forms.Label StatusLabel;
+        private readonly System.Windows.Forms.Label authHintLabel;
         private readonly System.Windows.Forms.Timer RefreshTimer;
         private readonly System.Windows.Forms.TabControl MainTabs;
         private readonly string DataFolder;
         private readonly global::App.Sharing.DownloadQueue TaskRepository;
         private System.Collections.Generic.Dictionary<string, object> queryContext;
         private global::App.Media.al.ahd currentSession;
-        private string resultToken;
+        private string shareIdentity;
         private string pendingToken;
-        private bool isSearching;
-        private bool isLoadingTree;
+        private bool updatingChecks;
+        private bool closeConfirmed;
         private bool isClosing;
-        private bool isBusy;
+        private bool isQuerying;
         private bool isCheckingUpdate;
-        private bool isCancelling;
-        private System.Threading.Tasks.Task LoadTask;
-        private System.Threading.Tasks.Task QueueTask;
-        private System.Threading.Tasks.Task RefreshTask;
+        private bool isOperating;
+        private System.Threading.Tasks.Task operationTask;
+        private System.Threading.Tasks.Task queryTask;
+        private System.Threading.Tasks.Task deleteTask;
         private System.Threading.CancellationTokenSource cancelSource;
         private readonly BusyOverlay Presenter;
-        private int pendingCount;
+        private int authHintVersion;
         private WangpanClient.DownloadTask[] downloadTasks;
         private System.Collections.Generic.HashSet<string> PendingIds;
-        private long LastSelectedIndex;
-        private bool isDirty;
-        private bool isReady;
-        private bool isConnected;
-        private readonly global::App.Media.aI ThemeState;
-        private bool isSyncing;
+        private long displayedRevision;
+        private bool tasksLocked;
+        private bool hasActiveTasks;
+        private bool hasResumableTasks;
+        private readonly global::Licensing.RowCache rowCache;
+        private bool deletionAllowedShown;
 
-        private void WireUpEvents()
+        private void InitializeUpdates()
         {
-            global::App.Sharing.AppUpdate.A(DataFolder, null);
-            global::App.Sharing.AppUpdate.Changed += OnRefreshRequested;
-            refreshTimer = new System.Windows.Forms.Timer
+            global::App.Sharing.AppUpdate.Initialize(DataFolder, null);
+            global::App.Sharing.AppUpdate.Changed += OnUpdateChanged;
+            updateCheckTimer = new System.Windows.Forms.Timer
             {
                 Interval = 60_000
             };
-            refreshTimer.Tick += OnRefreshTimerTick;
-            refreshTimer.Start();
+            updateCheckTimer.Tick += OnRefreshTimerTick;
+            updateCheckTimer.Start();
             Shown += OnFormShown;
             Activated += OnFormActivated;
-            FormClosed += OnFormClosed;
+            FormClosed += OnFormClosedUpdates;
         }
 
-        private void OnRefreshRequested()
+        private void OnUpdateChanged()
         {
             if (IsDisposed || isClosing || !IsHandleCreated) return;
-            if (InvokeRequired) { BeginInvoke(new System.Action(OnRefreshRequested)); return; }
-            ReloadViewAsync();
+            if (InvokeRequired) { BeginInvoke(new System.Action(OnUpdateChanged)); return; }
+            PauseAllForUpdate();
         }
 
-        private void AddStatusLabel(System.Windows.Forms.TableLayoutPanel panel, int row = 1, int column = 1, int columnSpan = 2)
+        private void AddInfoLabel(System.Windows.Forms.TableLayoutPanel panel, int row = 1, int column = 1, int columnSpan = 2)
         {
             InfoLabel.Dock = System.Windows.Forms.DockStyle.Fill;
             InfoLabel.Margin = new Padding(0, 0, 0, 12);
@@ -149,10 +149,10 @@ namespace App.Sharing
             queryContext = null;
             currentSession = null;
             lastQueryResult = null;
-            selectedProvider = selectedShareRef = null;
-            pendingToken = resultToken = null;
+            queriedShareText = queriedExtractCode = null;
+            pendingToken = shareIdentity = null;
             FileTree.Nodes.Clear();
-            UpdateButtonStates();
+            UpdateQueueButtonText();
             QueueButton.Enabled = false;
             downloadManager?.D();
         }
@@ -165,22 +165,22 @@ namespace App.Sharing
             {
                 FileTree.Nodes.Clear();
                 var folders = new System.Collections.Generic.Dictionary<string, System.Windows.Forms.TreeNode>();
-                foreach (var directory in share.Directories) EnsureFolderNode(folders, JsonHelper.A(directory, "path"));
+                foreach (var directory in share.Directories) FindOrCreateNode(folders, JsonHelper.GetString(directory, "path"));
                 foreach (var file in share.Files)
                 {
-                    var path = JsonHelper.A(file, "path");
+                    var path = JsonHelper.GetString(file, "path");
                     var slash = path.LastIndexOf('/');
-                    var parent = slash < 0 ? null : EnsureFolderNode(folders, path.Substring(0, slash));
-                    var isMedia = JsonHelper.A(file, "kind") == "media";
-                    var node = new System.Windows.Forms.TreeNode(JsonHelper.A(file, "name") + " · " + (isMedia ? $"{(global::App.Media.MediaSource.FormatDuration(JsonHelper.a(file, "duration_ms")))} · 视频" : (JsonHelper.a(file, "size") / 1_000_000.0).ToString("F2") + " MB")) { Tag = file, Checked = isMedia && file.ContainsKey("default_selected") && (bool)file["default_selected"] };
+                    var parent = slash < 0 ? null : FindOrCreateNode(folders, path.Substring(0, slash));
+                    var isMedia = JsonHelper.GetString(file, "kind") == "media";
+                    var node = new System.Windows.Forms.TreeNode(JsonHelper.GetString(file, "name") + " · " + (isMedia ? $"{(global::App.Media.MediaSource.FormatDuration(JsonHelper.GetLong(file, "duration_ms")))} · 视频" : (JsonHelper.GetLong(file, "size") / 1_000_000.0).ToString("F2") + " MB")) { Tag = file, Checked = isMedia && file.ContainsKey("default_selected") && (bool)file["default_selected"] };
                     if (parent is null) FileTree.Nodes.Add(node);
                     else parent.Nodes.Add(node);
                 }
                 FileTree.ExpandAll(); lastQueryResult = query;
-                resultToken = share.ShareIdentity;
+                shareIdentity = share.ShareIdentity;
                 pendingToken = null; currentSession = null;
                 queryContext = new System.Collections.Generic.Dictionary<string, object> { { "provider_id", query.Provider } };
-                UpdateButtonStates();
+                UpdateQueueButtonText();
                 QueueButton.Enabled = share.Files.Length > 0;
                 statusLabel.Text = $"查询完成，共 {share.Files.Length} 个文件。勾选后加入下载队列。";
                 downloadManager?.A(share.Files.Length);
@@ -201,22 +201,22 @@ namespace App.Sharing
         private System.Windows.Forms.Button CreateMyPage(System.Windows.Forms.TabPage page, System.Windows.Forms.Button browseButton)
         {
             page.AutoScroll = true;
-            mainLayout = new System.Windows.Forms.TableLayoutPanel { Name = "MyPageContent", Dock = System.Windows.Forms.DockStyle.Top, AutoSize = true, AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink, ColumnCount = 1, RowCount = 6, Margin = System.Windows.Forms.Padding.Empty };
-            mainLayout.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 100));
-            for (int row = 0; row < 6; row++) mainLayout.RowStyles.Add(new RowStyle(System.Windows.Forms.SizeType.AutoSize));
-            page.Controls.Add(mainLayout);
+            myPageLayout = new System.Windows.Forms.TableLayoutPanel { Name = "MyPageContent", Dock = System.Windows.Forms.DockStyle.Top, AutoSize = true, AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink, ColumnCount = 1, RowCount = 6, Margin = System.Windows.Forms.Padding.Empty };
+            myPageLayout.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 100));
+            for (int row = 0; row < 6; row++) myPageLayout.RowStyles.Add(new RowStyle(System.Windows.Forms.SizeType.AutoSize));
+            page.Controls.Add(myPageLayout);
             orderStatusPanel = new CheckoutFlow(this, DataFolder, TaskRepository, new System.Func<bool>(IsCheckoutAvailable), new System.Action(OnOrderChanged), new System.Action(OpenDirectoryDialog));
-            downloadPanel = global::App.Sharing.CommerceAuthorization.CreateCommerceActionPanel(this, new System.Func<bool>(IsCommerceEnabled), new System.Action<System.Windows.Forms.Form>(OnFormShownAsync), new System.Action<System.Windows.Forms.Form>(OnActivatedAsync));
-            mainLayout.Controls.Add(downloadPanel, 0, 0);
-            mainLayout.Controls.Add(orderStatusPanel.OrderStatus, 0, 1);
+            commercePanel = global::App.Sharing.CommerceAuthorization.CreateCommerceActionPanel(this, new System.Func<bool>(IsCommerceEnabled), new System.Action<System.Windows.Forms.Form>(OnFormShownAsync), new System.Action<System.Windows.Forms.Form>(OnActivatedAsync));
+            myPageLayout.Controls.Add(commercePanel, 0, 0);
+            myPageLayout.Controls.Add(orderStatusPanel.OrderStatus, 0, 1);
             authButton = CreateActionButton("授权管理");
-            mainLayout.Controls.Add(authButton, 0, 2);
+            myPageLayout.Controls.Add(authButton, 0, 2);
             authButton.Click += OnAuthClick;
             feedbackButton = CreateActionButton("问题反馈");
-            mainLayout.Controls.Add(feedbackButton, 0, 3);
+            myPageLayout.Controls.Add(feedbackButton, 0, 3);
             feedbackButton.Click += OnFeedbackClick;
             updateButton = CreateActionButton("检查更新");
-            mainLayout.Controls.Add(updateButton, 0, 4);
+            myPageLayout.Controls.Add(updateButton, 0, 4);
             updateButton.Click += OnLoadAsync;
             directoryLayout = new System.Windows.Forms.TableLayoutPanel { Name = "DownloadDirectorySection", Dock = System.Windows.Forms.DockStyle.Top, AutoSize = true, AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink, ColumnCount = 2, RowCount = 3 };
             directoryLayout.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 100));
@@ -228,13 +228,13 @@ namespace App.Sharing
             directoryLayout.Controls.Add(OutputTextBox, 0, 1);
             directoryBrowseButton = browseButton;
             directoryLayout.Controls.Add(browseButton, 1, 1);
-            AddStatusLabel(directoryLayout, 2, 0, 2);
+            AddInfoLabel(directoryLayout, 2, 0, 2);
             directoryLayout.Layout += OnLayoutChanged;
             OutputTextBox.SizeChanged += OnResized;
             directoryLayout.Paint += OnFooterPaint;
-            mainLayout.Controls.Add(directoryLayout, 0, 5);
-            page.SizeChanged += OnTimerTick;
-            FontChanged += OnDisplayed;
+            myPageLayout.Controls.Add(directoryLayout, 0, 5);
+            page.SizeChanged += OnMyPageSizeChanged;
+            FontChanged += OnFormFontChanged;
             return authButton;
         }
         private void ResizeTabPadding()
@@ -253,10 +253,10 @@ namespace App.Sharing
         private void ApplyButtonLayout()
         {
             var buttonHeight = Math.Max(44, Font.Height + 20);
-            mainLayout.SuspendLayout();
-            downloadPanel.SuspendLayout();
+            myPageLayout.SuspendLayout();
+            commercePanel.SuspendLayout();
             directoryLayout.SuspendLayout();
-            foreach (var button in System.Linq.Enumerable.OfType<System.Windows.Forms.Button>(downloadPanel.Controls).Concat(new[]{authButton,feedbackButton,updateButton}))
+            foreach (var button in System.Linq.Enumerable.OfType<System.Windows.Forms.Button>(commercePanel.Controls).Concat(new[]{authButton,feedbackButton,updateButton}))
             {
                 button.AutoSize = false;
                 button.Dock = System.Windows.Forms.DockStyle.Fill;
@@ -264,11 +264,11 @@ namespace App.Sharing
                 button.Height = buttonHeight;
                 button.Margin = new Padding(0, 0, 0, 12);
             }
-            downloadPanel.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
-            downloadPanel.Padding = System.Windows.Forms.Padding.Empty;
-            downloadPanel.Margin = new Padding(0, 0, 0, 12);
-            downloadPanel.Controls[0].Margin = new Padding(0, 0, 6, 0);
-            downloadPanel.Controls[1].Margin = new Padding(6, 0, 0, 0);
+            commercePanel.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
+            commercePanel.Padding = System.Windows.Forms.Padding.Empty;
+            commercePanel.Margin = new Padding(0, 0, 0, 12);
+            commercePanel.Controls[0].Margin = new Padding(0, 0, 6, 0);
+            commercePanel.Controls[1].Margin = new Padding(6, 0, 0, 0);
             directoryLayout.Margin = new Padding(0, 12, 0, 0);
             directoryLayout.Padding = new Padding(0, 20, 0, 0);
             directoryLabel.Padding = System.Windows.Forms.Padding.Empty;
@@ -281,12 +281,12 @@ namespace App.Sharing
             directoryBrowseButton.MinimumSize = new System.Drawing.Size(0, buttonHeight);
             InfoLabel.Margin = new Padding(0, 8, 0, 0);
             directoryLayout.ResumeLayout(true);
-            downloadPanel.ResumeLayout(true);
-            mainLayout.ResumeLayout(true);
+            commercePanel.ResumeLayout(true);
+            myPageLayout.ResumeLayout(true);
             ResizeTabPadding();
         }
 
-        private void ConfigureTabs(System.Windows.Forms.Button primary, System.Windows.Forms.Button secondary)
+        private void SetUpGuide(System.Windows.Forms.Button primary, System.Windows.Forms.Button secondary)
         {
             var builder = new ButtonPanelBuilder();
             builder.primaryButton = primary;
@@ -295,9 +295,9 @@ namespace App.Sharing
             downloadManager = new global::App.Sharing.PageNavigator(DataFolder);
             builder.switcher = new global::App.Media.TutorialOverlay(this, downloadManager, false, new System.Action(NavigateByState), new System.Func<bool>(CanNavigate), new System.Func<System.Windows.Forms.Control[]>(builder.GetButtons), new System.Func<int>(GetSelectedTabIndex), new System.Func<System.Windows.Forms.Control>(GetSelectedTab));
             MainTabs.SelectedIndexChanged += builder.OnTabChanged;
-            Shown += OnRefreshClick;
-            Activated += OnToolbarRefresh;
-            RefreshTimer.Tick += OnMenuRefresh;
+            Shown += OnShownCheckGuide;
+            Activated += OnActivatedCheckGuide;
+            RefreshTimer.Tick += OnRefreshTickCheckGuide;
         }
 
         private bool HasAuthorizationHistory()
@@ -332,9 +332,9 @@ namespace App.Sharing
 
         private void OpenDirectoryDialog()
         {
-            if (isCheckingUpdate || isCancelling || isBusy || isClosing)
+            if (isCheckingUpdate || isOperating || isQuerying || isClosing)
             {
-                ShowNotice("正在处理任务，请稍候。", null);
+                ShowStatus("正在处理任务，请稍候。", null);
                 return;
             }
             using (var dialog = new B(DataFolder, TaskRepository, downloadManager, orderStatusPanel))

@@ -20,7 +20,7 @@ namespace App.Sharing
             {
                 // This handler is async void, so an exception here would be rethrown on the UI
                 // context. It is dropped instead.
-                await this.ReadShareAsync();
+                await this.QueryShareAsync();
             }
             catch
             {
@@ -33,7 +33,7 @@ namespace App.Sharing
             string originalText = this.OutputTextBox.Text;
             try
             {
-                await this.Settings.A(this.ServerTextBox.Text);
+                await this.Settings.SetOutputAsync(this.ServerTextBox.Text);
                 // The form may have closed during the await.
                 if (this.IsDisposed) return;
                 // The saved path is written only if the user has not edited the box while the
@@ -41,7 +41,7 @@ namespace App.Sharing
                 if (this.OutputTextBox.Text == originalText)
                 {
                     this.OutputTextBox.Text = this.Settings.Output;
-                    this.isRefreshing = false;
+                    this.outputEdited = false;
                 }
                 this.InfoLabel.Text = "";
             }
@@ -51,17 +51,17 @@ namespace App.Sharing
             }
         }
 
-        private async Task SaveSettingsAsync(string expectedPath, string selectedPath, bool checkPath)
+        private async Task SaveSettingsAsync(string expectedPath, string serverUrl, bool checkPath)
         {
             try
             {
                 if (checkPath && !string.Equals(expectedPath, this.Settings.Output, StringComparison.Ordinal))
                 {
-                    await this.Settings.A(expectedPath, selectedPath);
+                    await this.Settings.SetOutputAndServerAsync(expectedPath, serverUrl);
                 }
                 else
                 {
-                    await this.Settings.a(selectedPath);
+                    await this.Settings.ReapplyOutputAsync(serverUrl);
                 }
                 if (this.IsDisposed) return;
                 // The box is refreshed only if it still shows the requested path and the settings
@@ -69,7 +69,7 @@ namespace App.Sharing
                 if (this.OutputTextBox.Text == expectedPath && !this.Settings.IsCorrupt && !this.Settings.NeedsInitialization)
                 {
                     this.OutputTextBox.Text = this.Settings.Output;
-                    this.isRefreshing = false;
+                    this.outputEdited = false;
                     this.InfoLabel.Text = "";
                 }
             }
@@ -85,7 +85,7 @@ namespace App.Sharing
         {
             AnonymousQuery previous = this.lastQueryResult;
             previous.Discard();
-            AnonymousQuery newResult = await Task.Run(() => AnonymousQuery.Create(this.DataFolder, previous.Endpoint, this.selectedProvider, this.selectedShareRef, null));
+            AnonymousQuery newResult = await Task.Run(() => AnonymousQuery.Create(this.DataFolder, previous.Endpoint, this.queriedShareText, this.queriedExtractCode, null));
             await newResult.FetchAsync(cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
             // If the grant changed, the new results are shown and the selection is reset. The
@@ -95,13 +95,13 @@ namespace App.Sharing
             if (!JsonNormalizer.SameQueryResult(previous.Result, newResult.Result))
             {
                 this.ShowQueryResults(newResult, BuildQueryResult(newResult));
-                this.ResetSelection();
+                this.ClearChecks();
                 throw new IOException("分享内容已变化，已更新查询结果，请重新勾选要下载的文件。");
             }
             this.lastQueryResult = newResult;
         }
 
-        private async Task DownloadFileAsync(AuthorizationStore.PlatformGrant gateKey, Dictionary<string, object> metadata, ShareInfo fileList, CancellationToken cancellationToken)
+        private async Task ApplyShareListingAsync(AuthorizationStore.PlatformGrant gateKey, Dictionary<string, object> metadata, ShareInfo fileList, CancellationToken cancellationToken)
         {
             // The lambda rebuilds FileTree, so this must start on the UI thread. After each
             // Task.Delay the await resumes on the same context.
@@ -109,7 +109,7 @@ namespace App.Sharing
             {
                 throw new InvalidOperationException("UI thread required");
             }
-            AuthorizationStore scheduler = this.GetAuthorizationStore();
+            AuthorizationStore scheduler = this.CreateAuthorizationStore();
             Stopwatch stopwatch = Stopwatch.StartNew();
             try
             {
@@ -134,7 +134,7 @@ namespace App.Sharing
                             var folders = new Dictionary<string, TreeNode>();
                             foreach (Dictionary<string, object> directory in fileList.Directories)
                             {
-                                this.GetFolderNode(folders, JsonHelper.ReadString(directory, "path"));
+                                this.FindOrCreateNode(folders, JsonHelper.ReadString(directory, "path"));
                             }
                             foreach (Dictionary<string, object> file in fileList.Files)
                             {
@@ -142,7 +142,7 @@ namespace App.Sharing
                                 int slash = path.LastIndexOf('/');
                                 // A path with no slash goes at the root. "a/b/c.mp4" goes under
                                 // the folder node for "a/b".
-                                TreeNode parent = slash < 0 ? null : this.GetFolderNode(folders, path.Substring(0, slash));
+                                TreeNode parent = slash < 0 ? null : this.FindOrCreateNode(folders, path.Substring(0, slash));
                                 bool isMedia = JsonHelper.ReadString(file, "kind") == "media";
                                 var node = new TreeNode(string.Concat(JsonHelper.ReadString(file, "name"), " · ", isMedia
                                     ? string.Concat(MediaSource.FormatDuration(JsonHelper.ReadNumber(file, "duration_ms")), " · 视频")
@@ -161,11 +161,11 @@ namespace App.Sharing
                                 }
                             }
                             this.FileTree.ExpandAll();
-                            this.resultToken = fileList.ShareIdentity;
+                            this.shareIdentity = fileList.ShareIdentity;
                             this.pendingToken = fileList.ShareReference;
                             this.currentSession = gateKey.Binding;
                             this.queryContext = metadata;
-                            this.UpdateQueueButtons();
+                            this.UpdateQueueButtonText();
                             this.QueueButton.Enabled = fileList.Files.Length > 0;
                             this.statusLabel.Text = string.Concat("读取完成，共 ", fileList.Files.Length, " 个文件。勾选文件或目录后加入队列。");
                             return true;
@@ -210,27 +210,27 @@ namespace App.Sharing
             await this.orderStatusPanel.A(form, this.Presenter);
         }
 
-        private async void OnRefreshRequested()
+        private async void CheckForUpdatesManually()
         {
-            await this.RefreshAsync(true);
+            await this.CheckForUpdatesAsync(true);
         }
 
-        private async void RunStateCheck()
+        private async void CheckGuideAutoStart()
         {
-            if (this.hasChanges || this.isPaused || this.downloadManager == null || !this.Visible || !this.Enabled
-                || this.WindowState == FormWindowState.Minimized || this.IsDisposed || this.isClosing || this.isBusy
+            if (this.guideChecked || this.guideCheckRunning || this.downloadManager == null || !this.Visible || !this.Enabled
+                || this.WindowState == FormWindowState.Minimized || this.IsDisposed || this.isClosing || this.isQuerying
                 || this.Presenter.Active || AppUpdate.Forced || this.MainTabs.SelectedIndex != 0
                 || this.OwnedForms.Any(IsFormVisible))
             {
                 return;
             }
             // This guard is set before the await and cleared in finally, so overlapping timer
-            // ticks return early. hasChanges is set whatever the result is.
-            this.isPaused = true;
+            // ticks return early. guideChecked is set whatever the result is.
+            this.guideCheckRunning = true;
             try
             {
-                bool result = await Task.Run(new Func<bool>(this.ExecuteOnState));
-                this.hasChanges = true;
+                bool result = await Task.Run(new Func<bool>(this.ShouldStartGuide));
+                this.guideChecked = true;
                 if (result && !this.IsDisposed && !this.isClosing)
                 {
                     this.downloadManager.A();
@@ -238,20 +238,19 @@ namespace App.Sharing
             }
             finally
             {
-                this.isPaused = false;
+                this.guideCheckRunning = false;
             }
         }
 
         private async void RefreshLicenseHint()
         {
-            int counterSnapshot = ++this.pendingCount;
-            bool cached = await Task.Run(new Func<bool>(this.HasLocalFiles));
+            int counterSnapshot = ++this.authHintVersion;
+            bool hasAuthorization = await Task.Run(new Func<bool>(this.HasSavedAuthorization));
             // Each call takes a new number, and only the latest one may write the label. A slower,
             // earlier check that finishes after a newer one started is dropped, so an old answer
             // never overwrites a newer one.
-            if (this.IsDisposed || this.isClosing || counterSnapshot != this.pendingCount) return;
-            string statusText = cached ? "已保存通用授权，所有平台共用下载次数。" : HintText;
-            this.StatusLabel.Text = statusText;
+            if (this.IsDisposed || this.isClosing || counterSnapshot != this.authHintVersion) return;
+            this.authHintLabel.Text = hasAuthorization ? "已保存通用授权，所有平台共用下载次数。" : HintText;
         }
     }
 }

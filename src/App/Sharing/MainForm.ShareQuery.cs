@@ -34,45 +34,45 @@ namespace App.Sharing
 
         private async void OnCellClickAsync(object sender, DataGridViewCellEventArgs e)
         {
-            await HandleCellClickAsync(e.RowIndex, e.ColumnIndex);
+            await HandleCellActionAsync(e.RowIndex, e.ColumnIndex);
         }
 
-        private async void OnReloadPendingAsync(object sender, EventArgs e)
+        private async void OnReadClick(object sender, EventArgs e)
         {
-            QueueTask = ReloadPendingAsync();
-            await QueueTask;
+            queryTask = QueryShareAsync();
+            await queryTask;
         }
 
-        private async void OnRefreshClickAsync(object sender, EventArgs e)
+        private async void OnEnqueueClick(object sender, EventArgs e)
         {
-            QueueTask = RefreshTasksAsync();
-            await QueueTask;
+            queryTask = EnqueueSelectedAsync();
+            await queryTask;
         }
 
-        private async void OnConnectAsync(object sender, EventArgs e)
+        private async void OnPauseSelectedClick(object sender, EventArgs e)
         {
-            await ConnectAsync(GetSelectedKeys());
+            await Pause(GetSelectedTaskKey());
         }
 
-        private async void OnReloadClickAsync(object sender, EventArgs e)
+        private async void OnResumeSelectedClick(object sender, EventArgs e)
         {
-            await ReloadSelectionAsync(GetSelectedKeys());
+            await Resume(GetSelectedTaskKey());
         }
 
-        private async void OnRunStatusAsync(object sender, EventArgs e)
+        private async void OnPauseAllClick(object sender, EventArgs e)
         {
-            await RunInBackgroundAsync(GetPauseMessage);
+            await RunQueueOperation(PauseAllAndReport);
         }
 
-        private async void OnResumeTasksAsync(object sender, EventArgs e)
+        private async void OnResumeAllClick(object sender, EventArgs e)
         {
-            string shareCode = ServerTextBox.Text;
-            string sharePassword = ExtraTextBox.Text;
-            await RunInBackgroundAsync(delegate
+            string server = ServerTextBox.Text;
+            string token = AccessTokenTextBox.Text;
+            await RunQueueOperation(delegate
             {
                 DownloadTask[] tasks = TaskRepository.GetAllTasks();
-                bool canResume = tasks.Any((DownloadTask task) => DownloadQueue.IsResumable(task) && string.IsNullOrEmpty(task.V2Instance) && string.IsNullOrEmpty(task.PendingPublishSha256));
-                int resumed = TaskRepository.ResumeAll(canResume ? new FallbackUrlResolver(shareCode, sharePassword) : null, ResolveMediaAsync, ResolveResumeAsync);
+                bool needsService = tasks.Any((DownloadTask task) => DownloadQueue.IsResumable(task) && string.IsNullOrEmpty(task.V2Instance) && string.IsNullOrEmpty(task.PendingPublishSha256));
+                int resumed = TaskRepository.ResumeAll(needsService ? new FallbackUrlResolver(server, token) : null, ResolveMediaAsync, ResolveResumeAsync);
                 if (resumed != 0)
                 {
                     return "已继续 " + resumed + " 个任务。";
@@ -81,31 +81,31 @@ namespace App.Sharing
             });
         }
 
-        private async void OnReloadTasksAsync(object sender, EventArgs e)
+        private async void OnRedownloadClick(object sender, EventArgs e)
         {
-            await ReloadSelectedTasksAsync(GetSelectedKeys());
+            await Redownload(GetSelectedTaskKey());
         }
 
         private async Task QueryShareAsync()
         {
-            if (isBusy || isCheckingUpdate || isCancelling || isClosing)
+            if (isQuerying || isCheckingUpdate || isOperating || isClosing)
             {
                 return;
             }
-            using (BusyToken busy = Presenter.Show("正在查询，请稍候…", CancelTransfers))
+            using (BusyToken busy = Presenter.Show("正在查询，请稍候…", CancelQuery))
             {
                 try
                 {
                     try
                     {
-                        string shareCode = ShareLinkTextBox.Text;
-                        string sharePassword = CodeTextBox.Text;
+                        string shareText = ShareLinkTextBox.Text;
+                        string extractCode = CodeTextBox.Text;
                         cancelSource = new CancellationTokenSource();
-                        isBusy = true;
+                        isQuerying = true;
                         ReadFileButton.Enabled = (QueueButton.Enabled = false);
                         ClearState();
-                        AnonymousQuery query = await System.Threading.Tasks.Task.Run(() => AnonymousQuery.Create(DataFolder, "https://api.sharing-service.example", shareCode, sharePassword, null));
-                        bool fallbackUsed = false;
+                        AnonymousQuery query = await System.Threading.Tasks.Task.Run(() => AnonymousQuery.Create(DataFolder, "https://api.sharing-service.example", shareText, extractCode, null));
+                        bool queryExpired = false;
                         try
                         {
                             await query.FetchAsync(cancelSource.Token);
@@ -116,38 +116,37 @@ namespace App.Sharing
                             {
                                 throw;
                             }
-                            fallbackUsed = true;
+                            queryExpired = true;
                         }
-                        if (fallbackUsed)
+                        if (queryExpired)
                         {
-                            query = await System.Threading.Tasks.Task.Run(() => AnonymousQuery.Create(DataFolder, "https://api.sharing-service.example", shareCode, sharePassword, null));
+                            query = await System.Threading.Tasks.Task.Run(() => AnonymousQuery.Create(DataFolder, "https://api.sharing-service.example", shareText, extractCode, null));
                             await query.FetchAsync(cancelSource.Token);
                         }
-                        CancellationToken token = cancelSource.Token;
-                        token.ThrowIfCancellationRequested();
+                        cancelSource.Token.ThrowIfCancellationRequested();
                         ShareInfo info = await System.Threading.Tasks.Task.Run(() => BuildQueryResult(query));
-                        selectedProvider = shareCode;
-                        selectedShareRef = sharePassword;
+                        queriedShareText = shareText;
+                        queriedExtractCode = extractCode;
                         ShowQueryResults(query, info);
-                        FinishBusyStatus(statusLabel.Text, busy);
+                        ShowStatus(statusLabel.Text, busy);
                     }
                     catch (System.OperationCanceledException)
                     {
                         ClearState();
-                        FinishBusyStatus("查询已取消，可重新查询。", busy);
+                        ShowStatus("查询已取消，可重新查询。", busy);
                     }
-                    catch (Exception ex2)
+                    catch (Exception error)
                     {
                         ClearState();
-                        ErrorLog.Write(Path.Combine(DataFolder, "tasks.json"), "", ex2);
-                        statusLabel.Text = ((ex2 is ServiceException) ? ex2.Message : ErrorLog.Describe(ex2, ""));
+                        ErrorLog.Write(Path.Combine(DataFolder, "tasks.json"), "", error);
+                        statusLabel.Text = ((error is ServiceException) ? error.Message : ErrorLog.Describe(error, ""));
                         busy.Dispose();
                         Dialogs.Show(this, "分享查询失败", statusLabel.Text);
                     }
                 }
                 finally
                 {
-                    isBusy = false;
+                    isQuerying = false;
                     ReadFileButton.Enabled = true;
                     if (cancelSource != null)
                     {

@@ -11,18 +11,18 @@ namespace App.Sharing
 {
     internal sealed partial class MainForm : Form
     {
-        private async Task StartDownloadAsync()
+        private async Task EnqueueSelectedAsync()
         {
-            if (isBusy || isCheckingUpdate || isCancelling || isClosing)
+            if (isQuerying || isCheckingUpdate || isOperating || isClosing)
             {
                 return;
             }
 
-            var progress = Presenter.A("正在准备下载，请稍候…", null);
+            var progress = Presenter.Begin("正在准备下载，请稍候…", null);
             try
             {
                 if (queryContext == null || lastQueryResult == null) return;
-                var files = A(FileTree.Nodes)
+                var files = EnumerateNodes(FileTree.Nodes)
                     .Where(IsCheckedNodeWithData)
                     .Select(GetNodeData)
                     .ToArray();
@@ -46,11 +46,11 @@ namespace App.Sharing
                 {
                     throw new IOException("查询与授权服务不一致，请重新查询。");
                 }
-                cancelSource = new CancellationTokenSource(); isBusy = true;
+                cancelSource = new CancellationTokenSource(); isQuerying = true;
                 QueueButton.Enabled = ReadFileButton.Enabled = false;
                 var totalSize = 0L;
-                foreach (var file in files) if (JsonHelper.A(file, "kind") != "media") totalSize = checked(totalSize + JsonHelper.a(file, "size"));
-                await i();
+                foreach (var file in files) if (JsonHelper.GetString(file, "kind") != "media") totalSize = checked(totalSize + JsonHelper.GetLong(file, "size"));
+                await SaveSettings();
                 var savePath = Settings.Output;
                 if (string.IsNullOrWhiteSpace(savePath)) throw new IOException("请先到我的页面选择有效的下载目录后重试。");
                 savePath = DownloadConfig.NormalizeFolder(savePath);
@@ -68,27 +68,27 @@ namespace App.Sharing
                     pendingToken = JsonHelper.A(response, "share_ref");
                     await at.A(query, pendingToken, files.Select(GetItemId), cancelSource.Token);
                 }
-                var context = JsonHelper.B(response, "query_context");
-                if (JsonHelper.A(context, "provider_id") != lastQueryResult.Provider) throw new IOException("下载来源平台不一致");
+                var context = JsonHelper.GetObject(response, "query_context");
+                if (JsonHelper.GetString(context, "provider_id") != lastQueryResult.Provider) throw new IOException("下载来源平台不一致");
                 var queued = await Task.Run(() => store.RunWithGrant(grant, () =>
                 {
-                    if (files.All(file => JsonHelper.A(file, "kind") == "media"))
+                    if (files.All(file => JsonHelper.GetString(file, "kind") == "media"))
                     {
-                        var taskIds = TaskRepository.a(files, context, binding.wz, binding.XA.eI, savePath);
-                        foreach (var taskId in taskIds) TaskRepository.A(taskId, A);
+                        var taskIds = TaskRepository.AddVideoTasks(files, context, binding.wz, binding.XA.eI, savePath);
+                        foreach (var taskId in taskIds) TaskRepository.RegisterMediaResolver(taskId, ResolveMediaAsync);
                         return taskIds.Length > 0;
                     }
-                    var before = TaskRepository.A().Length;
-                    TaskRepository.A(files, context, binding, resultToken, savePath, 16, a);
-                    return TaskRepository.A().Length > before;
+                    var before = TaskRepository.GetTasksSnapshot().Length;
+                    TaskRepository.QueueFiles(files, context, binding, shareIdentity, savePath, 16, StartBaiduTask);
+                    return TaskRepository.GetTasksSnapshot().Length > before;
                 }));
-                currentSession = binding; K(); await i(); A("已加入下载队列。", progress); M();
+                currentSession = binding; ClearChecks(); await SaveSettings(); ShowStatus("已加入下载队列。", progress); RefreshTasks();
                 if (downloadManager != null) downloadManager.A(queued);
             }
             catch (Exception error)
             {
-                ErrorLogger.A(Path.Combine(DataFolder, "tasks.json"), "", error);
-                statusLabel.Text = error is ServiceException ? error.Message : ErrorLogger.A(error, "");
+                ErrorLogger.ScheduleReport(Path.Combine(DataFolder, "tasks.json"), "", error);
+                statusLabel.Text = error is ServiceException ? error.Message : ErrorLogger.FindErrorMessage(error, "");
                 progress.Dispose();
                 if (CommerceAuthorization.IsAuthorizationError(error))
                 {
@@ -96,12 +96,12 @@ namespace App.Sharing
                 }
                 else
                 {
-                    MessageNotifier.A(this, "无法加入下载", statusLabel.Text);
+                    MessageNotifier.ShowMessageBox(this, "无法加入下载", statusLabel.Text);
                 }
             }
             finally
             {
-                isBusy = false;
+                isQuerying = false;
                 ReadFileButton.Enabled = true;
                 QueueButton.Enabled = queryContext != null;
                 if (cancelSource != null) { cancelSource.Dispose(); cancelSource = null; }
@@ -111,23 +111,23 @@ namespace App.Sharing
 
         private async void RemoveTask(bool clearOnly, string taskId)
         {
-            if (isCheckingUpdate || isCancelling || isBusy || isClosing)
+            if (isCheckingUpdate || isOperating || isQuerying || isClosing)
             {
-                A("正在处理任务，请稍候。", null);
+                ShowStatus("正在处理任务，请稍候。", null);
                 return;
             }
-            var id = taskId ?? L();
+            var id = taskId ?? GetSelectedTaskKey();
             if (!clearOnly && id == null) return;
             if (!clearOnly && PendingIds.Contains(id))
             {
-                A("请先暂停此任务，等待停止后再删除。", null);
+                ShowStatus("请先暂停此任务，等待停止后再删除。", null);
                 return;
             }
             var message = clearOnly
                 ? "清除已完成记录？已经保存的文件会保留，仍有关联操作的记录暂时保留。"
                 : "删除这条下载记录？未完成的下载进度会一并删除，之后无法继续该任务；已经保存的文件会保留。";
             if (MessageBox.Show(this, message, "删除任务", MessageBoxButtons.OKCancel) != DialogResult.OK) return;
-            await A(() => TaskRepository.A(id, clearOnly), clearOnly);
+            await RunTaskOperation(() => TaskRepository.RemoveTasks(id, clearOnly), clearOnly);
         }
     }
 }

@@ -14,78 +14,74 @@ namespace App.Sharing
     internal sealed partial class MainForm : Form
     {
         private void BuildLayout(System.Windows.Forms.TableLayoutPanel oldPanel, System.Windows.Forms.TableLayoutPanel headerPanel, System.Windows.Forms.FlowLayoutPanel actionBar,
-            System.Windows.Forms.TableLayoutPanel downloadPanel, System.Windows.Forms.Button pageButton)
+            System.Windows.Forms.TableLayoutPanel downloadPanel, System.Windows.Forms.Button browseButton)
         {
                         // The old panel is detached first so the new layout can take its place; it
                         // is disposed only at the end, after the controls it held have been moved
                         // out.
-                        this.Controls.Remove((System.Windows.Forms.Control)oldPanel);
+                        this.Controls.Remove(oldPanel);
                         this.MainTabs.Dock = System.Windows.Forms.DockStyle.Fill;
                         this.MainTabs.Padding = new System.Drawing.Point(24, 10);
-                        System.Windows.Forms.TabPage item = new System.Windows.Forms.TabPage("文件");
-                        item.Padding = new System.Windows.Forms.Padding(16);
-                        System.Windows.Forms.TabPage tabPage2 = new System.Windows.Forms.TabPage("下载");
-                        tabPage2.Padding = new System.Windows.Forms.Padding(16);
-                        System.Windows.Forms.TabPage tabPage3 = new System.Windows.Forms.TabPage("我的");
-                        tabPage3.Padding = new System.Windows.Forms.Padding(16);
-                        this.MainTabs.TabPages.AddRange(new System.Windows.Forms.TabPage[] { item, tabPage2, tabPage3 });
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel3 = new System.Windows.Forms.TableLayoutPanel();
-                        tableLayoutPanel3.Dock = System.Windows.Forms.DockStyle.Fill;
-                        tableLayoutPanel3.ColumnCount = 1;
-                        tableLayoutPanel3.RowCount = 3;
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel = tableLayoutPanel3;
+                        System.Windows.Forms.TabPage filePage = new System.Windows.Forms.TabPage("文件");
+                        filePage.Padding = new System.Windows.Forms.Padding(16);
+                        System.Windows.Forms.TabPage downloadPage = new System.Windows.Forms.TabPage("下载");
+                        downloadPage.Padding = new System.Windows.Forms.Padding(16);
+                        System.Windows.Forms.TabPage myPage = new System.Windows.Forms.TabPage("我的");
+                        myPage.Padding = new System.Windows.Forms.Padding(16);
+                        this.MainTabs.TabPages.AddRange(new System.Windows.Forms.TabPage[] { filePage, downloadPage, myPage });
+                        System.Windows.Forms.TableLayoutPanel filePageLayout = new System.Windows.Forms.TableLayoutPanel();
+                        filePageLayout.Dock = System.Windows.Forms.DockStyle.Fill;
+                        filePageLayout.ColumnCount = 1;
+                        filePageLayout.RowCount = 3;
                         // The first two rows (the input fields and the action bar) take their
                         // natural height, and the file tree fills whatever height is left.
-                        tableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
-                        tableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
-                        tableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
-                        tableLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
-                        item.Controls.Add((System.Windows.Forms.Control)tableLayoutPanel);
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel5 = new System.Windows.Forms.TableLayoutPanel();
-                        tableLayoutPanel5.Dock = System.Windows.Forms.DockStyle.Fill;
-                        tableLayoutPanel5.AutoSize = true;
-                        tableLayoutPanel5.ColumnCount = 2;
-                        tableLayoutPanel5.RowCount = 2;
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel2 = tableLayoutPanel5;
-                        tableLayoutPanel2.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
-                        tableLayoutPanel2.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
+                        filePageLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
+                        filePageLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
+                        filePageLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
+                        filePageLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
+                        filePage.Controls.Add(filePageLayout);
+                        System.Windows.Forms.TableLayoutPanel sourceFields = new System.Windows.Forms.TableLayoutPanel();
+                        sourceFields.Dock = System.Windows.Forms.DockStyle.Fill;
+                        sourceFields.AutoSize = true;
+                        sourceFields.ColumnCount = 2;
+                        sourceFields.RowCount = 2;
+                        sourceFields.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
+                        sourceFields.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
                         // Each call adds its own AutoSize row style, so rows 0 and 1 line up with
                         // the two style entries added here.
-                        AddLabeledRow(tableLayoutPanel2, 0, "分享链接或分享文本", ShareLinkTextBox);
-                        AddLabeledRow(tableLayoutPanel2, 1, "提取码（链接已包含时可留空）", CodeTextBox);
-                        tableLayoutPanel.Controls.Add((System.Windows.Forms.Control)tableLayoutPanel2, 0, 0);
-                        tableLayoutPanel.Controls.Add((System.Windows.Forms.Control)actionBar, 0, 1);
-                        tableLayoutPanel.Controls.Add((System.Windows.Forms.Control)FileTree, 0, 2);
+                        AddLabeledRow(sourceFields, 0, "分享链接或分享文本", ShareLinkTextBox);
+                        AddLabeledRow(sourceFields, 1, "提取码（链接已包含时可留空）", CodeTextBox);
+                        filePageLayout.Controls.Add(sourceFields, 0, 0);
+                        filePageLayout.Controls.Add(actionBar, 0, 1);
+                        filePageLayout.Controls.Add(FileTree, 0, 2);
                         downloadPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
-                        tabPage2.Controls.Add((System.Windows.Forms.Control)downloadPanel);
-                        Button button = CreateMyPage(tabPage3, pageButton);
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel6 = new System.Windows.Forms.TableLayoutPanel();
-                        tableLayoutPanel6.Dock = System.Windows.Forms.DockStyle.Fill;
-                        tableLayoutPanel6.ColumnCount = 1;
-                        tableLayoutPanel6.RowCount = 2;
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel4 = tableLayoutPanel6;
-                        tableLayoutPanel4.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
-                        tableLayoutPanel4.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
+                        downloadPage.Controls.Add(downloadPanel);
+                        Button button = CreateMyPage(myPage, browseButton);
+                        System.Windows.Forms.TableLayoutPanel content = new System.Windows.Forms.TableLayoutPanel();
+                        content.Dock = System.Windows.Forms.DockStyle.Fill;
+                        content.ColumnCount = 1;
+                        content.RowCount = 2;
+                        content.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
+                        content.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
                         // Row 0 holds the tabs and fills the window; row 1 is a fixed 42-pixel
                         // strip for the status line.
-                        tableLayoutPanel4.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 42f));
-                        tableLayoutPanel4.Controls.Add((System.Windows.Forms.Control)MainTabs, 0, 0);
+                        content.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 42f));
+                        content.Controls.Add(MainTabs, 0, 0);
                         // statusLabel has to leave oldPanel before oldPanel.Dispose() runs,
                         // because disposing a control also disposes its children.
-                        oldPanel.Controls.Remove((System.Windows.Forms.Control)statusLabel);
-                        StatusLabel.Text = HintText;
-                        StatusLabel.Dock = System.Windows.Forms.DockStyle.Fill;
-                        StatusLabel.AutoEllipsis = true;
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel7 = new System.Windows.Forms.TableLayoutPanel();
-                        tableLayoutPanel7.Dock = System.Windows.Forms.DockStyle.Fill;
-                        tableLayoutPanel7.ColumnCount = 1;
-                        tableLayoutPanel7.Padding = new System.Windows.Forms.Padding(16, 0, 16, 0);
-                        System.Windows.Forms.TableLayoutPanel tableLayoutPanel8 = tableLayoutPanel7;
-                        tableLayoutPanel8.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
-                        tableLayoutPanel8.Controls.Add((System.Windows.Forms.Control)StatusLabel, 0, 0);
-                        tableLayoutPanel4.Controls.Add((System.Windows.Forms.Control)tableLayoutPanel8, 0, 1);
-                        Controls.Add((System.Windows.Forms.Control)tableLayoutPanel4);
-                        ConfigureTabs(button, pageButton);
+                        oldPanel.Controls.Remove(statusLabel);
+                        authHintLabel.Text = HintText;
+                        authHintLabel.Dock = System.Windows.Forms.DockStyle.Fill;
+                        authHintLabel.AutoEllipsis = true;
+                        System.Windows.Forms.TableLayoutPanel hintHost = new System.Windows.Forms.TableLayoutPanel();
+                        hintHost.Dock = System.Windows.Forms.DockStyle.Fill;
+                        hintHost.ColumnCount = 1;
+                        hintHost.Padding = new System.Windows.Forms.Padding(16, 0, 16, 0);
+                        hintHost.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
+                        hintHost.Controls.Add(authHintLabel, 0, 0);
+                        content.Controls.Add(hintHost, 0, 1);
+                        Controls.Add(content);
+                        SetUpGuide(button, browseButton);
                         // This must stay last: every control still needed has been moved out of
                         // oldPanel by this point.
                         oldPanel.Dispose();
@@ -107,9 +103,9 @@ namespace App.Sharing
                 // The 6-pixel top padding lowers the caption to line up with the text inside the
                 // docked box next to it.
                 label.Padding = new System.Windows.Forms.Padding(0, 6, 0, 0);
-                panel.Controls.Add((System.Windows.Forms.Control)label, 0, row);
+                panel.Controls.Add(label, 0, row);
                 textBox.Dock = System.Windows.Forms.DockStyle.Fill;
-                panel.Controls.Add((System.Windows.Forms.Control)textBox, 1, row);
+                panel.Controls.Add(textBox, 1, row);
         }
         private static void AddLabeledRow(System.Windows.Forms.TableLayoutPanel panel, int row, string caption, System.Windows.Forms.NumericUpDown numberBox)
         {
@@ -120,9 +116,9 @@ namespace App.Sharing
                 label.Text = caption;
                 label.AutoSize = true;
                 label.Padding = new System.Windows.Forms.Padding(0, 6, 0, 0);
-                panel.Controls.Add((System.Windows.Forms.Control)label, 0, row);
+                panel.Controls.Add(label, 0, row);
                 numberBox.Dock = System.Windows.Forms.DockStyle.Fill;
-                panel.Controls.Add((System.Windows.Forms.Control)numberBox, 1, row);
+                panel.Controls.Add(numberBox, 1, row);
         }
         private AuthorizationStore CreateAuthorizationStore()
         {
@@ -135,7 +131,7 @@ namespace App.Sharing
             ServerOriginGuard.EnsureOfficialServer(grant.ServerUrl);
             return grant;
         }
-        private Task<ResumeItem> StartBilibiliTask(DownloadTask task, bool resume, CancellationToken token)
+        private Task<ResumeItem> ResolveMediaAsync(DownloadTask task, bool resume, CancellationToken token)
         {
             BilibiliDownloadClosure closure = new BilibiliDownloadClosure();
             closure.Task = task;
@@ -161,7 +157,7 @@ namespace App.Sharing
             closure.Resolvers.RunWithGrant<bool>(closure.Profile, closure.StartBaiduDownload);
             return new ShareLinkSession(TaskRepository, new DownloadStateStore(DataFolder), closure.ResolveBaiduLink).StartAsync(closure.Task, resume, token);
         }
-        private void ResumeTaskWithResolver(string key, string server, string extra)
+        private void ResumeTask(string key, string server, string token)
         {
             // First() throws if no task with this key exists, so callers must pass a key from the
             // current repository.
@@ -175,14 +171,14 @@ namespace App.Sharing
             }
             if (task.Kind == "media")
             {
-                TaskRepository.ResumeTask(key, new Func<DownloadTask, bool, CancellationToken, Task<ResumeItem>>(StartBilibiliTask));
+                TaskRepository.ResumeTask(key, new Func<DownloadTask, bool, CancellationToken, Task<ResumeItem>>(ResolveMediaAsync));
                 return;
             }
             // Tasks without a V2 instance are routed to the fallback resolver built from the given
-            // server and extra text.
+            // server and token.
             if (string.IsNullOrEmpty(task.V2Instance))
             {
-                TaskRepository.ResumeTask(key, new FallbackUrlResolver(server, extra));
+                TaskRepository.ResumeTask(key, new FallbackUrlResolver(server, token));
                 return;
             }
             // Binding version 0 means no binding key is passed. Any other version resumes under
@@ -196,13 +192,13 @@ namespace App.Sharing
         }
         private FallbackUrlResolver CreateFallbackResolver()
         {
-            return new FallbackUrlResolver(ServerTextBox.Text, ExtraTextBox.Text);
+            return new FallbackUrlResolver(ServerTextBox.Text, AccessTokenTextBox.Text);
         }
         private Task SaveSettings()
         {
-            // The running save is kept in CurrentTask so other code can observe or await it.
-            this.CurrentTask = this.SaveSettingsAsync(OutputTextBox.Text, ServerTextBox.Text, isRefreshing);
-            return CurrentTask;
+            // The running save is kept in saveTask so other code can observe or await it.
+            this.saveTask = this.SaveSettingsAsync(OutputTextBox.Text, ServerTextBox.Text, outputEdited);
+            return saveTask;
         }
         internal void ShowStatus(string text, IDisposable resource = null)
         {
@@ -241,20 +237,15 @@ namespace App.Sharing
         }
         private void UpdateQueueButtonText()
         {
-                    if (nodeFilter == null)
-                    {
-                        // The predicate delegate is created once and reused on every count.
-                        nodeFilter = new Func<TreeNode, bool>(IsCheckedWithTag);
-                    }
                     // This counts every checked node carrying a tag at any depth, not just
                     // top-level nodes.
-                    QueueButton.Text = "加入下载队列（" + EnumerateNodes(FileTree.Nodes).Count(nodeFilter) + "）";
+                    QueueButton.Text = "加入下载队列（" + EnumerateNodes(FileTree.Nodes).Count(IsCheckedWithTag) + "）";
         }
         private void ClearChecks()
         {
-            // isSearching stops OnNodeChecked from cascading and recounting for each node. The
+            // updatingChecks stops OnNodeChecked from cascading and recounting for each node. The
             // count is refreshed once, after the loop.
-            this.isSearching = true;
+            this.updatingChecks = true;
             FileTree.BeginUpdate();
             try
             {
@@ -266,7 +257,7 @@ namespace App.Sharing
             finally
             {
                 FileTree.EndUpdate();
-                this.isSearching = false;
+                this.updatingChecks = false;
             }
             UpdateQueueButtonText();
         }
@@ -274,18 +265,18 @@ namespace App.Sharing
         {
                     // Setting child.Checked raises this event again. The flag makes the nested
                     // events return at once, so only the node the user clicked drives the cascade.
-                    if (isSearching)
+                    if (updatingChecks)
                     {
                         return;
                     }
-                    isSearching = true;
+                    updatingChecks = true;
                     try
                     {
                         SetChildrenChecked(e.Node, e.Node.Checked);
                     }
                     finally
                     {
-                        isSearching = false;
+                        updatingChecks = false;
                     }
                     UpdateQueueButtonText();
         }
@@ -315,16 +306,16 @@ namespace App.Sharing
                         }
                     }
         }
-        internal Task RunExclusive(Func<int> work, bool keepInUse)
+        internal Task RunTaskOperation(Func<int> work, bool keepInUse)
         {
                 // While any busy flag is set, this returns an already-completed task instead of
                 // starting work, so callers can always await the result.
-                if (isCheckingUpdate || isCancelling || isBusy || isClosing)
+                if (isCheckingUpdate || isOperating || isQuerying || isClosing)
                 {
                     return Task.FromResult(0);
                 }
-                RefreshTask = RunExclusiveAsync(work, keepInUse);
-                return RefreshTask;
+                deleteTask = DeleteTasksCoreAsync(work, keepInUse);
+                return deleteTask;
         }
         private static void DisableControls(Control control, Dictionary<Control, bool> states)
         {
@@ -357,14 +348,14 @@ namespace App.Sharing
                 }
                 return downloadTasks[index].Key;
         }
-        internal Task ProcessTasks(Func<string> selector)
+        internal Task RunQueueOperation(Func<string> operation)
         {
-            if (isCancelling || isCheckingUpdate || isBusy || isClosing)
+            if (isOperating || isCheckingUpdate || isQuerying || isClosing)
             {
                 return Task.FromResult(0);
             }
-            LoadTask = ProcessTasksAsync(selector);
-            return LoadTask;
+            operationTask = RunOperationCoreAsync(operation);
+            return operationTask;
         }
         private void OpenTaskFile(string key)
         {
@@ -407,7 +398,7 @@ namespace App.Sharing
             {
                 bool running;
                 // Deletion requires all busy flags to be clear and TryGetRunning to succeed.
-                return !isCancelling && !isCheckingUpdate && !isBusy && !isClosing && TaskRepository.TryGetRunning(out running);
+                return !isOperating && !isCheckingUpdate && !isQuerying && !isClosing && TaskRepository.TryGetRunning(out running);
             }
         }
         private bool CanDelete(int row)
@@ -419,12 +410,12 @@ namespace App.Sharing
         {
             var deletionAllowed = DeletionAllowed;
             ClearCompletedButton.Enabled = deletionAllowed;
-            // isSyncing holds the last deletion state that was drawn. Column 6 (the delete
+            // deletionAllowedShown holds the last deletion state that was drawn. Column 6 (the delete
             // buttons) is repainted only when that state changes, and only once the grid has a
             // handle.
-            if (deletionAllowed != isSyncing)
+            if (deletionAllowed != deletionAllowedShown)
             {
-                isSyncing = deletionAllowed;
+                deletionAllowedShown = deletionAllowed;
                 if (TaskGrid.IsHandleCreated)
                 {
                     TaskGrid.InvalidateColumn(6);
@@ -474,7 +465,7 @@ namespace App.Sharing
                     {
                         return "未知";
                     }
-                    double num = (double)task.Size;
+                    double num = task.Size;
                     string[] array = new string[]
                     {
                         "B",
@@ -503,16 +494,16 @@ namespace App.Sharing
                     result = FormatSize(task);
                     break;
                 default:
-                    // Columns below 5 come from the theme text. Columns 5 and 6 are the action
+                    // Columns below 5 come from the row cache. Columns 5 and 6 are the action
                     // texts, and column 7 is the formatted size.
-                    result = (column < 5) ? ThemeState.GetCellText(task, column) : GetActionText(task, column);
+                    result = (column < 5) ? rowCache.GetCell(task, column) : GetActionText(task, column);
                     break;
             }
             return result;
         }
         private void RefreshTasks()
         {
-            if (isCheckingUpdate || isCancelling)
+            if (isCheckingUpdate || isOperating)
             {
                 return;
             }
@@ -520,9 +511,9 @@ namespace App.Sharing
             // newer than the data shown.
             long displayRevision = TaskRepository.DisplayRevision;
             DownloadTask[] tasks;
-            bool connected;
+            bool locked;
             HashSet<string> failing;
-            if (TaskRepository.TryGetSnapshot(out tasks, out connected, out failing))
+            if (TaskRepository.TryGetSnapshot(out tasks, out locked, out failing))
             {
                 // The grid shows the snapshot in reverse order.
                 Array.Reverse(tasks);
@@ -530,15 +521,11 @@ namespace App.Sharing
                 // GetSelectedTaskKey indexes into the old array.
                 string text = GetSelectedTaskKey();
                 DownloadTask[] old = downloadTasks;
-                HashSet<string> the_other_one = PendingIds;
+                HashSet<string> previousPendingIds = PendingIds;
                 downloadTasks = tasks;
                 PendingIds = failing;
-                if (taskFilter == null)
-                {
-                    taskFilter = new Func<DownloadTask, bool>(IsPendingOrRunning);
-                }
-                isReady = tasks.Any(taskFilter);
-                isConnected = tasks.Any(DownloadQueue.IsResumable);
+                hasActiveTasks = tasks.Any(IsPendingOrRunning);
+                hasResumableTasks = tasks.Any(DownloadQueue.IsResumable);
                 bool countChanged = TaskGrid.RowCount != tasks.Length;
                 if (countChanged)
                 {
@@ -572,22 +559,22 @@ namespace App.Sharing
                         DownloadTask after = tasks[index];
                         // A row is also repainted when its membership in the failing set flips,
                         // even if its display fields are the same.
-                        if (!ThemeContext.SameDisplay(before, after)
-                            || the_other_one.Contains(before.Key) != failing.Contains(after.Key))
+                        if (!RowCache.SameTask(before, after)
+                            || previousPendingIds.Contains(before.Key) != failing.Contains(after.Key))
                         {
                             TaskGrid.InvalidateRow(index);
                         }
                     }
                 }
-                LastSelectedIndex = displayRevision;
-                isDirty = connected;
-                UpdateButtons(tasks, connected);
+                displayedRevision = displayRevision;
+                tasksLocked = locked;
+                UpdateButtons(tasks, locked);
             }
         }
-        private void UpdateButtons(DownloadTask[] tasks, bool connected)
+        private void UpdateButtons(DownloadTask[] tasks, bool locked)
         {
             UpdateDeleteState();
-            if (isCheckingUpdate || isCancelling)
+            if (isCheckingUpdate || isOperating)
             {
                 return;
             }
@@ -604,25 +591,25 @@ namespace App.Sharing
             ResumeSelectedButton.Text = downloadTask != null && downloadTask.State != "完成"
                 && !string.IsNullOrEmpty(downloadTask.PendingPublishSha256)
                 ? "重试保存" : "继续";
-            PauseAllButton.Enabled = isReady;
-            // Resume-all is enabled only when the snapshot reported connected as false and at
+            PauseAllButton.Enabled = hasActiveTasks;
+            // Resume-all is enabled only when the snapshot reported locked as false and at
             // least one task is resumable.
-            ResumeAllButton.Enabled = !connected && isConnected;
+            ResumeAllButton.Enabled = !locked && hasResumableTasks;
             RedownloadButton.Enabled = downloadTask != null && downloadTask.State == "待确认内容版本";
             OpenFileButton.Enabled = downloadTask != null && downloadTask.State == "完成";
         }
-        private void OnFormClosed(object sender, System.Windows.Forms.FormClosedEventArgs e)
+        private void OnFormClosedUpdates(object sender, System.Windows.Forms.FormClosedEventArgs e)
         {
-                    refreshTimer.Dispose();
+                    updateCheckTimer.Dispose();
                     // AppUpdate is static. Removing the handler stops it from calling back into,
                     // and holding on to, the closed form.
-                    AppUpdate.Changed -= OnRefreshRequested;
-                    if (detailsSource != null)
+                    AppUpdate.Changed -= OnUpdateChanged;
+                    if (upgradePromptForm != null)
                     {
-                        // AllowClose is set before Close, so the details window accepts being
+                        // AllowClose is set before Close, so the upgrade prompt accepts being
                         // closed from here.
-                        detailsSource.AllowClose = true;
-                        detailsSource.Close();
+                        upgradePromptForm.AllowClose = true;
+                        upgradePromptForm.Close();
                     }
                     AppUpdate.Configure(null, null);
         }
@@ -643,13 +630,13 @@ namespace App.Sharing
             // The info label takes up space only while it has text.
             InfoLabel.Visible = !string.IsNullOrEmpty(InfoLabel.Text);
         }
-        private void OnRefreshStarted(object sender, System.EventArgs e)
+        private void OnOutputTextChanged(object sender, System.EventArgs e)
         {
-            isRefreshing = true;
+            outputEdited = true;
         }
         private bool IsIdle()
         {
-                    return !isCheckingUpdate && !isCancelling && !isBusy && !isClosing;
+                    return !isCheckingUpdate && !isOperating && !isQuerying && !isClosing;
         }
         private void ReloadAndNavigate()
         {
@@ -661,21 +648,21 @@ namespace App.Sharing
         }
         private bool CanStartAction()
         {
-                    return !isCheckingUpdate && !isCancelling && !isBusy && !isClosing;
+                    return !isCheckingUpdate && !isOperating && !isQuerying && !isClosing;
         }
-        private void OnBrowseClick(object sender, System.EventArgs e)
+        private void OnAuthClick(object sender, System.EventArgs e)
         {
                     OpenDirectoryDialog();
         }
-        private void OnOptionsClick(object sender, System.EventArgs e)
+        private void OnFeedbackClick(object sender, System.EventArgs e)
         {
-            // The same idle check as elsewhere: no options dialog opens while any busy flag is
+            // The same idle check as elsewhere: no feedback form opens while any busy flag is
             // set.
-            if (isCheckingUpdate || isCancelling || isBusy || isClosing)
+            if (isCheckingUpdate || isOperating || isQuerying || isClosing)
             {
                 return;
             }
-            using (OptionsDialog dialog = new OptionsDialog(DataFolder, null))
+            using (FeedbackForm dialog = new FeedbackForm(DataFolder, null))
             {
                 dialog.ShowDialog(this);
             }
